@@ -1,0 +1,45 @@
+using UnityEngine;
+
+namespace BossKit
+{
+    /// <summary>
+    /// Decides whether a hit on <paramref name="health"/> lands.
+    /// </summary>
+    public delegate HitVerdict HitFilter(Health health, DamageInfo info, bool hitFriendly);
+
+    /// <summary>A <see cref="HitFilter"/>'s answer.</summary>
+    public enum HitVerdict
+    {
+        /// <summary>The hit lands.</summary>
+        Allow,
+
+        /// <summary>The hit is thrown out.</summary>
+        Cancel,
+    }
+
+    /// <summary>
+    /// How a group of bodies acts together.
+    /// </summary>
+    public enum GroupMode
+    {
+        /// <summary>
+        /// The meaning of each member comes from the code that reads it.
+        /// </summary>
+        FireAll,
+        CopyAim,
+        Select,
+    }
+
+    /// <summary>How a body turns.</summary>
+    public enum RotationMode
+    {
+        /// <summary>
+        /// Only the name is given here; its behaviour lies with the code that uses it.
+        /// </summary>
+        Rotation,
+
+        Always,
+
+        Off,
+    }
+}
