@@ -704,7 +704,7 @@ namespace BossKit
 
         /// <summary>exSpriteAnimation over the given clips with <paramref name="defaultClip"/> as its default clip,
         /// played when <paramref name="play"/> is set.</summary>
-        public static exSpriteAnimation Animate(exSprite sprite, IEnumerable<exSpriteAnimClip> clips, exSpriteAnimClip defaultClip, bool play = true)
+        public static exSpriteAnimation Animate(exSprite sprite, IEnumerable<exSpriteAnimClip> clips, exSpriteAnimClip defaultClip = null, bool play = true)
         {
             var anim = sprite.GetComponent<exSpriteAnimation>();
             if (anim == null)

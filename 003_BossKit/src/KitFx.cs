@@ -31,7 +31,7 @@ namespace BossKit
             return fx;
         }
 
-        public static void SetLifetime(GameObject fx, float destroyAfter, bool destroyOnAnimEnd)
+        public static void SetLifetime(GameObject fx, float destroyAfter, bool destroyOnAnimEnd = false)
         {
             Effect e = fx != null ? fx.GetComponent<Effect>() : null;
             if (e == null)
@@ -82,7 +82,7 @@ namespace BossKit
 
         /// <summary>Spawns a pooled effect with a DamageSource owned by <paramref name="owner"/>, optionally carrying the
         /// boss damage multiplier.</summary>
-        public static GameObject SpawnOwned(GameObject fxPrefab, Vector2 world, float angleDeg, GameObject owner, bool bossDamage = true)
+        public static GameObject SpawnOwned(this GameObject fxPrefab, Vector2 world, float angleDeg, GameObject owner, bool bossDamage = true)
         {
             if (fxPrefab == null)
                 return null;

@@ -258,7 +258,7 @@ public sealed class WhisperMark : MonoBehaviour
             Vector2 p = god.RoomLocal(transform.position);
             foreach (ElderSign sign in god.Temple.Signs)
             {
-                if (sign == null || sign.State != SignState.Standing) continue;
+                if (sign == null || sign.State != ElderSign.Kind.Clean) continue;
                 // Compares squared lengths, so anything within 8 units (64 squared) fouls the
                 // sign.
                 if ((p - sign.Centre).sqrMagnitude <= Tuning.WhisperFoulR * Tuning.WhisperFoulR)

@@ -72,7 +72,7 @@ namespace CthulhuBoss
                     Face fr = f;
                     f.Hit = Hittable.Create(null, "DrownedFalseFace",
                         m_god.World(new Vector2(f.SlotX, 33f)), new Vector2(40f, 26f),
-                        (eAllowedDamageSource)WeaponKind.HeroSword, delegate(Hittable hit, DamageInfo info)
+                        eAllowedDamageSource.Hero, delegate(Hittable hit, DamageInfo info)
                         {
                             OnFalseHit(fr, info);
                         }, true, 14, 1f);

@@ -226,7 +226,7 @@ namespace CthulhuBoss
                 bool found = false;
                 foreach (var sign in m_god.Temple.Signs)
                 {
-                    if (sign == null || sign.State != DrownedGod.SignState.Open) continue;
+                    if (sign == null || sign.State != ElderSign.Kind.Clean) continue;
                     float d = (sign.Centre - heroFeet).magnitude;
                     // Only open signs within 40 units of the hero count, and the nearest one wins.
                     // Ties keep the first sign found, because equal distance is skipped.

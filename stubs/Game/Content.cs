@@ -1,0 +1,501 @@
+// Stand-in for the game's content: the prefabs the plugins look up by name, made in code with the
+// components, children and fields the plugins' builds check. Missing art is blank textures.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine;
+
+/// <summary>
+/// Builds every content prefab as an inactive, DontDestroyOnLoad root object, so
+/// Resources.FindObjectsOfTypeAll finds it by name and nothing of it runs until it is copied.
+/// </summary>
+public static class Content
+{
+    // Layers as the game uses them.
+    private const int LayerWall = 9;
+    private const int LayerZone = 20;
+    private const int LayerDamage = 13;
+    private const int LayerDamagablePlayer = 14;
+    private const int LayerPlayerBase = 16;
+
+    /// <summary>Fallback sounds the plugins name; each is a root object with an AudioCue.</summary>
+    private static readonly string[] s_sounds =
+    {
+        "SoundBossBIntro3", "SoundBossHydraBodyDeathStart", "SoundBossHydraDoorOpen1", "SoundBossGibWater",
+        "SoundBossGrowl", "SoundDemonLordChargeSwoosh", "SoundDarkGuardianHandMagicStart", "SoundBeamLong",
+        "SoundMouthOpen", "SoundBossBTakeDamage", "SoundBubbleHit", "SoundCrystalHit",
+        "SoundFishWizardTurretBlowBubble", "SoundAscendGlitch",
+    };
+
+    /// <summary>Builds the content and returns the vanilla final bosses.</summary>
+    public static Boss[] Build()
+    {
+        foreach (string s in s_sounds)
+        {
+            Root(s).AddComponent<AudioCue>();
+        }
+        AudioCue swipeSound = Root("SoundGuardianSwipe").AddComponent<AudioCue>();
+
+        Effect("DespawnSmokePuff", 24, 24, 5, 12f);
+        GameObject doorSeal = Root("RoomDoorSeal");
+        Sprite(doorSeal, Atlas("RoomDoorSeal", 32, 48, 1), exPlane.Anchor.BotCenter);
+        Box(doorSeal, new Vector3(32f, 12f, 50f), Vector3.zero, false);
+        doorSeal.layer = LayerWall;
+        GameObject heroWin = Effect("EffectHeroWin", 64, 64, 6, 10f);
+        GameObject bossWin = Effect("EffectBossWin", 64, 64, 6, 10f);
+
+        Room colosseum = Colosseum();
+        Room entry = RoomPrefab("RoomBossHydraEntry", new Rect(-140.2435f, -72f, 280.487f, 179f));
+
+        // Damage effects: each a DamageEffect (+ Effect) with its collider on the root.
+        GameObject swipe = DamageFx("GuardianSwipe1", 64, 64, 6, 12f, swipeSound);
+        Capsule(swipe, 10f, 60f, 0, Vector3.zero, true);
+        GameObject hand = DamageFx("DFXHandBase", 48, 48, 6, 10f, null);
+        Set(hand.GetComponent<DamageEffect>(), "m_damageRate", 0.5f);
+        Capsule(hand, 8f, 30f, 0, new Vector3(0f, 4f, 0f), true);
+        GameObject avoid = DamageFx("DFXBotAvoid-Minotaur", 32, 16, 1, 1f, null);
+        Set(avoid.GetComponent<DamageEffect>(), "m_damage", 0f);
+        Set(avoid.GetComponent<Effect>(), "m_destroyOnAnimEnd", false);
+        Set(avoid.GetComponent<Effect>(), "m_destroyAfterTime", 1f);
+        Box(avoid, new Vector3(20f, 10f, 10f), Vector3.zero, true);
+        Set(avoid.GetComponent<DamageEffect>(), "m_spawnOnHit",
+            new[] { new DamageEffectData { m_object = Find("DespawnSmokePuff") } });
+        GameObject minoSwipe = DamageFx("MinotaurSwipe", 64, 64, 6, 12f, null);
+        Capsule(minoSwipe, 12f, 64f, 0, Vector3.zero, true);
+        GameObject shot = Projectile("DFXTrapProjectile1");
+
+        // Bodies.
+        Enemy("EnemyDarkGuardian", 40, 64, 6f, new Vector3(0f, 6f, 0f), 8f, swipe);
+        Enemy("EnemyMinotaur", 48, 56, 8f, new Vector3(0f, 8f, 0f), 10f, minoSwipe, avoid);
+
+        // Traps.
+        Trap("TrapProjectileSingle", shot, null);
+        Trap("TrapBackWallSpout", shot, new[] { 270f });
+
+        // Bosses: BossHydra first, as the kit takes its entry room, door seal and bar.
+        Boss hydra = BossPrefab("BossHydra", "Hydra", colosseum, entry, doorSeal, heroWin, bossWin);
+        HealthBar(hydra.gameObject);
+        Boss kourok = BossPrefab("BossKourok", "Kourok", colosseum, entry, doorSeal, heroWin, bossWin);
+        Boss demon = BossPrefab("BossDemonLord", "Demon Lord", colosseum, entry, doorSeal, heroWin, bossWin);
+        return new[] { hydra, kourok, demon };
+    }
+
+    // ---- objects -----------------------------------------------------------------------------
+
+    /// <summary>A content root: inactive, kept across scenes.</summary>
+    private static GameObject Root(string name)
+    {
+        GameObject go = new GameObject(name);
+        go.SetActive(false);
+        UnityEngine.Object.DontDestroyOnLoad(go);
+        return go;
+    }
+
+    private static GameObject Child(GameObject parent, string name, Vector3 local)
+    {
+        GameObject go = new GameObject(name);
+        go.layer = parent.layer;
+        go.transform.SetParent(parent.transform, false);
+        go.transform.localPosition = local;
+        return go;
+    }
+
+    private static GameObject Find(string name)
+    {
+        foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>())
+        {
+            if (go != null && go.name == name && go.transform.parent == null)
+            {
+                return go;
+            }
+        }
+        return null;
+    }
+
+    /// <summary>Writes a field by name, declared on the type or a base.</summary>
+    private static void Set(object o, string field, object value)
+    {
+        for (Type t = o.GetType(); t != null; t = t.BaseType)
+        {
+            FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic
+                                            | BindingFlags.DeclaredOnly);
+            if (f != null)
+            {
+                f.SetValue(o, value);
+                return;
+            }
+        }
+        throw new MissingFieldException(o.GetType().Name, field);
+    }
+
+    private static BoxCollider Box(GameObject go, Vector3 size, Vector3 center, bool trigger)
+    {
+        BoxCollider b = go.AddComponent<BoxCollider>();
+        b.size = size;
+        b.center = center;
+        b.isTrigger = trigger;
+        return b;
+    }
+
+    private static CapsuleCollider Capsule(GameObject go, float radius, float height, int direction, Vector3 center,
+                                           bool trigger)
+    {
+        CapsuleCollider c = go.AddComponent<CapsuleCollider>();
+        c.radius = radius;
+        c.height = height;
+        c.direction = direction;
+        c.center = center;
+        c.isTrigger = trigger;
+        return c;
+    }
+
+    // ---- art ---------------------------------------------------------------------------------
+
+    /// <summary>A blank atlas of <paramref name="frames"/> frames of w x h in one row, on its own material.</summary>
+    private static exAtlas Atlas(string name, int w, int h, int frames)
+    {
+        Texture2D tex = new Texture2D(w * frames, h);
+        tex.name = name + "_tex";
+        Material mat = new Material(Shader.Find("ex2D/Alpha Blended"));
+        mat.name = name + "_mat";
+        mat.mainTexture = tex;
+        exAtlas atlas = ScriptableObject.CreateInstance<exAtlas>();
+        atlas.name = name;
+        atlas.texture = tex;
+        atlas.material = mat;
+        atlas.elements = new exAtlas.Element[frames];
+        for (int i = 0; i < frames; i++)
+        {
+            atlas.elements[i] = new exAtlas.Element
+            {
+                name = name + "_" + i,
+                originalWidth = w,
+                originalHeight = h,
+                trimRect = new Rect(0f, 0f, w, h),
+                coords = new Rect((float)i / frames, 0f, 1f / frames, 1f),
+                rotated = false,
+            };
+        }
+        return atlas;
+    }
+
+    /// <summary>A clip over <paramref name="count"/> atlas frames from <paramref name="first"/>.</summary>
+    private static exSpriteAnimClip Clip(string name, exAtlas atlas, int first, int count, float fps, WrapMode wrap,
+                                         params exSpriteAnimClip.EventInfo[] events)
+    {
+        exSpriteAnimClip clip = ScriptableObject.CreateInstance<exSpriteAnimClip>();
+        clip.name = name;
+        clip.wrapMode = wrap;
+        clip.sampleRate = 60f;
+        clip.length = count / fps;
+        for (int i = 0; i < count; i++)
+        {
+            clip.frameInfos.Add(new exSpriteAnimClip.FrameInfo { atlas = atlas, index = first + i, length = 1f / fps });
+        }
+        clip.eventInfos.AddRange(events);
+        return clip;
+    }
+
+    private static exSpriteAnimClip.EventInfo Event(float time, string method)
+    {
+        return new exSpriteAnimClip.EventInfo { time = time, methodName = method };
+    }
+
+    private static exSpriteAnimClip.EventInfo Event(float time, string method, int value)
+    {
+        return new exSpriteAnimClip.EventInfo
+        {
+            time = time,
+            methodName = method,
+            paramType = exSpriteAnimClip.EventInfo.ParamType.Int,
+            intParam = value,
+        };
+    }
+
+    private static exSpriteAnimClip.EventInfo Sound(float time, AudioCue cue)
+    {
+        return new exSpriteAnimClip.EventInfo
+        {
+            time = time,
+            methodName = "AnimSound",
+            paramType = exSpriteAnimClip.EventInfo.ParamType.Object,
+            objectParam = cue.gameObject,
+        };
+    }
+
+    private static exSprite Sprite(GameObject go, exAtlas atlas, exPlane.Anchor anchor)
+    {
+        go.AddComponent<MeshFilter>();
+        go.AddComponent<MeshRenderer>();
+        exSprite s = go.AddComponent<exSprite>();
+        s.anchor = anchor;
+        s.SetSprite(atlas, 0, true);
+        return s;
+    }
+
+    private static exSpriteAnimation Animation(GameObject go, exSpriteAnimClip def, params exSpriteAnimClip[] clips)
+    {
+        exSpriteAnimation a = go.AddComponent<exSpriteAnimation>();
+        a.defaultAnimation = def;
+        a.AddAnimation(def);
+        foreach (exSpriteAnimClip c in clips)
+        {
+            a.AddAnimation(c);
+        }
+        return a;
+    }
+
+    // ---- prefabs -----------------------------------------------------------------------------
+
+    /// <summary>A visual that plays once and goes.</summary>
+    private static GameObject Effect(string name, int w, int h, int frames, float fps)
+    {
+        GameObject go = Root(name);
+        exAtlas atlas = Atlas(name, w, h, frames);
+        Sprite(go, atlas, exPlane.Anchor.BotCenter);
+        exSpriteAnimClip clip = Clip(name, atlas, 0, frames, fps, WrapMode.Once);
+        Animation(go, clip);
+        Effect e = go.AddComponent<Effect>();
+        Set(e, "m_destroyOnAnimEnd", true);
+        Set(e, "m_animationDefault", clip);
+        return go;
+    }
+
+    /// <summary>A damaging effect: sprite and clip, DamageEffect and Effect, on the damage layer.</summary>
+    private static GameObject DamageFx(string name, int w, int h, int frames, float fps, AudioCue sound)
+    {
+        GameObject go = Effect(name, w, h, frames, fps);
+        go.layer = LayerDamage;
+        if (sound != null)
+        {
+            go.GetComponent<exSpriteAnimation>().defaultAnimation.eventInfos.Add(Sound(0f, sound));
+            go.AddComponent<AudioCueSource>();
+        }
+        go.AddComponent<DamageEffect>();
+        return go;
+    }
+
+    /// <summary>A flying shot: its collision waits for the clip's AnimDamageOn, it moves and trails.</summary>
+    private static GameObject Projectile(string name)
+    {
+        GameObject go = Root(name);
+        go.layer = LayerDamage;
+        exAtlas atlas = Atlas(name, 16, 16, 4);
+        Sprite(go, atlas, exPlane.Anchor.MidCenter);
+        exSpriteAnimClip clip = Clip(name, atlas, 0, 4, 12f, WrapMode.Loop, Event(0.05f, "AnimDamageOn"));
+        Animation(go, clip);
+        DamageEffect d = go.AddComponent<DamageEffect>();
+        Set(d, "m_collisionOnAtStart", false);
+        Set(d, "m_destroyOnHit", true);
+        Effect e = go.AddComponent<Effect>();
+        Set(e, "m_animationDefault", clip);
+        Set(e, "m_destroyAfterTime", 3f);
+        Set(e, "m_offsetY", new MinMaxRange(-2f, 2f));
+        ParticleMotion m = go.AddComponent<ParticleMotion>();
+        Set(m, "m_speed", new MinMaxRange(120f));
+        Set(m, "m_trailObject", Child(go, "Trail", Vector3.zero));
+        go.AddComponent<SphereCollider>().radius = 5f;
+        go.GetComponent<SphereCollider>().isTrigger = true;
+        return go;
+    }
+
+    /// <summary>The overhead bar child: "GUIHealthBar" with a hidden "Container".</summary>
+    private static GUIHealthBar HealthBar(GameObject owner)
+    {
+        GameObject bar = Child(owner, "GUIHealthBar", new Vector3(0f, 70f, -20f));
+        GameObject container = Child(bar, "Container", Vector3.zero);
+        container.SetActive(false);
+        GUIHealthBar gui = bar.AddComponent<GUIHealthBar>();
+        gui.m_container = container;
+        gui.m_showTime = 2f;
+        gui.m_health = owner.GetComponent<Health>();
+        return gui;
+    }
+
+    /// <summary>
+    /// A monster body: Player, Health, PlayerMovement, status manager, Attacks, a Rigidbody and a
+    /// capsule, a sprite with idle/run/dead/attack clips, a PropFodder (ghosts possess monsters), a
+    /// "HitZone" box child and an overhead bar. Its attack spawns <paramref name="effects"/>[0].
+    /// </summary>
+    private static GameObject Enemy(string name, int w, int h, float radius, Vector3 capsuleCentre, float health,
+                                    params GameObject[] effects)
+    {
+        GameObject go = Root(name);
+        go.layer = LayerPlayerBase;
+        exAtlas atlas = Atlas(name, w, h, 16);
+        Sprite(go, atlas, exPlane.Anchor.BotCenter);
+        exSpriteAnimClip idle = Clip(name + "_idle", atlas, 0, 4, 6f, WrapMode.Loop);
+        exSpriteAnimClip run = Clip(name + "_run", atlas, 4, 4, 10f, WrapMode.Loop);
+        exSpriteAnimClip dead = Clip(name + "_dead", atlas, 8, 4, 8f, WrapMode.ClampForever);
+        exSpriteAnimClip attack = Clip(name + "_attack", atlas, 12, 4, 8f, WrapMode.Once, Event(0.25f, "AnimAttack", 0));
+        Animation(go, idle, run, dead, attack);
+
+        Rigidbody rb = go.AddComponent<Rigidbody>();
+        rb.useGravity = false;
+        rb.mass = 100f;
+        Capsule(go, radius, radius * 3f, 0, capsuleCentre, false);
+
+        Player p = go.AddComponent<Player>();
+        Set(p, "m_animationIdle", idle);
+        Set(p, "m_animationRun", run);
+        Set(p, "m_animationDead", dead);
+        Set(p, "m_attacks", new List<AttackData>
+        {
+            new AttackData
+            {
+                m_animationFront = attack,
+                m_cooldown = 1.5f,
+                m_moveInputRatioMax = 0.2f,
+                m_botData = new BotAttackData { m_rangeInner = 0f, m_rangeOuter = 40f },
+            },
+        });
+        List<DamageEffectData> fx = new List<DamageEffectData>();
+        foreach (GameObject e in effects)
+        {
+            fx.Add(new DamageEffectData { m_object = e, m_offsetX = new MinMaxRange(16f), m_offsetY = new MinMaxRange(8f) });
+        }
+        Set(p, "m_attackDamageEffects", fx);
+        Set(p, "m_attackSpawnNode", new Vector2(0f, 12f));
+        Set(p, "m_shadowPrefab", Find("DespawnSmokePuff"));
+        Set(p, "m_spawnOnHit", new DamageEffectData[0]);
+
+        Health hp = go.AddComponent<Health>();
+        Set(hp, "m_healthMax", health);
+        go.AddComponent<PlayerMovement>();
+        go.AddComponent<PlayerStatusManager>();
+        go.AddComponent<Attacks>();
+        go.AddComponent<PropFodder>();
+
+        GameObject zone = Child(go, "HitZone", new Vector3(0f, h * 0.4f, 0f));
+        zone.layer = LayerDamagablePlayer;
+        Box(zone, new Vector3(w * 0.6f, h * 0.7f, 20f), Vector3.zero, true);
+        zone.AddComponent<HitZone>();
+        HealthBar(go);
+        return go;
+    }
+
+    /// <summary>
+    /// A trap a ghost works: PropTrap, AnimStateMachine (Inactive, Activate, Active, Action,
+    /// Deactivate) over clips named "name_state" plus "name_greyedOut", Attacks, BotTrap, and a root
+    /// enter trigger on the zone layer. Its one attack's clip is the action clip, whose AnimAttack
+    /// event spawns <paramref name="effect"/>.
+    /// </summary>
+    private static GameObject Trap(string name, GameObject effect, float[] angles)
+    {
+        GameObject go = Root(name);
+        go.layer = LayerZone;
+        exAtlas atlas = Atlas(name, 32, 32, 12);
+        Sprite(go, atlas, exPlane.Anchor.BotCenter);
+        exSpriteAnimClip inactive = Clip(name + "_inactive", atlas, 0, 2, 4f, WrapMode.Loop);
+        exSpriteAnimClip activate = Clip(name + "_activate", atlas, 2, 2, 8f, WrapMode.Once);
+        exSpriteAnimClip active = Clip(name + "_active", atlas, 4, 2, 6f, WrapMode.Loop);
+        exSpriteAnimClip action = Clip(name + "_action", atlas, 6, 3, 10f, WrapMode.Once, Event(0.1f, "AnimAttack", 0));
+        exSpriteAnimClip deactivate = Clip(name + "_deactivate", atlas, 9, 2, 8f, WrapMode.Once);
+        exSpriteAnimClip greyed = Clip(name + "_greyedOut", atlas, 11, 1, 6f, WrapMode.Loop);
+        Animation(go, inactive, activate, active, action, deactivate, greyed);
+
+        AnimStateMachine states = go.AddComponent<AnimStateMachine>();
+        Set(states, "m_states", new List<AnimStateMachine.State>
+        {
+            new AnimStateMachine.State { m_name = "Inactive", m_animation = inactive },
+            new AnimStateMachine.State { m_name = "Activate", m_animation = activate, m_nextState = "Active" },
+            new AnimStateMachine.State { m_name = "Active", m_animation = active },
+            new AnimStateMachine.State { m_name = "Action", m_animation = action, m_nextState = "Active" },
+            new AnimStateMachine.State { m_name = "Deactivate", m_animation = deactivate, m_nextState = "Inactive" },
+        });
+
+        PropTrap trap = go.AddComponent<PropTrap>();
+        Set(trap, "m_attacks", new List<AttackData>
+        {
+            new AttackData
+            {
+                m_animationFront = action,
+                m_cooldown = 1.5f,
+                m_botData = new BotAttackData { m_rangeInner = 0f, m_rangeOuter = 160f },
+            },
+        });
+        Set(trap, "m_attackDamageEffects", new List<DamageEffectData>
+        {
+            new DamageEffectData { m_object = effect, m_rotateOffsetX = true },
+        });
+        Set(trap, "m_attackAnglesList", angles ?? new float[0]);
+        Set(trap, "m_attackAngleInitial", angles != null && angles.Length > 0 ? angles[0] : 0f);
+        Set(trap, "m_attackSpawnNode", new Vector2(0f, 12f));
+        Set(trap, "m_actionableIndicatorOffset", 24f);
+        GameObject indicator = Child(go, "ActionableIndicator", new Vector3(0f, 24f, 0f));
+        indicator.layer = 0;
+        Set(trap, "m_actionableIndicator", indicator);
+        GameObject direction = Child(go, "DirectionIndicator", Vector3.zero);
+        direction.layer = 0;
+        direction.SetActive(false);
+        Set(trap, "m_directionIndicator", direction);
+        go.AddComponent<Attacks>();
+        go.AddComponent<BotTrap>();
+        // The ghost enter zone: it holds a disc of 10 around the feet, where a bot ghost presses.
+        Box(go, new Vector3(40f, 40f, 50f), new Vector3(0f, 8f, 0f), true);
+        return go;
+    }
+
+    private static Room RoomPrefab(string name, Rect bounds)
+    {
+        GameObject go = Root(name);
+        Room room = go.AddComponent<Room>();
+        room.m_cameraBounds = bounds;
+        GameObject walls = Child(go, "Walls", Vector3.zero);
+        walls.layer = LayerWall;
+        room.m_wallContainer = walls;
+        // Four walls just outside the bounds.
+        AddWall(walls, new Rect(bounds.xMin - 8f, bounds.yMin - 8f, bounds.width + 16f, 8f));
+        AddWall(walls, new Rect(bounds.xMin - 8f, bounds.yMax, bounds.width + 16f, 8f));
+        AddWall(walls, new Rect(bounds.xMin - 8f, bounds.yMin, 8f, bounds.height));
+        AddWall(walls, new Rect(bounds.xMax, bounds.yMin, 8f, bounds.height));
+        return room;
+    }
+
+    private static void AddWall(GameObject walls, Rect r)
+    {
+        GameObject w = Child(walls, "Wall", new Vector3(r.center.x, r.center.y, 0f));
+        Box(w, new Vector3(r.width, r.height, 50f), Vector3.zero, false);
+    }
+
+    /// <summary>The arena of BossHydra: its bounds, a back wall, and four prop groups.</summary>
+    private static Room Colosseum()
+    {
+        Room room = RoomPrefab("RoomBossHydra_Colosseum", new Rect(-140.2435f, -72f, 280.487f, 179f));
+        GameObject go = room.gameObject;
+        GameObject back = Child(go, "BackWallArt", new Vector3(0f, 80f, 10f));
+        Sprite(back, Atlas("ColosseumBackWall", 280, 48, 1), exPlane.Anchor.BotCenter);
+        exAtlas props = Atlas("ColosseumProps", 24, 32, 1);
+        string[] groups = { "PropsF", "PropsL", "PropsR", "PropsB" };
+        Vector3[] at = { new Vector3(0f, -60f, 0f), new Vector3(-120f, 0f, 0f), new Vector3(120f, 0f, 0f), new Vector3(0f, 90f, 0f) };
+        for (int i = 0; i < groups.Length; i++)
+        {
+            GameObject g = Child(go, groups[i], Vector3.zero);
+            GameObject prop = Child(g, "Pillar", at[i]);
+            Sprite(prop, props, exPlane.Anchor.BotCenter);
+            Box(prop, new Vector3(16f, 8f, 50f), Vector3.zero, false);
+        }
+        return room;
+    }
+
+    /// <summary>A vanilla final boss: its rooms, where it stands, the door seal and the win effects.</summary>
+    private static Boss BossPrefab(string name, string displayName, Room bossRoom, Room entryRoom, GameObject doorSeal,
+                                   GameObject heroWin, GameObject bossWin)
+    {
+        GameObject go = Root(name);
+        SpawnGroup entryProps = Child(go, "EntryRoomProps", Vector3.zero).AddComponent<SpawnGroup>();
+        Boss b = go.AddComponent<Boss>();
+        Set(b, "m_displayName", displayName);
+        Set(b, "m_bossRoom", bossRoom);
+        Set(b, "m_entryRoom", entryRoom);
+        Set(b, "m_bossPosition", new Vector2(0f, 44f));
+        Set(b, "m_entryRoomProps", entryProps);
+        Set(b, "m_playerEntryRoomOffset", new Vector2(0f, -60f));
+        Set(b, "m_roomDoorSealPrefab", doorSeal);
+        Set(b, "m_heroWinEffect", heroWin);
+        Set(b, "m_heroWinEffectDelay", 1f);
+        Set(b, "m_bossWinEffect", bossWin);
+        Set(b, "m_bossWinEffectDelay", 1f);
+        return b;
+    }
+}

@@ -1,0 +1,432 @@
+// Stand-in for the game's props: things a player works (traps that ghosts inhabit and fire, fodder
+// a ghost possesses), the clip-driven state machine of a trap, and the bots that work them.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+/// <summary>A thing in a room a player can act on.</summary>
+public class Prop : MonoBehaviour
+{
+    /// <summary>Whether <paramref name="actioner"/> may act on this prop now.</summary>
+    public virtual bool GetCanAction(PlayerData actioner, bool entering)
+    {
+        return isActiveAndEnabled;
+    }
+}
+
+/// <summary>A monster prop a ghost can possess.</summary>
+public class PropFodder : Prop
+{
+    private PlayerData m_possessor;
+
+    public override bool GetCanAction(PlayerData actioner, bool entering)
+    {
+        return base.GetCanAction(actioner, entering) && m_possessor == null;
+    }
+
+    public PlayerData GetPossessor()
+    {
+        return m_possessor;
+    }
+}
+
+/// <summary>
+/// A trap a ghost inhabits. Its AnimStateMachine runs Inactive, Activate, Active, Action and
+/// Deactivate; pressing in Active starts the attack and the Action state, whose clip's AnimAttack
+/// event spawns the attack effects.
+/// </summary>
+public class PropTrap : Prop
+{
+    [SerializeField] private List<AttackData> m_attacks = new List<AttackData>();
+    [SerializeField] private List<DamageEffectData> m_attackDamageEffects = new List<DamageEffectData>();
+    [SerializeField] private float m_attackAngleInitial;
+    [SerializeField] private float[] m_attackAnglesList = new float[0];
+    [SerializeField] private bool m_freeRotate;
+    [SerializeField] private bool m_lockAngleWhileAttackActive;
+    [SerializeField] private Vector2 m_attackAngleRange;
+    [SerializeField] private float m_attackAngleRangeFrame;
+    [SerializeField] private bool m_useDirectionIndicator = true;
+    [SerializeField] private bool m_allowEnterWhileDisabled;
+    [SerializeField] private bool m_exitTrapAfterAttack;
+    [SerializeField] private GameObject m_actionableIndicator;
+    [SerializeField] private float m_actionableIndicatorOffset = 24f;
+    [SerializeField] private GameObject m_directionIndicator;
+    [SerializeField] private Vector2 m_attackSpawnNode;
+    [SerializeField] private Vector2 m_exitOffset;
+
+    private Player m_actioner;
+    private PlayerData m_inhabitant;
+    private Quaternion m_attackRot = Quaternion.identity;
+    private bool m_actionEnabled = true;
+    private ValueModifierStack m_damageModOverride;
+
+    private void Awake()
+    {
+        m_attackRot = Quaternion.Euler(0f, 0f, m_attackAngleInitial);
+    }
+
+    public override bool GetCanAction(PlayerData actioner, bool entering)
+    {
+        if (!base.GetCanAction(actioner, entering))
+        {
+            return false;
+        }
+        if (m_inhabitant != null && m_inhabitant != actioner)
+        {
+            return false;
+        }
+        return m_actionEnabled || (entering && m_allowEnterWhileDisabled);
+    }
+
+    /// <summary>A ghost enters: the trap becomes its body until ReleasePlayer.</summary>
+    public bool Enter(Player actioner)
+    {
+        PlayerData data = actioner != null ? actioner.GetPlayerData() : null;
+        if (actioner == null || !GetCanAction(data, true))
+        {
+            return false;
+        }
+        m_actioner = actioner;
+        m_inhabitant = data;
+        SetState("Activate");
+        return true;
+    }
+
+    /// <summary>The inhabitant presses attack: in Active with the attack ready, the trap fires.</summary>
+    public bool Action()
+    {
+        AnimStateMachine states = GetComponent<AnimStateMachine>();
+        Attacks attacks = GetAttackComponent();
+        if (m_inhabitant == null || !m_actionEnabled || states == null || states.GetStateName() != "Active"
+            || attacks == null || !attacks.StartAttack(0))
+        {
+            return false;
+        }
+        states.SetState("Action");
+        return true;
+    }
+
+    /// <summary>The inhabitant leaves (m_actioner stays as it was).</summary>
+    public void ReleasePlayer()
+    {
+        if (m_inhabitant == null)
+        {
+            return;
+        }
+        m_inhabitant = null;
+        SetState("Deactivate");
+    }
+
+    public bool GetInhabited()
+    {
+        return m_inhabitant != null;
+    }
+
+    public PlayerData GetInhabitingPlayerData()
+    {
+        return m_inhabitant;
+    }
+
+    /// <summary>Where a player stands to act on the trap.</summary>
+    public Vector2 GetActionCenterPoint()
+    {
+        return (Vector2)transform.position + m_exitOffset;
+    }
+
+    /// <summary>The attack direction; the player index is not used by one-seat traps.</summary>
+    public Quaternion GetFaceRotation(int playerIndex)
+    {
+        return m_attackRot;
+    }
+
+    /// <summary>An aim angle as the trap allows it: the nearest listed angle, or clamped into the arc
+    /// and snapped to its step; free when neither is set.</summary>
+    public float EvaluateAngle(float angle)
+    {
+        if (!m_freeRotate && m_attackAnglesList != null && m_attackAnglesList.Length > 0)
+        {
+            float best = m_attackAnglesList[0];
+            foreach (float a in m_attackAnglesList)
+            {
+                if (Mathf.Abs(Mathf.DeltaAngle(angle, a)) < Mathf.Abs(Mathf.DeltaAngle(angle, best)))
+                {
+                    best = a;
+                }
+            }
+            return best;
+        }
+        if (m_attackAngleRange != Vector2.zero)
+        {
+            // The arc runs from x to y degrees; an angle outside goes to the nearer end.
+            float from = m_attackAngleRange.x;
+            float span = Mathf.Repeat(m_attackAngleRange.y - from, 360f);
+            float rel = Mathf.Repeat(angle - from, 360f);
+            if (rel > span)
+            {
+                rel = rel - span < 360f - rel ? span : 0f;
+            }
+            angle = from + rel;
+        }
+        if (m_attackAngleRangeFrame > 0f)
+        {
+            angle = Mathf.Round(angle / m_attackAngleRangeFrame) * m_attackAngleRangeFrame;
+        }
+        return Mathf.Repeat(angle, 360f);
+    }
+
+    /// <summary>Switches action off and sends the inhabitant out.</summary>
+    public void DisableAction()
+    {
+        m_actionEnabled = false;
+        ReleasePlayer();
+    }
+
+    /// <summary>Switches action off but keeps the inhabitant inside.</summary>
+    public void DisableActionLeavePlayer()
+    {
+        m_actionEnabled = false;
+    }
+
+    public void EnableAction()
+    {
+        m_actionEnabled = true;
+    }
+
+    public bool GetActionEnabled()
+    {
+        return m_actionEnabled;
+    }
+
+    public Attacks GetAttackComponent()
+    {
+        return GetComponent<Attacks>();
+    }
+
+    public GameObject GetDirectionIndicator()
+    {
+        return m_directionIndicator;
+    }
+
+    public void SetDamageModifierStackOverride(ValueModifierStack stack)
+    {
+        m_damageModOverride = stack;
+    }
+
+    public ValueModifierStack GetDamageModifierStack()
+    {
+        return m_damageModOverride;
+    }
+
+    public List<AttackData> GetAttacks()
+    {
+        return m_attacks;
+    }
+
+    public List<DamageEffectData> GetAttackDamageEffects()
+    {
+        return m_attackDamageEffects;
+    }
+
+    public Vector2 GetAttackSpawnNode()
+    {
+        return m_attackSpawnNode;
+    }
+
+    private void SetState(string state)
+    {
+        AnimStateMachine states = GetComponent<AnimStateMachine>();
+        if (states != null)
+        {
+            states.SetState(state);
+        }
+    }
+
+    private void Update()
+    {
+        // The inhabitant's stick turns the aim, unless the aim holds during the attack.
+        AnimStateMachine states = GetComponent<AnimStateMachine>();
+        bool attacking = states != null && states.GetStateName() == "Action";
+        if (m_inhabitant != null && !(attacking && m_lockAngleWhileAttackActive))
+        {
+            Vector2 stick = m_inhabitant.GetInputMove();
+            if (stick.magnitude > 0.1f)
+            {
+                float a = Mathf.Repeat(Mathf.Atan2(stick.y, stick.x) * Mathf.Rad2Deg, 360f);
+                m_attackRot = Quaternion.Euler(0f, 0f, EvaluateAngle(a));
+            }
+        }
+        if (m_actionableIndicator != null)
+        {
+            bool show = m_actionEnabled && m_inhabitant == null;
+            if (m_actionableIndicator.activeSelf != show)
+            {
+                m_actionableIndicator.SetActive(show);
+            }
+        }
+        bool aim = m_useDirectionIndicator && m_inhabitant != null;
+        if (m_directionIndicator != null && m_directionIndicator.activeSelf != aim)
+        {
+            m_directionIndicator.SetActive(aim);
+        }
+    }
+}
+
+/// <summary>
+/// Plays one clip per named state and moves on to the state's next state when a clip that does not
+/// loop ends. Each change is reported to the delegate with the state left.
+/// </summary>
+public class AnimStateMachine : MonoBehaviour
+{
+    [Serializable]
+    public class State
+    {
+        public string m_name;
+        public exSpriteAnimClip m_animation;
+        public string m_nextState;
+    }
+
+    public delegate void DelegateOnEnterState(int oldStateId, string oldStateName);
+
+    [SerializeField] private List<State> m_states = new List<State>();
+    [SerializeField] private string m_startState = "Inactive";
+
+    private int m_current = -1;
+    private DelegateOnEnterState m_onEnterState;
+
+    public void SetDelegateOnEnterState(DelegateOnEnterState onEnter)
+    {
+        m_onEnterState = onEnter;
+    }
+
+    public List<State> GetStates()
+    {
+        return m_states;
+    }
+
+    public string GetStateName()
+    {
+        return m_current >= 0 && m_current < m_states.Count ? m_states[m_current].m_name : null;
+    }
+
+    public int GetStateId()
+    {
+        return m_current;
+    }
+
+    public void SetState(string name)
+    {
+        int next = m_states.FindIndex(s => s != null && s.m_name == name);
+        if (next < 0)
+        {
+            return;
+        }
+        int old = m_current;
+        string oldName = GetStateName();
+        m_current = next;
+        exSpriteAnimation anim = GetComponent<exSpriteAnimation>();
+        if (anim != null && m_states[next].m_animation != null)
+        {
+            anim.Play(m_states[next].m_animation);
+        }
+        if (m_onEnterState != null)
+        {
+            m_onEnterState(old, oldName);
+        }
+    }
+
+    private void Start()
+    {
+        if (m_current < 0)
+        {
+            SetState(m_startState);
+        }
+    }
+
+    private void Update()
+    {
+        if (m_current < 0)
+        {
+            return;
+        }
+        State s = m_states[m_current];
+        exSpriteAnimation anim = GetComponent<exSpriteAnimation>();
+        if (!string.IsNullOrEmpty(s.m_nextState) && (anim == null || !anim.IsPlaying()))
+        {
+            SetState(s.m_nextState);
+        }
+    }
+}
+
+/// <summary>A bot: it picks a target point and works toward it.</summary>
+public class Bot : MonoBehaviour
+{
+    [SerializeField] private Vector2 m_attackPosOffset;
+    private Vector2 m_target;
+
+    protected void SetTarget(Vector2 target)
+    {
+        m_target = target + m_attackPosOffset;
+    }
+
+    public Vector2 GetTarget()
+    {
+        return m_target;
+    }
+}
+
+/// <summary>
+/// The bot side of a trap: whether a ghost bot should enter it, whether it can hit the hero from
+/// it, where it aims, and when it should leave.
+/// </summary>
+public class BotTrap : Bot
+{
+    [SerializeField] private float m_rangeAttack = 160f;
+    [SerializeField] private float m_exitAfterOutOfRange = 3f;
+
+    private PropTrap m_trap;
+    private float m_heroOutOfRangeTime;
+    private float m_attackDelayTimer;
+
+    private void Awake()
+    {
+        m_trap = GetComponent<PropTrap>();
+    }
+
+    /// <summary>The hero is alive and within the trap's attack range of its action centre.</summary>
+    public bool CanTrapHitHero()
+    {
+        GameObject hero = SystemLevel.GetHeroObject();
+        if (hero == null || m_trap == null)
+        {
+            return false;
+        }
+        Health h = hero.GetComponent<Health>();
+        if (h != null && !h.IsAlive())
+        {
+            return false;
+        }
+        return ((Vector2)hero.transform.position - m_trap.GetActionCenterPoint()).magnitude <= m_rangeAttack;
+    }
+
+    public bool ShouldEnterTrap()
+    {
+        return m_trap != null && m_trap.GetCanAction(null, true) && CanTrapHitHero();
+    }
+
+    public bool ShouldExitTrap()
+    {
+        return m_heroOutOfRangeTime > m_exitAfterOutOfRange;
+    }
+
+    /// <summary>Aims at the hero and keeps the out-of-range clock.</summary>
+    public void UpdateTarget()
+    {
+        GameObject hero = SystemLevel.GetHeroObject();
+        if (hero == null)
+        {
+            return;
+        }
+        SetTarget(hero.transform.position);
+        m_heroOutOfRangeTime = CanTrapHitHero() ? 0f : m_heroOutOfRangeTime + Time.deltaTime;
+    }
+}

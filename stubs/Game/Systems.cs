@@ -1,0 +1,604 @@
+// Stand-in for the game's systems: the singletons (level, menu, game, main, constants), time,
+// balance, audio, the camera, the spawn pool, the boss encounter, and the boot that starts it all.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+/// <summary>The one live instance of a system; both spellings the callers use are offered.</summary>
+public static class Singleton<T> where T : class
+{
+    private static T s_instance;
+
+    public static T Get
+    {
+        get { return s_instance; }
+    }
+
+    public static T Instance
+    {
+        get { return s_instance; }
+    }
+
+    internal static void Set(T instance)
+    {
+        s_instance = instance;
+    }
+}
+
+/// <summary>Names and tables the whole game shares.</summary>
+public class Constants : MonoBehaviour
+{
+    /// <summary>Sent to a spawned effect with its DamageSource before its spawn completes.</summary>
+    public const string MSG_SETSPAWNER = "MsgSetSpawner";
+
+    public const string SceneMenuMain = "SceneMenuMain";
+    public const string SceneGame = "SceneGame";
+
+    /// <summary>The final bosses a run can end with.</summary>
+    public Boss[] m_bosses = new Boss[0];
+}
+
+/// <summary>Whether the game is paused.</summary>
+public static class SystemTime
+{
+    public static bool Paused { get; set; }
+}
+
+/// <summary>Balance multipliers; all 1 in the stand-in.</summary>
+public static class SystemBalance
+{
+    public static float BossDamageMultiplier { get; set; } = 1f;
+    public static float BossResistanceMultiplier { get; set; } = 1f;
+    public static float FriendlyDamageMultiplier { get; set; } = 1f;
+
+    internal static void Reset()
+    {
+        BossDamageMultiplier = 1f;
+        BossResistanceMultiplier = 1f;
+        FriendlyDamageMultiplier = 1f;
+    }
+}
+
+/// <summary>Which scene kind is up.</summary>
+public class SystemMain : MonoBehaviour
+{
+    public static bool GetIsGameLevel()
+    {
+        return SceneManager.GetActiveScene().name == Constants.SceneGame;
+    }
+}
+
+/// <summary>
+/// The title menu. Its timer counts up: on the title it starts attract mode (an all-bot game) after
+/// the idle time; in attract mode it sends the game back to the title after the attract time.
+/// </summary>
+public class SystemMenu : MonoBehaviour
+{
+    private const float TitleIdleTime = 20f;
+    private const float AttractTime = 120f;
+
+    private float m_attractModeTimer;
+    private bool m_attractMode;
+    private bool m_challengeMode;
+    private int m_bossAttemptsAllowed = 3;
+
+    private static SystemMenu S
+    {
+        get { return Singleton<SystemMenu>.Get; }
+    }
+
+    public static void StartAttractMode()
+    {
+        SystemMenu m = S;
+        if (m == null)
+        {
+            return;
+        }
+        m.m_attractMode = true;
+        m.m_attractModeTimer = 0f;
+        SystemGame g = Singleton<SystemGame>.Get;
+        if (g != null)
+        {
+            g.StartGame();
+        }
+    }
+
+    public static bool GetAttractMode()
+    {
+        return S != null && S.m_attractMode;
+    }
+
+    public static bool GetChallengeMode()
+    {
+        return S != null && S.m_challengeMode;
+    }
+
+    public static int GetBossAttemptsAllowed()
+    {
+        return S != null ? S.m_bossAttemptsAllowed : 0;
+    }
+
+    public static void SetBossAttemptsAllowed(int attempts)
+    {
+        if (S != null)
+        {
+            S.m_bossAttemptsAllowed = attempts;
+        }
+    }
+
+    /// <summary>Back to the title scene, out of attract mode.</summary>
+    public static void ReturnToTitle()
+    {
+        if (S != null)
+        {
+            S.m_attractMode = false;
+            S.m_attractModeTimer = 0f;
+        }
+        SceneManager.LoadScene(Constants.SceneMenuMain);
+    }
+
+    private void Update()
+    {
+        m_attractModeTimer += Time.deltaTime;
+        if (m_attractMode)
+        {
+            if (m_attractModeTimer >= AttractTime)
+            {
+                ReturnToTitle();
+            }
+        }
+        else if (SceneManager.GetActiveScene().name == Constants.SceneMenuMain && m_attractModeTimer >= TitleIdleTime)
+        {
+            StartAttractMode();
+        }
+    }
+}
+
+/// <summary>A run of the game: its start and the pick of its final boss.</summary>
+public class SystemGame : MonoBehaviour
+{
+    private bool m_tutorialMatch;
+    private Boss m_nextBoss;
+
+    public static bool GetIsTutorialMatch()
+    {
+        SystemGame g = Singleton<SystemGame>.Get;
+        return g != null && g.m_tutorialMatch;
+    }
+
+    public Boss GetNextBoss()
+    {
+        return m_nextBoss;
+    }
+
+    /// <summary>Starts a run: the start hook, the boss pick, then the level scene.</summary>
+    public void StartGame()
+    {
+        OnStartGame();
+        m_nextBoss = CalcNextBoss();
+        SceneManager.LoadScene(Constants.SceneGame);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnStartGame()
+    {
+        m_nextBoss = null;
+    }
+
+    /// <summary>One of Constants.m_bosses at random.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Boss CalcNextBoss()
+    {
+        Constants c = Singleton<Constants>.Get;
+        if (c == null || c.m_bosses == null || c.m_bosses.Length == 0)
+        {
+            return null;
+        }
+        return c.m_bosses[UnityEngine.Random.Range(0, c.m_bosses.Length)];
+    }
+}
+
+/// <summary>
+/// The level: the hero, the room it is in, the camera and the boss encounter. The instance is told
+/// when the boss is killed.
+/// </summary>
+public class SystemLevel : MonoBehaviour
+{
+    private PlayerData m_heroData;
+    private Room m_currentRoom;
+    private CameraMain m_camera;
+    private readonly BossEncounter m_bossEncounter = new BossEncounter();
+
+    private static SystemLevel S
+    {
+        get { return Singleton<SystemLevel>.Get; }
+    }
+
+    public static PlayerData GetHeroPlayerData()
+    {
+        return S != null ? S.m_heroData : null;
+    }
+
+    public static GameObject GetHeroObject()
+    {
+        PlayerData d = GetHeroPlayerData();
+        return d != null ? d.GameObject : null;
+    }
+
+    public static void SetHero(PlayerData hero)
+    {
+        if (S != null)
+        {
+            S.m_heroData = hero;
+        }
+    }
+
+    public static Room GetCurrentRoom()
+    {
+        return S != null ? S.m_currentRoom : null;
+    }
+
+    public static void SetCurrentRoom(Room room)
+    {
+        if (S != null)
+        {
+            S.m_currentRoom = room;
+        }
+    }
+
+    public static bool GetBossEncounterActive()
+    {
+        return S != null && S.m_bossEncounter.IsActive;
+    }
+
+    public static BossEncounter GetBossEncounter()
+    {
+        return S != null ? S.m_bossEncounter : null;
+    }
+
+    public static CameraMain GetCamera()
+    {
+        return S != null ? S.m_camera : null;
+    }
+
+    internal void SetCamera(CameraMain camera)
+    {
+        m_camera = camera;
+    }
+
+    /// <summary>The boss's life is gone: the encounter ends with the hero's win.</summary>
+    public void OnBossKilled()
+    {
+        Debug.Log("Boss killed");
+        m_bossEncounter.End(true);
+    }
+}
+
+/// <summary>
+/// A boss fight: the boss room is put up beside the current room, the boss spawned into it, the hero
+/// moved in, and the boss told the hero has entered.
+/// </summary>
+public class BossEncounter
+{
+    private bool m_active;
+    private Boss m_boss;
+    private Room m_room;
+    private bool? m_heroWon;
+
+    public bool IsActive
+    {
+        get { return m_active; }
+    }
+
+    public Boss GetBoss()
+    {
+        return m_boss;
+    }
+
+    public Room GetRoom()
+    {
+        return m_room;
+    }
+
+    /// <summary>True when the hero won, false when the boss won, null while running.</summary>
+    public bool? GetHeroWon()
+    {
+        return m_heroWon;
+    }
+
+    /// <summary>Starts the fight against <paramref name="bossPrefab"/> from <paramref name="currentRoom"/>;
+    /// a null <paramref name="entryRoom"/> skips the entry room.</summary>
+    public void Start(Room currentRoom, Room entryRoom, Boss bossPrefab)
+    {
+        SystemLevel host = Singleton<SystemLevel>.Get;
+        if (host == null || bossPrefab == null)
+        {
+            return;
+        }
+        m_active = true;
+        m_heroWon = null;
+        host.StartCoroutine(Run(currentRoom, bossPrefab));
+    }
+
+    internal void End(bool heroWon)
+    {
+        if (!m_active)
+        {
+            return;
+        }
+        m_active = false;
+        m_heroWon = heroWon;
+    }
+
+    private IEnumerator Run(Room currentRoom, Boss bossPrefab)
+    {
+        Room roomPrefab = bossPrefab.GetBossRoomPrefab();
+        Vector3 at = (currentRoom != null ? currentRoom.transform.position : Vector3.zero) + new Vector3(0f, 400f, 0f);
+        Room room = currentRoom;
+        if (roomPrefab != null)
+        {
+            GameObject rg = UnityEngine.Object.Instantiate(roomPrefab.gameObject, at, Quaternion.identity);
+            rg.SetActive(true);
+            room = rg.GetComponent<Room>();
+        }
+        if (room == null)
+        {
+            m_active = false;
+            yield break;
+        }
+        m_room = room;
+        SystemLevel.SetCurrentRoom(room);
+        Vector2 local = bossPrefab.GetBossPosition();
+        Vector3 rp = room.transform.position;
+        GameObject bg = room.SpawnInRoom(bossPrefab.gameObject, new Vector3(rp.x + local.x, rp.y + local.y, rp.z));
+        m_boss = bg != null ? bg.GetComponent<Boss>() : null;
+        if (m_boss == null)
+        {
+            m_active = false;
+            yield break;
+        }
+        GameObject hero = SystemLevel.GetHeroObject();
+        Player heroPlayer = hero != null ? hero.GetComponent<Player>() : null;
+        if (heroPlayer != null)
+        {
+            heroPlayer.CallbackOnDie += OnHeroDied;
+        }
+        // The boss's own Start runs first (it builds its room), then it hears the hero come in.
+        yield return null;
+        yield return null;
+        if (m_boss != null)
+        {
+            m_boss.OnEnterBossRoom();
+        }
+    }
+
+    private void OnHeroDied(Player hero, DamageInfo damage)
+    {
+        if (m_active && m_boss != null)
+        {
+            m_boss.OnHeroKilled(hero, damage);
+            End(false);
+        }
+    }
+}
+
+/// <summary>The game camera; it shakes on request.</summary>
+public class CameraMain : MonoBehaviour
+{
+    public enum eShake
+    {
+        None,
+        Small,
+        Medium,
+        Large,
+    }
+
+    private float m_shakeTimer;
+    private eShake m_shake;
+
+    public void Shake(float time, eShake type)
+    {
+        if (type == eShake.None || time <= 0f)
+        {
+            return;
+        }
+        m_shakeTimer = Mathf.Max(m_shakeTimer, time);
+        m_shake = type;
+    }
+
+    public eShake GetShake()
+    {
+        return m_shakeTimer > 0f ? m_shake : eShake.None;
+    }
+
+    private void Update()
+    {
+        if (m_shakeTimer > 0f)
+        {
+            m_shakeTimer -= Time.deltaTime;
+        }
+    }
+}
+
+/// <summary>A sound: its clips and how they play (volume, pitch, delay, camera shake, priority).</summary>
+public class AudioCue : MonoBehaviour
+{
+    public AudioClip[] m_clips = new AudioClip[0];
+    public float m_volume = 1f;
+    public float m_pitchMin = 1f;
+    public float m_pitchMax = 1f;
+    public float m_clipVolumeMin = 1f;
+    public float m_clipVolumeMax = 1f;
+    public float m_startDelay;
+    public float m_shakeTime;
+    public CameraMain.eShake m_shakeType;
+    public int m_priority = 128;
+    public float m_noDuplicateTime = -1f;
+}
+
+/// <summary>Plays the cues of its object: one on spawn, and the clip sound events (AnimSound).</summary>
+public class AudioCueSource : MonoBehaviour
+{
+    public AudioCue m_playOnSpawn;
+    public bool m_stopOnDestroy;
+    public List<AudioCue> m_cues = new List<AudioCue>();
+
+    private void Start()
+    {
+        if (m_playOnSpawn != null)
+        {
+            SystemAudio.Play(m_playOnSpawn, transform);
+        }
+    }
+
+    /// <summary>Clip event: the parameter is the cue's object.</summary>
+    private void AnimSound(GameObject cueObject)
+    {
+        AudioCue cue = cueObject != null ? cueObject.GetComponent<AudioCue>() : null;
+        if (cue != null)
+        {
+            SystemAudio.Play(cue, transform);
+        }
+    }
+}
+
+/// <summary>Plays cues. There is no audio output; each play is kept as a source object for its clip's time.</summary>
+public static class SystemAudio
+{
+    private static readonly Dictionary<AudioCue, float> s_lastPlayed = new Dictionary<AudioCue, float>();
+
+    public static AudioSource Play(AudioCue cue)
+    {
+        return Play(cue, null);
+    }
+
+    public static AudioSource Play(AudioCue cue, Transform at)
+    {
+        if (cue == null)
+        {
+            return null;
+        }
+        float last;
+        if (cue.m_noDuplicateTime > 0f && s_lastPlayed.TryGetValue(cue, out last) && Time.time - last < cue.m_noDuplicateTime)
+        {
+            return null;
+        }
+        s_lastPlayed[cue] = Time.time;
+        GameObject go = new GameObject("Sound_" + cue.name);
+        if (at != null)
+        {
+            go.transform.position = at.position;
+        }
+        AudioSource src = go.AddComponent<AudioSource>();
+        AudioClip clip = cue.m_clips != null && cue.m_clips.Length > 0
+            ? cue.m_clips[UnityEngine.Random.Range(0, cue.m_clips.Length)] : null;
+        src.clip = clip;
+        src.volume = cue.m_volume * UnityEngine.Random.Range(cue.m_clipVolumeMin, cue.m_clipVolumeMax);
+        src.pitch = UnityEngine.Random.Range(cue.m_pitchMin, cue.m_pitchMax);
+        src.Play();
+        CameraMain cam = SystemLevel.GetCamera();
+        if (cam != null)
+        {
+            cam.Shake(cue.m_shakeTime, cue.m_shakeType);
+        }
+        UnityEngine.Object.Destroy(go, cue.m_startDelay + (clip != null ? clip.length : 0f) + 0.1f);
+        return src;
+    }
+
+    public static void Stop(AudioSource source, float fadeTime)
+    {
+        if (source != null)
+        {
+            source.Stop();
+            UnityEngine.Object.Destroy(source.gameObject, fadeTime);
+        }
+    }
+
+    public static float GetClipVolume(AudioSource source)
+    {
+        return source != null ? source.volume : 0f;
+    }
+
+    public static void SetClipVolume(AudioSource source, float volume)
+    {
+        if (source != null)
+        {
+            source.volume = volume;
+        }
+    }
+}
+
+/// <summary>
+/// Spawning and despawning pooled objects. A spawn is begun (the copy is made and woken), may be
+/// told its spawner, and is then finalized.
+/// </summary>
+public static class ExtentionsMethodsPool
+{
+    public static GameObject SpawnBegin(this GameObject prefab, Vector3 position, Quaternion rotation)
+    {
+        if (prefab == null)
+        {
+            return null;
+        }
+        GameObject go = UnityEngine.Object.Instantiate(prefab, position, rotation);
+        go.name = prefab.name;
+        go.SetActive(true);
+        return go;
+    }
+
+    public static void SpawnFinalize(this GameObject go)
+    {
+        if (go != null && !go.activeSelf)
+        {
+            go.SetActive(true);
+        }
+    }
+
+    public static GameObject Spawn(this GameObject prefab, Vector3 position, Quaternion rotation)
+    {
+        GameObject go = SpawnBegin(prefab, position, rotation);
+        SpawnFinalize(go);
+        return go;
+    }
+
+    public static void Despawn(this GameObject go)
+    {
+        if (go != null)
+        {
+            UnityEngine.Object.Destroy(go);
+        }
+    }
+}
+
+/// <summary>
+/// Starts the game: the systems, the camera, the content prefabs, then the title scene. The host
+/// calls it once every plugin has woken.
+/// </summary>
+public static class GameBoot
+{
+    public static void Start()
+    {
+        SystemTime.Paused = false;
+        SystemBalance.Reset();
+
+        GameObject systems = new GameObject("GameSystems");
+        UnityEngine.Object.DontDestroyOnLoad(systems);
+        Singleton<SystemMain>.Set(systems.AddComponent<SystemMain>());
+        Singleton<SystemLevel>.Set(systems.AddComponent<SystemLevel>());
+        Singleton<SystemMenu>.Set(systems.AddComponent<SystemMenu>());
+        Singleton<SystemGame>.Set(systems.AddComponent<SystemGame>());
+        Constants constants = systems.AddComponent<Constants>();
+        Singleton<Constants>.Set(constants);
+
+        GameObject camera = new GameObject("MainCamera");
+        UnityEngine.Object.DontDestroyOnLoad(camera);
+        camera.AddComponent<Camera>();
+        Singleton<SystemLevel>.Get.SetCamera(camera.AddComponent<CameraMain>());
+
+        constants.m_bosses = Content.Build();
+        SceneManager.LoadScene(Constants.SceneMenuMain);
+    }
+}
