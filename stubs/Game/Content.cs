@@ -11,6 +11,14 @@ using UnityEngine;
 /// </summary>
 public static class Content
 {
+    /// <summary>The hero's body and a ghost's, copied into each level.</summary>
+    internal static GameObject HeroPrefab;
+    internal static GameObject GhostPrefab;
+
+    // The stand-in hero's strength, tuned so the bot hero can win or lose a fight.
+    private const float HeroHealth = 40f;
+    private const float HeroDamage = 3f;
+
     // Layers as the game uses them.
     private const int LayerWall = 9;
     private const int LayerZone = 20;
@@ -67,6 +75,15 @@ public static class Content
         // Bodies.
         Enemy("EnemyDarkGuardian", 40, 64, 6f, new Vector3(0f, 6f, 0f), 8f, swipe);
         Enemy("EnemyMinotaur", 48, 56, 8f, new Vector3(0f, 8f, 0f), 10f, minoSwipe, avoid);
+
+        // The players of an all-bot game.
+        GameObject heroSwipe = DamageFx("HeroSwipe", 40, 36, 4, 16f, null);
+        Set(heroSwipe.GetComponent<DamageEffect>(), "m_damage", HeroDamage);
+        Box(heroSwipe, new Vector3(40f, 36f, 20f), Vector3.zero, true);
+        HeroPrefab = Hero("PlayerHero", heroSwipe);
+        GhostPrefab = Root("PlayerGhost");
+        GhostPrefab.AddComponent<Player>();
+        GhostPrefab.AddComponent<BotGhost>();
 
         // Traps.
         Trap("TrapProjectileSingle", shot, null);
@@ -371,6 +388,59 @@ public static class Content
         Box(zone, new Vector3(w * 0.6f, h * 0.7f, 20f), Vector3.zero, true);
         zone.AddComponent<HitZone>();
         HealthBar(go);
+        return go;
+    }
+
+    /// <summary>
+    /// The hero: a monster-like body driven by BotHero, whose one attack spawns <paramref name="swipe"/>
+    /// in front of it at the clip's AnimAttack event. No PropFodder: ghosts don't possess the hero.
+    /// </summary>
+    private static GameObject Hero(string name, GameObject swipe)
+    {
+        GameObject go = Root(name);
+        go.layer = LayerPlayerBase;
+        exAtlas atlas = Atlas(name, 24, 32, 16);
+        Sprite(go, atlas, exPlane.Anchor.BotCenter);
+        exSpriteAnimClip idle = Clip(name + "_idle", atlas, 0, 4, 6f, WrapMode.Loop);
+        exSpriteAnimClip run = Clip(name + "_run", atlas, 4, 4, 10f, WrapMode.Loop);
+        exSpriteAnimClip dead = Clip(name + "_dead", atlas, 8, 4, 8f, WrapMode.ClampForever);
+        exSpriteAnimClip attack = Clip(name + "_attack", atlas, 12, 4, 12f, WrapMode.Once, Event(0.08f, "AnimAttack", 0));
+        Animation(go, idle, run, dead, attack);
+
+        Rigidbody rb = go.AddComponent<Rigidbody>();
+        rb.useGravity = false;
+        Capsule(go, 5f, 15f, 0, new Vector3(0f, 5f, 0f), false);
+
+        Player p = go.AddComponent<Player>();
+        Set(p, "m_animationIdle", idle);
+        Set(p, "m_animationRun", run);
+        Set(p, "m_animationDead", dead);
+        Set(p, "m_attacks", new List<AttackData>
+        {
+            new AttackData
+            {
+                m_animationFront = attack,
+                m_cooldown = 0.45f,
+                m_botData = new BotAttackData { m_rangeInner = 0f, m_rangeOuter = 22f },
+            },
+        });
+        Set(p, "m_attackDamageEffects", new List<DamageEffectData>
+        {
+            new DamageEffectData { m_object = swipe, m_offsetX = new MinMaxRange(14f), m_offsetY = new MinMaxRange(0f) },
+        });
+        Set(p, "m_attackSpawnNode", new Vector2(0f, 10f));
+        Health hp = go.AddComponent<Health>();
+        Set(hp, "m_healthMax", HeroHealth);
+        go.AddComponent<PlayerMovement>();
+        Set(go.GetComponent<PlayerMovement>(), "m_speedMax", 70f);
+        go.AddComponent<PlayerStatusManager>();
+        go.AddComponent<Attacks>();
+        go.AddComponent<BotHero>();
+
+        GameObject zone = Child(go, "HitZone", new Vector3(0f, 12f, 0f));
+        zone.layer = LayerDamagablePlayer;
+        Box(zone, new Vector3(14f, 22f, 20f), Vector3.zero, true);
+        zone.AddComponent<HitZone>();
         return go;
     }
 

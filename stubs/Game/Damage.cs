@@ -392,7 +392,7 @@ public class DamageEffect : MonoBehaviour
 
     private void Update()
     {
-        if (!m_collisionOn)
+        if (!m_collisionOn || SystemTime.Paused)
         {
             return;
         }

@@ -242,6 +242,10 @@ public class Player : MonoBehaviour
 
     private void Update()
     {
+        if (SystemTime.Paused)
+        {
+            return;
+        }
         exSpriteAnimation anim = GetComponent<exSpriteAnimation>();
         bool clipDone = anim == null || !anim.IsPlaying();
         switch (m_state)
@@ -362,11 +366,22 @@ public class PlayerAI : MonoBehaviour
     {
         return m_faceDirection;
     }
+
+    /// <summary>For the game's own bots: the way to face and how much of the top speed to move at.</summary>
+    protected void SetMoveInput(Vector2 direction, float ratio)
+    {
+        if (direction.sqrMagnitude > 0f)
+        {
+            m_faceDirection = direction.normalized;
+        }
+        m_moveRatio = ratio;
+    }
 }
 
 /// <summary>
-/// Moves a body: from an input override, its AI or its player's stick, at its top speed. The physics
-/// step first applies the velocity of the step before, so a velocity written after it still counts.
+/// Moves a body: from an input override, its AI or its player's stick, at its top speed. A body with
+/// a Rigidbody is moved by the physics step after FixedUpdate, so a velocity written after this one
+/// (the kit's override) still counts; a body without one is moved here.
 /// </summary>
 public class PlayerMovement : MonoBehaviour
 {
@@ -427,10 +442,19 @@ public class PlayerMovement : MonoBehaviour
     private void FixedUpdate()
     {
         float dt = Time.deltaTime;
-        Vector2 v = m_body != null ? (Vector2)m_body.velocity : m_velocity;
-        if (v.sqrMagnitude > 0f && (m_body == null || !m_body.isKinematic))
+        if (SystemTime.Paused)
         {
-            transform.position += new Vector3(v.x * dt, v.y * dt, 0f);
+            // A paused game holds every body where it is.
+            m_velocity = Vector2.zero;
+            if (m_body != null)
+            {
+                m_body.velocity = Vector3.zero;
+            }
+            return;
+        }
+        if (m_body == null && m_velocity.sqrMagnitude > 0f)
+        {
+            transform.position += new Vector3(m_velocity.x * dt, m_velocity.y * dt, 0f);
         }
 
         Player player = GetComponent<Player>();
@@ -465,12 +489,48 @@ public class PlayerMovement : MonoBehaviour
             m_direction = input.normalized;
             Flip();
         }
-        m_velocity = input * (m_speedMax * m_speedMultiplier);
+        m_velocity = Blocked(input * (m_speedMax * m_speedMultiplier), dt);
         if (m_body != null)
         {
             m_body.velocity = new Vector3(m_velocity.x, m_velocity.y, 0f);
         }
     }
+
+    /// <summary>
+    /// Walls stop bodies: each axis of the move is dropped when it would take the feet into a solid
+    /// collider on a layer bodies collide with (water, wall, wall base). Feet already in a wall may move, so a body can get out.
+    /// </summary>
+    private Vector2 Blocked(Vector2 v, float dt)
+    {
+        if (v.sqrMagnitude <= 0f)
+        {
+            return v;
+        }
+        Vector3 feet = transform.position;
+        if (SolidAt(feet))
+        {
+            return v;
+        }
+        if (v.x != 0f && SolidAt(feet + new Vector3(v.x * dt, 0f, 0f)))
+        {
+            v.x = 0f;
+        }
+        if (v.y != 0f && SolidAt(feet + new Vector3(v.x * dt, v.y * dt, 0f)))
+        {
+            v.y = 0f;
+        }
+        return v;
+    }
+
+    /// <summary>Whether the feet box at <paramref name="feet"/> overlaps a wall.</summary>
+    internal static bool SolidAt(Vector3 feet)
+    {
+        return Physics.CheckBox(new Vector3(feet.x, feet.y + FeetHalf.y, 0f), FeetHalf, Quaternion.identity, WallMask,
+                                QueryTriggerInteraction.Ignore);
+    }
+
+    private const int WallMask = (1 << 4) | (1 << 9) | (1 << 24);
+    private static readonly Vector3 FeetHalf = new Vector3(4f, 2f, 10f);
 
     private void Flip()
     {

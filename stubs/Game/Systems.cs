@@ -137,6 +137,11 @@ public class SystemMenu : MonoBehaviour
             S.m_attractMode = false;
             S.m_attractModeTimer = 0f;
         }
+        SystemLevel level = Singleton<SystemLevel>.Get;
+        if (level != null)
+        {
+            level.EndLevel();
+        }
         SceneManager.LoadScene(Constants.SceneMenuMain);
     }
 
@@ -174,12 +179,18 @@ public class SystemGame : MonoBehaviour
         return m_nextBoss;
     }
 
-    /// <summary>Starts a run: the start hook, the boss pick, then the level scene.</summary>
+    /// <summary>Starts a run: the start hook, the boss pick, then the level scene and its level.</summary>
     public void StartGame()
     {
         OnStartGame();
         m_nextBoss = CalcNextBoss();
+        Debug.Log("New game; final boss " + (m_nextBoss != null ? m_nextBoss.name : "none"));
         SceneManager.LoadScene(Constants.SceneGame);
+        SystemLevel level = Singleton<SystemLevel>.Get;
+        if (level != null)
+        {
+            level.BeginLevel();
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -202,15 +213,26 @@ public class SystemGame : MonoBehaviour
 }
 
 /// <summary>
-/// The level: the hero, the room it is in, the camera and the boss encounter. The instance is told
-/// when the boss is killed.
+/// The level: the hero, the room it is in, the camera and the boss encounter. A level is one room
+/// with the hero and the ghosts (all bots); after a while in it the final boss's encounter starts,
+/// and some time after the fight ends the game goes back to the title. The instance is told when
+/// the boss is killed.
 /// </summary>
 public class SystemLevel : MonoBehaviour
 {
+    /// <summary>Time in the level room before the final boss's encounter starts.</summary>
+    private const float LevelTime = 8f;
+    /// <summary>Time from the fight's end to the title.</summary>
+    private const float EndPause = 12f;
+    private const int GhostCount = 3;
+
     private PlayerData m_heroData;
     private Room m_currentRoom;
     private CameraMain m_camera;
     private readonly BossEncounter m_bossEncounter = new BossEncounter();
+    private bool m_inLevel;
+    private float m_levelTimer;
+    private float m_endTimer;
 
     private static SystemLevel S
     {
@@ -275,6 +297,87 @@ public class SystemLevel : MonoBehaviour
         Debug.Log("Boss killed");
         m_bossEncounter.End(true);
     }
+
+    /// <summary>Puts up the level in the level scene: its room, the hero bot and the ghost bots.</summary>
+    internal void BeginLevel()
+    {
+        EndLevel();
+        GameObject roomObject = new GameObject("RoomLevel");
+        Room room = roomObject.AddComponent<Room>();
+        m_currentRoom = room;
+        if (Content.HeroPrefab != null)
+        {
+            GameObject hero = UnityEngine.Object.Instantiate(Content.HeroPrefab, new Vector3(0f, -40f, 0f), Quaternion.identity);
+            hero.name = "Hero";
+            hero.SetActive(true);
+            PlayerData data = new PlayerData("Hero", 0, true);
+            hero.GetComponent<Player>().InitAsAI(data);
+            m_heroData = data;
+        }
+        for (int i = 1; i <= GhostCount && Content.GhostPrefab != null; i++)
+        {
+            GameObject ghost = UnityEngine.Object.Instantiate(Content.GhostPrefab, new Vector3(-60f + 40f * i, 80f, 0f), Quaternion.identity);
+            ghost.name = "Ghost" + i;
+            ghost.SetActive(true);
+            ghost.GetComponent<Player>().InitAsAI(new PlayerData("Ghost" + i, i, true));
+        }
+        m_inLevel = true;
+        Debug.Log("Level started: hero and " + GhostCount + " ghosts, all bots");
+    }
+
+    /// <summary>Leaves the level: the encounter and the level's players are dropped.</summary>
+    internal void EndLevel()
+    {
+        StopAllCoroutines();
+        m_bossEncounter.Reset();
+        m_inLevel = false;
+        m_levelTimer = 0f;
+        m_endTimer = 0f;
+        m_heroData = null;
+        m_currentRoom = null;
+    }
+
+    private void Update()
+    {
+        if (!m_inLevel || SystemTime.Paused)
+        {
+            return;
+        }
+        float dt = Time.deltaTime;
+        m_bossEncounter.Tick(dt);
+        if (!m_bossEncounter.Started)
+        {
+            m_levelTimer += dt;
+            if (m_levelTimer >= LevelTime)
+            {
+                StartFinalBoss();
+            }
+            return;
+        }
+        if (m_bossEncounter.GetHeroWon().HasValue)
+        {
+            m_endTimer += dt;
+            if (m_endTimer >= EndPause)
+            {
+                SystemMenu.ReturnToTitle();
+            }
+        }
+    }
+
+    /// <summary>The level is done: the run's final boss is fought, or with none the game ends.</summary>
+    private void StartFinalBoss()
+    {
+        SystemGame game = Singleton<SystemGame>.Get;
+        Boss boss = game != null ? game.GetNextBoss() : null;
+        if (boss == null)
+        {
+            Debug.Log("No final boss; back to the title");
+            SystemMenu.ReturnToTitle();
+            return;
+        }
+        Debug.Log("Final boss encounter: " + boss.name);
+        m_bossEncounter.Start(m_currentRoom, null, boss);
+    }
 }
 
 /// <summary>
@@ -283,7 +386,14 @@ public class SystemLevel : MonoBehaviour
 /// </summary>
 public class BossEncounter
 {
+    /// <summary>The vanilla bosses have no body in the stand-in: their fight ends in the hero's win after this.</summary>
+    private const float VanillaFightTime = 10f;
+
     private bool m_active;
+    private bool m_started;
+    private bool m_entered;
+    private bool m_heroInRoom;
+    private float m_vanillaTimer;
     private Boss m_boss;
     private Room m_room;
     private bool? m_heroWon;
@@ -291,6 +401,12 @@ public class BossEncounter
     public bool IsActive
     {
         get { return m_active; }
+    }
+
+    /// <summary>Whether an encounter was started in this level (it may have ended since).</summary>
+    internal bool Started
+    {
+        get { return m_started; }
     }
 
     public Boss GetBoss()
@@ -319,6 +435,9 @@ public class BossEncounter
             return;
         }
         m_active = true;
+        m_started = true;
+        m_entered = false;
+        m_vanillaTimer = 0f;
         m_heroWon = null;
         host.StartCoroutine(Run(currentRoom, bossPrefab));
     }
@@ -331,6 +450,52 @@ public class BossEncounter
         }
         m_active = false;
         m_heroWon = heroWon;
+        Debug.Log(heroWon ? "Boss fight over: the hero won" : "Boss fight over: the boss won");
+    }
+
+    /// <summary>Drops the encounter (the level is left); its objects go with the scene.</summary>
+    internal void Reset()
+    {
+        m_active = false;
+        m_started = false;
+        m_entered = false;
+        m_boss = null;
+        m_room = null;
+        m_heroWon = null;
+    }
+
+    /// <summary>
+    /// Per frame while the fight runs: the boss is told when the hero leaves its room and when it
+    /// comes back, and a vanilla boss's stand-in fight runs out.
+    /// </summary>
+    internal void Tick(float dt)
+    {
+        if (!m_active || !m_entered || m_boss == null || m_room == null)
+        {
+            return;
+        }
+        GameObject hero = SystemLevel.GetHeroObject();
+        bool inRoom = hero != null && m_room.IsPointInRoom(hero.transform.position);
+        if (inRoom != m_heroInRoom)
+        {
+            m_heroInRoom = inRoom;
+            if (inRoom)
+            {
+                m_boss.OnEnterBossRoom();
+            }
+            else
+            {
+                m_boss.OnExitBossRoom();
+            }
+        }
+        if (m_boss.GetType() == typeof(Boss) && inRoom)
+        {
+            m_vanillaTimer += dt;
+            if (m_vanillaTimer >= VanillaFightTime)
+            {
+                Singleton<SystemLevel>.Get.OnBossKilled();
+            }
+        }
     }
 
     private IEnumerator Run(Room currentRoom, Boss bossPrefab)
@@ -366,11 +531,19 @@ public class BossEncounter
         {
             heroPlayer.CallbackOnDie += OnHeroDied;
         }
+        // The hero comes in at the bottom of the boss room.
+        if (hero != null)
+        {
+            Vector2 c = room.m_cameraBounds.center;
+            hero.transform.position = new Vector3(rp.x + c.x, rp.y + room.m_cameraBounds.yMin + 24f, hero.transform.position.z);
+        }
         // The boss's own Start runs first (it builds its room), then it hears the hero come in.
         yield return null;
         yield return null;
         if (m_boss != null)
         {
+            m_entered = true;
+            m_heroInRoom = true;
             m_boss.OnEnterBossRoom();
         }
     }
