@@ -167,41 +167,10 @@ public class BotGhost : MonoBehaviour
     private float m_rest;
     private float m_scanTimer;
 
-    private static float s_dbg;
-    private static void Dbg(PlayerData me)
-    {
-        if (Time.time < s_dbg) return;
-        s_dbg = Time.time + 1f;
-        System.Type t = null;
-        foreach (var a in System.AppDomain.CurrentDomain.GetAssemblies()) { t = a.GetType("CthulhuBoss.DrownedGod"); if (t != null) break; }
-        foreach (var ctx in System.Runtime.Loader.AssemblyLoadContext.All) foreach (var a in ctx.Assemblies) { var tt = a.GetType("CthulhuBoss.DrownedGod"); if (tt != null) t = tt; }
-        if (t == null) return;
-        var bf = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public;
-        object god = t.GetField("Active", bf).GetValue(null);
-        if (god == null) return;
-        object mad = t.GetField("Mad", bf).GetValue(god);
-        object val = mad.GetType().GetProperty("Value").GetValue(mad);
-        object cur = t.GetField("Current", bf).GetValue(god);
-        GameObject hero = SystemLevel.GetHeroObject();
-        Vector2 hp = hero != null ? (Vector2)hero.transform.position : Vector2.zero;
-        Room room = SystemLevel.GetCurrentRoom();
-        Vector2 rp = room != null ? (Vector2)room.transform.position : Vector2.zero;
-        string line = "DBG t=" + Time.time.ToString("0.0") + " mad=" + val + " mode=" + cur + " heroLocal=" + (hp - rp);
-        if (room != null)
-        foreach (PropTrap trap in room.GetComponentsInChildren<PropTrap>())
-        {
-            BotTrap b = trap.GetComponent<BotTrap>();
-            line += " | " + trap.name + "@" + ((Vector2)trap.transform.position - rp) + " act=" + trap.GetCanAction(me, true) + " inh=" + trap.GetInhabited()
-                + (b != null ? " hit=" + b.CanTrapHitHero() + " enter=" + b.ShouldEnterTrap() : " nobot");
-        }
-        System.Console.WriteLine(line);
-    }
-
     private void Update()
     {
         Player player = GetComponent<Player>();
         PlayerData me = player != null ? player.GetPlayerData() : null;
-        if (me != null) Dbg(me);
         if (me == null || SystemTime.Paused)
         {
             return;

@@ -698,9 +698,10 @@ public class Attacks : MonoBehaviour
         Vector2 off = new Vector2(ox, oy);
         if (d.m_rotateOffsetX)
         {
-            // The offset turns with the aim, so x runs along the attack direction.
+            // Only the x offset turns with the aim, so x runs along the attack direction; y stays
+            // a plain upward offset.
             float r = angle * Mathf.Deg2Rad;
-            off = new Vector2(ox * Mathf.Cos(r) - oy * Mathf.Sin(r), ox * Mathf.Sin(r) + oy * Mathf.Cos(r));
+            off = new Vector2(ox * Mathf.Cos(r), ox * Mathf.Sin(r) + oy);
         }
         Vector3 p = transform.position;
         Vector3 at = new Vector3(p.x + node.x + off.x, p.y + node.y + off.y, p.z);

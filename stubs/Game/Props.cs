@@ -140,7 +140,7 @@ public class PropTrap : Prop
     }
 
     /// <summary>An aim angle as the trap allows it: the nearest listed angle, or clamped into the arc
-    /// and snapped to its step; free when neither is set.</summary>
+    /// and snapped to its step from the initial angle; free when neither is set.</summary>
     public float EvaluateAngle(float angle)
     {
         if (!m_freeRotate && m_attackAnglesList != null && m_attackAnglesList.Length > 0)
@@ -169,7 +169,9 @@ public class PropTrap : Prop
         }
         if (m_attackAngleRangeFrame > 0f)
         {
-            angle = Mathf.Round(angle / m_attackAngleRangeFrame) * m_attackAngleRangeFrame;
+            // The steps count from the initial angle, not from zero.
+            float steps = Mathf.Round(Mathf.DeltaAngle(m_attackAngleInitial, angle) / m_attackAngleRangeFrame);
+            angle = m_attackAngleInitial + steps * m_attackAngleRangeFrame;
         }
         return Mathf.Repeat(angle, 360f);
     }
@@ -380,7 +382,11 @@ public class Bot : MonoBehaviour
 /// </summary>
 public class BotTrap : Bot
 {
+    [SerializeField] private float m_rangeEnter = 240f;
     [SerializeField] private float m_rangeAttack = 160f;
+    // Aim tolerances of the game's own attack test; bosses open them wide by name.
+    [SerializeField] private float m_rangeAttackAngle = 20f;
+    [SerializeField] private float m_rangeAttackTangent = 16f;
     [SerializeField] private float m_exitAfterOutOfRange = 3f;
 
     private PropTrap m_trap;
@@ -408,9 +414,23 @@ public class BotTrap : Bot
         return ((Vector2)hero.transform.position - m_trap.GetActionCenterPoint()).magnitude <= m_rangeAttack;
     }
 
+    /// <summary>
+    /// The trap is free and the living hero is within the enter range of its action centre. Only a
+    /// range test: whether the trap can hit from its aim is asked once inside (CanTrapHitHero).
+    /// </summary>
     public bool ShouldEnterTrap()
     {
-        return m_trap != null && m_trap.GetCanAction(null, true) && CanTrapHitHero();
+        GameObject hero = SystemLevel.GetHeroObject();
+        if (m_trap == null || hero == null || !m_trap.GetCanAction(null, true))
+        {
+            return false;
+        }
+        Health h = hero.GetComponent<Health>();
+        if (h != null && !h.IsAlive())
+        {
+            return false;
+        }
+        return ((Vector2)hero.transform.position - m_trap.GetActionCenterPoint()).magnitude <= m_rangeEnter;
     }
 
     public bool ShouldExitTrap()
