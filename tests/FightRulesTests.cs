@@ -12,7 +12,7 @@ namespace Tests
         }
 
         [Fact]
-        public void TheGodsBodyKeepsItsRulesAndFreezesWhileTheHeroIsOut()
+        public void TheGodsBodyTakesOnlyCappedHeroHitsNoStunsNoStatusesAndFreezesWhileTheHeroIsOut()
         {
             using (var run = new HostRun(new[] { "BossKit", "CthulhuBoss" }, "com.selsavo.boss.cthulhu|[Rotation]|Mode = Always"))
             {
@@ -32,6 +32,10 @@ namespace Tests
                 }
                 Assert.True(landed);
                 Assert.Equal(before - 4f, health.GetHealthCurrent(), 3);
+
+                // The game's stuns do not reach the body (the kit guards them), while the hero is stunned.
+                god.Stun(1f, false);
+                Assert.NotEqual(Player.ePlayerState.Stunned, god.GetState());
 
                 // The body refuses statuses that the hero still takes.
                 var status = new GameObject("TestStatus");
