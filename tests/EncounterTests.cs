@@ -26,10 +26,12 @@ namespace Tests
         [Fact]
         public void SelfTestRunsTheFightThroughItsPhasesAndWritesItsLog()
         {
-            using (var run = new HostRun(new[] { "BossKit", "CthulhuBoss" }, Cfg + "|[Debug]|SelfTest = true"))
+            // The player's save is copied aside before the test plays.
+            using (var run = new HostRun(new[] { "BossKit", "CthulhuBoss" }, "a player's save", new[] { Cfg + "|[Debug]|SelfTest = true" }))
             {
                 run.RunUntil("self-test done", 300f);
                 string folder = Path.Combine(run.Launcher.GameRoot, "BepInEx", "plugins", "selftest");
+                Assert.Equal("a player's save", File.ReadAllText(Path.Combine(folder, "Crawl.sav.backup")));
                 string log = File.ReadAllText(Path.Combine(folder, "selftest.log"));
                 Assert.Contains("starting attract mode", log);
                 Assert.Contains("starting the encounter", log);

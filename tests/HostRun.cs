@@ -15,7 +15,12 @@ namespace Tests
     {
         public readonly Host.Launcher Launcher;
 
-        public HostRun(string[] plugins, params string[] cfg)
+        public HostRun(string[] plugins, params string[] cfg) : this(plugins, null, cfg)
+        {
+        }
+
+        /// <summary>A start in a game folder that already holds a player's save.</summary>
+        public HostRun(string[] plugins, string save, string[] cfg)
         {
             string root = Path.Combine(Path.GetTempPath(), "crawl-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
@@ -24,6 +29,10 @@ namespace Tests
             {
                 File.WriteAllLines(Path.Combine(root, "BepInEx", "config", group.Key + ".cfg"),
                     group.SelectMany(p => new[] { p[1], p[2] }));
+            }
+            if (save != null)
+            {
+                File.WriteAllText(Path.Combine(root, "Crawl.sav"), save);
             }
             Launcher = new Host.Launcher(root);
             Launcher.Start(plugins);
