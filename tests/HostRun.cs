@@ -1,20 +1,24 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
 
-// The game is one process-wide world (engine, Harmony patches), so the tests run one at a time.
+// Tests that start the game in this process share one world (engine, Harmony patches), so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
     /// <summary>
-    /// A game started from the host as a user starts it, in its own folder, with the chosen plugins and cfg lines.
+    /// The game started from the host as a user starts it: the host program in its own process and game folder,
+    /// with the chosen plugins, cfg lines and save.
     /// </summary>
-    internal sealed class HostRun : IDisposable
+    internal sealed class HostRun
     {
-        public readonly Host.Launcher Launcher;
+        public readonly string GameRoot = Path.Combine(Path.GetTempPath(), "crawl-test-" + Guid.NewGuid().ToString("N"));
+        private readonly string[] m_plugins;
 
+        /// <param name="cfg">Lines "GUID|[Section]|Key = Value", written before the start as a user edits the file.</param>
         public HostRun(string[] plugins, params string[] cfg) : this(plugins, null, cfg)
         {
         }
@@ -22,44 +26,47 @@ namespace Tests
         /// <summary>A start in a game folder that already holds a player's save.</summary>
         public HostRun(string[] plugins, string save, string[] cfg)
         {
-            string root = Path.Combine(Path.GetTempPath(), "crawl-test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
-            // cfg lines are "GUID|[Section]|Key = Value": written before the start, as a user edits the file.
+            m_plugins = plugins;
+            Directory.CreateDirectory(Path.Combine(GameRoot, "BepInEx", "config"));
             foreach (var group in cfg.Select(c => c.Split('|')).GroupBy(p => p[0]))
             {
-                File.WriteAllLines(Path.Combine(root, "BepInEx", "config", group.Key + ".cfg"),
+                File.WriteAllLines(Path.Combine(GameRoot, "BepInEx", "config", group.Key + ".cfg"),
                     group.SelectMany(p => new[] { p[1], p[2] }));
             }
             if (save != null)
             {
-                File.WriteAllText(Path.Combine(root, "Crawl.sav"), save);
+                File.WriteAllText(Path.Combine(GameRoot, "Crawl.sav"), save);
             }
-            Launcher = new Host.Launcher(root);
-            Launcher.Start(plugins);
         }
 
         public string Log
         {
-            get { return File.ReadAllText(Path.Combine(Launcher.GameRoot, "BepInEx", "LogOutput.log")); }
+            get { return File.ReadAllText(Path.Combine(GameRoot, "BepInEx", "LogOutput.log")); }
         }
 
-        /// <summary>Runs frames until the log holds the text, or the simulated time runs out.</summary>
-        public bool RunUntil(string text, float seconds)
+        public string SelfTestFolder
         {
-            for (float t = 0f; t < seconds; t += 1f)
+            get { return Path.Combine(GameRoot, "BepInEx", "plugins", "selftest"); }
+        }
+
+        /// <summary>Plays the game for that many simulated seconds, then it quits.</summary>
+        public HostRun Run(float seconds)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--game", GameRoot,
+                         "--seconds", seconds.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                         "--plugins", string.Join(",", m_plugins) })
             {
-                if (Log.Contains(text))
-                {
-                    return true;
-                }
-                Launcher.Run(1f);
+                start.ArgumentList.Add(arg);
             }
-            return Log.Contains(text);
-        }
-
-        public void Dispose()
-        {
-            Launcher.Stop();
+            using (Process host = Process.Start(start))
+            {
+                host.StandardError.ReadToEndAsync();
+                host.StandardOutput.ReadToEnd();
+                host.WaitForExit();
+                Assert.Equal(0, host.ExitCode);
+            }
+            return this;
         }
     }
 }

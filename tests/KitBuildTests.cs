@@ -40,12 +40,10 @@ namespace Tests
         [Fact]
         public void DrownedGodIsBuiltIntoTheRotationFromTheHost()
         {
-            using (var run = new HostRun(new[] { "BossKit", "CthulhuBoss" }))
-            {
-                Assert.True(run.RunUntil("DrownedGod is built and in the rotation", 30f), run.Log);
-                Assert.Contains("Registered boss DrownedGod", run.Log);
-                Assert.DoesNotContain("[Error", run.Log);
-            }
+            string log = new HostRun(new[] { "BossKit", "CthulhuBoss" }).Run(10f).Log;
+            Assert.Contains("Registered boss DrownedGod", log);
+            Assert.Contains("DrownedGod is built and in the rotation", log);
+            Assert.DoesNotContain("[Error", log);
         }
 
         [Fact]

@@ -8,14 +8,12 @@ namespace Tests
 
         private static string FirstFinalBoss(string mode, string weight)
         {
-            using (var run = new HostRun(new[] { "BossKit", "CthulhuBoss" },
-                Cfg + "|[Rotation]|Mode = " + mode, Cfg + "|[Rotation]|Weight = " + weight))
-            {
-                Assert.True(run.RunUntil("Final boss encounter:", 60f), run.Log);
-                string log = run.Log;
-                int at = log.IndexOf("Final boss encounter:");
-                return log.Substring(log.LastIndexOf("New run: final boss", at), log.IndexOf('\n', at) - log.LastIndexOf("New run: final boss", at));
-            }
+            string log = new HostRun(new[] { "BossKit", "CthulhuBoss" },
+                Cfg + "|[Rotation]|Mode = " + mode, Cfg + "|[Rotation]|Weight = " + weight).Run(40f).Log;
+            int at = log.IndexOf("Final boss encounter:");
+            Assert.True(at >= 0, log);
+            int from = log.LastIndexOf("New run: final boss", at);
+            return log.Substring(from, log.IndexOf('\n', at) - from);
         }
 
         [Fact]

@@ -101,10 +101,6 @@ namespace BossKit
             // lets the kit's sound events play.
             KitArt.AddReceiversForKitSounds(go, vanilla, newName);
 
-            // One PlayerAI per body: the brain added at spawn is the one the player's AI init finds.
-            foreach (PlayerAI ai in go.GetComponents<PlayerAI>())
-                if (!(ai is KitBrain)) UnityEngine.Object.DestroyImmediate(ai);
-
             ctx.BodySpecs.Add(spec);
             s_specs[go] = spec;
             return go;

@@ -7,23 +7,18 @@ namespace BossKit
 {
     /// <summary>
     /// Stations that act as one: the seat is the one a player works, and the followers sleep,
-    /// wake, lock and retire with it and refuse Action of their own.
+    /// wake, lock and retire with it (the kit refuses them Action of their own).
     /// </summary>
     public sealed class StationGroup
     {
-        public KitBoss Boss { get; private set; }
         public KitStation Seat { get; private set; }
-        public GroupMode Mode { get; private set; }
         public IEnumerable<KitStation> Followers { get { return m_followers; } }
 
         private readonly List<KitStation> m_followers;
 
         public StationGroup(KitBoss boss, KitStation seat, IList<KitStation> followers, GroupMode mode)
         {
-            if (seat == null) throw new ArgumentNullException("seat");
-            Boss = boss;
             Seat = seat;
-            Mode = mode;
             // The seat is never its own follower, and a station listed twice follows once.
             m_followers = (followers ?? new KitStation[0]).Where(f => f != null && f != seat).Distinct().ToList();
             seat.Group = this;
@@ -32,8 +27,6 @@ namespace BossKit
             {
                 f.Group = this;
                 f.IsFollower = true;
-                // A follower never takes Action itself; the seat's press stands for the group.
-                if (f.Trap != null) f.Trap.DisableAction();
             }
         }
 

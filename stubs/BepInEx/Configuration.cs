@@ -129,10 +129,6 @@ namespace BepInEx.Configuration
         /// <summary>Values in the file that no Bind has claimed yet; kept so that saving does not drop them.</summary>
         private readonly Dictionary<ConfigDefinition, string> m_orphans = new Dictionary<ConfigDefinition, string>();
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = configPath;

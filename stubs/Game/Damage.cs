@@ -375,11 +375,6 @@ public class DamageEffect : MonoBehaviour
         m_damageSource = source;
     }
 
-    public DamageSource GetDamageSource()
-    {
-        return m_damageSource;
-    }
-
     private void AnimDamageOn()
     {
         m_collisionOn = true;
@@ -629,19 +624,9 @@ public class Attacks : MonoBehaviour
         }
     }
 
-    public void SetDamageModifiers(ValueModifierStack mods)
-    {
-        m_damageMods = mods;
-    }
-
     public bool CanAttack(bool ignoreCooldown)
     {
         return ignoreCooldown || m_cooldownOverride || Time.time >= m_cooldownUntil;
-    }
-
-    public int GetCurrAttack()
-    {
-        return m_currAttack;
     }
 
     /// <summary>Starts attack <paramref name="index"/>: plays its clip and starts its cooldown.</summary>

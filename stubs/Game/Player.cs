@@ -144,11 +144,6 @@ public class Player : MonoBehaviour
         return m_attackSpawnNode;
     }
 
-    public bool GetCollide()
-    {
-        return m_collide;
-    }
-
     public void AnimCollideOn()
     {
         m_collide = true;
@@ -362,11 +357,6 @@ public class PlayerAI : MonoBehaviour
         return m_faceDirection.sqrMagnitude > 0f ? m_faceDirection.normalized * m_moveRatio : Vector2.zero;
     }
 
-    public Vector2 GetFaceDirection()
-    {
-        return m_faceDirection;
-    }
-
     /// <summary>For the game's own bots: the way to face and how much of the top speed to move at.</summary>
     protected void SetMoveInput(Vector2 direction, float ratio)
     {
@@ -407,11 +397,6 @@ public class PlayerMovement : MonoBehaviour
         }
         m_direction = direction.normalized;
         Flip();
-    }
-
-    public Vector2 GetDirection()
-    {
-        return m_direction;
     }
 
     public Vector2 GetVelocity()
@@ -672,11 +657,6 @@ public class DepthHandler : MonoBehaviour
     {
         m_finalHeightOffset = m_heightOffset + offset;
     }
-
-    public float GetDepth()
-    {
-        return transform.position.y + m_finalHeightOffset;
-    }
 }
 
 /// <summary>The tints laid over an object's sprites, most recent on top.</summary>
@@ -692,10 +672,5 @@ public class ColorTinterBase : MonoBehaviour
     public void RemoveTint(Color c)
     {
         m_tints.Remove(c);
-    }
-
-    public Color GetTint()
-    {
-        return m_tints.Count > 0 ? m_tints[m_tints.Count - 1] : new Color(0f, 0f, 0f, 0f);
     }
 }

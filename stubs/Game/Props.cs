@@ -23,11 +23,6 @@ public class PropFodder : Prop
     {
         return base.GetCanAction(actioner, entering) && m_possessor == null;
     }
-
-    public PlayerData GetPossessor()
-    {
-        return m_possessor;
-    }
 }
 
 /// <summary>
@@ -194,11 +189,6 @@ public class PropTrap : Prop
         m_actionEnabled = true;
     }
 
-    public bool GetActionEnabled()
-    {
-        return m_actionEnabled;
-    }
-
     public Attacks GetAttackComponent()
     {
         return GetComponent<Attacks>();
@@ -300,19 +290,9 @@ public class AnimStateMachine : MonoBehaviour
         m_onEnterState = onEnter;
     }
 
-    public List<State> GetStates()
-    {
-        return m_states;
-    }
-
     public string GetStateName()
     {
         return m_current >= 0 && m_current < m_states.Count ? m_states[m_current].m_name : null;
-    }
-
-    public int GetStateId()
-    {
-        return m_current;
     }
 
     public void SetState(string name)

@@ -250,14 +250,6 @@ public class SystemLevel : MonoBehaviour
         return d != null ? d.GameObject : null;
     }
 
-    public static void SetHero(PlayerData hero)
-    {
-        if (S != null)
-        {
-            S.m_heroData = hero;
-        }
-    }
-
     public static Room GetCurrentRoom()
     {
         return S != null ? S.m_currentRoom : null;
@@ -412,11 +404,6 @@ public class BossEncounter
     public Boss GetBoss()
     {
         return m_boss;
-    }
-
-    public Room GetRoom()
-    {
-        return m_room;
     }
 
     /// <summary>True when the hero won, false when the boss won, null while running.</summary>
@@ -580,11 +567,6 @@ public class CameraMain : MonoBehaviour
         }
         m_shakeTimer = Mathf.Max(m_shakeTimer, time);
         m_shake = type;
-    }
-
-    public eShake GetShake()
-    {
-        return m_shakeTimer > 0f ? m_shake : eShake.None;
     }
 
     private void Update()

@@ -118,11 +118,6 @@ public class Boss : MonoBehaviour
         return m_displayName;
     }
 
-    public string GetBossUnleashedSceneName()
-    {
-        return m_bossUnleashedSceneName;
-    }
-
     public Room GetBossRoomPrefab()
     {
         return m_bossRoom;
@@ -143,24 +138,9 @@ public class Boss : MonoBehaviour
         return m_entryRoomProps;
     }
 
-    public SpawnGroup GetBossRoomProps()
-    {
-        return m_bossRoomProps;
-    }
-
     public Vector2 GetPlayerEntryRoomOffset()
     {
         return m_playerEntryRoomOffset;
-    }
-
-    public GameObject GetRoomDoorSealPrefab()
-    {
-        return m_roomDoorSealPrefab;
-    }
-
-    public int GetMinPlayersRequired()
-    {
-        return m_minPlayersRequired;
     }
 
     public GameObject GetHeroWinEffect()
@@ -181,11 +161,6 @@ public class Boss : MonoBehaviour
     public float GetBossWinEffectDelay()
     {
         return m_bossWinEffectDelay;
-    }
-
-    public bool GetWon()
-    {
-        return m_won;
     }
 
     /// <summary>The hero has entered the boss room.</summary>

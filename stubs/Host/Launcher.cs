@@ -16,8 +16,9 @@ namespace Host
     /// <summary>
     /// One launch of the game with its plugins. Start lays out the game folder
     /// and loads the plugins the way the loader does; Run plays simulated
-    /// seconds; Stop undoes the patches and clears the engine, so the next
-    /// Start in the same process begins afresh.
+    /// seconds; Stop undoes the patches and clears the engine. Like the game,
+    /// a process launches once: Harmony tells two copies of one plugin DLL
+    /// apart by module id alone.
     /// </summary>
     public sealed class Launcher
     {
@@ -106,19 +107,18 @@ namespace Host
         }
 
         /// <summary>
-        /// Loads every DLL in the plugins folder into a fresh load context and
+        /// Loads every DLL in the plugins folder, in name order, and
         /// adds each plugin, dependencies first, to the manager object.
         /// </summary>
         private void LoadPlugins()
         {
             m_plugins.Clear();
             Chainloader.PluginInfos.Clear();
-            PluginLoadContext context = new PluginLoadContext(Paths.PluginPath);
             Dictionary<string, Type> types = new Dictionary<string, Type>();
             List<PluginInfo> found = new List<PluginInfo>();
             foreach (string dll in Directory.GetFiles(Paths.PluginPath, "*.dll").OrderBy(f => f, StringComparer.Ordinal))
             {
-                Assembly assembly = context.LoadFromAssemblyPath(dll);
+                Assembly assembly = AssemblyLoadContext.Default.LoadFromAssemblyPath(dll);
                 m_plugins.Add(assembly);
                 foreach (Type type in LoadableTypes(assembly))
                 {
@@ -221,28 +221,6 @@ namespace Host
                 }
             }
             sorted.Add(plugin);
-        }
-
-        /// <summary>
-        /// A fresh context per launch, so plugin statics start clean. Plugins
-        /// find each other in the plugins folder; everything else (engine,
-        /// loader, game, Harmony) comes from the host's own context, so both
-        /// sides share those types.
-        /// </summary>
-        private sealed class PluginLoadContext : AssemblyLoadContext
-        {
-            private readonly string m_folder;
-
-            public PluginLoadContext(string folder) : base("plugins")
-            {
-                m_folder = folder;
-            }
-
-            protected override Assembly Load(AssemblyName name)
-            {
-                string path = Path.Combine(m_folder, name.Name + ".dll");
-                return File.Exists(path) ? LoadFromAssemblyPath(path) : null;
-            }
         }
     }
 }

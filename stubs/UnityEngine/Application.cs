@@ -18,11 +18,6 @@ namespace UnityEngine
         /// <summary>Writes a blank PNG of fixed size; a relative path is taken from the working folder.</summary>
         public static void CaptureScreenshot(string filename)
         {
-            CaptureScreenshot(filename, 1);
-        }
-
-        public static void CaptureScreenshot(string filename, int superSize)
-        {
             try
             {
                 string path = Path.GetFullPath(filename);

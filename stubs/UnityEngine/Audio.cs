@@ -50,15 +50,6 @@ namespace UnityEngine
             Array.Copy(data, 0, m_Data, at, n);
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) return false;
-            int at = offsetSamples * m_Channels;
-            int n = Math.Max(0, Math.Min(data.Length, m_Data.Length - at));
-            Array.Copy(m_Data, at, data, 0, n);
-            return true;
-        }
     }
 
     /// <summary>Plays nothing aloud; isPlaying holds for the clip's length (over pitch) unless looping.</summary>
@@ -68,9 +59,6 @@ namespace UnityEngine
         public float volume = 1f;
         public float pitch = 1f;
         public bool loop;
-        public bool mute;
-        public bool playOnAwake = true;
-        public float spatialBlend;
         public int priority = 128;
         [NonSerialized] bool m_playing;
         [NonSerialized] double m_startedAt;
@@ -119,20 +107,6 @@ namespace UnityEngine
             Play();
         }
 
-        public void PlayDelayed(float delay)
-        {
-            Play();
-            m_startedAt += delay;
-        }
-
-        public void PlayOneShot(AudioClip clip)
-        {
-        }
-
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-        }
-
         public void Stop()
         {
             m_playing = false;
@@ -142,14 +116,6 @@ namespace UnityEngine
         public void Pause()
         {
             if (m_playing && m_pausedAt < 0f) m_pausedAt = time;
-        }
-
-        public void UnPause()
-        {
-            if (m_pausedAt < 0f) return;
-            float at = m_pausedAt;
-            m_pausedAt = -1f;
-            time = at;
         }
     }
 }

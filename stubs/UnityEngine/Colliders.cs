@@ -6,17 +6,8 @@ namespace UnityEngine
 {
     public class PhysicMaterial : Object
     {
-        public float dynamicFriction = 0.6f;
-        public float staticFriction = 0.6f;
-        public float bounciness;
-
         public PhysicMaterial()
         {
-        }
-
-        public PhysicMaterial(string name)
-        {
-            this.name = name;
         }
     }
 
@@ -84,12 +75,6 @@ namespace UnityEngine
         internal bool Live
         {
             get { return m_Enabled && !m_destroyed && m_gameObject != null && m_gameObject.activeInHierarchy; }
-        }
-
-        public Vector3 ClosestPoint(Vector3 position)
-        {
-            Vector2 c = Shape().Closest(position);
-            return new Vector3(c.x, c.y, position.z);
         }
     }
 
@@ -227,16 +212,13 @@ namespace UnityEngine
         internal static readonly List<Rigidbody> s_all = new List<Rigidbody>();
 
         [NonSerialized] public Vector3 velocity;
-        [NonSerialized] public Vector3 angularVelocity;
         public bool isKinematic;
         public bool useGravity = true;
         public float mass = 1f;
         public float drag;
-        public float angularDrag = 0.05f;
         public RigidbodyConstraints constraints;
         public RigidbodyInterpolation interpolation;
         public CollisionDetectionMode collisionDetectionMode;
-        public bool detectCollisions = true;
         [NonSerialized] internal Vector3? m_moveTo;
 
         Rigidbody()
@@ -254,38 +236,6 @@ namespace UnityEngine
         {
             get { return transform.rotation; }
             set { transform.rotation = value; }
-        }
-
-        public bool freezeRotation
-        {
-            get { return (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; }
-            set
-            {
-                if (value) constraints |= RigidbodyConstraints.FreezeRotation;
-                else constraints &= ~RigidbodyConstraints.FreezeRotation;
-            }
-        }
-
-        /// <summary>Moves the body to the position at the next physics step.</summary>
-        public void MovePosition(Vector3 position)
-        {
-            m_moveTo = position;
-        }
-
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            switch (mode)
-            {
-                case ForceMode.Force: velocity += force * (Time.fixedDeltaTime / mass); break;
-                case ForceMode.Acceleration: velocity += force * Time.fixedDeltaTime; break;
-                case ForceMode.Impulse: velocity += force / mass; break;
-                default: velocity += force; break;
-            }
-        }
-
-        public void AddForce(Vector3 force)
-        {
-            AddForce(force, ForceMode.Force);
         }
 
         internal void Step(float dt)

@@ -203,14 +203,6 @@ namespace UnityEngine
             co.m_waiters.Clear();
         }
 
-        public static void StopRoutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine co in s_running.ToArray())
-            {
-                if (co.m_owner == owner && ReferenceEquals(co.m_routine, routine)) Stop(co);
-            }
-        }
-
         public static void StopAll(MonoBehaviour owner)
         {
             foreach (Coroutine co in s_running.ToArray())

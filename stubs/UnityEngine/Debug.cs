@@ -38,9 +38,6 @@ namespace UnityEngine
         public static void LogWarning(object message, Object context) { Write(LogType.Warning, Text(message)); }
         public static void LogError(object message) { Write(LogType.Error, Text(message)); }
         public static void LogError(object message, Object context) { Write(LogType.Error, Text(message)); }
-        public static void LogFormat(string format, params object[] args) { Write(LogType.Log, string.Format(format, args)); }
-        public static void LogWarningFormat(string format, params object[] args) { Write(LogType.Warning, string.Format(format, args)); }
-        public static void LogErrorFormat(string format, params object[] args) { Write(LogType.Error, string.Format(format, args)); }
 
         public static void LogException(Exception exception)
         {
@@ -51,9 +48,5 @@ namespace UnityEngine
         {
             LogException(exception);
         }
-
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
     }
 }

@@ -210,19 +210,9 @@ namespace UnityEngine
             get { return (float)Engine.s_time; }
         }
 
-        public static float unscaledDeltaTime
-        {
-            get { return Engine.FrameTime; }
-        }
-
         public static float realtimeSinceStartup
         {
             get { return (float)Engine.s_time; }
-        }
-
-        public static float timeSinceLevelLoad
-        {
-            get { return (float)(Engine.s_time - SceneManagement.SceneManager.s_loadTime); }
         }
 
         public static int frameCount

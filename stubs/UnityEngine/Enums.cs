@@ -96,14 +96,6 @@ namespace UnityEngine
         ContinuousSpeculative = 3,
     }
 
-    public enum ForceMode
-    {
-        Force = 0,
-        Impulse = 1,
-        VelocityChange = 2,
-        Acceleration = 5,
-    }
-
     public enum LogType
     {
         Error = 0,

@@ -311,36 +311,6 @@ namespace UnityEngine
             Messages.Send(this, methodName, value, true, options);
         }
 
-        public void SendMessageUpwards(string methodName, object value, SendMessageOptions options)
-        {
-            Messages.SendUpwards(this, methodName, value, true, options);
-        }
-
-        public void SendMessageUpwards(string methodName, SendMessageOptions options)
-        {
-            Messages.SendUpwards(this, methodName, null, false, options);
-        }
-
-        public void BroadcastMessage(string methodName)
-        {
-            Messages.Broadcast(this, methodName, null, false, SendMessageOptions.RequireReceiver);
-        }
-
-        public void BroadcastMessage(string methodName, object parameter)
-        {
-            Messages.Broadcast(this, methodName, parameter, true, SendMessageOptions.RequireReceiver);
-        }
-
-        public void BroadcastMessage(string methodName, SendMessageOptions options)
-        {
-            Messages.Broadcast(this, methodName, null, false, options);
-        }
-
-        public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options)
-        {
-            Messages.Broadcast(this, methodName, parameter, true, options);
-        }
-
         // ---- finds ---------------------------------------------------------------------------
 
         /// <summary>The first active object with this name, or a path "a/b" from a root.</summary>

@@ -158,33 +158,5 @@ namespace UnityEngine
             bool received = go.activeInHierarchy && DeliverToObject(go, name, value, hasValue);
             Require(received, name, options);
         }
-
-        public static void SendUpwards(GameObject go, string name, object value, bool hasValue, SendMessageOptions options)
-        {
-            bool received = false;
-            for (Transform t = go.transform; t != null; t = t.m_parent)
-            {
-                if (t.m_gameObject.activeInHierarchy && DeliverToObject(t.m_gameObject, name, value, hasValue)) received = true;
-            }
-            Require(received, name, options);
-        }
-
-        public static void Broadcast(GameObject go, string name, object value, bool hasValue, SendMessageOptions options)
-        {
-            bool received = false;
-            var todo = new List<GameObject>();
-            Collect(go.transform, todo);
-            foreach (GameObject g in todo)
-            {
-                if (g.activeInHierarchy && DeliverToObject(g, name, value, hasValue)) received = true;
-            }
-            Require(received, name, options);
-        }
-
-        static void Collect(Transform t, List<GameObject> into)
-        {
-            into.Add(t.m_gameObject);
-            foreach (Transform c in t.m_children) Collect(c, into);
-        }
     }
 }

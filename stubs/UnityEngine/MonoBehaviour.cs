@@ -39,19 +39,9 @@ namespace UnityEngine
             if (routine != null && routine.m_owner == this) Coroutines.Stop(routine);
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            Coroutines.StopRoutine(this, routine);
-        }
-
         public void StopAllCoroutines()
         {
             Coroutines.StopAll(this);
-        }
-
-        public static void print(object message)
-        {
-            Debug.Log(message);
         }
     }
 

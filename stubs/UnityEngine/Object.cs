@@ -97,7 +97,7 @@ namespace UnityEngine
             Destroy(obj, 0f);
         }
 
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+        public static void DestroyImmediate(Object obj)
         {
             if (IsNull(obj)) return;
             if (obj is Transform)
@@ -106,11 +106,6 @@ namespace UnityEngine
                 return;
             }
             Engine.DestroyNow(obj);
-        }
-
-        public static void DestroyImmediate(Object obj)
-        {
-            DestroyImmediate(obj, false);
         }
 
         /// <summary>Keeps the object's root out of the scene so LoadScene does not destroy it.</summary>

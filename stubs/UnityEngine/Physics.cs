@@ -26,10 +26,6 @@ namespace UnityEngine
     /// </summary>
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
-        public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
-
         const float k_overlap = 1e-4f;
         const float k_contact = 1e-4f;
 
@@ -45,17 +41,6 @@ namespace UnityEngine
             queriesHitTriggers = true;
             Collider.s_all.Clear();
             Rigidbody.s_all.Clear();
-        }
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore)
-        {
-            s_ignore[layer1, layer2] = ignore;
-            s_ignore[layer2, layer1] = ignore;
-        }
-
-        public static void IgnoreLayerCollision(int layer1, int layer2)
-        {
-            IgnoreLayerCollision(layer1, layer2, true);
         }
 
         public static bool GetIgnoreLayerCollision(int layer1, int layer2)
@@ -124,49 +109,14 @@ namespace UnityEngine
             return Overlap(BoxShape(center, halfExtents, orientation), layerMask, queryTriggerInteraction);
         }
 
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask)
-        {
-            return OverlapBox(center, halfExtents, orientation, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation)
-        {
-            return OverlapBox(center, halfExtents, orientation, AllLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents)
-        {
-            return OverlapBox(center, halfExtents, Quaternion.identity, AllLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask, QueryTriggerInteraction queryTriggerInteraction)
         {
             return Fill(OverlapBox(center, halfExtents, orientation, mask, queryTriggerInteraction), results);
         }
 
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask)
-        {
-            return OverlapBoxNonAlloc(center, halfExtents, results, orientation, mask, QueryTriggerInteraction.UseGlobal);
-        }
-
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             return Overlap(Shape2D.Capsule(position, position, radius), layerMask, queryTriggerInteraction);
-        }
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask)
-        {
-            return OverlapSphere(position, radius, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius)
-        {
-            return OverlapSphere(position, radius, AllLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            return Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
         }
 
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
@@ -179,19 +129,9 @@ namespace UnityEngine
             return OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
         }
 
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask)
-        {
-            return CheckSphere(position, radius, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             return OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
-        }
-
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask)
-        {
-            return CheckCapsule(start, end, radius, layerMask, QueryTriggerInteraction.UseGlobal);
         }
 
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layermask, QueryTriggerInteraction queryTriggerInteraction)
@@ -290,16 +230,6 @@ namespace UnityEngine
             return Ray(origin, direction, maxDistance, layerMask, queryTriggerInteraction).Count > 0;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
-        {
-            return Raycast(origin, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance)
-        {
-            return Raycast(origin, direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             List<RaycastHit> hits = Ray(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
@@ -307,24 +237,9 @@ namespace UnityEngine
             return hits.Count > 0;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
-        {
-            return Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             return Ray(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        }
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
-        {
-            return RaycastAll(origin, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            return Fill(Ray(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
         }
 
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
@@ -332,25 +247,10 @@ namespace UnityEngine
             return Linecast(start, end, out RaycastHit unused, layerMask, queryTriggerInteraction);
         }
 
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask)
-        {
-            return Linecast(start, end, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static bool Linecast(Vector3 start, Vector3 end)
-        {
-            return Linecast(start, end, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             Vector3 d = end - start;
             return Raycast(start, d, out hitInfo, d.magnitude, layerMask, queryTriggerInteraction);
-        }
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask)
-        {
-            return Linecast(start, end, out hitInfo, layerMask, QueryTriggerInteraction.UseGlobal);
         }
 
         // ---- sweeps --------------------------------------------------------------------------
@@ -394,46 +294,9 @@ namespace UnityEngine
             return Cast(Shape2D.Capsule(point1, point2, radius), direction, maxDistance, layerMask, queryTriggerInteraction, false).Count > 0;
         }
 
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance, int layerMask)
-        {
-            return CapsuleCast(point1, point2, radius, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            List<RaycastHit> hits = Cast(Shape2D.Capsule(point1, point2, radius), direction, maxDistance, layerMask, queryTriggerInteraction, false);
-            hitInfo = hits.Count > 0 ? hits[0] : default(RaycastHit);
-            return hits.Count > 0;
-        }
-
-        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            return Cast(Shape2D.Capsule(point1, point2, radius), direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
-        }
-
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            return CapsuleCast(origin, origin, radius, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            return Cast(BoxShape(center, halfExtents, orientation), direction, maxDistance, layerMask, queryTriggerInteraction, false).Count > 0;
-        }
-
-        public static RaycastHit[] BoxCastAll(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            return Cast(BoxShape(center, halfExtents, orientation), direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
-        }
-
         public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results, Quaternion orientation, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             return Fill(Cast(BoxShape(center, halfExtents, orientation), direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
-        }
-
-        public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results, Quaternion orientation, float maxDistance, int layerMask)
-        {
-            return BoxCastNonAlloc(center, halfExtents, direction, results, orientation, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
         }
     }
 
@@ -457,23 +320,6 @@ namespace UnityEngine
         public static string LayerToName(int layer)
         {
             return layer >= 0 && layer < s_builtIn.Length ? s_builtIn[layer] : "";
-        }
-
-        public static int NameToLayer(string layerName)
-        {
-            if (string.IsNullOrEmpty(layerName)) return -1;
-            return Array.IndexOf(s_builtIn, layerName);
-        }
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (string n in layerNames)
-            {
-                int l = NameToLayer(n);
-                if (l >= 0) mask |= 1 << l;
-            }
-            return mask;
         }
 
         public override string ToString()

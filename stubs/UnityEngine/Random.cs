@@ -30,39 +30,5 @@ namespace UnityEngine
             if (max <= min) return min;
             return s_rng.Next(min, max);
         }
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                double a = s_rng.NextDouble() * Math.PI * 2.0;
-                double r = Math.Sqrt(s_rng.NextDouble());
-                return new Vector2((float)(Math.Cos(a) * r), (float)(Math.Sin(a) * r));
-            }
-        }
-
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                for (;;)
-                {
-                    var v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-                    if (v.sqrMagnitude <= 1f) return v;
-                }
-            }
-        }
-
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                for (;;)
-                {
-                    Vector3 v = insideUnitSphere;
-                    if (v.sqrMagnitude > 1e-6f) return v.normalized;
-                }
-            }
-        }
     }
 }

@@ -59,18 +59,6 @@ namespace UnityEngine
         public int[] triangles = new int[0];
         public Color[] colors = new Color[0];
 
-        public void RecalculateBounds()
-        {
-            if (vertices.Length == 0)
-            {
-                bounds = default(Bounds);
-                return;
-            }
-            var b = new Bounds(vertices[0], Vector3.zero);
-            foreach (Vector3 v in vertices) b.Encapsulate(v);
-            bounds = b;
-        }
-
         public void Clear()
         {
             vertices = new Vector3[0];
@@ -101,8 +89,6 @@ namespace UnityEngine
     {
         [SerializeField] bool m_Enabled = true;
         public Material sharedMaterial;
-        public int sortingOrder;
-        public string sortingLayerName = "Default";
 
         public bool enabled
         {
@@ -110,21 +96,10 @@ namespace UnityEngine
             set { m_Enabled = value; }
         }
 
-        public bool isVisible
-        {
-            get { return m_Enabled && gameObject.activeInHierarchy; }
-        }
-
         public Material material
         {
             get { return sharedMaterial; }
             set { sharedMaterial = value; }
-        }
-
-        public Material[] sharedMaterials
-        {
-            get { return sharedMaterial != null ? new[] { sharedMaterial } : new Material[0]; }
-            set { sharedMaterial = value != null && value.Length > 0 ? value[0] : null; }
         }
 
         /// <summary>The mesh's bounds carried through the transform (as an axis-aligned box), or a point at the position.</summary>
@@ -148,10 +123,7 @@ namespace UnityEngine
     {
         static readonly List<Camera> s_all = new List<Camera>();
 
-        public float orthographicSize = 5f;
-        public bool orthographic = true;
         public float aspect = 16f / 9f;
-        public Color backgroundColor = Color.black;
         public float depth;
 
         Camera()

@@ -51,26 +51,6 @@ namespace UnityEngine
             get { return m_MipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(m_Width, m_Height)), 2)) : 1; }
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            if (m_Pixels == null || m_Width == 0 || m_Height == 0) return default(Color);
-            x = Math.Max(0, Math.Min(m_Width - 1, x));
-            y = Math.Max(0, Math.Min(m_Height - 1, y));
-            return m_Pixels[y * m_Width + x];
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
-            Alloc();
-            m_Pixels[y * m_Width + x] = color;
-        }
-
-        public Color[] GetPixels()
-        {
-            return GetPixels(0, 0, m_Width, m_Height);
-        }
-
         /// <summary>A block of pixels, y counted from the bottom edge.</summary>
         public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
         {
@@ -149,11 +129,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool Reinitialize(int width, int height)
-        {
-            return Resize(width, height);
-        }
-
         /// <summary>
         /// Packs the textures into this one (resized to a power-of-two atlas, at most maximumAtlasSize a side)
         /// and returns each one's rectangle in 0..1 UV. Rows of textures, tallest first.
@@ -198,16 +173,6 @@ namespace UnityEngine
             return rects;
         }
 
-        public Rect[] PackTextures(Texture2D[] textures, int padding, int maximumAtlasSize)
-        {
-            return PackTextures(textures, padding, maximumAtlasSize, false);
-        }
-
-        public Rect[] PackTextures(Texture2D[] textures, int padding)
-        {
-            return PackTextures(textures, padding, 2048, false);
-        }
-
         /// <summary>Places the textures in rows within a square of this side; false when they do not fit.</summary>
         static bool TryShelf(Texture2D[] textures, List<int> order, int padding, int side, (int x, int y)[] places,
             out int usedW, out int usedH)
@@ -240,21 +205,11 @@ namespace UnityEngine
     public static class ImageConversion
     {
         /// <summary>Sizes the texture from the PNG's header; the pixels are left clear (there is no decoder).</summary>
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+        public static bool LoadImage(this Texture2D tex, byte[] data)
         {
             if (!Png.TryReadSize(data, out int w, out int h)) return false;
             tex.Resize(w, h);
             return true;
-        }
-
-        public static bool LoadImage(this Texture2D tex, byte[] data)
-        {
-            return LoadImage(tex, data, false);
-        }
-
-        public static byte[] EncodeToPNG(this Texture2D tex)
-        {
-            return Png.Encode(tex.width, tex.height, tex.m_Pixels);
         }
     }
 }

@@ -24,22 +24,10 @@ namespace UnityEngine
             set { m_LocalPosition = value; }
         }
 
-        public Quaternion localRotation
-        {
-            get { return m_LocalRotation; }
-            set { m_LocalRotation = value; }
-        }
-
         public Vector3 localScale
         {
             get { return m_LocalScale; }
             set { m_LocalScale = value; }
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get { return m_LocalRotation.eulerAngles; }
-            set { m_LocalRotation = Quaternion.Euler(value); }
         }
 
         public Vector3 position
@@ -87,11 +75,6 @@ namespace UnityEngine
             return m_parent == null ? p : m_parent.TransformPoint(p);
         }
 
-        public Vector3 TransformPoint(float x, float y, float z)
-        {
-            return TransformPoint(new Vector3(x, y, z));
-        }
-
         public Vector3 InverseTransformPoint(Vector3 position)
         {
             Vector3 p = m_parent == null ? position : m_parent.InverseTransformPoint(position);
@@ -99,45 +82,9 @@ namespace UnityEngine
             return new Vector3(Div(p.x, m_LocalScale.x), Div(p.y, m_LocalScale.y), Div(p.z, m_LocalScale.z));
         }
 
-        public Vector3 TransformDirection(Vector3 direction)
-        {
-            return rotation * direction;
-        }
-
-        public Vector3 InverseTransformDirection(Vector3 direction)
-        {
-            return Quaternion.Inverse(rotation) * direction;
-        }
-
-        public Vector3 TransformVector(Vector3 vector)
-        {
-            return TransformPoint(vector) - TransformPoint(Vector3.zero);
-        }
-
         static float Div(float a, float b)
         {
             return b == 0f ? 0f : a / b;
-        }
-
-        public void Translate(Vector3 translation)
-        {
-            position += rotation * translation;
-        }
-
-        public void Rotate(Vector3 eulers)
-        {
-            m_LocalRotation = m_LocalRotation * Quaternion.Euler(eulers);
-        }
-
-        public void Rotate(float xAngle, float yAngle, float zAngle)
-        {
-            Rotate(new Vector3(xAngle, yAngle, zAngle));
-        }
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
         }
 
         // ---- hierarchy -----------------------------------------------------------------------
@@ -156,38 +103,6 @@ namespace UnityEngine
                 while (t.m_parent != null) t = t.m_parent;
                 return t;
             }
-        }
-
-        public int childCount
-        {
-            get { return m_children.Count; }
-        }
-
-        public Transform GetChild(int index)
-        {
-            return m_children[index];
-        }
-
-        public int GetSiblingIndex()
-        {
-            return m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
-        }
-
-        public void SetSiblingIndex(int index)
-        {
-            if (m_parent == null) return;
-            m_parent.m_children.Remove(this);
-            m_parent.m_children.Insert(Math.Max(0, Math.Min(index, m_parent.m_children.Count)), this);
-        }
-
-        public void SetAsFirstSibling()
-        {
-            SetSiblingIndex(0);
-        }
-
-        public void SetAsLastSibling()
-        {
-            SetSiblingIndex(int.MaxValue);
         }
 
         public void SetParent(Transform parent)
@@ -249,11 +164,6 @@ namespace UnityEngine
                 if (ReferenceEquals(t, parent)) return true;
             }
             return false;
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_children.ToArray()) c.SetParent(null, true);
         }
 
         public IEnumerator GetEnumerator()
