@@ -31,6 +31,7 @@ namespace Tests
             Assert.Contains("starting the encounter", log);
             Assert.Contains("fight started", log);
             Assert.Contains("phase 2", log);
+            Assert.Contains("front idols awake", log);
             Assert.Contains("phase 3", log);
             Assert.True(log.Contains("boss killed") || log.Contains("hero killed"), log);
             Assert.Contains("self-test done", log);
