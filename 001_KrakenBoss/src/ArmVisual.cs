@@ -41,12 +41,12 @@ internal sealed class ArmVisual
 
         // The root pole and the wrap, each with its four clips.
         m_root = KitArt.CreateSprite(room.transform, lib.Sheet, "HafgufaArm_Hold", 0, boss.World(Vector2.zero),
-                                     exPlane.Anchor.BotCenter, visible: true, z: 0.30f);
+                                     exPlane.Anchor.BotCenter, depthSorted: true, heightOffset: 0.30f);
         m_root.gameObject.name = name + "Root";
         m_rootAnim = KitArt.Animate(m_root, new[] { lib["HafgufaArm_Rise"], lib["HafgufaArm_Hold"],
             lib["HafgufaArm_Taut"], lib["HafgufaArm_WhipOff"] });
         m_wrap = KitArt.CreateSprite(room.transform, lib.Sheet, "HafgufaWrap_Hold", 0, boss.World(Vector2.zero),
-                                     exPlane.Anchor.BotCenter, visible: true, z: -0.2f);
+                                     exPlane.Anchor.BotCenter, depthSorted: true, heightOffset: -0.2f);
         m_wrap.gameObject.name = name + "Wrap";
         m_wrap.offset = Layout.WrapOffset;
         m_wrapAnim = KitArt.Animate(m_wrap, new[] { lib["HafgufaWrap_Wrap"], lib["HafgufaWrap_Hold"],

@@ -29,7 +29,7 @@ namespace KrakenBoss
         public CapstanStation(HafgufaBoss boss, KitStation st, int index, Room room)
         {
             m_boss = boss; St = st; Index = index;
-            Fx.SetAngleList(St.Trap, Layout.BearingList(index, phase2: false));
+            Fx.SetAngleList(St.Trap, Layout.BearingList(index, bowAwake: false));
             var events = St.GetComponent<StationEvents>();
             if (events != null) events.Belay = OnBelay;
             St.Fired += OnFired;
@@ -63,7 +63,7 @@ namespace KrakenBoss
         public int Side => Layout.Capstans[Index].x > 0f ? 1 : -1;
 
         /// Phase 2 opens the flanking bearing in the trap's angle list.
-        public void WakeBow() => Fx.SetAngleList(St.Trap, Layout.BearingList(Index, phase2: true));
+        public void WakeBow() => Fx.SetAngleList(St.Trap, Layout.BearingList(Index, bowAwake: true));
 
         private void OnBelay()
         {

@@ -45,7 +45,7 @@ internal sealed class Cleat
         // Frame 0 = sealed, 1 = open.
         EnvStrip strip = EnvLayout.HafgufaCleat;
         m_cleat = KitArt.CreateSprite(room.transform, env, strip.Name, state.Awake ? 0 : 1,
-                                       boss.World(at), strip.Anchor, visible: true, z: 0f);
+                                       boss.World(at), strip.Anchor, depthSorted: true, heightOffset: 0f);
         m_cleat.offset = strip.Offset;
         m_cleat.gameObject.name = "HafgufaCleat_" + Index;
 
@@ -54,22 +54,22 @@ internal sealed class Cleat
         m_bright = env.Frames("HafgufaPinGreenBright");
         EnvStrip pinStrip = EnvLayout.HafgufaPin;
         m_pin = KitArt.CreateSprite(room.transform, env, pinStrip.Name, 0, boss.World(at),
-                                    pinStrip.Anchor, visible: true, z: -0.4f);
+                                    pinStrip.Anchor, depthSorted: true, heightOffset: -0.4f);
         m_pin.offset = pinStrip.Offset;
         m_pin.gameObject.name = "HafgufaPin_" + Index;
 
         EnvStrip dripStrip = EnvLayout.HafgufaPinDrip;
         m_drip = KitArt.CreateSprite(room.transform, env, dripStrip.Name, 0,
             boss.World(at + Layout.DripOffset(Index)), dripStrip.Anchor,
-                                     visible: true, z: -0.4f);
+                                     depthSorted: true, heightOffset: -0.4f);
         m_drip.offset = dripStrip.Offset;
         m_drip.gameObject.name = "HafgufaPinDrip_" + Index;
         // The drip runs its own looping clip; Refresh only shows or hides it.
-        KitArt.Animate(m_drip, default, Templates.Env["HafgufaPinDrip"], refit: true);
+        KitArt.Animate(m_drip, default, Templates.Env["HafgufaPinDrip"], play: true);
 
         m_hit = Hittable.Create(room.transform, "HafgufaPinHit_" + Index, boss.World(Layout.PinCentre(Index)),
                                  Tuning.PinHurtbox, eAllowedDamageSource.Player, OnHit,
-                                 deactivateOnHit: true, scoreMultiplier: 25);
+                                 immortal: true, layer: 25);
         // Presumably a minimum time between counted hits; its use is not shown here.
         m_hit.MinGap = 0.45f;
         Refresh(false, false, 0f);
@@ -98,7 +98,7 @@ internal sealed class Cleat
     private void SetCleatFrame(int f)
     {
         int[] frames = Templates.EnvSheet.Frames("HafgufaCleat");
-        m_cleat.SetSprite(Templates.EnvSheet.Atlas, frames[f], correctOffset: false);
+        m_cleat.SetSprite(Templates.EnvSheet.Atlas, frames[f], false);
     }
 
     /// <summary>Show the pin's last iron frame briefly, then hide it.</summary>
@@ -146,7 +146,7 @@ internal sealed class Cleat
         m_shownFrame = frame;
         // Kind 0 is iron, 1 green, anything else bright.
         int[] strip = kind switch { 1 => m_green, 0 => m_iron, _ => m_bright };
-        m_pin.SetSprite(Templates.EnvSheet.Atlas, strip[frame], correctOffset: false);
+        m_pin.SetSprite(Templates.EnvSheet.Atlas, strip[frame], false);
     }
 
     private bool m_wantPin, m_wantDrip;

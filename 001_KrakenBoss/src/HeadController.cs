@@ -95,14 +95,14 @@ namespace KrakenBoss
         {
             if (State != HeadState.Up || !Body.Alive)
             {
-                return HitVerdict.Ignore;
+                return HitVerdict.Cancel;
             }
             if (Lidded)
             {
                 // Lidded damage is cut to a third before it goes on to the health.
                 info.m_amount /= 3f;
             }
-            return HitVerdict.Proceed;
+            return HitVerdict.Allow;
         }
 
         public void ReleaseFilter()
@@ -347,7 +347,7 @@ namespace KrakenBoss
                 Fx.SetIdle(Body, Templates.Body[Lidded ? "HafgufaHead_Lidded" : "HafgufaHead_Exposed"]);
 
                 // tracks the hero's height only while attacking
-                if (Body.Player.GetState() == Player.ePlayerState.ATTACKING)
+                if (Body.Player.GetState() == Player.ePlayerState.Attacking)
                 {
                     m_y = Mathf.MoveTowards(m_y, Mathf.Clamp(hero.y, -56f, 14f),
                         30f * dt);
@@ -378,7 +378,7 @@ namespace KrakenBoss
             }
 
             m_biteTimer -= dt;
-            if (m_biteTimer <= 0f && Body.Player.GetState() == Player.ePlayerState.ATTACKING && !Lidded | someoneNear)
+            if (m_biteTimer <= 0f && Body.Player.GetState() == Player.ePlayerState.Attacking && !Lidded | someoneNear)
             {
                 Body.Brain.Face(new Vector2(-Side, 0f));
                 if (Body.Brain.RequestAttack(Lidded ? 1 : 0))

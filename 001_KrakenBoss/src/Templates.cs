@@ -165,7 +165,7 @@ namespace KrakenBoss
             StationTemplates.StripAttacks(Capstan, Tuning.CapstanCooldown);
             // The template uses capstan 0's phase-1 bearings; each CapstanStation resets its own
             // list when built.
-            StationTemplates.SetAim(Capstan, 0f, lockWhileAttackActive: true, angles: Layout.BearingList(0, phase2: false));
+            StationTemplates.SetAim(Capstan, 0f, lockWhileAttackActive: true, angles: Layout.BearingList(0, bowAwake: false));
             SetOffset(Capstan, EnvLayout.HafgufaCapstan_inactive);
             Prepare(Capstan);
 

@@ -342,6 +342,14 @@ internal static class Teams
     }
 }
 
+/// <summary>One contact rule of a damaging effect.</summary>
+[Serializable]
+public class ContactData
+{
+    public bool m_hitFriendly;
+    public bool m_destroyOnHit;
+}
+
 /// <summary>
 /// A damaging effect. While its collision is on it hits every Health whose colliders overlap its
 /// own, once per Health or again every m_damageRate seconds.
@@ -355,10 +363,12 @@ public class DamageEffect : MonoBehaviour
     [SerializeField] private bool m_nullifyable = true;
     [SerializeField] private bool m_hitFriendly;
     [SerializeField] private bool m_collisionOnAtStart = true;
-    [SerializeField] private bool m_destroyOnHit;
+    public bool m_destroyOnHit;
     [SerializeField] private GameObject m_status;
     [SerializeField] private float m_statusChance;
-    [SerializeField] private DamageEffectData[] m_spawnOnHit = new DamageEffectData[0];
+    public DamageEffectData[] m_spawnOnHit = new DamageEffectData[0];
+    /// <summary>How the effect acts on contact; any entry may add friendly hits or the end on a hit.</summary>
+    public List<ContactData> m_contactData = new List<ContactData> { new ContactData() };
 
     private DamageSource m_damageSource;
     private bool m_collisionOn;
@@ -375,12 +385,12 @@ public class DamageEffect : MonoBehaviour
         m_damageSource = source;
     }
 
-    private void AnimDamageOn()
+    public void AnimDamageOn()
     {
         m_collisionOn = true;
     }
 
-    private void AnimDamageOff()
+    public void AnimDamageOff()
     {
         m_collisionOn = false;
     }
@@ -413,7 +423,7 @@ public class DamageEffect : MonoBehaviour
                     continue;
                 }
                 Hit(h);
-                if (m_destroyOnHit && !this)
+                if (!this)
                 {
                     return;
                 }
@@ -440,11 +450,17 @@ public class DamageEffect : MonoBehaviour
             m_position = transform.position,
             m_direction = (Vector2)(h.transform.position - transform.position),
         };
-        if (h.Damage(info, m_hitFriendly))
+        bool friendly = m_hitFriendly, destroy = m_destroyOnHit;
+        foreach (ContactData c in m_contactData ?? new List<ContactData>())
+        {
+            friendly |= c != null && c.m_hitFriendly;
+            destroy |= c != null && c.m_destroyOnHit;
+        }
+        if (h.Damage(info, friendly))
         {
             m_lastHit[id] = Time.time;
             gameObject.SendMessage("MsgOnAttackContact", info, SendMessageOptions.DontRequireReceiver);
-            if (m_destroyOnHit)
+            if (destroy)
             {
                 ExtentionsMethodsPool.Despawn(gameObject);
             }
@@ -465,6 +481,7 @@ public class Effect : MonoBehaviour
     [SerializeField] private MinMaxRange m_offsetY = new MinMaxRange(0f);
     [SerializeField] private MinMaxRange m_startFrame = new MinMaxRange(0f);
     [SerializeField] private exSpriteAnimClip m_animationDefault;
+    [SerializeField] private List<AnimAngle> m_angleAnimations = new List<AnimAngle>();
     [SerializeField] private GameObject m_spawnOnDestroy;
     [SerializeField] private GameObject m_alsoSpawn;
 
@@ -478,9 +495,21 @@ public class Effect : MonoBehaviour
         float dy = m_offsetY != null ? m_offsetY.GetRandom() : 0f;
         transform.position = new Vector3(p.x + dx, p.y + dy, p.z);
         exSpriteAnimation anim = GetComponent<exSpriteAnimation>();
-        if (anim != null && m_animationDefault != null)
+        exSpriteAnimClip clip = m_animationDefault;
+        float best = float.MaxValue;
+        foreach (AnimAngle a in m_angleAnimations ?? new List<AnimAngle>())
         {
-            anim.Play(m_animationDefault);
+            // The clip drawn for the angle nearest the effect's turn wins over the default.
+            float d = a != null && a.m_animation != null ? Mathf.Abs(Mathf.DeltaAngle(a.m_angle, transform.eulerAngles.z)) : float.MaxValue;
+            if (d < best)
+            {
+                best = d;
+                clip = a.m_animation;
+            }
+        }
+        if (anim != null && clip != null)
+        {
+            anim.Play(clip);
         }
         m_animStarted = anim != null && anim.IsPlaying();
         if (m_alsoSpawn != null)
@@ -509,22 +538,53 @@ public class Effect : MonoBehaviour
     }
 }
 
-/// <summary>Moves a spawned projectile along its facing.</summary>
+/// <summary>A clip an effect plays when it is turned to about this angle.</summary>
+[Serializable]
+public class AnimAngle
+{
+    public float m_angle;
+    public exSpriteAnimClip m_animation;
+}
+
+/// <summary>
+/// Moves a spawned projectile: it sets off along its facing at its speed and keeps its velocity;
+/// on a collider of its layer mask the velocity turns back along that axis, kept by the bounce share.
+/// </summary>
 public class ParticleMotion : MonoBehaviour
 {
     [SerializeField] private MinMaxRange m_speed = new MinMaxRange(0f);
     [SerializeField] private GameObject m_trailObject;
+    [SerializeField] private float m_bounce;
+    [SerializeField] private LayerMask m_layerMask;
 
-    private float m_currentSpeed;
+    private Vector2 m_velocity;
 
     private void Start()
     {
-        m_currentSpeed = m_speed != null ? m_speed.GetRandom() : 0f;
+        m_velocity = (Vector2)transform.right * (m_speed != null ? m_speed.GetRandom() : 0f);
     }
 
     private void Update()
     {
-        transform.position += transform.right * (m_currentSpeed * Time.deltaTime);
+        float dt = Time.deltaTime;
+        Vector3 p = transform.position;
+        if (m_layerMask.value != 0)
+        {
+            if (m_velocity.x != 0f && Solid(p + new Vector3(m_velocity.x * dt, 0f, 0f)))
+            {
+                m_velocity.x = -m_velocity.x * m_bounce;
+            }
+            if (m_velocity.y != 0f && Solid(p + new Vector3(m_velocity.x * dt, m_velocity.y * dt, 0f)))
+            {
+                m_velocity.y = -m_velocity.y * m_bounce;
+            }
+        }
+        transform.position = p + new Vector3(m_velocity.x * dt, m_velocity.y * dt, 0f);
+    }
+
+    private bool Solid(Vector3 at)
+    {
+        return Physics.CheckSphere(new Vector3(at.x, at.y, 0f), 2f, m_layerMask.value, QueryTriggerInteraction.Ignore);
     }
 }
 

@@ -242,6 +242,23 @@ public class exSpriteAnimation : MonoBehaviour
         Play(GetAnimation(name));
     }
 
+    /// <summary>Plays the named clip from <paramref name="time"/> seconds in; events before that time are skipped.</summary>
+    public void Play(string name, float time)
+    {
+        Play(GetAnimation(name));
+        if (m_state == null || time <= 0f)
+        {
+            return;
+        }
+        m_state.time = time;
+        List<exSpriteAnimClip.EventInfo> events = m_state.clip.eventInfos;
+        while (events != null && m_nextEvent < events.Count && (events[m_nextEvent] == null || events[m_nextEvent].time < time))
+        {
+            m_nextEvent++;
+        }
+        ShowFrame();
+    }
+
     public void Stop()
     {
         m_playing = false;

@@ -377,12 +377,24 @@ public class PlayerMovement : MonoBehaviour
 {
     [SerializeField] private float m_speedMax = 60f;
     [SerializeField] private bool m_allowFlip = true;
+    // How fast pushed-on speed bleeds away: per second along the facing, and (per unit of top
+    // speed) across it; and the acceleration a body's own move has.
+    [SerializeField] private float m_dampening = 4f;
+    [SerializeField] private float m_friction = 360f;
+    [SerializeField] private float m_acceleration = 600f;
 
     private Rigidbody m_body;
-    private Vector2 m_direction = Vector2.right;
+    private Vector2 m_faceDirection = Vector2.right;
     private Vector2 m_velocity;
     private Vector2? m_inputOverride;
     private float m_speedMultiplier = 1f;
+    private float m_speedMaxFinal;
+    private float m_frictionFinal;
+    private float m_accelerationFinal;
+    // Speed from impulses, on top of the body's own move; and a push held for its time.
+    private Vector2 m_impulse;
+    private Vector2 m_push;
+    private float m_pushTimer;
 
     private void Awake()
     {
@@ -395,7 +407,7 @@ public class PlayerMovement : MonoBehaviour
         {
             return;
         }
-        m_direction = direction.normalized;
+        m_faceDirection = direction.normalized;
         Flip();
     }
 
@@ -412,6 +424,19 @@ public class PlayerMovement : MonoBehaviour
     public void ResetInputOverride()
     {
         m_inputOverride = null;
+    }
+
+    /// <summary>Adds speed to the body; it bleeds away by the dampening and the friction.</summary>
+    public void AddImpulse(Vector2 impulse)
+    {
+        m_impulse += impulse;
+    }
+
+    /// <summary>Moves the body at <paramref name="velocity"/> on top of its own move for <paramref name="time"/> seconds.</summary>
+    public void Push(Vector2 velocity, float time)
+    {
+        m_push = velocity;
+        m_pushTimer = time;
     }
 
     public void SetSpeedMultiplier(float multiplier)
@@ -471,10 +496,24 @@ public class PlayerMovement : MonoBehaviour
         }
         if (input.sqrMagnitude > 0.0001f)
         {
-            m_direction = input.normalized;
+            m_faceDirection = input.normalized;
             Flip();
         }
-        m_velocity = Blocked(input * (m_speedMax * m_speedMultiplier), dt);
+        m_speedMaxFinal = m_speedMax * m_speedMultiplier;
+        m_frictionFinal = m_friction * m_speedMultiplier;
+        m_accelerationFinal = m_acceleration * m_speedMultiplier;
+        Vector2 side = new Vector2(-m_faceDirection.y, m_faceDirection.x);
+        float along = Vector2.Dot(m_impulse, m_faceDirection), across = Vector2.Dot(m_impulse, side);
+        along *= Mathf.Max(0f, 1f - m_dampening * dt);
+        across *= Mathf.Max(0f, 1f - m_frictionFinal / Mathf.Max(0.01f, m_speedMaxFinal) * dt);
+        m_impulse = m_faceDirection * along + side * across;
+        Vector2 extra = m_impulse;
+        if (m_pushTimer > 0f)
+        {
+            m_pushTimer -= dt;
+            extra += m_push;
+        }
+        m_velocity = Blocked(input * m_speedMaxFinal + extra, dt);
         if (m_body != null)
         {
             m_body.velocity = new Vector3(m_velocity.x, m_velocity.y, 0f);
@@ -519,12 +558,12 @@ public class PlayerMovement : MonoBehaviour
 
     private void Flip()
     {
-        if (!m_allowFlip || Mathf.Abs(m_direction.x) < 0.01f)
+        if (!m_allowFlip || Mathf.Abs(m_faceDirection.x) < 0.01f)
         {
             return;
         }
         Vector3 s = transform.localScale;
-        float sign = m_direction.x < 0f ? -1f : 1f;
+        float sign = m_faceDirection.x < 0f ? -1f : 1f;
         if (Mathf.Sign(s.x) != sign)
         {
             transform.localScale = new Vector3(Mathf.Abs(s.x) * sign, s.y, s.z);

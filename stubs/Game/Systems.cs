@@ -230,6 +230,7 @@ public class SystemLevel : MonoBehaviour
     private Room m_currentRoom;
     private CameraMain m_camera;
     private readonly BossEncounter m_bossEncounter = new BossEncounter();
+    private readonly List<GameObject> m_monstersSpawned = new List<GameObject>();
     private bool m_inLevel;
     private float m_levelTimer;
     private float m_endTimer;
@@ -278,6 +279,26 @@ public class SystemLevel : MonoBehaviour
         return S != null ? S.m_camera : null;
     }
 
+    /// <summary>The monsters spawned into the level's rooms and not despawned yet.</summary>
+    public List<GameObject> GetMonstersSpawned()
+    {
+        m_monstersSpawned.RemoveAll(go => go == null);
+        return m_monstersSpawned;
+    }
+
+    public void OnMonsterDespawned(GameObject monster)
+    {
+        m_monstersSpawned.Remove(monster);
+    }
+
+    internal void OnMonsterSpawned(GameObject monster)
+    {
+        if (m_inLevel && !m_monstersSpawned.Contains(monster))
+        {
+            m_monstersSpawned.Add(monster);
+        }
+    }
+
     internal void SetCamera(CameraMain camera)
     {
         m_camera = camera;
@@ -322,6 +343,7 @@ public class SystemLevel : MonoBehaviour
     {
         StopAllCoroutines();
         m_bossEncounter.Reset();
+        m_monstersSpawned.Clear();
         m_inLevel = false;
         m_levelTimer = 0f;
         m_endTimer = 0f;

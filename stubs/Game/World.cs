@@ -34,6 +34,12 @@ public class Room : MonoBehaviour
         }
         GameObject go = Object.Instantiate(prefab, position, Quaternion.identity, transform);
         go.SetActive(true);
+        // A body spawned into a room is one of the level's monsters.
+        SystemLevel level = Singleton<SystemLevel>.Get;
+        if (level != null && go.GetComponent<Player>() != null)
+        {
+            level.OnMonsterSpawned(go);
+        }
         return go;
     }
 
