@@ -94,6 +94,7 @@ public static class Content
         HealthBar(hydra.gameObject);
         Boss kourok = BossPrefab("BossKourok", "Kourok", colosseum, entry, doorSeal, heroWin, bossWin);
         Boss demon = BossPrefab("BossDemonLord", "Demon Lord", colosseum, entry, doorSeal, heroWin, bossWin);
+        KrakenContent();
         return new[] { hydra, kourok, demon };
     }
 
@@ -567,5 +568,35 @@ public static class Content
         Set(b, "m_bossWinEffect", bossWin);
         Set(b, "m_bossWinEffectDelay", 1f);
         return b;
+    }
+
+    // ---- the octopus, the plunger and the deck's traps and effects (Hafgufa's prefabs) -------
+
+    /// <summary>
+    /// The octopus head body with its tentacle strike, the plunger and the side wall spouts, a
+    /// wall-bouncing shot, an invisible foot slam, the tentacle base strike, the dotted line dot
+    /// and the splash of an opened boss.
+    /// </summary>
+    private static void KrakenContent()
+    {
+        GameObject tentacle = DamageFx("DFX_octHead_tentacleAttackTinted", 40, 24, 5, 12f, null);
+        Box(tentacle, new Vector3(40f, 24f, 20f), Vector3.zero, true);
+        GameObject slam = DamageFx("DFX_InvisibleFootSlam", 32, 16, 3, 12f, null);
+        slam.GetComponent<exSprite>().enabled = false;
+        Box(slam, new Vector3(32f, 16f, 20f), Vector3.zero, true);
+        GameObject tentacleBase = DamageFx("DFX_tentacleBase", 16, 32, 6, 12f, null);
+        Box(tentacleBase, new Vector3(12f, 24f, 20f), new Vector3(0f, 12f, 0f), true);
+
+        GameObject shot = Projectile("DFXTrapProjectile3");
+        Set(shot.GetComponent<ParticleMotion>(), "m_bounce", 0.5f);
+        Set(shot.GetComponent<ParticleMotion>(), "m_layerMask", (LayerMask)((1 << LayerWall) | (1 << 24)));
+
+        Effect("DottedLineDot", 4, 4, 1, 1f);
+        Effect("BossVulnSplash", 48, 32, 6, 12f);
+
+        Enemy("EnemyOctopusHead", 48, 48, 6f, new Vector3(0f, 6f, 0f), 12f, tentacle);
+        Trap("TrapPlunger", null, null);
+        Trap("TrapSideWallWideSpoutLeft", shot, new[] { 0f });
+        Trap("TrapSideWallWideSpoutRight", shot, new[] { 180f });
     }
 }
