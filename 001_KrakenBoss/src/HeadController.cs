@@ -378,7 +378,7 @@ namespace KrakenBoss
             }
 
             m_biteTimer -= dt;
-            if (m_biteTimer <= 0f && Body.Player.GetState() == Player.ePlayerState.Attacking && !Lidded | someoneNear)
+            if (m_biteTimer <= 0f && Body.Player.GetState() != Player.ePlayerState.Attacking && (!Lidded || someoneNear))
             {
                 Body.Brain.Face(new Vector2(-Side, 0f));
                 if (Body.Brain.RequestAttack(Lidded ? 1 : 0))

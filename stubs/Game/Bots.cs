@@ -6,7 +6,7 @@ using UnityEngine;
 /// <summary>
 /// The hero's bot. In a boss fight it walks to the boss's target point (the vulnerable one while the
 /// boss is open) and swings when in range, falling back across the room after a few swings; it
-/// steps out of bot-avoid markers; elsewhere it wanders.
+/// steps out of bot-avoid markers and steps aside from a wall it walks into; elsewhere it wanders.
 /// </summary>
 public class BotHero : PlayerAI
 {
@@ -22,6 +22,10 @@ public class BotHero : PlayerAI
     private Vector2 m_wanderTo;
     private int m_swings;
     private float m_fallBackTimer;
+    // A hero walking into a wall: how long it has not moved, where it was, and which way it last stepped aside.
+    private float m_stuckTimer;
+    private Vector2 m_stuckFrom;
+    private bool m_detourLeft;
 
     public override int GetAttackToStart()
     {
@@ -67,7 +71,10 @@ public class BotHero : PlayerAI
             Vector2 d = target - pos;
             if (d.magnitude > m_attackRange)
             {
-                SetMoveInput(d, 1f);
+                if (!Stuck(pos, d))
+                {
+                    SetMoveInput(d, 1f);
+                }
                 return;
             }
             // In range: stand, face the target and swing when the attack is ready.
@@ -82,6 +89,36 @@ public class BotHero : PlayerAI
             return;
         }
         Wander(pos, false);
+    }
+
+    /// <summary>
+    /// A hero that has walked toward <paramref name="d"/> without getting on for half a second steps
+    /// aside, square to its way, to a side no wall closes (the other side from last time when both are open).
+    /// </summary>
+    private bool Stuck(Vector2 pos, Vector2 d)
+    {
+        Player player = GetComponent<Player>();
+        Player.ePlayerState state = player != null ? player.GetState() : Player.ePlayerState.Idle;
+        if ((pos - m_stuckFrom).magnitude > 1f || (state != Player.ePlayerState.Idle && state != Player.ePlayerState.Running))
+        {
+            m_stuckFrom = pos;
+            m_stuckTimer = 0f;
+            return false;
+        }
+        m_stuckTimer += Time.deltaTime;
+        if (m_stuckTimer < 0.5f)
+        {
+            return false;
+        }
+        m_stuckTimer = 0f;
+        Vector2 left = new Vector2(-d.y, d.x).normalized;
+        bool leftOpen = !PlayerMovement.SolidAt(new Vector3(pos.x + left.x * 6f, pos.y + left.y * 6f, 0f));
+        bool rightOpen = !PlayerMovement.SolidAt(new Vector3(pos.x - left.x * 6f, pos.y - left.y * 6f, 0f));
+        m_detourLeft = leftOpen && (!rightOpen || !m_detourLeft);
+        m_avoidDirection = m_detourLeft ? left : -left;
+        m_avoidTimer = 0.6f;
+        SetMoveInput(m_avoidDirection, 1f);
+        return true;
     }
 
     /// <summary>The boss of the running fight while bots should attack it, else null.</summary>
