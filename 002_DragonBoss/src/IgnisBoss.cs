@@ -298,10 +298,10 @@ namespace DragonBoss
 
         private HitVerdict ArmourFilter(Health health, DamageInfo info, bool hitFriendly)
         {
-            // Hits not from the hero return Karma; only hero hits get scaled by armour state.
+            // Hits not from the hero are cancelled; only hero hits get scaled by armour state.
             if (!KitHealth.IsHeroHit(info))
             {
-                return HitVerdict.Karma;
+                return HitVerdict.Cancel;
             }
 
             bool aim = Mind != null && Mind.Soft;
@@ -309,7 +309,7 @@ namespace DragonBoss
             // Soft armour takes 1.6 times damage, hard armour 0.35; a 10 point hit deals 16 or
             // 3.5.
             info.m_amount *= aim ? 1.6f : 0.35f;
-            return HitVerdict.Standard;
+            return HitVerdict.Allow;
         }
 
         private void SetFlash(Health health, bool on)
@@ -363,7 +363,7 @@ namespace DragonBoss
                 else
                 {
                     IgnisFx.OneShot(Arena.transform, "IgnisCrustSpark", spot,
-                        -(spot.y - LifeBody.transform.position.y) - 2f, exPlane.Anchor.MID_CENTER);
+                        -(spot.y - LifeBody.transform.position.y) - 2f, exPlane.Anchor.MidCenter);
                 }
 
                 // Hit sounds are throttled to one per 0.25 seconds of unpaused time, however fast
@@ -418,10 +418,10 @@ namespace DragonBoss
             {
                 GameObject src = info != null && info.m_source != null ? info.m_source.m_source : null;
                 IgnisTongue tongue = src != null ? src.GetComponent<IgnisTongue>() : null;
-                // A tongue hit on a hero standing in its shadow returns Karma instead of Standard.
+                // A tongue hit on a hero standing in its shadow is cancelled instead of allowed.
                 if (tongue != null && tongue.Shadowed(RoomLocal(health.transform.position)))
                 {
-                    return HitVerdict.Karma;
+                    return HitVerdict.Cancel;
                 }
             }
             catch (Exception e)
@@ -429,7 +429,7 @@ namespace DragonBoss
                 Ctx.Log.WarnOnce("ignis hero filter hit", e);
             }
 
-            return HitVerdict.Standard;
+            return HitVerdict.Allow;
         }
 
         protected override void OnBossDying(DamageInfo info)

@@ -95,7 +95,7 @@ namespace DragonBoss
             Player.ePlayerState st = Body.Player.GetState();
             if (st == Player.ePlayerState.Idle && Body.Anim != null)
                 Body.Anim.Play(lib[idle]);
-            else if (st == Player.ePlayerState.Run && Body.Anim != null)
+            else if (st == Player.ePlayerState.Running && Body.Anim != null)
                 Body.Anim.Play(lib[run]);
         }
 
@@ -108,7 +108,7 @@ namespace DragonBoss
                 if (KitHealth.IsHeroHit(info) && Worn) Eject();
             }
             catch (Exception e) { Plugin.Ctx.Log.WarnOnce("mimic filter", e); }
-            return HitVerdict.Continue;
+            return HitVerdict.Allow;
         }
 
         // A hero hit the shambler: punch the ghost out, then 6 dazed seconds.

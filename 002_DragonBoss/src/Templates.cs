@@ -352,8 +352,8 @@ namespace DragonBoss
                 AllowedDamage = eAllowedDamageSource.MAGICAL_WEAPON,
                 Attacks = new List<AttackData>
                 {
-                    KitFx.Attack(Body["IgnisBite"], strike: 0.050f, anticipation: 0f, cancel: 40f),
-                    KitFx.Attack(Body["IgnisTailLash"], strike: 0.050f, anticipation: 0f, cancel: 55f)
+                    KitFx.Attack(Body["IgnisBite"], cooldown: 0.050f, botInner: 0f, botOuter: 40f),
+                    KitFx.Attack(Body["IgnisTailLash"], cooldown: 0.050f, botInner: 0f, botOuter: 55f)
                 },
                 Effects = new List<DamageEffectData>
                 {
@@ -508,7 +508,7 @@ namespace DragonBoss
                 Statue = "IgnisMimicStatue",
                 HealthMax = 10f, Resistance = 1f, MaxDamagePerHit = 0f,
                 AllowedDamage = eAllowedDamageSource.MAGICAL_WEAPON,
-                Attacks = new List<AttackData> { KitFx.Attack(Env["IgnisMimicSnap"], strike: 2.5f, anticipation: 0f, cancel: 20f) },
+                Attacks = new List<AttackData> { KitFx.Attack(Env["IgnisMimicSnap"], cooldown: 2.5f, botInner: 0f, botOuter: 20f) },
                 Effects = new List<DamageEffectData>
                 {
                     KitFx.EffectData(SnapFx, false, Layout.MimicSnapFx.x, Layout.MimicSnapFx.y - node.y)

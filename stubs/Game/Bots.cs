@@ -22,6 +22,8 @@ public class BotHero : PlayerAI
     private Vector2 m_wanderTo;
     private int m_swings;
     private float m_fallBackTimer;
+    private Boss m_boss;
+    private Vector2 m_pathDirection;
 
     public override int GetAttackToStart()
     {
@@ -54,34 +56,74 @@ public class BotHero : PlayerAI
         {
             return;
         }
-        Boss boss = FightBoss();
-        if (boss != null && m_fallBackTimer > 0f)
+        m_boss = FightBoss();
+        if (m_boss != null && UpdateBossFightKourok())
         {
-            m_fallBackTimer -= Time.deltaTime;
-            Wander(pos, true);
-            return;
-        }
-        if (boss != null)
-        {
-            Vector2 target = boss.GetVulnerable() ? boss.GetVulnerableTargetPosition() : boss.GetNonVulnerableTargetPosition();
-            Vector2 d = target - pos;
-            if (d.magnitude > m_attackRange)
-            {
-                SetMoveInput(d, 1f);
-                return;
-            }
-            // In range: stand, face the target and swing when the attack is ready.
-            SetMoveInput(d, 0f);
-            PlayerMovement move = GetComponent<PlayerMovement>();
-            if (move != null)
-            {
-                move.SetDirection(new Vector2(d.x, 0f));
-            }
-            Attacks attacks = GetComponent<Attacks>();
-            m_wantAttack = attacks != null && attacks.CanAttack(false);
             return;
         }
         Wander(pos, false);
+    }
+
+    /// <summary>
+    /// The boss fight routine, run every frame of a fight: after a run of swings it falls back for a
+    /// while, else it walks to the boss's target point and swings in range. True when it drove the bot.
+    /// </summary>
+    private bool UpdateBossFightKourok()
+    {
+        Vector2 pos = transform.position;
+        if (m_fallBackTimer > 0f)
+        {
+            m_fallBackTimer -= Time.deltaTime;
+            Wander(pos, true);
+            return true;
+        }
+        Vector2 target = m_boss.GetVulnerable() ? m_boss.GetVulnerableTargetPosition() : m_boss.GetNonVulnerableTargetPosition();
+        Vector2 d = target - pos;
+        if (d.magnitude > m_attackRange)
+        {
+            SeekPathTarget(target, true);
+            RunSmooth(m_pathDirection);
+            return true;
+        }
+        // In range: stand, face the target and swing when the attack is ready.
+        SetMoveInput(d, 0f);
+        PlayerMovement move = GetComponent<PlayerMovement>();
+        if (move != null)
+        {
+            move.SetDirection(new Vector2(d.x, 0f));
+        }
+        Attacks attacks = GetComponent<Attacks>();
+        m_wantAttack = attacks != null && attacks.CanAttack(false);
+        return true;
+    }
+
+    /// <summary>
+    /// Sets m_pathDirection toward <paramref name="target"/>: the straight way, or, unless
+    /// <paramref name="straight"/>, a side step along a wall that closes the straight way.
+    /// </summary>
+    private void SeekPathTarget(Vector2 target, bool straight)
+    {
+        Vector2 pos = transform.position;
+        Vector2 d = target - pos;
+        m_pathDirection = d.sqrMagnitude > 0f ? d.normalized : Vector2.zero;
+        if (straight || m_pathDirection == Vector2.zero || !Blocked(pos, m_pathDirection))
+        {
+            return;
+        }
+        Vector2 side = new Vector2(-m_pathDirection.y, m_pathDirection.x);
+        m_pathDirection = !Blocked(pos, side) ? side : !Blocked(pos, -side) ? -side : m_pathDirection;
+    }
+
+    private static bool Blocked(Vector2 pos, Vector2 direction)
+    {
+        Vector2 probe = pos + direction * 6f;
+        return PlayerMovement.SolidAt(new Vector3(probe.x, probe.y, 0f));
+    }
+
+    /// <summary>Runs along <paramref name="direction"/> at full speed; a zero direction stands still.</summary>
+    private void RunSmooth(Vector2 direction)
+    {
+        SetMoveInput(direction, direction.sqrMagnitude > 0f ? 1f : 0f);
     }
 
     /// <summary>The boss of the running fight while bots should attack it, else null.</summary>

@@ -375,12 +375,12 @@ public class DamageEffect : MonoBehaviour
         m_damageSource = source;
     }
 
-    private void AnimDamageOn()
+    public void AnimDamageOn()
     {
         m_collisionOn = true;
     }
 
-    private void AnimDamageOff()
+    public void AnimDamageOff()
     {
         m_collisionOn = false;
     }
@@ -461,10 +461,13 @@ public class Effect : MonoBehaviour
     [SerializeField] private float m_destroyAfterTime;
     [SerializeField] private bool m_destroyOnAnimEnd;
     [SerializeField] private bool m_canFlip = true;
+    [SerializeField] private bool m_freeRotate;
+    [SerializeField] private MinMaxRange m_startAngle = new MinMaxRange(0f);
     [SerializeField] private MinMaxRange m_offsetX = new MinMaxRange(0f);
     [SerializeField] private MinMaxRange m_offsetY = new MinMaxRange(0f);
     [SerializeField] private MinMaxRange m_startFrame = new MinMaxRange(0f);
     [SerializeField] private exSpriteAnimClip m_animationDefault;
+    [SerializeField] private List<AnimAngle> m_angleAnimations = new List<AnimAngle>();
     [SerializeField] private GameObject m_spawnOnDestroy;
     [SerializeField] private GameObject m_alsoSpawn;
 
@@ -509,21 +512,45 @@ public class Effect : MonoBehaviour
     }
 }
 
-/// <summary>Moves a spawned projectile along its facing.</summary>
+/// <summary>A clip an effect plays for a band of aim angles.</summary>
+[Serializable]
+public class AnimAngle
+{
+}
+
+/// <summary>Moves a spawned projectile along its facing, speeding up to its top speed (0: no top).</summary>
 public class ParticleMotion : MonoBehaviour
 {
     [SerializeField] private MinMaxRange m_speed = new MinMaxRange(0f);
+    [SerializeField] private float m_accelleration;
+    [SerializeField] private MinMaxRange m_speedMax = new MinMaxRange(0f);
     [SerializeField] private GameObject m_trailObject;
 
     private float m_currentSpeed;
+    private float m_topSpeed;
 
     private void Start()
     {
         m_currentSpeed = m_speed != null ? m_speed.GetRandom() : 0f;
+        m_topSpeed = m_speedMax != null ? m_speedMax.GetRandom() : 0f;
+    }
+
+    /// <summary>Turns the projectile to move along <paramref name="direction"/>.</summary>
+    public void SetDirection(Vector2 direction)
+    {
+        if (direction.sqrMagnitude > 0f)
+        {
+            transform.rotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg);
+        }
     }
 
     private void Update()
     {
+        m_currentSpeed += m_accelleration * Time.deltaTime;
+        if (m_topSpeed > 0f)
+        {
+            m_currentSpeed = Mathf.Min(m_currentSpeed, m_topSpeed);
+        }
         transform.position += transform.right * (m_currentSpeed * Time.deltaTime);
     }
 }

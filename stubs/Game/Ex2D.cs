@@ -401,3 +401,11 @@ namespace ex2D
         }
     }
 }
+
+namespace exTween
+{
+    /// <summary>ex2D's tween namespace: the plugins import it, and call nothing in it.</summary>
+    internal static class exTweenNamespace
+    {
+    }
+}

@@ -74,6 +74,7 @@ public class Player : MonoBehaviour
     [SerializeField] private DamageEffectData[] m_spawnOnHit = new DamageEffectData[0];
     [SerializeField] private DamageEffectData[] m_spawnOnDeath = new DamageEffectData[0];
     [SerializeField] private Vector3 m_healthBarOffset;
+    [SerializeField] private float m_botTargetChance = 1f;
 
     // Frames spent outside the room the body belongs to; past the limit it is put back.
     private int m_fodderOutsideRoomFrames;
@@ -377,12 +378,17 @@ public class PlayerMovement : MonoBehaviour
 {
     [SerializeField] private float m_speedMax = 60f;
     [SerializeField] private bool m_allowFlip = true;
+    // Speed change per second toward the wanted velocity (reverse: against the current one); 0 is at once.
+    [SerializeField] private float m_acceleration;
+    [SerializeField] private float m_accelerationReverse;
 
     private Rigidbody m_body;
     private Vector2 m_direction = Vector2.right;
     private Vector2 m_velocity;
     private Vector2? m_inputOverride;
     private float m_speedMultiplier = 1f;
+    // Reasons the stick is taken away, each until a time.
+    private readonly Dictionary<string, float> m_inputOff = new Dictionary<string, float>();
 
     private void Awake()
     {
@@ -424,6 +430,37 @@ public class PlayerMovement : MonoBehaviour
         m_speedMultiplier = 1f;
     }
 
+    /// <summary>The top speed, with the current multiplier.</summary>
+    public float GetSpeedMax()
+    {
+        return m_speedMax * m_speedMultiplier;
+    }
+
+    /// <summary>Takes the stick away for <paramref name="reason"/>, for <paramref name="time"/> seconds
+    /// (0: until InputOn with the same reason).</summary>
+    public void InputOff(string reason, float time)
+    {
+        m_inputOff[reason ?? string.Empty] = time > 0f ? Time.time + time : float.MaxValue;
+    }
+
+    /// <summary>Gives the stick back that <paramref name="reason"/> took.</summary>
+    public void InputOn(string reason)
+    {
+        m_inputOff.Remove(reason ?? string.Empty);
+    }
+
+    private bool InputIsOff()
+    {
+        foreach (KeyValuePair<string, float> kv in new List<KeyValuePair<string, float>>(m_inputOff))
+        {
+            if (Time.time >= kv.Value)
+            {
+                m_inputOff.Remove(kv.Key);
+            }
+        }
+        return m_inputOff.Count > 0;
+    }
+
     private void FixedUpdate()
     {
         float dt = Time.deltaTime;
@@ -445,7 +482,7 @@ public class PlayerMovement : MonoBehaviour
         Player player = GetComponent<Player>();
         Player.ePlayerState state = player != null ? player.GetState() : Player.ePlayerState.Idle;
         Vector2 input = Vector2.zero;
-        if (state == Player.ePlayerState.Idle || state == Player.ePlayerState.Running)
+        if ((state == Player.ePlayerState.Idle || state == Player.ePlayerState.Running) && !InputIsOff())
         {
             if (m_inputOverride.HasValue)
             {
@@ -474,7 +511,13 @@ public class PlayerMovement : MonoBehaviour
             m_direction = input.normalized;
             Flip();
         }
-        m_velocity = Blocked(input * (m_speedMax * m_speedMultiplier), dt);
+        Vector2 want = input * (m_speedMax * m_speedMultiplier);
+        if (m_acceleration > 0f)
+        {
+            bool reverse = m_accelerationReverse > 0f && Vector2.Dot(want, m_velocity) < 0f;
+            want = Vector2.MoveTowards(m_velocity, want, (reverse ? m_accelerationReverse : m_acceleration) * dt);
+        }
+        m_velocity = Blocked(want, dt);
         if (m_body != null)
         {
             m_body.velocity = new Vector3(m_velocity.x, m_velocity.y, 0f);

@@ -14,14 +14,39 @@ public class Prop : MonoBehaviour
     }
 }
 
+/// <summary>The data traps and fodder of one kind share: the prompt shown over a free one.</summary>
+public class PropTrapData : ScriptableObject
+{
+    public GameObject m_actionableIndicator;
+}
+
 /// <summary>A monster prop a ghost can possess.</summary>
 public class PropFodder : Prop
 {
+    [SerializeField] private PropTrapData m_sharedData;
+    [SerializeField] private float m_actionableIndicatorOffset = 24f;
+
     private PlayerData m_possessor;
+    private bool m_actionEnabled = true;
 
     public override bool GetCanAction(PlayerData actioner, bool entering)
     {
-        return base.GetCanAction(actioner, entering) && m_possessor == null;
+        return base.GetCanAction(actioner, entering) && m_actionEnabled && m_possessor == null;
+    }
+
+    public bool GetInhabited()
+    {
+        return m_possessor != null;
+    }
+
+    public void DisableAction()
+    {
+        m_actionEnabled = false;
+    }
+
+    public void EnableAction()
+    {
+        m_actionEnabled = true;
     }
 }
 
@@ -45,6 +70,7 @@ public class PropTrap : Prop
     [SerializeField] private bool m_exitTrapAfterAttack;
     [SerializeField] private GameObject m_actionableIndicator;
     [SerializeField] private float m_actionableIndicatorOffset = 24f;
+    [SerializeField] private PropTrapData m_sharedData;
     [SerializeField] private GameObject m_directionIndicator;
     [SerializeField] private Vector2 m_attackSpawnNode;
     [SerializeField] private Vector2 m_exitOffset;
@@ -293,6 +319,18 @@ public class AnimStateMachine : MonoBehaviour
     public string GetStateName()
     {
         return m_current >= 0 && m_current < m_states.Count ? m_states[m_current].m_name : null;
+    }
+
+    /// <summary>The current state's index, or -1 before the first state.</summary>
+    public int GetState()
+    {
+        return m_current;
+    }
+
+    /// <summary>Enters the named state when the machine has one; else nothing changes.</summary>
+    public void SetStateIfFound(string name)
+    {
+        SetState(name);
     }
 
     public void SetState(string name)

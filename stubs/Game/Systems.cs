@@ -728,6 +728,19 @@ public static class ExtentionsMethodsPool
     }
 }
 
+/// <summary>The players' setups: per player slot, the bodies it plays.</summary>
+public class SystemPlayers : MonoBehaviour
+{
+    [SerializeField] private PlayerSetup[] m_playerSetup = new PlayerSetup[0];
+}
+
+/// <summary>One player slot's setup: the fodder body its ghost wears.</summary>
+[Serializable]
+public class PlayerSetup
+{
+    public GameObject m_fodder;
+}
+
 /// <summary>
 /// Starts the game: the systems, the camera, the content prefabs, then the title scene. The host
 /// calls it once every plugin has woken.

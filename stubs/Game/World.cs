@@ -276,3 +276,11 @@ namespace DungeonLogic
         }
     }
 }
+
+namespace ColliderPhysics
+{
+    /// <summary>The game's collider physics namespace: the plugins import it, and call nothing in it.</summary>
+    internal static class ColliderPhysicsNamespace
+    {
+    }
+}
