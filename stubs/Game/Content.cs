@@ -88,6 +88,7 @@ public static class Content
         // Traps.
         Trap("TrapProjectileSingle", shot, null);
         Trap("TrapBackWallSpout", shot, new[] { 270f });
+        DragonContent(shot);
 
         // Bosses: BossHydra first, as the kit takes its entry room, door seal and bar.
         Boss hydra = BossPrefab("BossHydra", "Hydra", colosseum, entry, doorSeal, heroWin, bossWin);
@@ -567,5 +568,48 @@ public static class Content
         Set(b, "m_bossWinEffect", bossWin);
         Set(b, "m_bossWinEffectDelay", 1f);
         return b;
+    }
+    // ---- the dragon's lair -------------------------------------------------------------------
+
+    /// <summary>
+    /// The small dragon and its bite, a fodder mouth, the flame thrower's shot, a lava pool, and two
+    /// traps: the flame column (four ways, its action a burst of 24 puffs stepping out along the aim,
+    /// with the kind's shared data) and the central single projectile trap.
+    /// </summary>
+    private static void DragonContent(GameObject shot)
+    {
+        GameObject bite = DamageFx("DamageDragonBite", 40, 24, 4, 12f, null);
+        Box(bite, new Vector3(30f, 16f, 20f), Vector3.zero, true);
+        Enemy("EnemySmallDragon", 64, 48, 6f, new Vector3(0f, 6f, 0f), 12f, bite);
+        Enemy("EnemyFodderDemonMouth", 32, 32, 6f, new Vector3(0f, 6f, 0f), 6f, bite);
+        Projectile("FlameThrowerProjectile");
+        GameObject lava = DamageFx("DFX_Lava", 34, 14, 4, 6f, null);
+        Set(lava.GetComponent<DamageEffect>(), "m_damageRate", 0.5f);
+        Set(lava.GetComponent<Effect>(), "m_destroyOnAnimEnd", false);
+        lava.AddComponent<SphereCollider>().radius = 7f;
+        lava.GetComponent<SphereCollider>().isTrigger = true;
+
+        GameObject puff = DamageFx("DFXFlameColumnPuff", 16, 16, 4, 12f, null);
+        Box(puff, new Vector3(10f, 10f, 20f), Vector3.zero, true);
+        GameObject column = Trap("TrapFlameColumn", puff, new[] { 0f, 90f, 180f, 270f });
+        PropTrap trap = column.GetComponent<PropTrap>();
+        trap.GetAttackDamageEffects()[0].m_offsetX = new MinMaxRange(6f, 60f);
+        exSpriteAnimClip action = trap.GetAttacks()[0].m_animationFront;
+        action.eventInfos.Clear();
+        for (int i = 0; i < 24; i++)
+        {
+            action.eventInfos.Add(Event(0.1f + i * 0.125f, "AnimAttack", 0));
+        }
+        // Three frames of a second each: the burst fits in the clip.
+        foreach (exSpriteAnimClip.FrameInfo f in action.frameInfos)
+        {
+            f.length = 1f;
+        }
+        action.length = action.frameInfos.Count;
+        PropTrapData shared = ScriptableObject.CreateInstance<PropTrapData>();
+        shared.name = "TrapFlameColumnData";
+        shared.m_actionableIndicator = column.transform.Find("ActionableIndicator").gameObject;
+        Set(trap, "m_sharedData", shared);
+        Trap("TrapProjectileSingleCentral", shot, null);
     }
 }
