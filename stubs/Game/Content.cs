@@ -79,6 +79,8 @@ public static class Content
         // The players of an all-bot game.
         GameObject heroSwipe = DamageFx("HeroSwipe", 40, 36, 4, 16f, null);
         Set(heroSwipe.GetComponent<DamageEffect>(), "m_damage", HeroDamage);
+        // The hero's weapon is a magical one.
+        Set(heroSwipe.GetComponent<DamageEffect>(), "m_magical", true);
         Box(heroSwipe, new Vector3(40f, 36f, 20f), Vector3.zero, true);
         HeroPrefab = Hero("PlayerHero", heroSwipe);
         GhostPrefab = Root("PlayerGhost");
@@ -591,6 +593,7 @@ public static class Content
 
         GameObject puff = DamageFx("DFXFlameColumnPuff", 16, 16, 4, 12f, null);
         Box(puff, new Vector3(10f, 10f, 20f), Vector3.zero, true);
+        Set(puff.GetComponent<DamageEffect>(), "m_damage", 0.25f);
         GameObject column = Trap("TrapFlameColumn", puff, new[] { 0f, 90f, 180f, 270f });
         PropTrap trap = column.GetComponent<PropTrap>();
         trap.GetAttackDamageEffects()[0].m_offsetX = new MinMaxRange(6f, 60f);

@@ -358,6 +358,8 @@ public class DamageEffect : MonoBehaviour
     [SerializeField] private bool m_destroyOnHit;
     [SerializeField] private GameObject m_status;
     [SerializeField] private float m_statusChance;
+    // A magical weapon's effect: its hits come from a magical source.
+    [SerializeField] private bool m_magical;
     [SerializeField] private DamageEffectData[] m_spawnOnHit = new DamageEffectData[0];
 
     private DamageSource m_damageSource;
@@ -430,6 +432,7 @@ public class DamageEffect : MonoBehaviour
             return;
         }
         DamageSource src = m_damageSource ?? new DamageSource(gameObject, null, null, -1, -1, null, false);
+        src.m_isMagical |= m_magical;
         float amount = src.m_damageMod != null ? src.m_damageMod.Modify(m_damage) : m_damage;
         DamageInfo info = new DamageInfo
         {
