@@ -366,6 +366,8 @@ public class DamageEffect : MonoBehaviour
     public bool m_destroyOnHit;
     [SerializeField] private GameObject m_status;
     [SerializeField] private float m_statusChance;
+    // A magical weapon's effect: its hits come from a magical source.
+    [SerializeField] private bool m_magical;
     public DamageEffectData[] m_spawnOnHit = new DamageEffectData[0];
     /// <summary>How the effect acts on contact; any entry may add friendly hits or the end on a hit.</summary>
     public List<ContactData> m_contactData = new List<ContactData> { new ContactData() };
@@ -440,6 +442,7 @@ public class DamageEffect : MonoBehaviour
             return;
         }
         DamageSource src = m_damageSource ?? new DamageSource(gameObject, null, null, -1, -1, null, false);
+        src.m_isMagical |= m_magical;
         float amount = src.m_damageMod != null ? src.m_damageMod.Modify(m_damage) : m_damage;
         DamageInfo info = new DamageInfo
         {
@@ -477,6 +480,8 @@ public class Effect : MonoBehaviour
     [SerializeField] private float m_destroyAfterTime;
     [SerializeField] private bool m_destroyOnAnimEnd;
     [SerializeField] private bool m_canFlip = true;
+    [SerializeField] private bool m_freeRotate;
+    [SerializeField] private MinMaxRange m_startAngle = new MinMaxRange(0f);
     [SerializeField] private MinMaxRange m_offsetX = new MinMaxRange(0f);
     [SerializeField] private MinMaxRange m_offsetY = new MinMaxRange(0f);
     [SerializeField] private MinMaxRange m_startFrame = new MinMaxRange(0f);
@@ -553,20 +558,43 @@ public class AnimAngle
 public class ParticleMotion : MonoBehaviour
 {
     [SerializeField] private MinMaxRange m_speed = new MinMaxRange(0f);
+    [SerializeField] private float m_accelleration;
+    [SerializeField] private MinMaxRange m_speedMax = new MinMaxRange(0f);
     [SerializeField] private GameObject m_trailObject;
     [SerializeField] private float m_bounce;
     [SerializeField] private LayerMask m_layerMask;
 
     private Vector2 m_velocity;
+    private float m_topSpeed;
 
     private void Start()
     {
         m_velocity = (Vector2)transform.right * (m_speed != null ? m_speed.GetRandom() : 0f);
+        m_topSpeed = m_speedMax != null ? m_speedMax.GetRandom() : 0f;
+    }
+
+    /// <summary>Turns the projectile to move along <paramref name="direction"/>.</summary>
+    public void SetDirection(Vector2 direction)
+    {
+        if (direction.sqrMagnitude > 0f)
+        {
+            transform.rotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg);
+            m_velocity = direction.normalized * m_velocity.magnitude;
+        }
     }
 
     private void Update()
     {
         float dt = Time.deltaTime;
+        if (m_accelleration != 0f)
+        {
+            float speed = m_velocity.magnitude + m_accelleration * dt;
+            if (m_topSpeed > 0f)
+            {
+                speed = Mathf.Min(speed, m_topSpeed);
+            }
+            m_velocity = (m_velocity.sqrMagnitude > 0f ? m_velocity.normalized : (Vector2)transform.right) * speed;
+        }
         Vector3 p = transform.position;
         if (m_layerMask.value != 0)
         {

@@ -74,6 +74,7 @@ public class Player : MonoBehaviour
     [SerializeField] private DamageEffectData[] m_spawnOnHit = new DamageEffectData[0];
     [SerializeField] private DamageEffectData[] m_spawnOnDeath = new DamageEffectData[0];
     [SerializeField] private Vector3 m_healthBarOffset;
+    [SerializeField] private float m_botTargetChance = 1f;
 
     // Frames spent outside the room the body belongs to; past the limit it is put back.
     private int m_fodderOutsideRoomFrames;
@@ -377,11 +378,13 @@ public class PlayerMovement : MonoBehaviour
 {
     [SerializeField] private float m_speedMax = 60f;
     [SerializeField] private bool m_allowFlip = true;
+    // Speed change per second toward the wanted velocity (reverse: against the current one); 0 is at once.
+    [SerializeField] private float m_acceleration;
+    [SerializeField] private float m_accelerationReverse;
     // How fast pushed-on speed bleeds away: per second along the facing, and (per unit of top
-    // speed) across it; and the acceleration a body's own move has.
+    // speed) across it.
     [SerializeField] private float m_dampening = 4f;
     [SerializeField] private float m_friction = 360f;
-    [SerializeField] private float m_acceleration = 600f;
 
     private Rigidbody m_body;
     private Vector2 m_faceDirection = Vector2.right;
@@ -391,10 +394,13 @@ public class PlayerMovement : MonoBehaviour
     private float m_speedMaxFinal;
     private float m_frictionFinal;
     private float m_accelerationFinal;
-    // Speed from impulses, on top of the body's own move; and a push held for its time.
+    // The body's own move; speed from impulses on top of it; and a push held for its time.
+    private Vector2 m_move;
     private Vector2 m_impulse;
     private Vector2 m_push;
     private float m_pushTimer;
+    // Reasons the stick is taken away, each until a time.
+    private readonly Dictionary<string, float> m_inputOff = new Dictionary<string, float>();
 
     private void Awake()
     {
@@ -449,6 +455,37 @@ public class PlayerMovement : MonoBehaviour
         m_speedMultiplier = 1f;
     }
 
+    /// <summary>The top speed, with the current multiplier.</summary>
+    public float GetSpeedMax()
+    {
+        return m_speedMax * m_speedMultiplier;
+    }
+
+    /// <summary>Takes the stick away for <paramref name="reason"/>, for <paramref name="time"/> seconds
+    /// (0: until InputOn with the same reason).</summary>
+    public void InputOff(string reason, float time)
+    {
+        m_inputOff[reason ?? string.Empty] = time > 0f ? Time.time + time : float.MaxValue;
+    }
+
+    /// <summary>Gives the stick back that <paramref name="reason"/> took.</summary>
+    public void InputOn(string reason)
+    {
+        m_inputOff.Remove(reason ?? string.Empty);
+    }
+
+    private bool InputIsOff()
+    {
+        foreach (KeyValuePair<string, float> kv in new List<KeyValuePair<string, float>>(m_inputOff))
+        {
+            if (Time.time >= kv.Value)
+            {
+                m_inputOff.Remove(kv.Key);
+            }
+        }
+        return m_inputOff.Count > 0;
+    }
+
     private void FixedUpdate()
     {
         float dt = Time.deltaTime;
@@ -470,7 +507,7 @@ public class PlayerMovement : MonoBehaviour
         Player player = GetComponent<Player>();
         Player.ePlayerState state = player != null ? player.GetState() : Player.ePlayerState.Idle;
         Vector2 input = Vector2.zero;
-        if (state == Player.ePlayerState.Idle || state == Player.ePlayerState.Running)
+        if ((state == Player.ePlayerState.Idle || state == Player.ePlayerState.Running) && !InputIsOff())
         {
             if (m_inputOverride.HasValue)
             {
@@ -501,7 +538,14 @@ public class PlayerMovement : MonoBehaviour
         }
         m_speedMaxFinal = m_speedMax * m_speedMultiplier;
         m_frictionFinal = m_friction * m_speedMultiplier;
-        m_accelerationFinal = m_acceleration * m_speedMultiplier;
+        m_accelerationFinal = m_acceleration > 0f ? m_acceleration * m_speedMultiplier : float.PositiveInfinity;
+        Vector2 want = input * m_speedMaxFinal;
+        if (m_acceleration > 0f)
+        {
+            bool reverse = m_accelerationReverse > 0f && Vector2.Dot(want, m_move) < 0f;
+            want = Vector2.MoveTowards(m_move, want, (reverse ? m_accelerationReverse : m_acceleration) * dt);
+        }
+        m_move = want;
         Vector2 side = new Vector2(-m_faceDirection.y, m_faceDirection.x);
         float along = Vector2.Dot(m_impulse, m_faceDirection), across = Vector2.Dot(m_impulse, side);
         along *= Mathf.Max(0f, 1f - m_dampening * dt);
@@ -513,7 +557,7 @@ public class PlayerMovement : MonoBehaviour
             m_pushTimer -= dt;
             extra += m_push;
         }
-        m_velocity = Blocked(input * m_speedMaxFinal + extra, dt);
+        m_velocity = Blocked(m_move + extra, dt);
         if (m_body != null)
         {
             m_body.velocity = new Vector3(m_velocity.x, m_velocity.y, 0f);
