@@ -81,7 +81,7 @@ namespace GoblinKingBoss
             FuseSim fuse, bool kingOnFoot, Vector2 king)
         {
             // A cart that is not riding has no ride for the bell to stop.
-            if (cart.Mode != CartMode.Riding) return false;   // the bell stops a ride and nothing else
+            if (cart.Mode != CartMode.Cruise) return false;   // the bell stops a ride and nothing else
             if (fuse.State == FuseState.Lit)
             {
                 // One tower's full tank must hold the spark in its patch long enough.

@@ -341,7 +341,7 @@ public sealed class GrukkBoss : KitBoss {
         body.Brain.Face(hero - king);
         if (lit || UnpausedTime < m_armedAt || m_cart.Sim.Mode == CartMode.Fetch || m_cart.Sim.Mode == CartMode.Halted) return;
         Player.ePlayerState st = body.Player.GetState();
-        if (st != Player.ePlayerState.WALK && st != Player.ePlayerState.IDLE) return;
+        if (st != Player.ePlayerState.Running && st != Player.ePlayerState.Idle) return;
 
         Vector2 tan, road = RailLine.At(m_cart.Sim.S, out tan);
         Vector2 side = new Vector2(-tan.y, tan.x);
@@ -423,8 +423,8 @@ public sealed class GrukkBoss : KitBoss {
         if (LifeBody != null) {
             Player.ePlayerState st = LifeBody.Player.GetState();
             LifeBody.Brain.Stop();
-            if (st == Player.ePlayerState.ACTION) LifeBody.EndAction();
-            else if (st == Player.ePlayerState.PUSHABLE) { LifeBody.Player.StartCutscene(true, false); LifeBody.Player.EndCutscene(); }
+            if (st == Player.ePlayerState.StateAnimation) LifeBody.EndAction();
+            else if (st == Player.ePlayerState.Attacking) { LifeBody.Player.StartCutscene(null, false); LifeBody.Player.EndCutscene(); }
         }
         KitSelfTest.Note("lit knot " + (i == 0 ? "far" : i == 1 ? "middle" : "near") + " in phase " + Phase);
     }
@@ -545,7 +545,7 @@ public sealed class GrukkBoss : KitBoss {
         EndTow();
         SetBarging(LifeBody, false);
         if (m_cart != null) {
-            m_cart.Snuff(m_cart.Fuse.State == FuseState.Spent ? FuseState.Spent : FuseState.Gone, 999f);
+            m_cart.Snuff(FuseState.Spent, 999f);
             m_cart.SetMark(false, Vector2.zero, false);
             if (m_cart.Sim.Moving) m_cart.Sim.HaltAt(m_cart.Sim.AheadOf(8f), Mathf.Max(10f, m_cart.Sim.V));
             else m_cart.Stop();
@@ -572,7 +572,7 @@ public sealed class GrukkBoss : KitBoss {
 
     // Ends an action whose current animation loops, since it would never end by itself.
     private static void EndLoopingStatus(KitBody body) {
-        if (body.Player.GetState() != Player.ePlayerState.ACTION || body.Anim == null) return;
+        if (body.Player.GetState() != Player.ePlayerState.StateAnimation || body.Anim == null) return;
         exSpriteAnimState a = body.Anim.GetCurrentAnimation();
         if (a != null && a.wrapMode == WrapMode.Loop) body.EndAction();
     }
@@ -698,7 +698,7 @@ public sealed class GrukkBoss : KitBoss {
             }
         } else if (rd > 16f) m_passDenied = false;
         Player.ePlayerState st = body.Player.GetState();
-        if (st != Player.ePlayerState.WALK && st != Player.ePlayerState.IDLE) return;
+        if (st != Player.ePlayerState.Running && st != Player.ePlayerState.Idle) return;
         if (TrySlap(body, king, hero, heroAlive)) return;
         RefreshGoal(king, 0f);
         WalkTo(body, king, m_goal, hero, heroAlive, rear);
@@ -749,7 +749,7 @@ public sealed class GrukkBoss : KitBoss {
     }
 
     private static void EndDenyShake(KitBody body) {
-        if (Templates.DenyShake != null && body.Player.GetState() == Player.ePlayerState.ACTION
+        if (Templates.DenyShake != null && body.Player.GetState() == Player.ePlayerState.StateAnimation
             && body.Anim != null && body.Anim.IsPlaying(Templates.DenyShake.name)) body.EndAction();
     }
 
@@ -879,7 +879,7 @@ public sealed class GrukkBoss : KitBoss {
     private void StartFailsafe() {
         KitBody body = LifeBody;
         if (m_hook != null) { m_hook.Release(); m_hook = null; }
-        if (body.Player.GetState() == Player.ePlayerState.ACTION) body.EndAction();
+        if (body.Player.GetState() == Player.ePlayerState.StateAnimation) body.EndAction();
         Sfx.Play("GrukkWhistle", body.transform);
         body.Brain.Stop();
         CutWindups();
@@ -933,7 +933,7 @@ public sealed class GrukkBoss : KitBoss {
             if (m_kingTime >= tantrum.length) {
                 if (!m_beatFetched) { m_beatFetched = true; BeginFetch(); }
                 // The cutscene is held while thrown items are still in flight.
-                if (ThrowsOut() && m_kingTime < 2.25f && body.Player.GetState() == Player.ePlayerState.CUTSCENE) return;
+                if (ThrowsOut() && m_kingTime < 2.25f && body.Player.GetState() == Player.ePlayerState.StateCutscene) return;
                 body.EndAction();
                 m_beatStep = 1;
             }
@@ -941,7 +941,7 @@ public sealed class GrukkBoss : KitBoss {
         }
         if (m_king == King.Failsafe) {
             if (UnpausedTime < m_whistleUntil) { body.Brain.Stop(); return; }
-            if (body.Player.GetState() == Player.ePlayerState.ACTION) body.EndAction();
+            if (body.Player.GetState() == Player.ePlayerState.StateAnimation) body.EndAction();
         }
         if (m_cart.Sim.Mode == CartMode.Halted && m_beat && m_beatPhase >= 3 && m_cart.Sim.Dir != -1)
             m_cart.Sim.Dir = -1;
@@ -956,7 +956,7 @@ public sealed class GrukkBoss : KitBoss {
         SetBarging(body, cartStopped);
         if (m_cart.Sim.Mode != CartMode.Fetch && m_cart.Sim.Mode != CartMode.Halted) BeginFetch();
         Player.ePlayerState st = body.Player.GetState();
-        if (st != Player.ePlayerState.WALK && st != Player.ePlayerState.IDLE) return;
+        if (st != Player.ePlayerState.Running && st != Player.ePlayerState.Idle) return;
         if (m_king == King.Failsafe && !cartStopped && TrySlap(body, king, hero, heroAlive)) return;
         WalkTo(body, king, seat, hero, heroAlive && !cartStopped, RailLine.At(m_cart.Sim.S));
     }
@@ -1183,7 +1183,7 @@ public sealed class GrukkBoss : KitBoss {
                 Sfx.Play("GrukkBrakeSkid", m_cart.transform);
                 if (m_king == King.Seated && LifeBody != null) {
                     Player.ePlayerState st = LifeBody.Player.GetState();
-                    if (st == Player.ePlayerState.WALK || st == Player.ePlayerState.IDLE)
+                    if (st == Player.ePlayerState.Running || st == Player.ePlayerState.Idle)
                         LifeBody.PlayStatus(Templates.Body["GrukkLurch"]);
                 }
                 KitSelfTest.Note("brake bit (fuse " + m_cart.Fuse.State + ", king " + m_king + ")");

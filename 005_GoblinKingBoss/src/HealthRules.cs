@@ -29,7 +29,7 @@ namespace GoblinKingBoss
                 }
                 // Refuse is checked after the observer, so a refused hit is still observed.
                 if (Refuse != null && Refuse())
-                    return HitVerdict.Stop;
+                    return HitVerdict.Cancel;
                 bool up = OnFoot != null && OnFoot();
                 // The vulnerable animation follows OnFoot on every filtered hit, including hits
                 // that are later refused or let through unchanged.
@@ -57,7 +57,7 @@ namespace GoblinKingBoss
                     if (next <= 0f) return HitVerdict.Allow;
                 }
                 else if (cur <= floor + 0.0001f)
-                    return HitVerdict.Stop;
+                    return HitVerdict.Cancel;
                 // find the raw amount whose final damage brings him down to the floor
                 info.m_amount = Solve(h, info, amount, cur - floor);
                 return HitVerdict.Allow;
@@ -94,7 +94,7 @@ namespace GoblinKingBoss
             float f = x;
             if (info.m_source != null && info.m_source.m_damageMod != null)
                 f = info.m_source.m_damageMod.Modify(f);
-            PlayerData hero = SystemPlayers.GetHeroPlayerData();
+            PlayerData hero = SystemLevel.GetHeroPlayerData();
             if (hero != null && info.m_source != null &&
                 hero.GameObject != info.m_source.m_sourceOwnerPlayer &&
                 hero.GameObject != h.gameObject) f *= SystemBalance.FriendlyDamageMultiplier;

@@ -26,7 +26,7 @@ namespace GoblinKingBoss
                 "OrcSwipe", "GoblinDaggerProjectile"
             };
             info.Build = Templates.Build;
-            info.DefaultMode = RotationMode.Queue;
+            info.DefaultMode = RotationMode.Rotation;
             info.DefaultWeight = 1f;
             // Ctx is assigned here from the registration result.
             Ctx = Kit.Register(this, info);

@@ -129,8 +129,7 @@ namespace GoblinKingBoss
                 int idx = i;
                 Hittable h = Hittable.Create(transform, "GrukkKnot" + i,
                     at, Tuning.KnotSize, eAllowedDamageSource.Player,
-                    (hit, info) => OnKnot(idx, info),
-                    push: true, pushForce: 25, pushMaxSpeed: 1f);
+                    (hit, info) => OnKnot(idx, info));
                 // Hits on a knot closer than 0.1 s apart are not counted again.
                 h.MinGap = 0.1f;
                 m_knots[i] = h;

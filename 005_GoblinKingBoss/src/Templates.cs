@@ -213,13 +213,13 @@ namespace GoblinKingBoss
         static void BuildEffects(BossContext ctx)
         {
             SwatFx = KitFx.CloneDamage(ctx, "OrcSwipe", "GrukkSwatFx");
-            KitFx.TuneDamage(SwatFx, damagePerSecond: 1.5f, radius: 0f, knockback: 1f, startDelay: 0f);
+            KitFx.TuneDamage(SwatFx, damage: 1.5f, rate: 0f, knockback: 1f, stun: 0f);
             ctx.RegisterBossDamage(SwatFx, 1.5f);
             SlapFx = KitFx.CloneDamage(ctx, "OrcSwipe", "GrukkSlapFx");
-            KitFx.TuneDamage(SlapFx, damagePerSecond: 1.2f, radius: 0f, knockback: 0.7f, startDelay: 0f);
+            KitFx.TuneDamage(SlapFx, damage: 1.2f, rate: 0f, knockback: 0.7f, stun: 0f);
             ctx.RegisterBossDamage(SlapFx, 1.2f);
             BombBlastFx = KitFx.CloneDamage(ctx, "Effect_BombExplosion", "GrukkBombBlastFx");
-            KitFx.TuneDamage(BombBlastFx, damagePerSecond: 1.5f, radius: 0f, knockback: 1f, startDelay: 0.4f);
+            KitFx.TuneDamage(BombBlastFx, damage: 1.5f, rate: 0f, knockback: 1f, stun: 0.4f);
             ctx.RegisterBossDamage(BombBlastFx, 1.5f);
             //Scale the blasts so their reach matches the wanted radius
             float refBlast = HitRadius(BombBlastFx);
@@ -234,11 +234,11 @@ namespace GoblinKingBoss
             ctx.Log.Info("Effect_BombExplosion hit radius " + refBlast.ToString("0.0")
                 + ": bomb scale " + BombBlastScale.ToString("0.00") + ", backfire scale " + BackfireScale.ToString("0.00"));
             BackfireFx = KitFx.CloneDamage(ctx, "Effect_BombExplosion", "GrukkBackfireFx");
-            KitFx.TuneDamage(BackfireFx, damagePerSecond: 1f, radius: 0f, knockback: 1f, startDelay: 0f);
+            KitFx.TuneDamage(BackfireFx, damage: 1f, rate: 0f, knockback: 1f, stun: 0f);
             ctx.RegisterBossDamage(BackfireFx, 1f);
 
             RamFx = KitFx.CloneDamage(ctx, "DFX_MineCart1Roll", "GrukkRamFx");
-            KitFx.TuneDamage(RamFx, damagePerSecond: 1.5f, radius: 1.4f, knockback: 0.6f, startDelay: 0f);
+            KitFx.TuneDamage(RamFx, damage: 1.5f, rate: 1.4f, knockback: 0.6f, stun: 0f);
             ctx.RegisterBossDamage(RamFx, 1.5f);
             Strip<ParticleMotion>(RamFx);
             //Kept until the boss removes it
@@ -258,7 +258,7 @@ namespace GoblinKingBoss
             ScepterFx = BuildThrow(ctx, "GrukkScepterFx", "GrukkScepterSpin");
 
             DelugeFx = KitFx.CloneDamage(ctx, "DFX_InvisibleFloorSpikes", "GrukkDelugeFx");
-            KitFx.TuneDamage(DelugeFx, damagePerSecond: 0.5f, radius: 0f, knockback: 0.2f, startDelay: 0.5f);
+            KitFx.TuneDamage(DelugeFx, damage: 0.5f, rate: 0f, knockback: 0.2f, stun: 0.5f);
             KitFx.SetLifetime(DelugeFx, 0.79999995f, false);
             SetBox(DelugeFx, new Vector2(32f, 16f), true);
 
@@ -290,7 +290,7 @@ namespace GoblinKingBoss
             try
             {
                 Avoid = KitFx.CloneDamage(ctx, "DFXBotAvoid-Troll", "GrukkAvoid");
-                KitFx.TuneDamage(Avoid, damagePerSecond: 0f, radius: 0f, knockback: 0f, startDelay: 0f);
+                KitFx.TuneDamage(Avoid, damage: 0f, rate: 0f, knockback: 0f, stun: 0f);
                 KitFx.SetNullifyable(Avoid, false);
                 HideSprites(Avoid);
             }
@@ -308,7 +308,7 @@ namespace GoblinKingBoss
         static GameObject BuildThrow(BossContext ctx, string name, string spinClip)
         {
             GameObject fx = KitFx.CloneDamage(ctx, "GoblinDaggerProjectile", name);
-            KitFx.TuneDamage(fx, damagePerSecond: 0.75f, radius: 0f, knockback: 1.2f, startDelay: 0f);
+            KitFx.TuneDamage(fx, damage: 0.75f, rate: 0f, knockback: 1.2f, stun: 0f);
             ctx.RegisterBossDamage(fx, 0.75f);
             Strip<ParticleMotion>(fx);
             KitFx.SetLifetime(fx, 0f, false);  //the boss removes it

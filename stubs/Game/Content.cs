@@ -465,13 +465,13 @@ public static class Content
         Animation(go, inactive, activate, active, action, deactivate, greyed);
 
         AnimStateMachine states = go.AddComponent<AnimStateMachine>();
-        Set(states, "m_states", new List<AnimStateMachine.State>
+        Set(states, "m_states", new List<AnimState>
         {
-            new AnimStateMachine.State { m_name = "Inactive", m_animation = inactive },
-            new AnimStateMachine.State { m_name = "Activate", m_animation = activate, m_nextState = "Active" },
-            new AnimStateMachine.State { m_name = "Active", m_animation = active },
-            new AnimStateMachine.State { m_name = "Action", m_animation = action, m_nextState = "Active" },
-            new AnimStateMachine.State { m_name = "Deactivate", m_animation = deactivate, m_nextState = "Inactive" },
+            new AnimState { m_name = "Inactive", m_animation = inactive },
+            new AnimState { m_name = "Activate", m_animation = activate, m_nextState = "Active" },
+            new AnimState { m_name = "Active", m_animation = active },
+            new AnimState { m_name = "Action", m_animation = action, m_nextState = "Active" },
+            new AnimState { m_name = "Deactivate", m_animation = deactivate, m_nextState = "Inactive" },
         });
 
         PropTrap trap = go.AddComponent<PropTrap>();

@@ -208,6 +208,18 @@ public class Health : MonoBehaviour
         return m_vulnerable;
     }
 
+    /// <summary>The resistance that divides each hit, after its modifiers.</summary>
+    public float GetDamageResistance()
+    {
+        return m_damageResistanceFinal;
+    }
+
+    /// <summary>What a hit is multiplied by while the body is vulnerable.</summary>
+    public float GetVulnerableMultiplier()
+    {
+        return m_vulnerableDamageMult;
+    }
+
     public void SetMaxDamagePerHit(float max)
     {
         m_maxDamagePerHit = max;
@@ -375,12 +387,12 @@ public class DamageEffect : MonoBehaviour
         m_damageSource = source;
     }
 
-    private void AnimDamageOn()
+    public void AnimDamageOn()
     {
         m_collisionOn = true;
     }
 
-    private void AnimDamageOff()
+    public void AnimDamageOff()
     {
         m_collisionOn = false;
     }
@@ -659,6 +671,12 @@ public class Attacks : MonoBehaviour
     public void EndAttack()
     {
         m_currAttack = -1;
+    }
+
+    /// <summary>Seconds until the next attack may start; 0 when ready.</summary>
+    public float GetCooldownLeft()
+    {
+        return m_cooldownOverride ? 0f : Mathf.Max(0f, m_cooldownUntil - Time.time);
     }
 
     /// <summary>Clip event: spawns effect <paramref name="index"/> of the owner's attack effects.</summary>

@@ -383,6 +383,10 @@ public class PlayerMovement : MonoBehaviour
     private Vector2 m_velocity;
     private Vector2? m_inputOverride;
     private float m_speedMultiplier = 1f;
+    private Vector2 m_impulse;
+
+    // How fast a shove fades, per second.
+    private const float ImpulseDecay = 8f;
 
     private void Awake()
     {
@@ -422,6 +426,12 @@ public class PlayerMovement : MonoBehaviour
     public void ResetSpeedMultiplier()
     {
         m_speedMultiplier = 1f;
+    }
+
+    /// <summary>A shove: added to the walking velocity, it fades over the next steps.</summary>
+    public void AddImpulse(Vector2 impulse)
+    {
+        m_impulse += impulse;
     }
 
     private void FixedUpdate()
@@ -474,7 +484,8 @@ public class PlayerMovement : MonoBehaviour
             m_direction = input.normalized;
             Flip();
         }
-        m_velocity = Blocked(input * (m_speedMax * m_speedMultiplier), dt);
+        m_velocity = Blocked(input * (m_speedMax * m_speedMultiplier) + m_impulse, dt);
+        m_impulse *= Mathf.Max(0f, 1f - ImpulseDecay * dt);
         if (m_body != null)
         {
             m_body.velocity = new Vector3(m_velocity.x, m_velocity.y, 0f);

@@ -194,6 +194,13 @@ public class PropTrap : Prop
         return GetComponent<Attacks>();
     }
 
+    /// <summary>Seconds until the trap's attack is ready again; 0 when it is.</summary>
+    public float GetCooldown()
+    {
+        Attacks attacks = GetAttackComponent();
+        return attacks != null ? attacks.GetCooldownLeft() : 0f;
+    }
+
     public GameObject GetDirectionIndicator()
     {
         return m_directionIndicator;
@@ -263,23 +270,25 @@ public class PropTrap : Prop
     }
 }
 
+/// <summary>A named state of an AnimStateMachine: its clip, its sound, and the state after a clip that ends.</summary>
+[Serializable]
+public class AnimState
+{
+    public string m_name;
+    public exSpriteAnimClip m_animation;
+    public string m_nextState;
+    public AudioCue m_sound;
+}
+
 /// <summary>
 /// Plays one clip per named state and moves on to the state's next state when a clip that does not
 /// loop ends. Each change is reported to the delegate with the state left.
 /// </summary>
 public class AnimStateMachine : MonoBehaviour
 {
-    [Serializable]
-    public class State
-    {
-        public string m_name;
-        public exSpriteAnimClip m_animation;
-        public string m_nextState;
-    }
-
     public delegate void DelegateOnEnterState(int oldStateId, string oldStateName);
 
-    [SerializeField] private List<State> m_states = new List<State>();
+    public List<AnimState> m_states = new List<AnimState>();
     [SerializeField] private string m_startState = "Inactive";
 
     private int m_current = -1;
@@ -310,6 +319,10 @@ public class AnimStateMachine : MonoBehaviour
         {
             anim.Play(m_states[next].m_animation);
         }
+        if (m_states[next].m_sound != null)
+        {
+            SystemAudio.Play(m_states[next].m_sound, transform);
+        }
         if (m_onEnterState != null)
         {
             m_onEnterState(old, oldName);
@@ -330,7 +343,7 @@ public class AnimStateMachine : MonoBehaviour
         {
             return;
         }
-        State s = m_states[m_current];
+        AnimState s = m_states[m_current];
         exSpriteAnimation anim = GetComponent<exSpriteAnimation>();
         if (!string.IsNullOrEmpty(s.m_nextState) && (anim == null || !anim.IsPlaying()))
         {
