@@ -94,6 +94,7 @@ public static class Content
         HealthBar(hydra.gameObject);
         Boss kourok = BossPrefab("BossKourok", "Kourok", colosseum, entry, doorSeal, heroWin, bossWin);
         Boss demon = BossPrefab("BossDemonLord", "Demon Lord", colosseum, entry, doorSeal, heroWin, bossWin);
+        GoblinContent();
         return new[] { hydra, kourok, demon };
     }
 
@@ -567,5 +568,49 @@ public static class Content
         Set(b, "m_bossWinEffect", bossWin);
         Set(b, "m_bossWinEffectDelay", 1f);
         return b;
+    }
+
+    // ---- goblins ----------------------------------------------------------------------------
+
+    /// <summary>
+    /// The goblins' prefabs: the goblin body, its swipe, bombs and thrown dagger, the mine cart's roll, the
+    /// spike, saw and yellow dropper traps, and the troll's bot-avoid marker.
+    /// </summary>
+    private static void GoblinContent()
+    {
+        GameObject orcSwipe = DamageFx("OrcSwipe", 48, 48, 5, 12f, null);
+        Capsule(orcSwipe, 10f, 44f, 0, Vector3.zero, true);
+        Enemy("EnemyGoblin", 32, 40, 6f, new Vector3(0f, 6f, 0f), 6f, orcSwipe);
+
+        GameObject spikes = DamageFx("DFX_InvisibleFloorSpikes", 32, 16, 1, 1f, null);
+        Set(spikes.GetComponent<Effect>(), "m_destroyOnAnimEnd", false);
+        Set(spikes.GetComponent<Effect>(), "m_destroyAfterTime", 0.5f);
+        Box(spikes, new Vector3(24f, 12f, 50f), Vector3.zero, true);
+        GameObject blast = DamageFx("Effect_BombExplosion", 48, 48, 6, 12f, null);
+        SphereCollider reach = blast.AddComponent<SphereCollider>();
+        reach.radius = 11f;
+        reach.isTrigger = true;
+        GameObject roll = DamageFx("DFX_MineCart1Roll", 32, 24, 4, 10f, null);
+        Set(roll.GetComponent<DamageEffect>(), "m_collisionOnAtStart", false);
+        roll.AddComponent<ParticleMotion>();
+        Box(roll, new Vector3(24f, 16f, 50f), Vector3.zero, true);
+
+        GameObject dagger = Projectile("GoblinDaggerProjectile");
+        Set(dagger.GetComponent<DamageEffect>(), "m_contactData",
+            new List<DamageEffect.ContactData> { new DamageEffect.ContactData { m_destroyOnHit = true } });
+        Set(dagger.GetComponent<Effect>(), "m_freeRotate", true);
+        GameObject bomb = Effect("Bomb", 16, 16, 4, 8f);
+        Set(bomb.GetComponent<Effect>(), "m_spawnOnDestroy", blast);
+        bomb.AddComponent<SphereCollider>().radius = 6f;
+
+        GameObject avoid = DamageFx("DFXBotAvoid-Troll", 32, 16, 1, 1f, null);
+        Set(avoid.GetComponent<DamageEffect>(), "m_damage", 0f);
+        Set(avoid.GetComponent<Effect>(), "m_destroyOnAnimEnd", false);
+        Set(avoid.GetComponent<Effect>(), "m_destroyAfterTime", 1f);
+        Box(avoid, new Vector3(24f, 12f, 10f), Vector3.zero, true);
+
+        Trap("TrapFloorSpikes_BelowMedium", spikes, null).AddComponent<DepthHandler>();
+        Trap("TrapFloorSawSmall", spikes, null);
+        Trap("TrapGenericYellow", spikes, null);
     }
 }

@@ -371,6 +371,14 @@ public class DamageEffect : MonoBehaviour
     [SerializeField] private GameObject m_status;
     [SerializeField] private float m_statusChance;
     [SerializeField] private DamageEffectData[] m_spawnOnHit = new DamageEffectData[0];
+    [SerializeField] private List<ContactData> m_contactData = new List<ContactData>();
+
+    /// <summary>What a contact with a body does to the effect.</summary>
+    [Serializable]
+    public class ContactData
+    {
+        public bool m_destroyOnHit;
+    }
 
     private DamageSource m_damageSource;
     private bool m_collisionOn;
@@ -425,12 +433,18 @@ public class DamageEffect : MonoBehaviour
                     continue;
                 }
                 Hit(h);
-                if (m_destroyOnHit && !this)
+                if (DestroyOnHit() && !this)
                 {
                     return;
                 }
             }
         }
+    }
+
+    /// <summary>A hit ends the effect when the effect says so, or any of its contacts does.</summary>
+    private bool DestroyOnHit()
+    {
+        return m_destroyOnHit || m_contactData.Exists(c => c != null && c.m_destroyOnHit);
     }
 
     private void Hit(Health h)
@@ -456,7 +470,7 @@ public class DamageEffect : MonoBehaviour
         {
             m_lastHit[id] = Time.time;
             gameObject.SendMessage("MsgOnAttackContact", info, SendMessageOptions.DontRequireReceiver);
-            if (m_destroyOnHit)
+            if (DestroyOnHit())
             {
                 ExtentionsMethodsPool.Despawn(gameObject);
             }
@@ -473,6 +487,7 @@ public class Effect : MonoBehaviour
     [SerializeField] private float m_destroyAfterTime;
     [SerializeField] private bool m_destroyOnAnimEnd;
     [SerializeField] private bool m_canFlip = true;
+    [SerializeField] private bool m_freeRotate = true;
     [SerializeField] private MinMaxRange m_offsetX = new MinMaxRange(0f);
     [SerializeField] private MinMaxRange m_offsetY = new MinMaxRange(0f);
     [SerializeField] private MinMaxRange m_startFrame = new MinMaxRange(0f);
@@ -489,6 +504,11 @@ public class Effect : MonoBehaviour
         float dx = m_offsetX != null ? m_offsetX.GetRandom() : 0f;
         float dy = m_offsetY != null ? m_offsetY.GetRandom() : 0f;
         transform.position = new Vector3(p.x + dx, p.y + dy, p.z);
+        if (!m_freeRotate)
+        {
+            // An effect that may not turn is drawn upright, whatever it was spawned with.
+            transform.rotation = Quaternion.identity;
+        }
         exSpriteAnimation anim = GetComponent<exSpriteAnimation>();
         if (anim != null && m_animationDefault != null)
         {

@@ -75,6 +75,9 @@ public class Player : MonoBehaviour
     [SerializeField] private DamageEffectData[] m_spawnOnDeath = new DamageEffectData[0];
     [SerializeField] private Vector3 m_healthBarOffset;
 
+    // The layer the body was made on.
+    [SerializeField] private int m_originalLayer;
+
     // Frames spent outside the room the body belongs to; past the limit it is put back.
     private int m_fodderOutsideRoomFrames;
     private const int OutsideRoomLimit = 120;
@@ -152,6 +155,11 @@ public class Player : MonoBehaviour
     public void AnimCollideOff()
     {
         m_collide = false;
+    }
+
+    private void Awake()
+    {
+        m_originalLayer = gameObject.layer;
     }
 
     private void Start()
@@ -667,6 +675,12 @@ public class DepthHandler : MonoBehaviour
     private void AnimDepth(float offset)
     {
         m_finalHeightOffset = m_heightOffset + offset;
+    }
+
+    /// <summary>Clip event: the sort point back at the height offset.</summary>
+    private void AnimDepthReset()
+    {
+        m_finalHeightOffset = m_heightOffset;
     }
 }
 
