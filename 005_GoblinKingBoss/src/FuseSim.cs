@@ -4,7 +4,8 @@ namespace GoblinKingBoss
 {
     // The fuse as a small state machine. A lit spark burns back along the
     // rail at SparkSpeed until it reaches 19 behind the cart, where the blast
-    // goes off. A spent or steaming fuse counts its Timer down to dry.
+    // goes off. A steaming fuse counts its Timer down to fresh, lightable again;
+    // a spent one counts down to dry.
     internal struct FuseSim
     {
         public FuseState State;
@@ -62,7 +63,7 @@ namespace GoblinKingBoss
                 case FuseState.Spent:
                 case FuseState.Steaming:
                     Timer -= dt;
-                    if (Timer <= 0f) { State = FuseState.Dry; Timer = 0f; }
+                    if (Timer <= 0f) { State = State == FuseState.Steaming ? FuseState.Fresh : FuseState.Dry; Timer = 0f; }
                     break;
             }
             return false;

@@ -500,7 +500,7 @@ public sealed class GrukkBoss : KitBoss {
         CutWindups();
         EndTow();
         if (m_cart != null) {
-            m_cart.Snuff(FuseState.Spent, 0f);
+            m_cart.Snuff(FuseState.Spent, 999f);
             m_cart.SetMark(false, Vector2.zero, false);
             m_cart.SmokeHopper(1.2f);
             if (m_cart.Sim.Moving) m_cart.Sim.HaltAt(m_cart.Sim.AheadOf(8f), Mathf.Max(10f, m_cart.Sim.V));
