@@ -208,6 +208,18 @@ public class Health : MonoBehaviour
         return m_vulnerable;
     }
 
+    /// <summary>The resistance that divides each hit, after its modifiers.</summary>
+    public float GetDamageResistance()
+    {
+        return m_damageResistanceFinal;
+    }
+
+    /// <summary>What a hit is multiplied by while the body is vulnerable.</summary>
+    public float GetVulnerableMultiplier()
+    {
+        return m_vulnerableDamageMult;
+    }
+
     public void SetMaxDamagePerHit(float max)
     {
         m_maxDamagePerHit = max;
@@ -433,6 +445,12 @@ public class DamageEffect : MonoBehaviour
         }
     }
 
+    /// <summary>A hit ends the effect when the effect says so, or any of its contacts does.</summary>
+    private bool DestroyOnHit()
+    {
+        return m_destroyOnHit || m_contactData.Exists(c => c != null && c.m_destroyOnHit);
+    }
+
     private void Hit(Health h)
     {
         int id = h.GetInstanceID();
@@ -480,7 +498,7 @@ public class Effect : MonoBehaviour
     [SerializeField] private float m_destroyAfterTime;
     [SerializeField] private bool m_destroyOnAnimEnd;
     [SerializeField] private bool m_canFlip = true;
-    [SerializeField] private bool m_freeRotate;
+    [SerializeField] private bool m_freeRotate = true;
     [SerializeField] private MinMaxRange m_startAngle = new MinMaxRange(0f);
     [SerializeField] private MinMaxRange m_offsetX = new MinMaxRange(0f);
     [SerializeField] private MinMaxRange m_offsetY = new MinMaxRange(0f);
@@ -499,6 +517,11 @@ public class Effect : MonoBehaviour
         float dx = m_offsetX != null ? m_offsetX.GetRandom() : 0f;
         float dy = m_offsetY != null ? m_offsetY.GetRandom() : 0f;
         transform.position = new Vector3(p.x + dx, p.y + dy, p.z);
+        if (!m_freeRotate)
+        {
+            // An effect that may not turn is drawn upright, whatever it was spawned with.
+            transform.rotation = Quaternion.identity;
+        }
         exSpriteAnimation anim = GetComponent<exSpriteAnimation>();
         exSpriteAnimClip clip = m_animationDefault;
         float best = float.MaxValue;
@@ -747,6 +770,12 @@ public class Attacks : MonoBehaviour
     public void EndAttack()
     {
         m_currAttack = -1;
+    }
+
+    /// <summary>Seconds until the next attack may start; 0 when ready.</summary>
+    public float GetCooldownLeft()
+    {
+        return m_cooldownOverride ? 0f : Mathf.Max(0f, m_cooldownUntil - Time.time);
     }
 
     /// <summary>Clip event: spawns effect <paramref name="index"/> of the owner's attack effects.</summary>
