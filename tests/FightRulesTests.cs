@@ -43,7 +43,7 @@ namespace Tests
             Assert.NotEqual(Player.ePlayerState.Stunned, god.GetState());
 
             // The body refuses statuses that the hero still takes.
-            var status = new GameObject("TestStatus");
+            var status = new GameObject("TestStatus").AddComponent<Status>();
             god.GetComponent<PlayerStatusManager>().AddStatus(status);
             hero.GetComponent<PlayerStatusManager>().AddStatus(status);
             Assert.False(god.GetComponent<PlayerStatusManager>().GetHasStatusWithClass("TestStatus"));

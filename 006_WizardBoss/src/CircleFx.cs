@@ -63,43 +63,43 @@ namespace WizardBoss
             for (int i = 0; i < 24; i++)
             {
                 m_rim[i] = KitArt.CreateSprite(room.transform, EnvArt.Rim,
-                    "VaelRim_lit", i, off, exPlane.Anchor.MIDDLE_CENTER, false, 0f);
+                    "VaelRim_lit", i, off, exPlane.Anchor.MidCenter, false, 0f);
                 RuneCircle.SetZ(m_rim[i], RimZ);
                 m_rimShown[i] = -1;
             }
             for (int i = 0; i < 2; i++)
             {
                 m_brackets[i] = KitArt.CreateSprite(room.transform, EnvArt.Env,
-                    "VaelBracket", 0, off, exPlane.Anchor.BOTTOM_CENTER, false, 0f);
+                    "VaelBracket", 0, off, exPlane.Anchor.BotCenter, false, 0f);
                 RuneCircle.SetZ(m_brackets[i], FrontZ);
             }
             m_chevron = KitArt.CreateSprite(room.transform, EnvArt.Env,
-                "VaelChevron8", 0, off, exPlane.Anchor.MIDDLE_CENTER, false, 0f);
+                "VaelChevron8", 0, off, exPlane.Anchor.MidCenter, false, 0f);
             RuneCircle.SetZ(m_chevron, FrontZ);
 
             for (int i = 0; i < m_sparks.Length; i++)
             {
                 m_sparks[i] = KitArt.CreateSprite(room.transform, EnvArt.Env,
-                    "VaelRuneSpark", 0, off, exPlane.Anchor.MIDDLE_CENTER, false, 0f);
+                    "VaelRuneSpark", 0, off, exPlane.Anchor.MidCenter, false, 0f);
                 RuneCircle.SetZ(m_sparks[i], SparkZ);
                 KitArt.Animate(m_sparks[i], null, EnvArt.RuneSpark, true);
             }
 
             m_landing = KitArt.CreateSprite(room.transform, EnvArt.Env,
-                "VaelLandingRune", 0, off, exPlane.Anchor.MIDDLE_CENTER, false, 0f);
+                "VaelLandingRune", 0, off, exPlane.Anchor.MidCenter, false, 0f);
             RuneCircle.SetZ(m_landing, SparkZ);
             m_landingAnim = KitArt.Animate(m_landing, new exSpriteAnimClip[] { EnvArt.LandingRune });
 
             for (int i = 0; i < m_shards.Length; i++)
             {
                 m_shards[i] = KitArt.CreateSprite(room.transform, EnvArt.Env,
-                    "VaelRimShard", i % 4, off, exPlane.Anchor.MIDDLE_CENTER, false, 0f);
+                    "VaelRimShard", i % 4, off, exPlane.Anchor.MidCenter, false, 0f);
                 RuneCircle.SetZ(m_shards[i], FrontZ);
                 KitArt.Animate(m_shards[i], null, EnvArt.RimShard, true);
             }
 
             m_flash = KitArt.CreateSprite(room.transform, EnvArt.Env,
-                "VaelBacklashFlash", 0, off, exPlane.Anchor.MIDDLE_CENTER, false, 0f);
+                "VaelBacklashFlash", 0, off, exPlane.Anchor.MidCenter, false, 0f);
             // The flash sits 0.1 off SparkZ so it never shares depth with the sparks or the
             // landing rune.
             RuneCircle.SetZ(m_flash, SparkZ - 0.1f);

@@ -25,7 +25,7 @@ namespace WizardBoss
                 DisplayName = "- Challenge VAEL -",
                 RequiredPrefabs = Templates.RequiredPrefabs,
                 Build = Templates.Build,
-                DefaultMode = RotationMode.Shuffle,
+                DefaultMode = RotationMode.Rotation,
                 DefaultWeight = 1f,
             });
 

@@ -29,7 +29,7 @@ namespace WizardBoss
 
             Vector3 p = KitRoom.World(room, local);
             m_decal = KitArt.CreateSprite(room.transform, EnvArt.Env, "VaelCircle_dark", 0, p,
-                exPlane.Anchor.MIDDLE_CENTER, false, 0f);
+                exPlane.Anchor.MidCenter, false, 0f);
             SetZ(m_decal, DecalZ);
             // The clip order given here is the set Play draws from in SetState.
             m_anim = KitArt.Animate(m_decal, new exSpriteAnimClip[] { EnvArt.CircleKindle, EnvArt.CircleLit, EnvArt.CircleShatter });

@@ -167,7 +167,7 @@ namespace WizardBoss
                 Resistance = 4f,
                 VulnerableMult = 6f,
                 MaxDamagePerHit = 6f,
-                AllowedDamage = eAllowedDamageSource.Heroes,
+                AllowedDamage = eAllowedDamageSource.Hero,
                 Speed = 100f,
                 Mass = 600f,
                 KnockbackSpeed = 0f,
@@ -460,7 +460,7 @@ namespace WizardBoss
                 new PlayerModifier
                 {
                     m_modify = PlayerModifier.eType.HeroSpeed,
-                    m_type = ValueModifier.eModifierType.Multiply,
+                    m_type = ValueModifier.eModifierType.MULTIPLY,
                     m_value = 0.85f,
                     m_priority = 500f,
                 },

@@ -151,11 +151,11 @@ namespace WizardBoss
             if (hero == null || hero.GetHealthComponent() == null || !hero.GetHealthComponent().IsAlive())
             { body.Brain.Stop(); return; }
             Player.ePlayerState st = body.Player.GetState();
-            if (st != Player.ePlayerState.MovementFree && st != Player.ePlayerState.MovementAiming)
+            if (st != Player.ePlayerState.Idle && st != Player.ePlayerState.Running)
             {
                 // Frees Vael if it stays locked or in a status start for over a second while
                 // kiting.
-                if (m_t > 1f && (st == Player.ePlayerState.InflictStatusStart || st == Player.ePlayerState.MovementLocked)) body.EndAction();
+                if (m_t > 1f && (st == Player.ePlayerState.InflictStatusStart || st == Player.ePlayerState.StateAnimation)) body.EndAction();
                 return;
             }
             Vector2 me = VaelLocal;
@@ -312,9 +312,9 @@ namespace WizardBoss
                 }
             }
             // The bolt state ends after 0.7 s, or sooner if the action was released.
-            if (m_t >= 0.7f || body.Player.GetState() != Player.ePlayerState.MovementLocked)
+            if (m_t >= 0.7f || body.Player.GetState() != Player.ePlayerState.StateAnimation)
             {
-                if (body.Player.GetState() == Player.ePlayerState.MovementLocked) body.EndAction();
+                if (body.Player.GetState() == Player.ePlayerState.StateAnimation) body.EndAction();
                 EnterKite();
             }
         }
@@ -336,7 +336,7 @@ namespace WizardBoss
                 return false;
             }
             KitBody body = LifeBody;
-            if (body.Player.GetState() == Player.ePlayerState.MovementLocked) body.EndAction();
+            if (body.Player.GetState() == Player.ePlayerState.StateAnimation) body.EndAction();
             body.Brain.Stop();
             m_blinkTarget = dest.Value;
             m_blinkReady = Now + Tuning.BlinkCooldown[Pi];
@@ -380,7 +380,7 @@ namespace WizardBoss
             if (!KindleWindowOpen || circle < 0 || circle >= Circles.Length || Circles[circle].State != CircleState.Dark)
             { if (station != null) station.RefundCooldown(); return; }
             KitBody body = LifeBody;
-            if (body.Player.GetState() == Player.ePlayerState.MovementLocked) body.EndAction();
+            if (body.Player.GetState() == Player.ePlayerState.StateAnimation) body.EndAction();
             body.Brain.Stop();
             m_castCircle = circle;
             m_kindleStation = station;

@@ -86,13 +86,13 @@ internal sealed class Ward
         {
             var life = m_boss.LifeBody;
             if (life == null || !m_boss.InChannel || RingOut || info == null || info.m_isDamageFromStatus)
-                return BossKit.HitVerdict.Normal;
-            if (!BossKit.KitHealth.IsHeroHit(info)) return BossKit.HitVerdict.Normal;
+                return BossKit.HitVerdict.Allow;
+            if (!BossKit.KitHealth.IsHeroHit(info)) return BossKit.HitVerdict.Allow;
 
             float now = m_boss.UnpausedTime;
             float since = now - LastShove;
             // The hit itself still lands; only the shove is skipped.
-            if (since < Cooldown) return BossKit.HitVerdict.Normal; // same volley
+            if (since < Cooldown) return BossKit.HitVerdict.Allow; // same volley
 
             // Quick repeats shove less; after 1.6 s the distance is back to 0.5. Standing dusted
             // scales the distance by 0.7.
@@ -120,7 +120,7 @@ internal sealed class Ward
             if (Shoves <= 40) BossKit.KitSelfTest.Note("shove " + distance.ToString("0.00") + " rim" + (dusted ? " (dusted)" : ""));
         }
         catch (Exception ex) { Kit.Log.WarnOnce("vael shove", ex); }
-        return BossKit.HitVerdict.Normal;
+        return BossKit.HitVerdict.Allow;
     }
 
     // Steer and rim hold while channelling; the top wall clamp always.
@@ -175,7 +175,7 @@ internal sealed class Ward
             Vector2 centreNow = m_boss.CastCentre;
             // Rim checks use the position after this step's velocity, so the hero is caught before
             // crossing rather than after.
-            Vector2 stepped = hero + velocity * dt;
+            Vector2 stepped = hero + (Vector2)velocity * dt;
             Vector2 rel = Geo.ToCircle(stepped, centreNow);
             float rim = rel.magnitude;
             float angle = Geo.Angle(rel);
@@ -198,7 +198,7 @@ internal sealed class Ward
                 life.Body.position = held3;
                 Vector2 n = Geo.RimNormal(angle);
                 float outward = Vector2.Dot(velocity, n);
-                if (outward > 0) velocity -= n * outward;
+                if (outward > 0) velocity -= (Vector3)(n * outward);
                 glideSet = true;
                 // 24 slots of 15 degrees; the clamp keeps an angle of exactly 360 or a negative
                 // value in range.

@@ -94,6 +94,7 @@ public static class Content
         HealthBar(hydra.gameObject);
         Boss kourok = BossPrefab("BossKourok", "Kourok", colosseum, entry, doorSeal, heroWin, bossWin);
         Boss demon = BossPrefab("BossDemonLord", "Demon Lord", colosseum, entry, doorSeal, heroWin, bossWin);
+        WizardContent();
         return new[] { hydra, kourok, demon };
     }
 
@@ -373,7 +374,7 @@ public static class Content
         }
         Set(p, "m_attackDamageEffects", fx);
         Set(p, "m_attackSpawnNode", new Vector2(0f, 12f));
-        Set(p, "m_shadowPrefab", Find("DespawnSmokePuff"));
+        Set(p, "m_shadowPrefab", Shadow("ShadowSmall"));
         Set(p, "m_spawnOnHit", new DamageEffectData[0]);
 
         Health hp = go.AddComponent<Health>();
@@ -567,5 +568,75 @@ public static class Content
         Set(b, "m_bossWinEffect", bossWin);
         Set(b, "m_bossWinEffectDelay", 1f);
         return b;
+    }
+
+    // ---- the tower's content -----------------------------------------------------------------
+
+    /// <summary>The body shadow prefab of that name, made once.</summary>
+    private static PlayerShadow Shadow(string name)
+    {
+        GameObject go = Find(name);
+        return go != null ? go.GetComponent<PlayerShadow>() : Root(name).AddComponent<PlayerShadow>();
+    }
+
+    /// <summary>
+    /// The skeleton mage and its bolt, the shockwave, the gargoyle's slowing bolt and the goo slow it
+    /// carries, the floor spikes and the central projectile trap, the teleport smoke, the dotted line
+    /// and the large shadow.
+    /// </summary>
+    private static void WizardContent()
+    {
+        Shadow("ShadowLarge");
+        Effect("FX_PriestessTeleportSmokeDropper", 32, 32, 6, 12f);
+        Effect("FX_DottedLineDropper", 8, 8, 4, 12f);
+
+        GameObject mageBolt = TrailedProjectile("DFX_skelMageNewProjectile");
+        Enemy("EnemySkeletonMage", 32, 48, 5f, new Vector3(0f, 5f, 0f), 8f, mageBolt);
+
+        // The shockwave: its root hits, and so does each ring child.
+        GameObject wave = DamageFx("Shockwave", 64, 32, 6, 12f, null);
+        Capsule(wave, 20f, 60f, 0, Vector3.zero, true);
+        GameObject ring = Child(wave, "ShockwaveRing", Vector3.zero);
+        ring.AddComponent<DamageEffect>();
+        Capsule(ring, 28f, 80f, 0, Vector3.zero, true);
+
+        GameObject goo = Root("StatusGhoulGooSlowed");
+        Status slow = goo.AddComponent<Status>();
+        slow.m_class = "GhoulGoo";
+        slow.m_duration = 3f;
+        slow.m_modifiers.Add(new PlayerModifier
+        {
+            m_modify = PlayerModifier.eType.HeroSpeed,
+            m_type = ValueModifier.eModifierType.MULTIPLY,
+            m_value = 0.5f,
+        });
+        GameObject gooBolt = TrailedProjectile("DFX_Gargoyle_Projectile3");
+        Set(gooBolt.GetComponent<DamageEffect>(), "m_status", slow);
+        Set(gooBolt.GetComponent<DamageEffect>(), "m_statusChance", 0.5f);
+
+        GameObject spikes = DamageFx("TrapFloorSpikes", 32, 16, 4, 12f, null);
+        Box(spikes, new Vector3(28f, 12f, 20f), Vector3.zero, true);
+        GameObject spikeTrap = Trap("TrapFloorSpikes_BelowMedium", spikes, null);
+        // The spikes' base is solid to bodies.
+        GameObject solid = Child(spikeTrap, "SpikeBase", Vector3.zero);
+        solid.layer = 24;
+        Box(solid, new Vector3(28f, 10f, 50f), Vector3.zero, false);
+        Trap("TrapProjectileSingleCentral", gooBolt, null);
+    }
+
+    /// <summary>A flying shot whose trail is drawn and animated, and which ends on walls.</summary>
+    private static GameObject TrailedProjectile(string name)
+    {
+        GameObject go = Projectile(name);
+        GameObject trail = go.transform.Find("Trail").gameObject;
+        exAtlas atlas = Atlas(name + "Trail", 8, 8, 4);
+        Sprite(trail, atlas, exPlane.Anchor.MidCenter);
+        Animation(trail, Clip(name + "Trail", atlas, 0, 4, 12f, WrapMode.Loop));
+        go.GetComponent<DamageEffect>().m_contactData.Add(new ContactData
+        {
+            m_layerMask = (1 << LayerWall) | (1 << 24),
+            m_destroyOnHit = true,
+        });
+        return go;
     }
 }

@@ -155,6 +155,7 @@ public class Health : MonoBehaviour
     private bool m_vulnerable;
     private float m_invulnerableUntil;
     private readonly HashSet<string> m_invincible = new HashSet<string>();
+    private readonly Dictionary<string, float> m_invincibleUntil = new Dictionary<string, float>();
     private readonly List<ValueModifierStack> m_resistanceMods = new List<ValueModifierStack>();
 
     private void Awake()
@@ -227,14 +228,32 @@ public class Health : MonoBehaviour
         m_invincible.Add(reason ?? string.Empty);
     }
 
+    /// <summary>Invincibility under <paramref name="reason"/> for <paramref name="time"/> seconds.</summary>
+    public void StartInvincibility(string reason, float time)
+    {
+        m_invincibleUntil[reason ?? string.Empty] = Time.time + time;
+    }
+
     public void StopInvincibility(string reason)
     {
         m_invincible.Remove(reason ?? string.Empty);
+        m_invincibleUntil.Remove(reason ?? string.Empty);
     }
 
     public bool GetInvincible()
     {
-        return m_invincible.Count > 0 || Time.time < m_invulnerableUntil;
+        if (m_invincible.Count > 0 || Time.time < m_invulnerableUntil)
+        {
+            return true;
+        }
+        foreach (float until in m_invincibleUntil.Values)
+        {
+            if (Time.time < until)
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
     private void UpdateResistance()
@@ -286,6 +305,12 @@ public class Health : MonoBehaviour
             ok |= source.m_isMagical;
         }
         return ok;
+    }
+
+    /// <summary>Damage with no one behind it (a curse, a fall): one hit of <paramref name="amount"/>.</summary>
+    public bool DamageNoSource(float amount)
+    {
+        return Damage(new DamageInfo { m_amount = amount }, true);
     }
 
     /// <summary>Applies one hit; false when it does not land.</summary>
@@ -355,8 +380,10 @@ public class DamageEffect : MonoBehaviour
     [SerializeField] private bool m_nullifyable = true;
     [SerializeField] private bool m_hitFriendly;
     [SerializeField] private bool m_collisionOnAtStart = true;
-    [SerializeField] private bool m_destroyOnHit;
-    [SerializeField] private GameObject m_status;
+    public bool m_destroyOnHit;
+    /// <summary>What else the effect touches (walls, props) and whether such a contact ends it.</summary>
+    public List<ContactData> m_contactData = new List<ContactData>();
+    [SerializeField] private Status m_status;
     [SerializeField] private float m_statusChance;
     [SerializeField] private DamageEffectData[] m_spawnOnHit = new DamageEffectData[0];
 
@@ -408,6 +435,11 @@ public class DamageEffect : MonoBehaviour
                     continue;
                 }
                 Health h = other.GetComponentInParent<Health>();
+                if (h == null && !other.isTrigger && EndsOnContact(other.gameObject.layer))
+                {
+                    ExtentionsMethodsPool.Despawn(gameObject);
+                    return;
+                }
                 if (h == null || !done.Add(h.GetInstanceID()) || (owner != null && h.gameObject == owner))
                 {
                     continue;
@@ -419,6 +451,19 @@ public class DamageEffect : MonoBehaviour
                 }
             }
         }
+    }
+
+    /// <summary>Whether touching a solid on <paramref name="layer"/> ends the effect, by its contact data.</summary>
+    private bool EndsOnContact(int layer)
+    {
+        foreach (ContactData c in m_contactData)
+        {
+            if (c != null && c.m_destroyOnHit && (c.m_layerMask.value & (1 << layer)) != 0)
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
     private void Hit(Health h)
@@ -443,6 +488,11 @@ public class DamageEffect : MonoBehaviour
         if (h.Damage(info, m_hitFriendly))
         {
             m_lastHit[id] = Time.time;
+            PlayerStatusManager statuses = h.GetComponent<PlayerStatusManager>();
+            if (m_status != null && statuses != null && h.IsAlive() && UnityEngine.Random.value < m_statusChance)
+            {
+                statuses.AddStatus(m_status);
+            }
             gameObject.SendMessage("MsgOnAttackContact", info, SendMessageOptions.DontRequireReceiver);
             if (m_destroyOnHit)
             {
@@ -534,6 +584,14 @@ public class BotAttackData
 {
     public float m_rangeInner;
     public float m_rangeOuter;
+}
+
+/// <summary>A kind of thing a damaging effect touches, by layer, and whether touching it ends the effect.</summary>
+[Serializable]
+public class ContactData
+{
+    public LayerMask m_layerMask;
+    public bool m_destroyOnHit;
 }
 
 /// <summary>One attack of a player or a trap: its clip, sound, cooldown and movement while attacking.</summary>

@@ -4,6 +4,12 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
+/// <summary>How a player set up to play: the colour they play in.</summary>
+public class PlayerSetup
+{
+    public Color m_colour = Color.white;
+}
+
 /// <summary>Who plays a body: a person or a bot, with the stick they hold.</summary>
 public class PlayerData
 {
@@ -18,6 +24,8 @@ public class PlayerData
         m_index = index;
         m_isBot = isBot;
     }
+
+    public PlayerSetup Setup { get; } = new PlayerSetup();
 
     /// <summary>The body this player plays now; null while it has none.</summary>
     public GameObject GameObject { get; set; }
@@ -53,6 +61,8 @@ public class Player : MonoBehaviour
         StateAnimation,
         StateCutscene,
         Dead,
+        /// <summary>The start of a status just inflicted on the body.</summary>
+        InflictStatusStart,
     }
 
     [SerializeField] private exSpriteAnimClip m_animationIdle;
@@ -69,7 +79,7 @@ public class Player : MonoBehaviour
     [SerializeField] private bool m_hasSpecialAttack;
     [SerializeField] private AudioCue m_soundHit;
     [SerializeField] private AudioCue m_soundDie;
-    [SerializeField] private GameObject m_shadowPrefab;
+    [SerializeField] private PlayerShadow m_shadowPrefab;
     [SerializeField] private bool m_bloodEffectsEnabled = true;
     [SerializeField] private DamageEffectData[] m_spawnOnHit = new DamageEffectData[0];
     [SerializeField] private DamageEffectData[] m_spawnOnDeath = new DamageEffectData[0];
@@ -376,7 +386,16 @@ public class PlayerAI : MonoBehaviour
 public class PlayerMovement : MonoBehaviour
 {
     [SerializeField] private float m_speedMax = 60f;
+    [SerializeField] private float m_deceleration = 1200f;
+    [SerializeField] private float m_friction = 1200f;
     [SerializeField] private bool m_allowFlip = true;
+
+    // The values in force this step: the top speed with its multipliers and statuses, the drag as set.
+    private float m_speedMaxFinal;
+    private float m_decelerationFinal;
+    private float m_frictionFinal;
+    // A push given to the body; it decays at deceleration over top speed, whatever state the body is in.
+    private Vector2 m_impulse;
 
     private Rigidbody m_body;
     private Vector2 m_direction = Vector2.right;
@@ -387,6 +406,36 @@ public class PlayerMovement : MonoBehaviour
     private void Awake()
     {
         m_body = GetComponent<Rigidbody>();
+        UpdateFinals();
+    }
+
+    /// <summary>Pushes the body by <paramref name="impulse"/> (a velocity that then decays).</summary>
+    public void AddImpulse(Vector2 impulse)
+    {
+        m_impulse += impulse;
+    }
+
+    /// <summary>Stops the body at once: its movement and any push on it.</summary>
+    public void Stop()
+    {
+        m_velocity = Vector2.zero;
+        m_impulse = Vector2.zero;
+        if (m_body != null)
+        {
+            m_body.velocity = Vector3.zero;
+        }
+    }
+
+    private void UpdateFinals()
+    {
+        float statusMult = 1f;
+        foreach (Status s in GetComponentsInChildren<Status>())
+        {
+            statusMult *= s.SpeedMultiplier();
+        }
+        m_speedMaxFinal = m_speedMax * m_speedMultiplier * statusMult;
+        m_decelerationFinal = m_deceleration;
+        m_frictionFinal = m_friction;
     }
 
     public void SetDirection(Vector2 direction)
@@ -437,6 +486,7 @@ public class PlayerMovement : MonoBehaviour
             }
             return;
         }
+        UpdateFinals();
         if (m_body == null && m_velocity.sqrMagnitude > 0f)
         {
             transform.position += new Vector3(m_velocity.x * dt, m_velocity.y * dt, 0f);
@@ -474,7 +524,16 @@ public class PlayerMovement : MonoBehaviour
             m_direction = input.normalized;
             Flip();
         }
-        m_velocity = Blocked(input * (m_speedMax * m_speedMultiplier), dt);
+        if (m_impulse.sqrMagnitude > 0f)
+        {
+            float k = m_speedMaxFinal > 0.01f ? m_decelerationFinal / m_speedMaxFinal : 20f;
+            m_impulse *= 1f - Mathf.Clamp(k * dt, 0f, 0.95f);
+            if (m_impulse.sqrMagnitude < 0.01f)
+            {
+                m_impulse = Vector2.zero;
+            }
+        }
+        m_velocity = Blocked(input * m_speedMaxFinal + m_impulse, dt);
         if (m_body != null)
         {
             m_body.velocity = new Vector3(m_velocity.x, m_velocity.y, 0f);
@@ -543,14 +602,25 @@ public class PlayerStatusManager : MonoBehaviour
         m_gameObject = gameObject;
     }
 
-    /// <summary>Attaches a copy of a status prefab to the body.</summary>
-    public void AddStatus(GameObject statusPrefab)
+    /// <summary>
+    /// Attaches a copy of a status prefab to the body; a status that does not stack and is already on
+    /// starts over instead.
+    /// </summary>
+    public void AddStatus(Status status)
     {
-        if (statusPrefab == null)
+        if (status == null)
         {
             return;
         }
-        GameObject go = UnityEngine.Object.Instantiate(statusPrefab, transform);
+        m_statuses.RemoveAll(s => s == null);
+        GameObject same = m_statuses.Find(s => s.name == status.name);
+        if (same != null && !status.m_stacks)
+        {
+            same.GetComponent<Status>().Restart();
+            return;
+        }
+        GameObject go = UnityEngine.Object.Instantiate(status.gameObject, transform);
+        go.name = status.name;
         go.SetActive(true);
         m_statuses.Add(go);
     }
@@ -577,6 +647,11 @@ public class HitZone : MonoBehaviour
     {
         transform.localPosition = m_originalPosition;
     }
+}
+
+/// <summary>The shadow drawn under a body.</summary>
+public class PlayerShadow : MonoBehaviour
+{
 }
 
 /// <summary>A health bar drawn over a body; it shows for a while after each change.</summary>

@@ -554,6 +554,8 @@ public class CameraMain : MonoBehaviour
         Small,
         Medium,
         Large,
+        /// <summary>A small shake kept short.</summary>
+        SmallShort,
     }
 
     private float m_shakeTimer;
