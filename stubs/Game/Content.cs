@@ -591,6 +591,8 @@ public static class Content
         Effect("FX_DottedLineDropper", 8, 8, 4, 12f);
 
         GameObject mageBolt = TrailedProjectile("DFX_skelMageNewProjectile");
+        // The mage's bolt hurts from its first frame.
+        Set(mageBolt.GetComponent<DamageEffect>(), "m_collisionOnAtStart", true);
         Enemy("EnemySkeletonMage", 32, 48, 5f, new Vector3(0f, 5f, 0f), 8f, mageBolt);
 
         // The shockwave: its root hits, and so does each ring child.
@@ -617,6 +619,7 @@ public static class Content
         GameObject spikes = DamageFx("TrapFloorSpikes", 32, 16, 4, 12f, null);
         Box(spikes, new Vector3(28f, 12f, 20f), Vector3.zero, true);
         GameObject spikeTrap = Trap("TrapFloorSpikes_BelowMedium", spikes, null);
+        Set(spikeTrap.GetComponent<BotTrap>(), "m_exitTrapAfterAttack", true);
         // The spikes' base is solid to bodies.
         GameObject solid = Child(spikeTrap, "SpikeBase", Vector3.zero);
         solid.layer = 24;
@@ -624,14 +627,16 @@ public static class Content
         Trap("TrapProjectileSingleCentral", gooBolt, null);
     }
 
-    /// <summary>A flying shot whose trail is drawn and animated, and which ends on walls.</summary>
+    /// <summary>A flying shot with a trail prefab of its own (drawn and animated), which ends on walls.</summary>
     private static GameObject TrailedProjectile(string name)
     {
         GameObject go = Projectile(name);
-        GameObject trail = go.transform.Find("Trail").gameObject;
+        UnityEngine.Object.DestroyImmediate(go.transform.Find("Trail").gameObject);
+        GameObject trail = Root(name + "Trail");
         exAtlas atlas = Atlas(name + "Trail", 8, 8, 4);
         Sprite(trail, atlas, exPlane.Anchor.MidCenter);
         Animation(trail, Clip(name + "Trail", atlas, 0, 4, 12f, WrapMode.Loop));
+        Set(go.GetComponent<ParticleMotion>(), "m_trailObject", trail);
         go.GetComponent<DamageEffect>().m_contactData.Add(new ContactData
         {
             m_layerMask = (1 << LayerWall) | (1 << 24),

@@ -493,7 +493,13 @@ public class DamageEffect : MonoBehaviour
             {
                 statuses.AddStatus(m_status);
             }
+            // The effect and the one it belongs to both hear of the contact.
             gameObject.SendMessage("MsgOnAttackContact", info, SendMessageOptions.DontRequireReceiver);
+            GameObject owner = src.m_sourceOwnerPlayer;
+            if (owner != null && owner != gameObject)
+            {
+                owner.SendMessage("MsgOnAttackContact", info, SendMessageOptions.DontRequireReceiver);
+            }
             if (m_destroyOnHit)
             {
                 ExtentionsMethodsPool.Despawn(gameObject);

@@ -368,8 +368,11 @@ public class BotTrap : Bot
     [SerializeField] private float m_rangeAttackAngle = 20f;
     [SerializeField] private float m_rangeAttackTangent = 16f;
     [SerializeField] private float m_exitAfterOutOfRange = 3f;
+    // The bot leaves once the trap has attacked.
+    [SerializeField] private bool m_exitTrapAfterAttack;
 
     private PropTrap m_trap;
+    private bool m_attacked;
     private float m_heroOutOfRangeTime;
     private float m_attackDelayTimer;
 
@@ -405,6 +408,7 @@ public class BotTrap : Bot
         {
             return false;
         }
+        m_attacked = false;
         Health h = hero.GetComponent<Health>();
         if (h != null && !h.IsAlive())
         {
@@ -415,7 +419,7 @@ public class BotTrap : Bot
 
     public bool ShouldExitTrap()
     {
-        return m_heroOutOfRangeTime > m_exitAfterOutOfRange;
+        return m_heroOutOfRangeTime > m_exitAfterOutOfRange || (m_exitTrapAfterAttack && m_attacked);
     }
 
     /// <summary>Aims at the hero and keeps the out-of-range clock.</summary>
@@ -427,6 +431,8 @@ public class BotTrap : Bot
             return;
         }
         SetTarget(hero.transform.position);
+        AnimStateMachine states = GetComponent<AnimStateMachine>();
+        m_attacked |= states != null && states.GetStateName() == "Action";
         m_heroOutOfRangeTime = CanTrapHitHero() ? 0f : m_heroOutOfRangeTime + Time.deltaTime;
     }
 }
