@@ -99,6 +99,7 @@ public static class Content
         Boss demon = BossPrefab("BossDemonLord", "Demon Lord", colosseum, entry, doorSeal, heroWin, bossWin);
         KrakenContent();
         GoblinContent();
+        WizardContent();
         return new[] { hydra, kourok, demon };
     }
 
@@ -378,7 +379,7 @@ public static class Content
         }
         Set(p, "m_attackDamageEffects", fx);
         Set(p, "m_attackSpawnNode", new Vector2(0f, 12f));
-        Set(p, "m_shadowPrefab", Find("DespawnSmokePuff"));
+        Set(p, "m_shadowPrefab", Shadow("ShadowSmall"));
         Set(p, "m_spawnOnHit", new DamageEffectData[0]);
 
         Health hp = go.AddComponent<Health>();
@@ -691,5 +692,76 @@ public static class Content
         Trap("TrapFloorSpikes_BelowMedium", spikes, null).AddComponent<DepthHandler>();
         Trap("TrapFloorSawSmall", spikes, null);
         Trap("TrapGenericYellow", spikes, null);
+    }
+
+    // ---- the tower's content -----------------------------------------------------------------
+
+    /// <summary>The body shadow prefab of that name, made once.</summary>
+    private static PlayerShadow Shadow(string name)
+    {
+        GameObject go = Find(name);
+        return go != null ? go.GetComponent<PlayerShadow>() : Root(name).AddComponent<PlayerShadow>();
+    }
+
+    /// <summary>
+    /// The skeleton mage and its bolt, the shockwave, the gargoyle's slowing bolt and the goo slow it
+    /// carries, the floor spikes' bot and base, the teleport smoke, the dotted line and the large shadow.
+    /// </summary>
+    private static void WizardContent()
+    {
+        Shadow("ShadowLarge");
+        Effect("FX_PriestessTeleportSmokeDropper", 32, 32, 6, 12f);
+        Effect("FX_DottedLineDropper", 8, 8, 4, 12f);
+
+        GameObject mageBolt = TrailedProjectile("DFX_skelMageNewProjectile");
+        // The mage's bolt hurts from its first frame.
+        Set(mageBolt.GetComponent<DamageEffect>(), "m_collisionOnAtStart", true);
+        Enemy("EnemySkeletonMage", 32, 48, 5f, new Vector3(0f, 5f, 0f), 8f, mageBolt);
+
+        // The shockwave: its root hits, and so does each ring child.
+        GameObject wave = DamageFx("Shockwave", 64, 32, 6, 12f, null);
+        Capsule(wave, 20f, 60f, 0, Vector3.zero, true);
+        GameObject ring = Child(wave, "ShockwaveRing", Vector3.zero);
+        ring.AddComponent<DamageEffect>();
+        Capsule(ring, 28f, 80f, 0, Vector3.zero, true);
+
+        GameObject goo = Root("StatusGhoulGooSlowed");
+        Status slow = goo.AddComponent<Status>();
+        slow.m_class = "GhoulGoo";
+        slow.m_duration = 3f;
+        slow.m_modifiers.Add(new PlayerModifier
+        {
+            m_modify = PlayerModifier.eType.HeroSpeed,
+            m_type = ValueModifier.eModifierType.MULTIPLY,
+            m_value = 0.5f,
+        });
+        GameObject gooBolt = TrailedProjectile("DFX_Gargoyle_Projectile3");
+        Set(gooBolt.GetComponent<DamageEffect>(), "m_status", slow);
+        Set(gooBolt.GetComponent<DamageEffect>(), "m_statusChance", 0.5f);
+
+        // The floor spikes (made with the goblins' traps) leave their bot after an attack; their base is solid to bodies.
+        GameObject spikeTrap = Find("TrapFloorSpikes_BelowMedium");
+        Set(spikeTrap.GetComponent<BotTrap>(), "m_exitTrapAfterAttack", true);
+        GameObject solid = Child(spikeTrap, "SpikeBase", Vector3.zero);
+        solid.layer = 24;
+        Box(solid, new Vector3(28f, 10f, 50f), Vector3.zero, false);
+    }
+
+    /// <summary>A flying shot with a trail prefab of its own (drawn and animated), which ends on walls.</summary>
+    private static GameObject TrailedProjectile(string name)
+    {
+        GameObject go = Projectile(name);
+        UnityEngine.Object.DestroyImmediate(go.transform.Find("Trail").gameObject);
+        GameObject trail = Root(name + "Trail");
+        exAtlas atlas = Atlas(name + "Trail", 8, 8, 4);
+        Sprite(trail, atlas, exPlane.Anchor.MidCenter);
+        Animation(trail, Clip(name + "Trail", atlas, 0, 4, 12f, WrapMode.Loop));
+        Set(go.GetComponent<ParticleMotion>(), "m_trailObject", trail);
+        go.GetComponent<DamageEffect>().m_contactData.Add(new ContactData
+        {
+            m_layerMask = (1 << LayerWall) | (1 << 24),
+            m_destroyOnHit = true,
+        });
+        return go;
     }
 }

@@ -155,6 +155,7 @@ public class Health : MonoBehaviour
     private bool m_vulnerable;
     private float m_invulnerableUntil;
     private readonly HashSet<string> m_invincible = new HashSet<string>();
+    private readonly Dictionary<string, float> m_invincibleUntil = new Dictionary<string, float>();
     private readonly List<ValueModifierStack> m_resistanceMods = new List<ValueModifierStack>();
 
     private void Awake()
@@ -239,14 +240,32 @@ public class Health : MonoBehaviour
         m_invincible.Add(reason ?? string.Empty);
     }
 
+    /// <summary>Invincibility under <paramref name="reason"/> for <paramref name="time"/> seconds.</summary>
+    public void StartInvincibility(string reason, float time)
+    {
+        m_invincibleUntil[reason ?? string.Empty] = Time.time + time;
+    }
+
     public void StopInvincibility(string reason)
     {
         m_invincible.Remove(reason ?? string.Empty);
+        m_invincibleUntil.Remove(reason ?? string.Empty);
     }
 
     public bool GetInvincible()
     {
-        return m_invincible.Count > 0 || Time.time < m_invulnerableUntil;
+        if (m_invincible.Count > 0 || Time.time < m_invulnerableUntil)
+        {
+            return true;
+        }
+        foreach (float until in m_invincibleUntil.Values)
+        {
+            if (Time.time < until)
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
     private void UpdateResistance()
@@ -298,6 +317,12 @@ public class Health : MonoBehaviour
             ok |= source.m_isMagical;
         }
         return ok;
+    }
+
+    /// <summary>Damage with no one behind it (a curse, a fall): one hit of <paramref name="amount"/>.</summary>
+    public bool DamageNoSource(float amount)
+    {
+        return Damage(new DamageInfo { m_amount = amount }, true);
     }
 
     /// <summary>Applies one hit; false when it does not land.</summary>
@@ -354,10 +379,14 @@ internal static class Teams
     }
 }
 
-/// <summary>One contact rule of a damaging effect.</summary>
+/// <summary>
+/// One contact rule of a damaging effect: the solids it touches by layer, whether it hits friends,
+/// and whether a contact ends the effect.
+/// </summary>
 [Serializable]
 public class ContactData
 {
+    public LayerMask m_layerMask;
     public bool m_hitFriendly;
     public bool m_destroyOnHit;
 }
@@ -376,7 +405,7 @@ public class DamageEffect : MonoBehaviour
     [SerializeField] private bool m_hitFriendly;
     [SerializeField] private bool m_collisionOnAtStart = true;
     public bool m_destroyOnHit;
-    [SerializeField] private GameObject m_status;
+    [SerializeField] private Status m_status;
     [SerializeField] private float m_statusChance;
     // A magical weapon's effect: its hits come from a magical source.
     [SerializeField] private bool m_magical;
@@ -432,6 +461,11 @@ public class DamageEffect : MonoBehaviour
                     continue;
                 }
                 Health h = other.GetComponentInParent<Health>();
+                if (h == null && !other.isTrigger && EndsOnContact(other.gameObject.layer))
+                {
+                    ExtentionsMethodsPool.Despawn(gameObject);
+                    return;
+                }
                 if (h == null || !done.Add(h.GetInstanceID()) || (owner != null && h.gameObject == owner))
                 {
                     continue;
@@ -445,10 +479,17 @@ public class DamageEffect : MonoBehaviour
         }
     }
 
-    /// <summary>A hit ends the effect when the effect says so, or any of its contacts does.</summary>
-    private bool DestroyOnHit()
+    /// <summary>Whether touching a solid on <paramref name="layer"/> ends the effect, by its contact data.</summary>
+    private bool EndsOnContact(int layer)
     {
-        return m_destroyOnHit || m_contactData.Exists(c => c != null && c.m_destroyOnHit);
+        foreach (ContactData c in m_contactData)
+        {
+            if (c != null && c.m_destroyOnHit && (c.m_layerMask.value & (1 << layer)) != 0)
+            {
+                return true;
+            }
+        }
+        return false;
     }
 
     private void Hit(Health h)
@@ -480,7 +521,18 @@ public class DamageEffect : MonoBehaviour
         if (h.Damage(info, friendly))
         {
             m_lastHit[id] = Time.time;
+            PlayerStatusManager statuses = h.GetComponent<PlayerStatusManager>();
+            if (m_status != null && statuses != null && h.IsAlive() && UnityEngine.Random.value < m_statusChance)
+            {
+                statuses.AddStatus(m_status);
+            }
+            // The effect and the one it belongs to both hear of the contact.
             gameObject.SendMessage("MsgOnAttackContact", info, SendMessageOptions.DontRequireReceiver);
+            GameObject owner = src.m_sourceOwnerPlayer;
+            if (owner != null && owner != gameObject)
+            {
+                owner.SendMessage("MsgOnAttackContact", info, SendMessageOptions.DontRequireReceiver);
+            }
             if (destroy)
             {
                 ExtentionsMethodsPool.Despawn(gameObject);

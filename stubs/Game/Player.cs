@@ -4,6 +4,14 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
+/// <summary>How a player slot is set up: the colour they play in and the fodder body its ghost wears.</summary>
+[Serializable]
+public class PlayerSetup
+{
+    public Color m_colour = Color.white;
+    public GameObject m_fodder;
+}
+
 /// <summary>Who plays a body: a person or a bot, with the stick they hold.</summary>
 public class PlayerData
 {
@@ -18,6 +26,8 @@ public class PlayerData
         m_index = index;
         m_isBot = isBot;
     }
+
+    public PlayerSetup Setup { get; } = new PlayerSetup();
 
     /// <summary>The body this player plays now; null while it has none.</summary>
     public GameObject GameObject { get; set; }
@@ -53,6 +63,8 @@ public class Player : MonoBehaviour
         StateAnimation,
         StateCutscene,
         Dead,
+        /// <summary>The start of a status just inflicted on the body.</summary>
+        InflictStatusStart,
     }
 
     [SerializeField] private exSpriteAnimClip m_animationIdle;
@@ -69,7 +81,7 @@ public class Player : MonoBehaviour
     [SerializeField] private bool m_hasSpecialAttack;
     [SerializeField] private AudioCue m_soundHit;
     [SerializeField] private AudioCue m_soundDie;
-    [SerializeField] private GameObject m_shadowPrefab;
+    [SerializeField] private PlayerShadow m_shadowPrefab;
     [SerializeField] private bool m_bloodEffectsEnabled = true;
     [SerializeField] private DamageEffectData[] m_spawnOnHit = new DamageEffectData[0];
     [SerializeField] private DamageEffectData[] m_spawnOnDeath = new DamageEffectData[0];
@@ -390,18 +402,22 @@ public class PlayerMovement : MonoBehaviour
     [SerializeField] private float m_acceleration;
     [SerializeField] private float m_accelerationReverse;
     // How fast pushed-on speed bleeds away: per second along the facing, and (per unit of top
-    // speed) across it.
-    [SerializeField] private float m_dampening = 4f;
-    [SerializeField] private float m_friction = 360f;
+    // speed) across it; by default both at the body's deceleration over its top speed.
+    [SerializeField] private float m_dampening = 20f;
+    [SerializeField] private float m_deceleration = 1200f;
+    [SerializeField] private float m_friction = 1200f;
+
+    // The values in force this step: the top speed with its multipliers and statuses, the drag as set.
+    private float m_speedMaxFinal;
+    private float m_decelerationFinal;
+    private float m_frictionFinal;
+    private float m_accelerationFinal;
 
     private Rigidbody m_body;
     private Vector2 m_faceDirection = Vector2.right;
     private Vector2 m_velocity;
     private Vector2? m_inputOverride;
     private float m_speedMultiplier = 1f;
-    private float m_speedMaxFinal;
-    private float m_frictionFinal;
-    private float m_accelerationFinal;
     // The body's own move; speed from impulses on top of it; and a push held for its time.
     private Vector2 m_move;
     private Vector2 m_impulse;
@@ -413,6 +429,33 @@ public class PlayerMovement : MonoBehaviour
     private void Awake()
     {
         m_body = GetComponent<Rigidbody>();
+        UpdateFinals();
+    }
+
+    /// <summary>Stops the body at once: its movement and any push on it.</summary>
+    public void Stop()
+    {
+        m_velocity = Vector2.zero;
+        m_move = Vector2.zero;
+        m_impulse = Vector2.zero;
+        m_pushTimer = 0f;
+        if (m_body != null)
+        {
+            m_body.velocity = Vector3.zero;
+        }
+    }
+
+    private void UpdateFinals()
+    {
+        float statusMult = 1f;
+        foreach (Status s in GetComponentsInChildren<Status>())
+        {
+            statusMult *= s.SpeedMultiplier();
+        }
+        m_speedMaxFinal = m_speedMax * m_speedMultiplier * statusMult;
+        m_decelerationFinal = m_deceleration;
+        m_frictionFinal = m_friction;
+        m_accelerationFinal = m_acceleration > 0f ? m_acceleration * m_speedMultiplier : float.PositiveInfinity;
     }
 
     public void SetDirection(Vector2 direction)
@@ -507,6 +550,7 @@ public class PlayerMovement : MonoBehaviour
             }
             return;
         }
+        UpdateFinals();
         if (m_body == null && m_velocity.sqrMagnitude > 0f)
         {
             transform.position += new Vector3(m_velocity.x * dt, m_velocity.y * dt, 0f);
@@ -544,9 +588,6 @@ public class PlayerMovement : MonoBehaviour
             m_faceDirection = input.normalized;
             Flip();
         }
-        m_speedMaxFinal = m_speedMax * m_speedMultiplier;
-        m_frictionFinal = m_friction * m_speedMultiplier;
-        m_accelerationFinal = m_acceleration > 0f ? m_acceleration * m_speedMultiplier : float.PositiveInfinity;
         Vector2 want = input * m_speedMaxFinal;
         if (m_acceleration > 0f)
         {
@@ -556,9 +597,9 @@ public class PlayerMovement : MonoBehaviour
         m_move = want;
         Vector2 side = new Vector2(-m_faceDirection.y, m_faceDirection.x);
         float along = Vector2.Dot(m_impulse, m_faceDirection), across = Vector2.Dot(m_impulse, side);
-        along *= Mathf.Max(0f, 1f - m_dampening * dt);
-        across *= Mathf.Max(0f, 1f - m_frictionFinal / Mathf.Max(0.01f, m_speedMaxFinal) * dt);
-        m_impulse = m_faceDirection * along + side * across;
+        along *= 1f - Mathf.Clamp(m_dampening * dt, 0f, 0.95f);
+        across *= 1f - Mathf.Clamp(m_frictionFinal / Mathf.Max(0.01f, m_speedMaxFinal) * dt, 0f, 0.95f);
+        m_impulse = m_impulse.sqrMagnitude < 0.01f ? Vector2.zero : m_faceDirection * along + side * across;
         Vector2 extra = m_impulse;
         if (m_pushTimer > 0f)
         {
@@ -634,14 +675,25 @@ public class PlayerStatusManager : MonoBehaviour
         m_gameObject = gameObject;
     }
 
-    /// <summary>Attaches a copy of a status prefab to the body.</summary>
-    public void AddStatus(GameObject statusPrefab)
+    /// <summary>
+    /// Attaches a copy of a status prefab to the body; a status that does not stack and is already on
+    /// starts over instead.
+    /// </summary>
+    public void AddStatus(Status status)
     {
-        if (statusPrefab == null)
+        if (status == null)
         {
             return;
         }
-        GameObject go = UnityEngine.Object.Instantiate(statusPrefab, transform);
+        m_statuses.RemoveAll(s => s == null);
+        GameObject same = m_statuses.Find(s => s.name == status.name);
+        if (same != null && !status.m_stacks)
+        {
+            same.GetComponent<Status>().Restart();
+            return;
+        }
+        GameObject go = UnityEngine.Object.Instantiate(status.gameObject, transform);
+        go.name = status.name;
         go.SetActive(true);
         m_statuses.Add(go);
     }
@@ -668,6 +720,11 @@ public class HitZone : MonoBehaviour
     {
         transform.localPosition = m_originalPosition;
     }
+}
+
+/// <summary>The shadow drawn under a body.</summary>
+public class PlayerShadow : MonoBehaviour
+{
 }
 
 /// <summary>A health bar drawn over a body; it shows for a while after each change.</summary>

@@ -576,6 +576,8 @@ public class CameraMain : MonoBehaviour
         Small,
         Medium,
         Large,
+        /// <summary>A small shake kept short.</summary>
+        SmallShort,
     }
 
     private float m_shakeTimer;
@@ -754,13 +756,6 @@ public static class ExtentionsMethodsPool
 public class SystemPlayers : MonoBehaviour
 {
     [SerializeField] private PlayerSetup[] m_playerSetup = new PlayerSetup[0];
-}
-
-/// <summary>One player slot's setup: the fodder body its ghost wears.</summary>
-[Serializable]
-public class PlayerSetup
-{
-    public GameObject m_fodder;
 }
 
 /// <summary>
