@@ -151,7 +151,7 @@ namespace LabyrinthBoss
         private IEnumerator EndCutsceneAfter(float t)
         {
             yield return new WaitForSeconds(t);
-            if (Alive && m_player.GetState() == Player.ePlayerState.CUTSCENE)
+            if (Alive && m_player.GetState() == Player.ePlayerState.StateCutscene)
             {
                 m_player.EndCutscene();
             }
@@ -346,7 +346,7 @@ namespace LabyrinthBoss
             }
 
             Player.ePlayerState state = m_player.GetState();
-            bool controllable = state == Player.ePlayerState.GROUNDED || state == Player.ePlayerState.WALK;
+            bool controllable = state == Player.ePlayerState.Idle || state == Player.ePlayerState.Running;
             Vector2 self = (Vector2)transform.position + new Vector2(0f, 10f);
             Vector2 tgt = (Vector2)hero.transform.position + new Vector2(0f, 8f);
             Vector2 diff = tgt - self;
@@ -402,7 +402,7 @@ namespace LabyrinthBoss
                 return;
             }
 
-            Vector2 toWay = WorldFromLocal(m_waypoint) - (Vector2)transform.position;
+            Vector2 toWay = (Vector2)WorldFromLocal(m_waypoint) - (Vector2)transform.position;
             bool arrived = toWay.magnitude <= 1.5f;
             bool inReach = dist <= 18f && InReach(hpos);
             // The path is recomputed every 0.25 s, or sooner on reaching a waypoint. Early
@@ -432,7 +432,7 @@ namespace LabyrinthBoss
                         m_waypoint = m_lastGood;
                     }
                 }
-                toWay = WorldFromLocal(m_waypoint) - (Vector2)transform.position;
+                toWay = (Vector2)WorldFromLocal(m_waypoint) - (Vector2)transform.position;
             }
             if (toWay.magnitude > 1.5f && !inReach)
             {
@@ -703,7 +703,7 @@ namespace LabyrinthBoss
             float t0 = Time.time;
             // She stays vulnerable until she leaves the INJURED state or 4.6 s pass, whichever
             // comes first. She is also released at once if she dies.
-            while (Alive && m_player.GetState() == Player.ePlayerState.INJURED
+            while (Alive && m_player.GetState() == Player.ePlayerState.Stunned
                 && Time.time - t0 < 4.6f)
             {
                 yield return null;
@@ -726,7 +726,7 @@ namespace LabyrinthBoss
             if (m_player != null && Alive)
             {
                 m_player.AnimCollideOn();
-                if (m_player.GetState() == Player.ePlayerState.STATUS)
+                if (m_player.GetState() == Player.ePlayerState.StateAnimation)
                 {
                     m_player.EndCutscene();
                 }
@@ -809,7 +809,7 @@ namespace LabyrinthBoss
             Util.PlaySound(Templates.SndGrowl, transform);
             yield return new WaitForSeconds(Templates.Clips["Roar"].length);
             m_health.StopInvincibility("roar");
-            if (Alive && m_player.GetState() == Player.ePlayerState.CUTSCENE)
+            if (Alive && m_player.GetState() == Player.ePlayerState.StateCutscene)
             {
                 m_player.EndCutscene();
             }

@@ -151,8 +151,8 @@ public class BotHero : PlayerAI
 
 /// <summary>
 /// A ghost bot: a player without a body of its own. It flies to a trap whose BotTrap says it should
-/// enter (and which lets it act), enters it, aims through UpdateTarget, fires when CanTrapHitHero,
-/// and leaves when ShouldExitTrap.
+/// enter (and which lets it act), enters it, aims through UpdateTarget (its BotTrap fires), and
+/// leaves when ShouldExitTrap.
 /// </summary>
 public class BotGhost : MonoBehaviour
 {
@@ -202,7 +202,7 @@ public class BotGhost : MonoBehaviour
         {
             PropTrap trap = m_goal;
             SetGoal(null);
-            if (trap.Enter(player))
+            if (trap.OnAction(player))
             {
                 m_inside = trap;
                 Debug.Log(me.m_name + " enters " + trap.name);
@@ -228,7 +228,7 @@ public class BotGhost : MonoBehaviour
         }
     }
 
-    /// <summary>Inside a trap: aim, fire when it can hit, leave when it should.</summary>
+    /// <summary>Inside a trap: aim, and leave when it should.</summary>
     private void Work(PlayerData me)
     {
         PropTrap trap = m_inside;
@@ -243,11 +243,6 @@ public class BotGhost : MonoBehaviour
         Vector2 pivot = (Vector2)trap.transform.position + trap.GetAttackSpawnNode();
         Vector2 aim = bot.GetTarget() - pivot;
         me.SetInputMove(aim.sqrMagnitude > 0f ? aim.normalized : Vector2.zero);
-        AnimStateMachine states = trap.GetComponent<AnimStateMachine>();
-        if (bot.CanTrapHitHero() && states != null && states.GetStateName() == "Active" && trap.Action())
-        {
-            Debug.Log(me.m_name + " fires " + trap.name);
-        }
         if (bot.ShouldExitTrap())
         {
             Debug.Log(me.m_name + " leaves " + trap.name);

@@ -94,6 +94,7 @@ public static class Content
         HealthBar(hydra.gameObject);
         Boss kourok = BossPrefab("BossKourok", "Kourok", colosseum, entry, doorSeal, heroWin, bossWin);
         Boss demon = BossPrefab("BossDemonLord", "Demon Lord", colosseum, entry, doorSeal, heroWin, bossWin);
+        Labyrinth(shot);
         return new[] { hydra, kourok, demon };
     }
 
@@ -567,5 +568,31 @@ public static class Content
         Set(b, "m_bossWinEffect", bossWin);
         Set(b, "m_bossWinEffectDelay", 1f);
         return b;
+    }
+    // ---- the labyrinth's content --------------------------------------------------------------
+
+    /// <summary>
+    /// What the Labyrinth's build clones: the Minotaur's charge and the troll's shockwave, the
+    /// plunger and the trap kinds its groups use (each aiming along the four axes), the effects of
+    /// the charge, and a sprite on the colosseum whose material the walls take.
+    /// </summary>
+    private static void Labyrinth(GameObject shot)
+    {
+        GameObject charge = DamageFx("DamageMinotaurCharge", 48, 32, 4, 12f, null);
+        Capsule(charge, 8f, 24f, 0, Vector3.zero, true);
+        GameObject shock = DamageFx("TrollRockShockwave", 64, 32, 6, 12f, null);
+        Capsule(shock, 14f, 56f, 0, Vector3.zero, true);
+        foreach (string fx in new[] { "DottedLineDropper", "SmokePuffMinotaurDashLow", "FX_SmashDust", "FX_StatueSmashedDebris_Medium" })
+        {
+            Effect(fx, 16, 16, 4, 12f);
+        }
+        float[] axes = { 0f, 90f, 180f, 270f };
+        Trap("TrapPlunger", shot, null);
+        Trap("TrapTwoWaySpoutVert", shot, new[] { 90f, 270f });
+        Trap("TrapFlameColumn", shot, axes);
+        Trap("TrapSpikeBlock", shot, new[] { 0f, 180f });
+        Trap("TrapSpearLarge", Projectile("FXSpearLargeDropper"), axes);
+        Trap("TrapProjectileBouncer", shot, axes);
+        Sprite(Find("RoomBossHydra_Colosseum"), Atlas("ColosseumFloor", 280, 180, 1), exPlane.Anchor.MidCenter);
     }
 }

@@ -193,6 +193,12 @@ public class Health : MonoBehaviour
         }
     }
 
+    /// <summary>Sets the health to <paramref name="health"/>, within 0 and the maximum.</summary>
+    public void ChangeHealth(float health)
+    {
+        m_health = Mathf.Clamp(health, 0f, m_healthMax);
+    }
+
     public void AnimVulnerableOn()
     {
         m_vulnerable = true;
@@ -681,7 +687,8 @@ public class Attacks : MonoBehaviour
         float ox = d.m_offsetX != null ? d.m_offsetX.GetRandom() : 0f;
         float oy = d.m_offsetY != null ? d.m_offsetY.GetRandom() : 0f;
         Vector2 off = new Vector2(ox, oy);
-        if (d.m_rotateOffsetX)
+        PropTrap trap = GetComponent<PropTrap>();
+        if (trap != null ? trap.GetAllowEffectRotate(index) : d.m_rotateOffsetX)
         {
             // Only the x offset turns with the aim, so x runs along the attack direction; y stays
             // a plain upward offset.
@@ -700,8 +707,7 @@ public class Attacks : MonoBehaviour
             fx.transform.SetParent(transform, true);
         }
         Player player = GetComponent<Player>();
-        PropTrap trap = GetComponent<PropTrap>();
-        PlayerData pd = player != null ? player.GetPlayerData() : trap != null ? trap.GetInhabitingPlayerData() : null;
+        PlayerData pd = player != null ? player.GetPlayerData() : trap != null ? trap.GetAttackSpawnerPlayer() : null;
         GameObject owner = player != null ? gameObject : pd != null ? pd.GameObject : gameObject;
         ValueModifierStack mods = trap != null ? trap.GetDamageModifierStack() : m_damageMods;
         fx.SendMessage(Constants.MSG_SETSPAWNER, new DamageSource(fx, owner, pd, m_currAttack, index, mods, false),

@@ -45,6 +45,7 @@ public class exSprite : exPlane
 {
     public exAtlas atlas;
     public int index = -1;
+    public Vector2 scale = Vector2.one;
 
     /// <summary>Shows element <paramref name="index"/> of <paramref name="atlas"/>; the size follows the
     /// element when <paramref name="useAtlasSize"/> is set or no size was given yet.</summary>

@@ -144,6 +144,23 @@ public class Player : MonoBehaviour
         return m_attackSpawnNode;
     }
 
+    /// <summary>Spawns one of the body's attack effects, given by its data.</summary>
+    public GameObject SpawnEffect(DamageEffectData data)
+    {
+        Attacks attacks = GetComponent<Attacks>();
+        return attacks != null ? attacks.SpawnEffect(m_attackDamageEffects.IndexOf(data)) : null;
+    }
+
+    /// <summary>Clip event: a large camera shake.</summary>
+    public void AnimShake3(float time)
+    {
+        CameraMain cam = SystemLevel.GetCamera();
+        if (cam != null)
+        {
+            cam.Shake(time, CameraMain.eShake.Large);
+        }
+    }
+
     public void AnimCollideOn()
     {
         m_collide = true;
@@ -424,6 +441,15 @@ public class PlayerMovement : MonoBehaviour
         m_speedMultiplier = 1f;
     }
 
+    public void Stop()
+    {
+        m_velocity = Vector2.zero;
+        if (m_body != null)
+        {
+            m_body.velocity = Vector3.zero;
+        }
+    }
+
     private void FixedUpdate()
     {
         float dt = Time.deltaTime;
@@ -445,13 +471,13 @@ public class PlayerMovement : MonoBehaviour
         Player player = GetComponent<Player>();
         Player.ePlayerState state = player != null ? player.GetState() : Player.ePlayerState.Idle;
         Vector2 input = Vector2.zero;
-        if (state == Player.ePlayerState.Idle || state == Player.ePlayerState.Running)
+        if (m_inputOverride.HasValue && state != Player.ePlayerState.Dead && state != Player.ePlayerState.Stunned)
         {
-            if (m_inputOverride.HasValue)
-            {
-                input = m_inputOverride.Value;
-            }
-            else
+            // An override (a charge) moves the body in a status animation too.
+            input = m_inputOverride.Value;
+        }
+        else if (state == Player.ePlayerState.Idle || state == Player.ePlayerState.Running)
+        {
             {
                 PlayerAI ai = GetComponent<PlayerAI>();
                 PlayerData data = player != null ? player.GetPlayerData() : null;

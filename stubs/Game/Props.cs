@@ -76,6 +76,12 @@ public class PropTrap : Prop
     /// <summary>A ghost enters: the trap becomes its body until ReleasePlayer.</summary>
     public bool Enter(Player actioner)
     {
+        return OnAction(actioner);
+    }
+
+    /// <summary>A player acts on the trap: it enters, and the trap becomes its body until ReleasePlayer.</summary>
+    public bool OnAction(Player actioner)
+    {
         PlayerData data = actioner != null ? actioner.GetPlayerData() : null;
         if (actioner == null || !GetCanAction(data, true))
         {
@@ -120,6 +126,25 @@ public class PropTrap : Prop
     public PlayerData GetInhabitingPlayerData()
     {
         return m_inhabitant;
+    }
+
+    /// <summary>The player who last acted on the trap; it stays after the player leaves.</summary>
+    public Player GetActioner()
+    {
+        return m_actioner;
+    }
+
+    /// <summary>The player the trap's attack effects are credited to.</summary>
+    public PlayerData GetAttackSpawnerPlayer()
+    {
+        return m_inhabitant;
+    }
+
+    /// <summary>Whether effect <paramref name="forEffectId"/> turns with the aim.</summary>
+    public bool GetAllowEffectRotate(int forEffectId)
+    {
+        return forEffectId >= 0 && forEffectId < m_attackDamageEffects.Count && m_attackDamageEffects[forEffectId] != null
+            && m_attackDamageEffects[forEffectId].m_rotateOffsetX;
     }
 
     /// <summary>Where a player stands to act on the trap.</summary>
@@ -224,6 +249,12 @@ public class PropTrap : Prop
         return m_attackSpawnNode;
     }
 
+    /// <summary>The spawn node for a seat; one-seat traps have one.</summary>
+    public Vector2 GetAttackSpawnNode(int playerIndex)
+    {
+        return m_attackSpawnNode;
+    }
+
     private void SetState(string state)
     {
         AnimStateMachine states = GetComponent<AnimStateMachine>();
@@ -235,9 +266,15 @@ public class PropTrap : Prop
 
     private void Update()
     {
-        // The inhabitant's stick turns the aim, unless the aim holds during the attack.
         AnimStateMachine states = GetComponent<AnimStateMachine>();
-        bool attacking = states != null && states.GetStateName() == "Action";
+        UpdateState(states != null ? states.GetStateId() : -1, states != null ? states.GetStateName() : null);
+    }
+
+    /// <summary>The trap's work in its current state, each frame.</summary>
+    private void UpdateState(int stateId, string stateName)
+    {
+        // The inhabitant's stick turns the aim, unless the aim holds during the attack.
+        bool attacking = stateName == "Action";
         if (m_inhabitant != null && !(attacking && m_lockAngleWhileAttackActive))
         {
             Vector2 stick = m_inhabitant.GetInputMove();
@@ -288,6 +325,11 @@ public class AnimStateMachine : MonoBehaviour
     public void SetDelegateOnEnterState(DelegateOnEnterState onEnter)
     {
         m_onEnterState = onEnter;
+    }
+
+    public int GetStateId()
+    {
+        return m_current;
     }
 
     public string GetStateName()
@@ -417,6 +459,31 @@ public class BotTrap : Bot
     {
         return m_heroOutOfRangeTime > m_exitAfterOutOfRange;
     }
+
+    /// <summary>Whether the bot inside should press attack now: the trap is ready and can hit the hero.</summary>
+    public bool GetShouldTryAttacking()
+    {
+        AnimStateMachine states = GetComponent<AnimStateMachine>();
+        return states != null && states.GetStateName() == "Active" && CanTrapHitHero();
+    }
+
+    /// <summary>A bot inside presses attack when it should, then waits a moment before the next press.</summary>
+    private void Update()
+    {
+        PlayerData bot = m_trap != null ? m_trap.GetInhabitingPlayerData() : null;
+        if (bot == null || !bot.IsBot || SystemTime.Paused)
+        {
+            return;
+        }
+        m_attackDelayTimer = Mathf.Max(0f, m_attackDelayTimer - Time.deltaTime);
+        if (m_attackDelayTimer <= 0f && GetShouldTryAttacking() && m_trap.Action())
+        {
+            m_attackDelayTimer = PressDelay;
+            Debug.Log(bot.m_name + " fires " + name);
+        }
+    }
+
+    private const float PressDelay = 0.3f;
 
     /// <summary>Aims at the hero and keeps the out-of-range clock.</summary>
     public void UpdateTarget()

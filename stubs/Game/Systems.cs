@@ -39,6 +39,11 @@ public class Constants : MonoBehaviour
 
     /// <summary>The final bosses a run can end with.</summary>
     public Boss[] m_bosses = new Boss[0];
+
+    public static Constants Get
+    {
+        get { return Singleton<Constants>.Get; }
+    }
 }
 
 /// <summary>Whether the game is paused.</summary>

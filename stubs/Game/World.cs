@@ -5,6 +5,19 @@ using System.Collections.Generic;
 using DungeonLogic;
 using UnityEngine;
 
+/// <summary>A door of a room: where it is and which way it leads.</summary>
+public class DoorData
+{
+    public Vector2 m_position;
+    public int m_direction;
+}
+
+/// <summary>A 2D outline, such as a room's bounds.</summary>
+public class CollisionShape2D : MonoBehaviour
+{
+    public List<Vector2> m_points = new List<Vector2>();
+}
+
 /// <summary>
 /// A room of the dungeon. Objects spawned into it become its children; its camera bounds, in
 /// room-local units, are also the area that counts as inside.
@@ -15,6 +28,7 @@ public class Room : MonoBehaviour
     public bool m_nonSquareBounds;
     public GameObject m_wallContainer;
     public GameObject m_topWallContainer;
+    public List<DoorData> m_doors = new List<DoorData>();
 
     private readonly List<Rect> m_propRects = new List<Rect>();
     private Vector2[] m_pathfinderPoints;
