@@ -1,0 +1,150 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using HarmonyLib;
+using LabyrinthBoss;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    public class AsterionTests
+    {
+        private const string Cfg = "com.selsavo.labyrinthboss";
+
+        [Fact]
+        public void AsterionIsPickedBuiltFoughtToItsEndAndProbed()
+        {
+            var run = new HostRun(new[] { "LabyrinthBoss" }, Cfg + "|[Rotation]|Mode = Always",
+                Cfg + "|[Debug]|SelfTest = true", Cfg + "|[Debug]|Probe = true").Run(70f);
+            Assert.Contains("Asterion templates built (17 clips, 8 station types)", run.Log);
+            Assert.Contains("New game; final boss LabyrinthAsterion", run.Log);
+            Assert.Contains("Labyrinth built: 29 wall colliders, 2 gates, 17 stations", run.Log);
+            string self = File.ReadAllText(Path.Combine(run.SelfTestFolder, "selftest.log"));
+            Assert.Contains("fight started", self);
+            Assert.Contains("volley P1", self);
+            Assert.True(self.Contains("asterion killed") || self.Contains("hero killed"), self);
+            Assert.Contains("== ROOM RoomBossHydra_Colosseum", File.ReadAllText(Path.Combine(run.SelfTestFolder, "..", "probe.txt")));
+        }
+
+        [Fact]
+        public void TheKitsRollCountsAsterionBesideTheOtherBosses()
+        {
+            string log = new HostRun(new[] { "BossKit", "LabyrinthBoss", "CthulhuBoss" }).Run(30f).Log;
+            Assert.Contains("(odds vanilla 3/5, DrownedGod 1/5, LabyrinthAsterion 1/5)", log);
+            log = new HostRun(new[] { "BossKit", "LabyrinthBoss", "CthulhuBoss" }, Cfg + "|[Rotation]|Mode = Always").Run(30f).Log;
+            Assert.Contains("final boss LABYRINTHASTERION (odds Always, 1 of 1 (LabyrinthAsterion))", log);
+            Assert.Contains("Final boss encounter: LabyrinthAsterion", log);
+        }
+
+        [Fact]
+        public void TheMazeAndItsStationsParseAndAClosedGateBarsThePath()
+        {
+            Maze maze = Maze.Load();
+            Assert.Equal(new Vector2(4f, 60f), maze.AsterionStart);
+            Assert.Equal(17, maze.Stations.Count);
+            Assert.Equal(new[] { "P1A", "P1B", "P2A", "P2B", "P3A", "P3B" }, maze.Groups.Select(g => g.Id));
+            Assert.All(maze.Groups.Single(g => g.Id == "P2A").Members, s => Assert.Equal("TrapSpikeBlock", s.Type));
+            Assert.True(maze.IsStation(14, 10) && !maze.IsWall(14, 10) && maze.IsWallVisual(14, 10));
+            var gates = maze.Gates();
+            Assert.True(gates[0].Horizontal && gates[0].Cx == 15 && gates[0].Length == 5 && !gates[1].Horizontal);
+
+            Assert.True(maze.Fits(17, 10));
+            maze.SetGateClosed(0, true);
+            Assert.False(maze.Fits(17, 10));
+            Vector2 step, below = maze.CellCenter(17, 5), above = maze.CellCenter(17, 15);
+            bool reaches;
+            Assert.True(maze.NextStep(below, above, out step, out reaches) && reaches);
+            Assert.NotEqual(17, Mathf.FloorToInt((step.x - Maze.X0) / Maze.Cell));
+        }
+    }
+
+    /// <summary>Asterion's fight in this process, held paused while a test works its stations by hand.</summary>
+    public sealed class LabyrinthGame : IDisposable
+    {
+        public LabyrinthGame()
+        {
+            Engine.Reset();
+            Paths.SetGameRoot(Path.Combine(Path.GetTempPath(), "crawl-laby-" + Guid.NewGuid().ToString("N")));
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllLines(Path.Combine(Paths.ConfigPath, "com.selsavo.labyrinthboss.cfg"), new[] { "[Debug]", "SelfTest = true" });
+            var manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
+            var metadata = new BepInPlugin(LabyrinthBoss.Plugin.GUID, "LabyrinthBoss", LabyrinthBoss.Plugin.Version);
+            Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = Path.Combine(Paths.PluginPath, "LabyrinthBoss.dll") };
+            manager.AddComponent<LabyrinthBoss.Plugin>();
+            GameBoot.Start();
+            for (float t = 0f; t < 60f && !Log.Contains("fight started"); t += 0.25f) Engine.Run(0.25f);
+            SystemTime.Paused = true;
+        }
+
+        public string Log
+        {
+            get { return File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log")); }
+        }
+
+        /// <summary>A human enters the first free station that matches and presses once it is up; true when it fired.</summary>
+        internal static bool HumanPresses(Func<Station, bool> which)
+        {
+            PropTrap trap = UnityEngine.Object.FindObjectsOfType<Station>().First(s => which(s) && !s.Trap.GetInhabited()).Trap;
+            var human = new GameObject("Human").AddComponent<Player>();
+            human.SetPlayerData(new PlayerData("Human", 4, false));
+            Assert.True(trap.OnAction(human));
+            bool fired = false;
+            for (int i = 0; i < 20 && !(fired = trap.Action()); i++) Engine.Run(0.1f);
+            return fired;
+        }
+
+        public void Dispose()
+        {
+            Chainloader.PluginInfos.Remove(LabyrinthBoss.Plugin.GUID);
+            new Harmony("tests").UnpatchAll();
+            Engine.Reset();
+        }
+    }
+
+    public class AsterionStationTests : IClassFixture<LabyrinthGame>
+    {
+        private readonly LabyrinthGame m_game;
+
+        public AsterionStationTests(LabyrinthGame game)
+        {
+            m_game = game;
+            Assert.Contains("fight started", m_game.Log);
+        }
+
+        [Fact]
+        public void ALeverDropsItsGateAndTheGateOpensAgain()
+        {
+            Gate gate = LabyrinthBoss.LabyrinthBoss.Current.GateAt(1);
+            Assert.False(gate.Closed);
+            Assert.True(LabyrinthGame.HumanPresses(s => s.StationKind == Station.Kind.Lever && s.GateIndex == 1));
+            Engine.Run(0.5f);
+            Assert.True(gate.Closed);
+            Assert.False(LabyrinthBoss.LabyrinthBoss.Current.MazeData.Fits(24, 12));
+            gate.Toggle();
+            Assert.False(gate.Closed);
+            Assert.True(LabyrinthBoss.LabyrinthBoss.Current.MazeData.Fits(24, 12));
+        }
+
+        [Fact]
+        public void AHumanLeadsATrapGroupAndItsFollowersFireWithHim()
+        {
+            Assert.True(LabyrinthGame.HumanPresses(s => s.Group != null && s.Group.Id == "P1A"));
+            Assert.Contains("group P1A (Ceiling Spouts) led by a human", m_game.Log);
+            Assert.Contains("volley P1A x3", m_game.Log);
+        }
+
+        [Fact]
+        public void AHumanRidesTheHornAndBlowsACharge()
+        {
+            Assert.True(LabyrinthGame.HumanPresses(s => s.StationKind == Station.Kind.Horn));
+            Assert.True(LabyrinthBoss.LabyrinthBoss.Current.Horn.Ridden);
+            Engine.Run(0.5f);
+            Assert.Contains("horn blown", m_game.Log);
+            Assert.Contains("charge windup", m_game.Log.Substring(m_game.Log.LastIndexOf("horn blown")));
+        }
+    }
+}
