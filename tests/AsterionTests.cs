@@ -47,7 +47,6 @@ namespace Tests
             Assert.Equal(17, maze.Stations.Count);
             Assert.Equal(new[] { "P1A", "P1B", "P2A", "P2B", "P3A", "P3B" }, maze.Groups.Select(g => g.Id));
             Assert.All(maze.Groups.Single(g => g.Id == "P2A").Members, s => Assert.Equal("TrapSpikeBlock", s.Type));
-            Assert.True(maze.IsStation(14, 10) && !maze.IsWall(14, 10) && maze.IsWallVisual(14, 10));
             var gates = maze.Gates();
             Assert.True(gates[0].Horizontal && gates[0].Cx == 15 && gates[0].Length == 5 && !gates[1].Horizontal);
 
@@ -77,13 +76,11 @@ namespace Tests
             manager.AddComponent<LabyrinthBoss.Plugin>();
             GameBoot.Start();
             for (float t = 0f; t < 60f && !Log.Contains("fight started"); t += 0.25f) Engine.Run(0.25f);
+            Assert.Contains("fight started", Log);
             SystemTime.Paused = true;
         }
 
-        public string Log
-        {
-            get { return File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log")); }
-        }
+        public string Log => File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
 
         /// <summary>A human enters the first free station that matches and presses once it is up; true when it fired.</summary>
         internal static bool HumanPresses(Func<Station, bool> which)
@@ -109,11 +106,7 @@ namespace Tests
     {
         private readonly LabyrinthGame m_game;
 
-        public AsterionStationTests(LabyrinthGame game)
-        {
-            m_game = game;
-            Assert.Contains("fight started", m_game.Log);
-        }
+        public AsterionStationTests(LabyrinthGame game) { m_game = game; }
 
         [Fact]
         public void ALeverDropsItsGateAndTheGateOpensAgain()

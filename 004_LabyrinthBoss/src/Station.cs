@@ -130,11 +130,15 @@ namespace LabyrinthBoss
             catch (Exception e) { Util.WarnOnce("station suspend", e); }
         }
 
-        /// <summary>The horn rides on Asterion's back.</summary>
+        /// <summary>The horn rides on Asterion's back; its prompt stays below the boss bar.</summary>
         public void FollowAsterion(Asterion a)
         {
             Vector3 p = a.transform.position;
             transform.position = new Vector3(p.x, p.y, transform.position.z);
+            GameObject prompt = Trap != null ? Util.Get<GameObject>(Trap, "m_actionableIndicator") : null;
+            if (prompt == null) return;
+            float y = Mathf.Min(p.y + Util.Get<float>(Trap, "m_actionableIndicatorOffset"), m_boss.PromptCeiling);
+            prompt.transform.position = new Vector3(p.x, y, prompt.transform.position.z);
         }
 
         /// <summary>The rider's move input.</summary>
