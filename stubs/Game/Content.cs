@@ -100,6 +100,7 @@ public static class Content
         KrakenContent();
         GoblinContent();
         WizardContent();
+        LabyrinthContent(shot);
         return new[] { hydra, kourok, demon };
     }
 
@@ -575,10 +576,10 @@ public static class Content
         return b;
     }
 
-    // ---- the octopus, the plunger and the deck's traps and effects (Hafgufa's prefabs) -------
+    // ---- the octopus and the deck's traps and effects (Hafgufa's prefabs) -----------------
 
     /// <summary>
-    /// The octopus head body with its tentacle strike, the plunger and the side wall spouts, a
+    /// The octopus head body with its tentacle strike, the side wall spouts, a
     /// wall-bouncing shot, an invisible foot slam, the tentacle base strike, the dotted line dot
     /// and the splash of an opened boss.
     /// </summary>
@@ -600,7 +601,6 @@ public static class Content
         Effect("BossVulnSplash", 48, 32, 6, 12f);
 
         Enemy("EnemyOctopusHead", 48, 48, 6f, new Vector3(0f, 6f, 0f), 12f, tentacle);
-        Trap("TrapPlunger", null, null);
         Trap("TrapSideWallWideSpoutLeft", shot, new[] { 0f });
         Trap("TrapSideWallWideSpoutRight", shot, new[] { 180f });
     }
@@ -763,5 +763,31 @@ public static class Content
             m_destroyOnHit = true,
         });
         return go;
+    }
+
+    // ---- the labyrinth's content --------------------------------------------------------------
+
+    /// <summary>
+    /// What the Labyrinth's build clones: the Minotaur's charge and the troll's shockwave, the
+    /// plunger and the trap kinds its groups use (the flame column is the dragon's), the effects of
+    /// the charge, and a sprite on the colosseum whose material the walls take.
+    /// </summary>
+    private static void LabyrinthContent(GameObject shot)
+    {
+        GameObject charge = DamageFx("DamageMinotaurCharge", 48, 32, 4, 12f, null);
+        Capsule(charge, 8f, 24f, 0, Vector3.zero, true);
+        GameObject shock = DamageFx("TrollRockShockwave", 64, 32, 6, 12f, null);
+        Capsule(shock, 14f, 56f, 0, Vector3.zero, true);
+        foreach (string fx in new[] { "DottedLineDropper", "SmokePuffMinotaurDashLow", "FX_SmashDust", "FX_StatueSmashedDebris_Medium" })
+        {
+            Effect(fx, 16, 16, 4, 12f);
+        }
+        float[] axes = { 0f, 90f, 180f, 270f };
+        Trap("TrapPlunger", shot, null);
+        Trap("TrapTwoWaySpoutVert", shot, new[] { 90f, 270f });
+        Trap("TrapSpikeBlock", shot, new[] { 0f, 180f });
+        Trap("TrapSpearLarge", Projectile("FXSpearLargeDropper"), axes);
+        Trap("TrapProjectileBouncer", shot, axes);
+        Sprite(Find("RoomBossHydra_Colosseum"), Atlas("ColosseumFloor", 280, 180, 1), exPlane.Anchor.MidCenter);
     }
 }

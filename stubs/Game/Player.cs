@@ -160,6 +160,23 @@ public class Player : MonoBehaviour
         return m_attackSpawnNode;
     }
 
+    /// <summary>Spawns one of the body's attack effects, given by its data.</summary>
+    public GameObject SpawnEffect(DamageEffectData data)
+    {
+        Attacks attacks = GetComponent<Attacks>();
+        return attacks != null ? attacks.SpawnEffect(m_attackDamageEffects.IndexOf(data)) : null;
+    }
+
+    /// <summary>Clip event: a large camera shake.</summary>
+    public void AnimShake3(float time)
+    {
+        CameraMain cam = SystemLevel.GetCamera();
+        if (cam != null)
+        {
+            cam.Shake(time, CameraMain.eShake.Large);
+        }
+    }
+
     public void AnimCollideOn()
     {
         m_collide = true;
@@ -559,24 +576,22 @@ public class PlayerMovement : MonoBehaviour
         Player player = GetComponent<Player>();
         Player.ePlayerState state = player != null ? player.GetState() : Player.ePlayerState.Idle;
         Vector2 input = Vector2.zero;
-        if ((state == Player.ePlayerState.Idle || state == Player.ePlayerState.Running) && !InputIsOff())
+        if (m_inputOverride.HasValue && state != Player.ePlayerState.Dead && state != Player.ePlayerState.Stunned && !InputIsOff())
         {
-            if (m_inputOverride.HasValue)
+            // An override (a charge) moves the body in a status animation too.
+            input = m_inputOverride.Value;
+        }
+        else if ((state == Player.ePlayerState.Idle || state == Player.ePlayerState.Running) && !InputIsOff())
+        {
+            PlayerAI ai = GetComponent<PlayerAI>();
+            PlayerData data = player != null ? player.GetPlayerData() : null;
+            if (ai != null)
             {
-                input = m_inputOverride.Value;
+                input = ai.GetMoveInput();
             }
-            else
+            else if (data != null)
             {
-                PlayerAI ai = GetComponent<PlayerAI>();
-                PlayerData data = player != null ? player.GetPlayerData() : null;
-                if (ai != null)
-                {
-                    input = ai.GetMoveInput();
-                }
-                else if (data != null)
-                {
-                    input = data.GetInputMove();
-                }
+                input = data.GetInputMove();
             }
         }
         if (input.sqrMagnitude > 1f)
