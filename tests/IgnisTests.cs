@@ -1,0 +1,145 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BossKit;
+using DragonBoss;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The kit and Ignis started in this process as the loader starts them, Ignis always the final boss, up to the fight's start.</summary>
+    public sealed class IgnisGame : IDisposable
+    {
+        public IgnisGame()
+        {
+            Engine.Reset();
+            Paths.SetGameRoot(Path.Combine(Path.GetTempPath(), "crawl-ignis-" + Guid.NewGuid().ToString("N")));
+            Directory.CreateDirectory(Paths.ConfigPath);
+            Directory.CreateDirectory(Paths.PluginPath);
+            File.WriteAllLines(Path.Combine(Paths.ConfigPath, Plugin.GUID + ".cfg"), new[] { "[Rotation]", "Mode = Always" });
+            var manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
+            foreach (Type plugin in new[] { typeof(KitPlugin), typeof(Plugin) })
+            {
+                BepInPlugin metadata = plugin.GetCustomAttribute<BepInPlugin>();
+                Chainloader.PluginInfos[metadata.GUID] = new PluginInfo
+                {
+                    Metadata = metadata,
+                    Location = Path.Combine(Paths.PluginPath, plugin.Assembly.GetName().Name + ".dll"),
+                };
+                manager.AddComponent(plugin);
+            }
+            GameBoot.Start();
+            for (float t = 0f; t < 90f && !UnityEngine.Object.FindObjectsOfType<IgnisBoss>().Any(b => b.Fighting); t += 0.25f)
+            {
+                Engine.Run(0.25f);
+            }
+        }
+
+        public void Dispose()
+        {
+            new Harmony("tests").UnpatchAll();
+            Engine.Reset();
+        }
+    }
+
+    public class IgnisTests : IClassFixture<IgnisGame>
+    {
+        public IgnisTests(IgnisGame game)
+        {
+        }
+
+        [Fact]
+        public void IgnisIsBuiltIntoTheRotationFromTheHost()
+        {
+            string log = new HostRun(new[] { "BossKit", "DragonBoss" }).Run(10f).Log;
+            Assert.Contains("Registered boss IgnisHoardWyrm", log);
+            Assert.Contains("Ignis templates built (own sounds True, mimics on)", log);
+            Assert.Contains("IgnisHoardWyrm is built and in the rotation", log);
+            Assert.DoesNotContain("[Error", log);
+            Assert.DoesNotContain("[Warn", log);
+        }
+
+        [Fact]
+        public void SelfTestFightsIgnisThroughItsMechanicsToAnEnd()
+        {
+            var run = new HostRun(new[] { "BossKit", "DragonBoss" }, Plugin.GUID + "|[Debug]|SelfTest = true").Run(120f);
+            string log = File.ReadAllText(Path.Combine(run.SelfTestFolder, "selftest.log"));
+            Assert.Contains("fight: sounds own, mimics 2", log);
+            Assert.Contains("fires IgnisFissure", run.Log);
+            Assert.Contains("fires IgnisChute", run.Log);
+            // The breath's tongues are stopped by the hoard's cover.
+            Assert.Matches(@"breath: \d wave\(s\), \d+ tongues; stopped on heap \d+, mounds [1-9]", log);
+            Assert.Contains("pool formed at", log);
+            Assert.Contains("wallow in", log);
+            Assert.Contains("boulder stopped by Mound", log);
+            Assert.Contains("phase 3", log);
+            Assert.True(log.Contains("boss killed") || log.Contains("hero killed"), log);
+            Assert.Contains("self-test done", log);
+        }
+
+        /// <summary>A magical hit from <paramref name="source"/>, owned by <paramref name="owner"/>.</summary>
+        private static DamageInfo Hit(GameObject source, GameObject owner, float amount)
+        {
+            return new DamageInfo { m_source = new DamageSource(source, owner, null, 0, 0, null, true), m_amount = amount };
+        }
+
+        private static Health Body(string name)
+        {
+            return UnityEngine.Object.FindObjectsOfType<Health>().Single(h => h.name == name);
+        }
+
+        [Fact]
+        public void OnlyHeroHitsHurtIgnisThroughItsArmourWhileMimicsTakeThemWhole()
+        {
+            GameObject hero = SystemLevel.GetHeroObject();
+            Health ignis = Body("Ignis");
+            float before = ignis.GetHealthCurrent();
+
+            // A magical hit that is not the hero's is thrown out.
+            var ghost = new GameObject("Ghost");
+            Assert.False(ignis.Damage(Hit(ghost, ghost, 3f), true));
+            Assert.Equal(before, ignis.GetHealthCurrent());
+
+            // The hero's hit lands on the hard hide at 0.35 of its strength.
+            Assert.True(ignis.Damage(Hit(hero, hero, 10f), false));
+            Assert.Equal(before - 3.5f, ignis.GetHealthCurrent(), 3);
+
+            Health mimic = UnityEngine.Object.FindObjectsOfType<Health>().First(h => h.name.StartsWith("IgnisMimic") && h.IsAlive());
+            float whole = mimic.GetHealthCurrent();
+            Assert.True(mimic.Damage(Hit(hero, hero, 3f), false));
+            Assert.Equal(whole - 3f, mimic.GetHealthCurrent(), 3);
+        }
+
+        [Fact]
+        public void AMoundShadowsTheHeroFromATongueThatStillBurnsHimInTheOpen()
+        {
+            IgnisBoss boss = UnityEngine.Object.FindObjectsOfType<IgnisBoss>().Single();
+            GameObject hero = SystemLevel.GetHeroObject();
+            Health health = hero.GetComponent<Health>();
+            GameObject ignis = Body("Ignis").gameObject;
+            object hoard = typeof(IgnisBoss).GetField("Hoard", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(boss);
+            var flame = new GameObject("TestTongue");
+            Component tongue = flame.AddComponent(typeof(Plugin).Assembly.GetType("DragonBoss.IgnisTongue"));
+            // A tongue from above the first mound, straight down.
+            Vector2 mound = new Vector2(-100f, 2f);
+            tongue.GetType().GetMethod("Init").Invoke(tongue, new object[] { hoard, mound + new Vector2(0f, 40f), Vector2.down, 4f, 160f, 99 });
+
+            float hp = health.GetHealthCurrent();
+            hero.transform.position = boss.World(mound + new Vector2(0f, -30f));
+            Assert.False(health.Damage(Hit(flame, ignis, 0.5f), false));
+            Assert.Equal(hp, health.GetHealthCurrent());
+
+            // Between the tongue's root and the mound nothing shadows him.
+            hero.transform.position = boss.World(mound + new Vector2(0f, 20f));
+            Assert.True(health.Damage(Hit(flame, ignis, 0.5f), false));
+            Assert.Equal(hp - 0.5f, health.GetHealthCurrent(), 3);
+            UnityEngine.Object.Destroy(flame);
+        }
+    }
+}
