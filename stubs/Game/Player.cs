@@ -394,7 +394,7 @@ public class PlayerMovement : MonoBehaviour
     private Vector2 m_impulse;
 
     // How fast a shove fades, per second.
-    private const float ImpulseDecay = 8f;
+    private const float ImpulseDecay = 20f;
 
     private void Awake()
     {
