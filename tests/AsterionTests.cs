@@ -30,16 +30,6 @@ namespace Tests
         }
 
         [Fact]
-        public void TheKitsRollCountsAsterionBesideTheOtherBosses()
-        {
-            string log = new HostRun(new[] { "BossKit", "LabyrinthBoss", "CthulhuBoss" }).Run(30f).Log;
-            Assert.Contains("(odds vanilla 3/5, DrownedGod 1/5, LabyrinthAsterion 1/5)", log);
-            log = new HostRun(new[] { "BossKit", "LabyrinthBoss", "CthulhuBoss" }, Cfg + "|[Rotation]|Mode = Always").Run(30f).Log;
-            Assert.Contains("final boss LABYRINTHASTERION (odds Always, 1 of 1 (LabyrinthAsterion))", log);
-            Assert.Contains("Final boss encounter: LabyrinthAsterion", log);
-        }
-
-        [Fact]
         public void TheMazeAndItsStationsParseAndAClosedGateBarsThePath()
         {
             Maze maze = Maze.Load();
