@@ -1,0 +1,179 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BossKit;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The kit and Hafgufa started in this process as the loader starts them, always the final boss.</summary>
+    public sealed class KrakenGame : IDisposable
+    {
+        public KrakenGame()
+        {
+            Engine.Reset();
+            Paths.SetGameRoot(Path.Combine(Path.GetTempPath(), "crawl-kraken-" + Guid.NewGuid().ToString("N")));
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllLines(Path.Combine(Paths.ConfigPath, KrakenBoss.Plugin.GUID + ".cfg"), new[] { "[Rotation]", "Mode = Always" });
+            var manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
+            foreach (Type plugin in new[] { typeof(KitPlugin), typeof(KrakenBoss.Plugin) })
+            {
+                BepInPlugin metadata = plugin.GetCustomAttribute<BepInPlugin>();
+                Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = Path.Combine(Paths.PluginPath, plugin.Assembly.GetName().Name + ".dll") };
+                manager.AddComponent(plugin);
+            }
+            GameBoot.Start();
+        }
+
+        public string Log
+        {
+            get { return File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log")); }
+        }
+
+        public void Dispose()
+        {
+            new Harmony("tests").UnpatchAll();
+            Engine.Reset();
+        }
+    }
+
+    public class KrakenTests : IClassFixture<KrakenGame>
+    {
+        private const string Cfg = KrakenBoss.Plugin.GUID;
+        private static readonly string[] Plugins = { "BossKit", "KrakenBoss" };
+        private readonly KrakenGame m_game;
+
+        public KrakenTests(KrakenGame game)
+        {
+            m_game = game;
+        }
+
+        private static object Get(object o, string member)
+        {
+            Type t = o.GetType();
+            const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+            FieldInfo f = t.GetField(member, all);
+            return f != null ? f.GetValue(o) : t.GetProperty(member, all).GetValue(o);
+        }
+
+        private static object Call(object o, string method, params object[] args)
+        {
+            return o.GetType().GetMethod(method).Invoke(o, args);
+        }
+
+        [Fact]
+        public void HafgufaIsBuiltWithItsOwnArtAndSoundsAndIsTheRunsFinalBoss()
+        {
+            string log = new HostRun(Plugins, Cfg + "|[Rotation]|Mode = Always").Run(40f).Log;
+            Assert.Contains("Hafgufa built: own sounds, 61 env strips", log);
+            Assert.Contains("HafgufaKraken is built and in the rotation", log);
+            Assert.Contains("Final boss encounter: HafgufaKraken", log);
+            Assert.Contains("Arena built (9 stations)", log);
+        }
+
+        [Fact]
+        public void SelfTestFightsTheKrakenToItsEndWithArmsWaterLashPinsAndGhostStations()
+        {
+            var run = new HostRun(Plugins, Cfg + "|[Debug]|SelfTest = true").Run(200f);
+            string log = File.ReadAllText(Path.Combine(run.SelfTestFolder, "selftest.log"));
+            foreach (string step in new[] { "fight started", "coil fast on cleat", "rail under", "head heaves", "green water",
+                                            "lash from", "pin out on cleat", "helm locked", "belayed cleat", "phase 2 beat over" })
+            {
+                Assert.Contains(step, log);
+            }
+            Assert.True(log.Contains("boss killed") || log.Contains("hero killed"), log);
+            Assert.Contains("fires HafgufaGun", run.Log);
+        }
+
+        [Fact]
+        public void TheDeckListsIntoBandsItsRailsGoUnderAt08AndUpBelow05AndAPinJumpAddsOnTop()
+        {
+            object deck = Activator.CreateInstance(typeof(KrakenBoss.Plugin).Assembly.GetType("KrakenBoss.DeckList"), true);
+            var unders = new List<int>();
+            deck.GetType().GetEvent("RailUnder").AddEventHandler(deck, new Action<int>(unders.Add));
+            Func<float, int, string> at = (l, side) =>
+            {
+                deck.GetType().GetField("L").SetValue(deck, l);
+                Call(deck, "Step", 0.001f, l);
+                return Call(deck, "BandOf", side).ToString();
+            };
+            Assert.Equal("Level", at(0.1f, 1));
+            Assert.Equal("Light", at(0.3f, 1));
+            Assert.Equal("Level", at(0.3f, -1));
+            Assert.Equal("Hard", at(0.7f, 1));
+            Assert.Empty(unders);
+            Assert.Equal("Under", at(0.85f, 1));
+            Assert.Equal("Under", at(0.6f, 1));
+            Assert.Equal("Light", at(0.45f, 1));
+            Assert.Equal("Under", at(-0.9f, -1));
+            Assert.Equal(new[] { 1, -1 }, unders);
+
+            // A lurch pushes 0.6 on top of the chase, handed over at its own rate.
+            at(0.3f, 1);
+            Call(deck, "Jump", 1);
+            for (int i = 0; i < 5; i++)
+            {
+                Call(deck, "Step", 0.05f, 0.3f);
+            }
+            Assert.Equal(0.9f, (float)Get(deck, "L"), 1);
+            Assert.Equal(new[] { 1, -1, 1 }, unders);
+        }
+
+        [Fact]
+        public void ThreeHeroBlowsKnockAHeldPinOutAndAPartOutPinLocksTheHelm()
+        {
+            for (float t = 0f; t < 60f && !m_game.Log.Contains("Arena built"); t += 0.25f)
+            {
+                Engine.Run(0.25f);
+            }
+            GameObject hero = SystemLevel.GetHeroObject();
+            hero.GetComponent<BotHero>().enabled = false;
+            KitBoss boss = UnityEngine.Object.FindObjectsOfType<KitBoss>().Single();
+            KitStation helm = UnityEngine.Object.FindObjectsOfType<KitStation>().Single(s => s.Spec.Kind == "Helm");
+            object deck = Get(boss, "Deck");
+            object pin = null;
+            for (float t = 0f; t < 30f && pin == null; t += 0.25f)
+            {
+                Engine.Run(0.25f);
+                pin = helm.Locked ? null : ((Array)Get(boss, "Board")).Cast<object>().FirstOrDefault(c => (bool)Get(c, "Held")
+                    && (bool)Get(c, "Awake") && GameObject.Find("HafgufaPinHit_" + Get(c, "Index")) != null);
+            }
+            Assert.NotNull(pin);
+            int index = (int)Get(pin, "Index"), side = (int)Get(pin, "Side");
+            Health target = GameObject.Find("HafgufaPinHit_" + index).GetComponent<Health>();
+            Func<GameObject, bool> blow = owner => target.Damage(new DamageInfo
+            {
+                m_source = new DamageSource(owner, owner, owner.GetComponent<Player>().GetPlayerData(), 0, 0, null, false),
+                m_amount = 3f,
+            }, false);
+
+            // A ghost's hits and a blow inside the pin's gap do not count.
+            blow(GameObject.Find("Ghost1"));
+            Assert.Equal(0, (int)Get(pin, "Blows"));
+            blow(hero);
+            blow(hero);
+            Assert.Equal(1, (int)Get(pin, "Blows"));
+            Engine.Run(0.1f);
+            Assert.True(helm.Locked && helm.Suspended);
+
+            Engine.Run(0.4f);
+            blow(hero);
+            Assert.Equal(2, (int)Get(pin, "Blows"));
+            Engine.Run(0.5f);
+            float before = (float)Get(deck, "L");
+            blow(hero);
+            Assert.False((bool)Get(pin, "Held"));
+            Assert.Equal(0, (int)Get(pin, "Blows"));
+            // The deck lurches away from the loose pin.
+            Engine.Run(0.2f);
+            Assert.True(((float)Get(deck, "L") - before) * side < -0.2f);
+        }
+    }
+}
