@@ -84,7 +84,7 @@ namespace Tests
             var run = new HostRun(Plugins, Cfg + "|[Debug]|SelfTest = true").Run(200f);
             string log = File.ReadAllText(Path.Combine(run.SelfTestFolder, "selftest.log"));
             foreach (string step in new[] { "fight started", "coil fast on cleat", "rail under", "head heaves", "green water",
-                                            "lash from", "pin out on cleat", "helm locked", "belayed cleat", "phase 2 beat over" })
+                                            "lash from", "pin out on cleat", "helm locked", "belayed cleat", "phase 2 beat over", "phase 3" })
             {
                 Assert.Contains(step, log);
             }

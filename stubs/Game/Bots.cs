@@ -5,7 +5,7 @@ using UnityEngine;
 
 /// <summary>
 /// The hero's bot. In a boss fight it walks to the boss's target point (the vulnerable one while the
-/// boss is open) and swings when in range, falling back across the room after a few swings; it
+/// boss is open, or the nearest point of the room's walkable outline to it) and swings when in range, falling back across the room after a few swings; it
 /// steps out of bot-avoid markers and steps aside from a wall it walks into; elsewhere it wanders.
 /// </summary>
 public class BotHero : PlayerAI
@@ -68,6 +68,12 @@ public class BotHero : PlayerAI
         if (boss != null)
         {
             Vector2 target = boss.GetVulnerable() ? boss.GetVulnerableTargetPosition() : boss.GetNonVulnerableTargetPosition();
+            // A target outside the room's walkable outline is gone for from the outline's nearest point.
+            Room room = SystemLevel.GetCurrentRoom();
+            if (room != null && room.GetPathfinder() != null)
+            {
+                target = room.GetPathfinder().ClosestInOutline(target, 6f);
+            }
             Vector2 d = target - pos;
             if (d.magnitude > m_attackRange)
             {

@@ -19,10 +19,21 @@ public class Room : MonoBehaviour
     private readonly List<Rect> m_propRects = new List<Rect>();
     private Vector2[] m_pathfinderPoints;
     private Pathfinder m_pathfinder;
+    // Set when the outline or the prop rectangles change: the pathfinder is rebuilt on the next frame.
+    private bool m_pathfinderStale;
 
     private void Start()
     {
         InitPathfinder();
+    }
+
+    private void Update()
+    {
+        if (m_pathfinderStale)
+        {
+            m_pathfinderStale = false;
+            InitPathfinder();
+        }
     }
 
     /// <summary>Spawns a copy of <paramref name="prefab"/> as a child of the room, active, at a world position.</summary>
@@ -43,12 +54,21 @@ public class Room : MonoBehaviour
         return go;
     }
 
-    /// <summary>(Re)builds the path finding cache from the room's bounds and prop rectangles.</summary>
+    /// <summary>(Re)builds the path finding cache from the room's bounds, prop rectangles and walkable outline.</summary>
     public void InitPathfinder()
     {
         Vector2 p = transform.position;
         Rect world = new Rect(p.x + m_cameraBounds.x, p.y + m_cameraBounds.y, m_cameraBounds.width, m_cameraBounds.height);
-        m_pathfinder = new Pathfinder(world, m_propRects, m_pathfinderPoints);
+        Vector2[] outline = null;
+        if (m_pathfinderPoints != null)
+        {
+            outline = new Vector2[m_pathfinderPoints.Length];
+            for (int i = 0; i < outline.Length; i++)
+            {
+                outline[i] = m_pathfinderPoints[i] + p;
+            }
+        }
+        m_pathfinder = new Pathfinder(world, m_propRects, outline);
     }
 
     public Pathfinder GetPathfinder()
@@ -56,16 +76,18 @@ public class Room : MonoBehaviour
         return m_pathfinder;
     }
 
-    /// <summary>Uses these room-local points as the walkable outline at the next rebuild.</summary>
+    /// <summary>Uses these room-local points as the walkable outline from the next rebuild (next frame at the latest).</summary>
     public void OverridePathfinderPoints(Vector2[] points)
     {
         m_pathfinderPoints = points;
+        m_pathfinderStale = true;
     }
 
     /// <summary>Marks a world rectangle as blocked for path finding.</summary>
     public void AddPropRect(Rect worldRect)
     {
         m_propRects.Add(worldRect);
+        m_pathfinderStale = true;
     }
 
     public bool IsPointInRoom(Vector2 world)
@@ -251,7 +273,7 @@ public class Boss : MonoBehaviour
 
 namespace DungeonLogic
 {
-    /// <summary>The walkable area of a room: its bounds less the blocked prop rectangles.</summary>
+    /// <summary>The walkable area of a room: its bounds (or its outline, when it has one) less the blocked prop rectangles.</summary>
     public class Pathfinder
     {
         private readonly Rect m_bounds;
@@ -267,7 +289,7 @@ namespace DungeonLogic
 
         public bool IsWalkable(Vector2 world)
         {
-            if (!m_bounds.Contains(world))
+            if (!m_bounds.Contains(world) || !InOutline(world))
             {
                 return false;
             }
@@ -279,6 +301,51 @@ namespace DungeonLogic
                 }
             }
             return true;
+        }
+
+        /// <summary>
+        /// The point itself when it lies in the outline (or there is none), else the outline's nearest
+        /// point, <paramref name="inset"/> further in: where a bot can stand nearest an outside point.
+        /// </summary>
+        public Vector2 ClosestInOutline(Vector2 world, float inset)
+        {
+            if (m_outline == null || m_outline.Length < 3 || InOutline(world))
+            {
+                return world;
+            }
+            Vector2 best = world;
+            float bestDistance = float.MaxValue;
+            for (int i = 0; i < m_outline.Length; i++)
+            {
+                Vector2 a = m_outline[i], ab = m_outline[(i + 1) % m_outline.Length] - a;
+                float t = ab.sqrMagnitude > 0f ? Mathf.Clamp01(Vector2.Dot(world - a, ab) / ab.sqrMagnitude) : 0f;
+                Vector2 q = a + ab * t;
+                if ((q - world).sqrMagnitude < bestDistance)
+                {
+                    bestDistance = (q - world).sqrMagnitude;
+                    best = q;
+                }
+            }
+            return best + (best - world).normalized * inset;
+        }
+
+        /// <summary>Even-odd test against the outline; true when there is none.</summary>
+        private bool InOutline(Vector2 p)
+        {
+            if (m_outline == null || m_outline.Length < 3)
+            {
+                return true;
+            }
+            bool inside = false;
+            for (int i = 0, j = m_outline.Length - 1; i < m_outline.Length; j = i++)
+            {
+                Vector2 a = m_outline[i], b = m_outline[j];
+                if ((a.y > p.y) != (b.y > p.y) && p.x < a.x + (p.y - a.y) / (b.y - a.y) * (b.x - a.x))
+                {
+                    inside = !inside;
+                }
+            }
+            return inside;
         }
     }
 }

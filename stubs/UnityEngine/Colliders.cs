@@ -91,9 +91,20 @@ namespace UnityEngine
             get { return Geometry2D.WorldBounds(transform, m_Center, m_Size); }
         }
 
+        /// <summary>
+        /// Its world box; a box turned off the axes is taken as the capsule along its longer side
+        /// (the ends rounded), so a slanted wall does not block the whole box around it.
+        /// </summary>
         internal override Shape2D Shape()
         {
-            return Shape2D.Box(bounds);
+            float z = transform.rotation.eulerAngles.z;
+            if (Math.Abs(Mathf.DeltaAngle(z, Mathf.Round(z / 90f) * 90f)) < 0.01f) return Shape2D.Box(bounds);
+            Vector3 s = transform.lossyScale;
+            float w = Math.Abs(m_Size.x * s.x), h = Math.Abs(m_Size.y * s.y);
+            float r = Math.Min(w, h) * 0.5f, half = Math.Max(w, h) * 0.5f - r;
+            Vector3 c = transform.TransformPoint(m_Center);
+            Vector3 dir = (transform.rotation * (w >= h ? Vector3.right : Vector3.up)).normalized;
+            return Shape2D.Capsule(c + dir * half, c - dir * half, r);
         }
     }
 
