@@ -126,13 +126,29 @@ namespace Tests
             Assert.Equal(new[] { 1, -1, 1 }, unders);
         }
 
+        private void RunUntil(Func<bool> done, float seconds, float step = 0.25f)
+        {
+            for (float t = 0f; t < seconds && !done(); t += step)
+            {
+                Engine.Run(step);
+            }
+        }
+
+        [Fact]
+        public void TheHeadBitesWhileItIsUpInTheFight()
+        {
+            RunUntil(() => m_game.Log.Contains("Arena built"), 60f);
+            KitBoss boss = UnityEngine.Object.FindObjectsOfType<KitBoss>().Single();
+            RunUntil(() => boss.Fighting && Get(Get(boss, "Head"), "State").ToString() == "Up", 120f, 0.05f);
+            Assert.Equal("Up", Get(Get(boss, "Head"), "State").ToString());
+            RunUntil(() => boss.LifeBody.Player.GetState() == Player.ePlayerState.Attacking, 1.5f, 0.02f);
+            Assert.Equal(Player.ePlayerState.Attacking, boss.LifeBody.Player.GetState());
+        }
+
         [Fact]
         public void ThreeHeroBlowsKnockAHeldPinOutAndAPartOutPinLocksTheHelm()
         {
-            for (float t = 0f; t < 60f && !m_game.Log.Contains("Arena built"); t += 0.25f)
-            {
-                Engine.Run(0.25f);
-            }
+            RunUntil(() => m_game.Log.Contains("Arena built"), 60f);
             GameObject hero = SystemLevel.GetHeroObject();
             hero.GetComponent<BotHero>().enabled = false;
             KitBoss boss = UnityEngine.Object.FindObjectsOfType<KitBoss>().Single();
