@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The kit and Hafgufa started in this process as the loader starts them, always the final boss.</summary>
+    /// <summary>The kit and Hafgufa started in this process as the loader starts them, always the final boss, self test on.</summary>
     public sealed class KrakenGame : IDisposable
     {
         public KrakenGame()
@@ -20,7 +20,7 @@ namespace Tests
             Engine.Reset();
             Paths.SetGameRoot(Path.Combine(Path.GetTempPath(), "crawl-kraken-" + Guid.NewGuid().ToString("N")));
             Directory.CreateDirectory(Paths.ConfigPath);
-            File.WriteAllLines(Path.Combine(Paths.ConfigPath, KrakenBoss.Plugin.GUID + ".cfg"), new[] { "[Rotation]", "Mode = Always" });
+            File.WriteAllLines(Path.Combine(Paths.ConfigPath, KrakenBoss.Plugin.GUID + ".cfg"), new[] { "[Rotation]", "Mode = Always", "[Debug]", "SelfTest = true" });
             var manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(manager);
             foreach (Type plugin in new[] { typeof(KitPlugin), typeof(KrakenBoss.Plugin) })
@@ -30,11 +30,6 @@ namespace Tests
                 manager.AddComponent(plugin);
             }
             GameBoot.Start();
-        }
-
-        public string Log
-        {
-            get { return File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log")); }
         }
 
         public void Dispose()
@@ -48,11 +43,9 @@ namespace Tests
     {
         private const string Cfg = KrakenBoss.Plugin.GUID;
         private static readonly string[] Plugins = { "BossKit", "KrakenBoss" };
-        private readonly KrakenGame m_game;
-
+        /// <param name="game">The game the in-process tests fight in.</param>
         public KrakenTests(KrakenGame game)
         {
-            m_game = game;
         }
 
         private static object Get(object o, string member)
@@ -126,7 +119,7 @@ namespace Tests
             Assert.Equal(new[] { 1, -1, 1 }, unders);
         }
 
-        private void RunUntil(Func<bool> done, float seconds, float step = 0.25f)
+        private static void RunUntil(Func<bool> done, float seconds, float step = 0.25f)
         {
             for (float t = 0f; t < seconds && !done(); t += step)
             {
@@ -134,11 +127,18 @@ namespace Tests
             }
         }
 
+        /// <summary>The boss of the running fight; an ended fight is followed by the next run's.</summary>
+        private static KitBoss FightingBoss()
+        {
+            RunUntil(() => UnityEngine.Object.FindObjectsOfType<KitBoss>().Any(b => b.Fighting), 120f);
+            return UnityEngine.Object.FindObjectsOfType<KitBoss>().Single(b => b.Fighting);
+        }
+
         [Fact]
         public void TheHeadBitesWhileItIsUpInTheFight()
         {
-            RunUntil(() => m_game.Log.Contains("Arena built"), 60f);
-            KitBoss boss = UnityEngine.Object.FindObjectsOfType<KitBoss>().Single();
+            KitBoss boss = FightingBoss();
+            SystemLevel.GetHeroObject().GetComponent<BotHero>().enabled = true;
             RunUntil(() => boss.Fighting && Get(Get(boss, "Head"), "State").ToString() == "Up", 120f, 0.05f);
             Assert.Equal("Up", Get(Get(boss, "Head"), "State").ToString());
             RunUntil(() => boss.LifeBody.Player.GetState() == Player.ePlayerState.Attacking, 1.5f, 0.02f);
@@ -146,12 +146,25 @@ namespace Tests
         }
 
         [Fact]
+        public void TheArenasPathfinderKeepsToTheDeckHullThroughTheGamesRebuilds()
+        {
+            KitBoss boss = FightingBoss();
+            Room room = boss.Arena;
+            // The game drops its outline and rebuilds: the patch puts the deck hull back.
+            room.OverridePathfinderPoints(null);
+            KitRoom.MarkPathfinderDirty(room);
+            room.InitPathfinder();
+            Assert.True(room.GetPathfinder().IsWalkable(boss.World(new Vector2(0f, 0f))));
+            // Beyond the bow rail, though inside the room's bounds.
+            Assert.False(room.GetPathfinder().IsWalkable(boss.World(new Vector2(-80f, 45f))));
+        }
+
+        [Fact]
         public void ThreeHeroBlowsKnockAHeldPinOutAndAPartOutPinLocksTheHelm()
         {
-            RunUntil(() => m_game.Log.Contains("Arena built"), 60f);
+            KitBoss boss = FightingBoss();
             GameObject hero = SystemLevel.GetHeroObject();
             hero.GetComponent<BotHero>().enabled = false;
-            KitBoss boss = UnityEngine.Object.FindObjectsOfType<KitBoss>().Single();
             KitStation helm = UnityEngine.Object.FindObjectsOfType<KitStation>().Single(s => s.Spec.Kind == "Helm");
             object deck = Get(boss, "Deck");
             object pin = null;
