@@ -43,7 +43,7 @@ namespace Tests
     {
         private const string Cfg = KrakenBoss.Plugin.GUID;
         private static readonly string[] Plugins = { "BossKit", "KrakenBoss" };
-        /// <param name="game">The game the in-process tests fight in.</param>
+        // The fixture starts the game that the in-process tests fight in.
         public KrakenTests(KrakenGame game)
         {
         }
