@@ -51,26 +51,13 @@ namespace Tests
     }
 
     /// <summary>Asterion's fight in this process, held paused while a test works its stations by hand.</summary>
-    public sealed class LabyrinthGame : IDisposable
+    public sealed class LabyrinthGame : PluginGame
     {
-        public LabyrinthGame()
+        public LabyrinthGame() : base(LabyrinthBoss.Plugin.GUID, new[] { "[Debug]", "SelfTest = true" }, typeof(LabyrinthBoss.Plugin))
         {
-            Engine.Reset();
-            Paths.SetGameRoot(Path.Combine(Path.GetTempPath(), "crawl-laby-" + Guid.NewGuid().ToString("N")));
-            Directory.CreateDirectory(Paths.ConfigPath);
-            File.WriteAllLines(Path.Combine(Paths.ConfigPath, "com.selsavo.labyrinthboss.cfg"), new[] { "[Debug]", "SelfTest = true" });
-            var manager = new GameObject("BepInEx_Manager");
-            UnityEngine.Object.DontDestroyOnLoad(manager);
-            var metadata = new BepInPlugin(LabyrinthBoss.Plugin.GUID, "LabyrinthBoss", LabyrinthBoss.Plugin.Version);
-            Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = Path.Combine(Paths.PluginPath, "LabyrinthBoss.dll") };
-            manager.AddComponent<LabyrinthBoss.Plugin>();
-            GameBoot.Start();
-            for (float t = 0f; t < 60f && !Log.Contains("fight started"); t += 0.25f) Engine.Run(0.25f);
-            Assert.Contains("fight started", Log);
+            Assert.True(RunUntil("fight started", 60f), Log);
             SystemTime.Paused = true;
         }
-
-        public string Log => File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
 
         /// <summary>A human enters the first free station that matches and presses once it is up; true when it fired.</summary>
         internal static bool HumanPresses(Func<Station, bool> which)
@@ -82,13 +69,6 @@ namespace Tests
             bool fired = false;
             for (int i = 0; i < 20 && !(fired = trap.Action()); i++) Engine.Run(0.1f);
             return fired;
-        }
-
-        public void Dispose()
-        {
-            Chainloader.PluginInfos.Remove(LabyrinthBoss.Plugin.GUID);
-            new Harmony("tests").UnpatchAll();
-            Engine.Reset();
         }
     }
 

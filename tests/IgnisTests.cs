@@ -12,39 +12,12 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The kit and Ignis started in this process as the loader starts them, Ignis always the final boss, up to the fight's start.</summary>
-    public sealed class IgnisGame : IDisposable
+    /// <summary>The kit and Ignis, Ignis always the final boss, up to the fight's start.</summary>
+    public sealed class IgnisGame : PluginGame
     {
-        public IgnisGame()
+        public IgnisGame() : base(Plugin.GUID, new[] { "[Rotation]", "Mode = Always" }, typeof(KitPlugin), typeof(Plugin))
         {
-            Engine.Reset();
-            Paths.SetGameRoot(Path.Combine(Path.GetTempPath(), "crawl-ignis-" + Guid.NewGuid().ToString("N")));
-            Directory.CreateDirectory(Paths.ConfigPath);
-            Directory.CreateDirectory(Paths.PluginPath);
-            File.WriteAllLines(Path.Combine(Paths.ConfigPath, Plugin.GUID + ".cfg"), new[] { "[Rotation]", "Mode = Always" });
-            var manager = new GameObject("BepInEx_Manager");
-            UnityEngine.Object.DontDestroyOnLoad(manager);
-            foreach (Type plugin in new[] { typeof(KitPlugin), typeof(Plugin) })
-            {
-                BepInPlugin metadata = plugin.GetCustomAttribute<BepInPlugin>();
-                Chainloader.PluginInfos[metadata.GUID] = new PluginInfo
-                {
-                    Metadata = metadata,
-                    Location = Path.Combine(Paths.PluginPath, plugin.Assembly.GetName().Name + ".dll"),
-                };
-                manager.AddComponent(plugin);
-            }
-            GameBoot.Start();
-            for (float t = 0f; t < 90f && !UnityEngine.Object.FindObjectsOfType<IgnisBoss>().Any(b => b.Fighting); t += 0.25f)
-            {
-                Engine.Run(0.25f);
-            }
-        }
-
-        public void Dispose()
-        {
-            new Harmony("tests").UnpatchAll();
-            Engine.Reset();
+            RunUntil(() => UnityEngine.Object.FindObjectsOfType<IgnisBoss>().Any(b => b.Fighting), 90f);
         }
     }
 

@@ -12,30 +12,11 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The kit and Hafgufa started in this process as the loader starts them, always the final boss, self test on.</summary>
-    public sealed class KrakenGame : IDisposable
+    /// <summary>The kit and Hafgufa, always the final boss, self test on.</summary>
+    public sealed class KrakenGame : PluginGame
     {
-        public KrakenGame()
+        public KrakenGame() : base(KrakenBoss.Plugin.GUID, AlwaysWithSelfTest, typeof(KitPlugin), typeof(KrakenBoss.Plugin))
         {
-            Engine.Reset();
-            Paths.SetGameRoot(Path.Combine(Path.GetTempPath(), "crawl-kraken-" + Guid.NewGuid().ToString("N")));
-            Directory.CreateDirectory(Paths.ConfigPath);
-            File.WriteAllLines(Path.Combine(Paths.ConfigPath, KrakenBoss.Plugin.GUID + ".cfg"), new[] { "[Rotation]", "Mode = Always", "[Debug]", "SelfTest = true" });
-            var manager = new GameObject("BepInEx_Manager");
-            UnityEngine.Object.DontDestroyOnLoad(manager);
-            foreach (Type plugin in new[] { typeof(KitPlugin), typeof(KrakenBoss.Plugin) })
-            {
-                BepInPlugin metadata = plugin.GetCustomAttribute<BepInPlugin>();
-                Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = Path.Combine(Paths.PluginPath, plugin.Assembly.GetName().Name + ".dll") };
-                manager.AddComponent(plugin);
-            }
-            GameBoot.Start();
-        }
-
-        public void Dispose()
-        {
-            new Harmony("tests").UnpatchAll();
-            Engine.Reset();
         }
     }
 
@@ -43,9 +24,12 @@ namespace Tests
     {
         private const string Cfg = KrakenBoss.Plugin.GUID;
         private static readonly string[] Plugins = { "BossKit", "KrakenBoss" };
+        private readonly KrakenGame m_game;
+
         // The fixture starts the game that the in-process tests fight in.
         public KrakenTests(KrakenGame game)
         {
+            m_game = game;
         }
 
         private static object Get(object o, string member)
@@ -119,18 +103,10 @@ namespace Tests
             Assert.Equal(new[] { 1, -1, 1 }, unders);
         }
 
-        private static void RunUntil(Func<bool> done, float seconds, float step = 0.25f)
-        {
-            for (float t = 0f; t < seconds && !done(); t += step)
-            {
-                Engine.Run(step);
-            }
-        }
-
         /// <summary>The boss of the running fight; an ended fight is followed by the next run's.</summary>
-        private static KitBoss FightingBoss()
+        private KitBoss FightingBoss()
         {
-            RunUntil(() => UnityEngine.Object.FindObjectsOfType<KitBoss>().Any(b => b.Fighting), 120f);
+            m_game.RunUntil(() => UnityEngine.Object.FindObjectsOfType<KitBoss>().Any(b => b.Fighting), 120f);
             return UnityEngine.Object.FindObjectsOfType<KitBoss>().Single(b => b.Fighting);
         }
 
@@ -139,9 +115,9 @@ namespace Tests
         {
             KitBoss boss = FightingBoss();
             SystemLevel.GetHeroObject().GetComponent<BotHero>().enabled = true;
-            RunUntil(() => boss.Fighting && Get(Get(boss, "Head"), "State").ToString() == "Up", 120f, 0.05f);
+            m_game.RunUntil(() => boss.Fighting && Get(Get(boss, "Head"), "State").ToString() == "Up", 120f, 0.05f);
             Assert.Equal("Up", Get(Get(boss, "Head"), "State").ToString());
-            RunUntil(() => boss.LifeBody.Player.GetState() == Player.ePlayerState.Attacking, 1.5f, 0.02f);
+            m_game.RunUntil(() => boss.LifeBody.Player.GetState() == Player.ePlayerState.Attacking, 1.5f, 0.02f);
             Assert.Equal(Player.ePlayerState.Attacking, boss.LifeBody.Player.GetState());
         }
 

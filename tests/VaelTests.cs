@@ -39,51 +39,16 @@ namespace Tests
         }
     }
 
-    /// <summary>The kit and Vael started in this process as the loader starts them, Vael always the final boss, self test on.</summary>
-    public sealed class VaelGame : IDisposable
+    /// <summary>The kit and Vael, Vael always the final boss, self test on, played in short frames.</summary>
+    public sealed class VaelGame : PluginGame
     {
-        public VaelGame()
+        public VaelGame() : base("com.selsavo.boss.wizard", AlwaysWithSelfTest, typeof(KitPlugin), typeof(WizardBoss.Plugin))
         {
-            Engine.Reset();
-            Paths.SetGameRoot(Path.Combine(Path.GetTempPath(), "crawl-vael-" + Guid.NewGuid().ToString("N")));
-            Directory.CreateDirectory(Paths.ConfigPath);
-            File.WriteAllLines(Path.Combine(Paths.ConfigPath, "com.selsavo.boss.wizard.cfg"),
-                new[] { "[Rotation]", "Mode = Always", "[Debug]", "SelfTest = true" });
-            var manager = new GameObject("BepInEx_Manager");
-            UnityEngine.Object.DontDestroyOnLoad(manager);
-            foreach (Type plugin in new[] { typeof(KitPlugin), typeof(WizardBoss.Plugin) })
-            {
-                BepInPlugin metadata = plugin.GetCustomAttribute<BepInPlugin>();
-                Chainloader.PluginInfos[metadata.GUID] = new PluginInfo
-                {
-                    Metadata = metadata,
-                    Location = Path.Combine(Paths.PluginPath, plugin.Assembly.GetName().Name + ".dll"),
-                };
-                manager.AddComponent(plugin);
-            }
-            GameBoot.Start();
+            m_step = 0.05f;
         }
-
-        public string Log => File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "LogOutput.log"));
 
         /// <summary>How many self-test notes so far begin with <paramref name="note"/>.</summary>
         public int Count(string note) => Regex.Matches(Log, Regex.Escape("[selftest] " + note)).Count;
-
-        /// <summary>Runs frames until <paramref name="done"/>, or the simulated time runs out.</summary>
-        public bool RunUntil(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds && !done(); t += 0.05f)
-            {
-                Engine.Run(0.05f);
-            }
-            return done();
-        }
-
-        public void Dispose()
-        {
-            new Harmony("tests").UnpatchAll();
-            Engine.Reset();
-        }
     }
 
     public class VaelRulesTests : IClassFixture<VaelGame>
