@@ -54,14 +54,15 @@ public class PlayerData
 /// </summary>
 public class Player : MonoBehaviour
 {
+    // A listing deck reads the states by number and never shoves a body in state 1: a cutscene holds it.
     public enum ePlayerState
     {
         Idle,
+        StateCutscene,
         Running,
         Attacking,
         Stunned,
         StateAnimation,
-        StateCutscene,
         Dead,
         /// <summary>The start of a status just inflicted on the body.</summary>
         InflictStatusStart,
