@@ -12,10 +12,10 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The kit and Ignis, Ignis always the final boss, up to the fight's start.</summary>
+    /// <summary>The kit and Ignis, Ignis always the final boss and its self test on, up to the fight's start.</summary>
     public sealed class IgnisGame : PluginGame
     {
-        public IgnisGame() : base(Plugin.GUID, new[] { "[Rotation]", "Mode = Always" }, typeof(KitPlugin), typeof(Plugin))
+        public IgnisGame() : base(Plugin.GUID, AlwaysWithSelfTest, typeof(KitPlugin), typeof(Plugin))
         {
             RunUntil(() => UnityEngine.Object.FindObjectsOfType<IgnisBoss>().Any(b => b.Fighting), 90f);
         }
@@ -23,8 +23,11 @@ namespace Tests
 
     public class IgnisTests : IClassFixture<IgnisGame>
     {
+        private readonly IgnisGame m_game;
+
         public IgnisTests(IgnisGame game)
         {
+            m_game = game;
         }
 
         [Fact]
@@ -113,6 +116,44 @@ namespace Tests
             Assert.True(health.Damage(Hit(flame, ignis, 0.5f), false));
             Assert.Equal(hp - 0.5f, health.GetHealthCurrent(), 3);
             UnityEngine.Object.Destroy(flame);
+        }
+
+        private static Player Ghost(string name, bool bot)
+        {
+            Player ghost = new GameObject(name).AddComponent<Player>();
+            ghost.SetPlayerData(new PlayerData(name, bot ? 5 : 4, bot));
+            return ghost;
+        }
+
+        [Fact]
+        public void AHumanGhostWearsAMimicOntoALivePoolThatItGulpsUntilAHeroHitEjectsHimWhileABotIsRefused()
+        {
+            IgnisMimic mimic = UnityEngine.Object.FindObjectsOfType<IgnisMimic>().First(m => m.Alive && !m.Inhabited);
+            Assert.False(mimic.Fodder.OnAction(Ghost("Bot", true)));
+            Player human = Ghost("Human", false);
+            Assert.True(mimic.Fodder.OnAction(human));
+            Assert.Contains(mimic.Name + " worn by a human ghost", m_game.Log);
+
+            // The standing mound nearest the mimic's feet melts into a live pool; the human walks onto it and stands.
+            Func<Vector2> feet = () => mimic.Hoard.Local(mimic.transform.position) + new Vector2(0f, 8.5f);
+            IgnisMound pool = mimic.Hoard.Mounds.Where(m => m.State == IgnisMound.S.Standing && !m.Inert)
+                .OrderBy(m => (m.Centre - feet()).sqrMagnitude).First();
+            for (int i = 0; i < 4; i++)
+            {
+                pool.Heat(mimic.Hoard.NextKey());
+            }
+            Assert.True(m_game.RunUntil(() => pool.IsLivePool, 3f));
+            Assert.True(m_game.RunUntil(() =>
+            {
+                Vector2 to = pool.Centre - feet();
+                human.GetPlayerData().SetInputMove(to.magnitude > 2f ? to.normalized : Vector2.zero);
+                return m_game.Log.Contains(mimic.Name + " gulped " + pool.Name);
+            }, 20f, 0.05f), m_game.Log);
+
+            GameObject hero = SystemLevel.GetHeroObject();
+            mimic.Body.Health.Damage(Hit(hero, hero, 1f), false);
+            Assert.Contains(mimic.Name + " ejected by a hero hit", m_game.Log);
+            Assert.False(mimic.Fodder.GetInhabited());
         }
     }
 }

@@ -586,7 +586,13 @@ public class PlayerMovement : MonoBehaviour
         {
             PlayerAI ai = GetComponent<PlayerAI>();
             PlayerData data = player != null ? player.GetPlayerData() : null;
-            if (ai != null)
+            PropFodder fodder = GetComponent<PropFodder>();
+            if (fodder != null && fodder.GetInhabited())
+            {
+                // A ghost's stick moves the fodder it possesses, in place of the body's AI.
+                input = fodder.GetInhabitingPlayerData().GetInputMove();
+            }
+            else if (ai != null)
             {
                 input = ai.GetMoveInput();
             }

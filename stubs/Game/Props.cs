@@ -34,14 +34,38 @@ public class PropFodder : Prop
         return base.GetCanAction(actioner, entering) && m_actionEnabled && m_possessor == null;
     }
 
+    /// <summary>A player acts on the fodder: its ghost possesses it, and its stick moves the body until it is let go.</summary>
+    public bool OnAction(Player actioner)
+    {
+        PlayerData data = actioner != null ? actioner.GetPlayerData() : null;
+        if (data == null || !GetCanAction(data, true))
+        {
+            return false;
+        }
+        m_possessor = data;
+        SendMessage("OnInhabitAI", data, SendMessageOptions.DontRequireReceiver);
+        return true;
+    }
+
     public bool GetInhabited()
     {
         return m_possessor != null;
     }
 
+    public PlayerData GetInhabitingPlayerData()
+    {
+        return m_possessor;
+    }
+
+    /// <summary>Switches action off and lets the possessor go.</summary>
     public void DisableAction()
     {
         m_actionEnabled = false;
+        if (m_possessor != null)
+        {
+            m_possessor = null;
+            SendMessage("OnUninhabitAI", SendMessageOptions.DontRequireReceiver);
+        }
     }
 
     public void EnableAction()
