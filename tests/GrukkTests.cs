@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using BossKit;
 using GoblinKingBoss;
 using UnityEngine;
@@ -129,6 +130,42 @@ namespace Tests
             fetch = fetch.After(5f, 0.02f);
             Assert.Equal(CartMode.Halted, fetch.Mode);
             Assert.Equal(cart.AheadOf(60f), fetch.S);
+        }
+    }
+
+    /// <summary>Grukk's fight in this process, the kit's self test on.</summary>
+    public sealed class GrukkGame : PluginGame
+    {
+        public GrukkGame() : base("com.selsavo.boss.goblinking", AlwaysWithSelfTest, typeof(KitPlugin), typeof(GoblinKingBoss.Plugin))
+        {
+            m_step = 0.05f;
+        }
+    }
+
+    public class GrukkGallowsTests : IClassFixture<GrukkGame>
+    {
+        private readonly GrukkGame m_game;
+
+        public GrukkGallowsTests(GrukkGame game) { m_game = game; }
+
+        [Fact]
+        public void AHumanAtTheGallowsAimsAtTheKingOnFootAndTheHookTowsHim()
+        {
+            // The self test's hero lights a knot, and the blast throws the king off his cart.
+            Assert.True(m_game.RunUntil("blast in phase 1", 120f), m_game.Log);
+            GrukkBoss boss = Object.FindObjectsOfType<GrukkBoss>().Single(b => b.Fighting);
+            Assert.True(m_game.RunUntil(() => boss.CanBeHooked, 5f));
+            PropTrap trap = Object.FindObjectsOfType<KitStation>().Single(s => s.Spec.Kind == "Gallows").Trap;
+            var human = new GameObject("Human").AddComponent<Player>();
+            human.SetPlayerData(new PlayerData("Human", 4, false));
+            Assert.True(trap.OnAction(human));
+            // The hook leaves from the pulley: the stick points from there to the king.
+            human.GetPlayerData().SetInputMove(boss.KingLocal - Tuning.Pulley);
+            bool fired = false;
+            for (int i = 0; i < 20 && !(fired = trap.Action()); i++) Engine.Run(0.05f);
+            Assert.True(fired);
+            Assert.DoesNotContain("gallows:", m_game.Log);
+            Assert.True(m_game.RunUntil("gallows: Grukk hooked and towed", 2f), m_game.Log);
         }
     }
 }
