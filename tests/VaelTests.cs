@@ -113,5 +113,35 @@ namespace Tests
             Assert.True(vael.Damage(hit(1f), false));
             Assert.Equal(shoves + 1, m_game.Count("shove "));
         }
+
+        [Fact]
+        public void AHumanOnTheOrreryStepsTheRatchetToTheNextNotchAndItHolds()
+        {
+            // The orrery seats humans only, so all-bot runs never show it.
+            PropTrap trap = UnityEngine.Object.FindObjectsOfType<KitStation>().Single(s => s.Spec.Kind == "Orrery").Trap;
+            var human = new GameObject("Human").AddComponent<Player>();
+            human.SetPlayerData(new PlayerData("Human", 4, false));
+            Assert.True(trap.OnAction(human));
+            Traverse breach = Traverse.Create(typeof(WizardBoss.VaelBoss)).Field("Current").Field("Breach");
+            Func<int> notch = () => breach.Property<int>("Cur").Value;
+
+            int channels = m_game.Count("channel ");
+            Assert.True(m_game.RunUntil(() => m_game.Count("channel ") > channels, 40f), m_game.Log);
+            Assert.True(breach.Property<bool>("Manned").Value);
+            // A manned ratchet beats every 0.5 s: one beat takes the stick's notch as its next, the beat after steps there.
+            // The stick points where the next notch sits on the 32 x 20 circle's rim.
+            int start = notch();
+            int next = (start + 1) % 12;
+            float a = next * 30f * Mathf.Deg2Rad;
+            human.GetPlayerData().SetInputMove(new Vector2(32f * Mathf.Cos(a), 20f * Mathf.Sin(a)).normalized);
+            Assert.True(m_game.RunUntil(() => notch() != start, 2f));
+            Assert.Equal(next, notch());
+            // With the stick let go, the beats left in the cast (2.5 s at the least) keep the notch.
+            human.GetPlayerData().SetInputMove(Vector2.zero);
+            m_game.RunUntil(() => false, 1.4f);
+            Assert.Equal(next, notch());
+            Assert.True(breach.Property<bool>("Active").Value);
+            trap.ReleasePlayer();
+        }
     }
 }
