@@ -63,12 +63,8 @@ namespace Tests
         internal static bool HumanPresses(Func<Station, bool> which)
         {
             PropTrap trap = UnityEngine.Object.FindObjectsOfType<Station>().First(s => which(s) && !s.Trap.GetInhabited()).Trap;
-            var human = new GameObject("Human").AddComponent<Player>();
-            human.SetPlayerData(new PlayerData("Human", 4, false));
-            Assert.True(trap.OnAction(human));
-            bool fired = false;
-            for (int i = 0; i < 20 && !(fired = trap.Action()); i++) Engine.Run(0.1f);
-            return fired;
+            Assert.True(trap.OnAction(Ghost("Human", false)));
+            return Press(trap, 20, 0.1f);
         }
     }
 

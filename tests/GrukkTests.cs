@@ -156,14 +156,11 @@ namespace Tests
             GrukkBoss boss = Object.FindObjectsOfType<GrukkBoss>().Single(b => b.Fighting);
             Assert.True(m_game.RunUntil(() => boss.CanBeHooked, 5f));
             PropTrap trap = Object.FindObjectsOfType<KitStation>().Single(s => s.Spec.Kind == "Gallows").Trap;
-            var human = new GameObject("Human").AddComponent<Player>();
-            human.SetPlayerData(new PlayerData("Human", 4, false));
+            Player human = PluginGame.Ghost("Human", false);
             Assert.True(trap.OnAction(human));
             // The hook leaves from the pulley: the stick points from there to the king.
             human.GetPlayerData().SetInputMove(boss.KingLocal - Tuning.Pulley);
-            bool fired = false;
-            for (int i = 0; i < 20 && !(fired = trap.Action()); i++) Engine.Run(0.05f);
-            Assert.True(fired);
+            Assert.True(PluginGame.Press(trap, 20, 0.05f));
             Assert.DoesNotContain("gallows:", m_game.Log);
             Assert.True(m_game.RunUntil("gallows: Grukk hooked and towed", 2f), m_game.Log);
         }

@@ -118,19 +118,12 @@ namespace Tests
             UnityEngine.Object.Destroy(flame);
         }
 
-        private static Player Ghost(string name, bool bot)
-        {
-            Player ghost = new GameObject(name).AddComponent<Player>();
-            ghost.SetPlayerData(new PlayerData(name, bot ? 5 : 4, bot));
-            return ghost;
-        }
-
         [Fact]
         public void AHumanGhostWearsAMimicOntoALivePoolThatItGulpsUntilAHeroHitEjectsHimWhileABotIsRefused()
         {
             IgnisMimic mimic = UnityEngine.Object.FindObjectsOfType<IgnisMimic>().First(m => m.Alive && !m.Inhabited);
-            Assert.False(mimic.Fodder.OnAction(Ghost("Bot", true)));
-            Player human = Ghost("Human", false);
+            Assert.False(mimic.Fodder.OnAction(PluginGame.Ghost("Bot", true)));
+            Player human = PluginGame.Ghost("Human", false);
             Assert.True(mimic.Fodder.OnAction(human));
             Assert.Contains(mimic.Name + " worn by a human ghost", m_game.Log);
 

@@ -140,18 +140,12 @@ namespace Tests
         {
             FightingBoss();
             KitStation helm = UnityEngine.Object.FindObjectsOfType<KitStation>().Single(s => s.Spec.Kind == "Helm");
-            var human = new GameObject("Human").AddComponent<Player>();
-            human.SetPlayerData(new PlayerData("Human", 4, false));
+            Player human = PluginGame.Ghost("Human", false);
             Assert.True(m_game.RunUntil(() => !helm.Suspended && !helm.Dormant, 60f, 0.1f));
             Assert.True(helm.Trap.OnAction(human));
             human.GetPlayerData().SetInputMove(Vector2.left);
             int from = m_game.Log.Length;
-            bool fired = false;
-            for (int i = 0; i < 300 && !(fired = helm.Trap.Action()); i++)
-            {
-                Engine.Run(0.1f);
-            }
-            Assert.True(fired);
+            Assert.True(PluginGame.Press(helm.Trap, 300, 0.1f));
             m_game.RunUntil(() => m_game.Log.IndexOf("hard over", from) >= 0, 5f, 0.1f);
             string after = m_game.Log.Substring(from);
             helm.Trap.ReleasePlayer();

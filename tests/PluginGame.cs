@@ -90,6 +90,28 @@ namespace Tests
             return RunUntil(() => Log.Contains(text), seconds);
         }
 
+        /// <summary>A player with no body of its own, a person or a bot, who works a station or a fodder by hand.</summary>
+        public static Player Ghost(string name, bool bot)
+        {
+            Player ghost = new GameObject(name).AddComponent<Player>();
+            ghost.SetPlayerData(new PlayerData(name, bot ? 5 : 4, bot));
+            return ghost;
+        }
+
+        /// <summary>Presses the trap's attack, a frame of <paramref name="step"/> between tries, until it fires; true when it did.</summary>
+        public static bool Press(PropTrap trap, int tries, float step)
+        {
+            for (int i = 0; i < tries; i++)
+            {
+                if (trap.Action())
+                {
+                    return true;
+                }
+                Engine.Run(step);
+            }
+            return false;
+        }
+
         public void Dispose()
         {
             foreach (Type plugin in m_plugins)

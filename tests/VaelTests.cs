@@ -119,8 +119,7 @@ namespace Tests
         {
             // The orrery seats humans only, so all-bot runs never show it.
             PropTrap trap = UnityEngine.Object.FindObjectsOfType<KitStation>().Single(s => s.Spec.Kind == "Orrery").Trap;
-            var human = new GameObject("Human").AddComponent<Player>();
-            human.SetPlayerData(new PlayerData("Human", 4, false));
+            Player human = PluginGame.Ghost("Human", false);
             Assert.True(trap.OnAction(human));
             Traverse breach = Traverse.Create(typeof(WizardBoss.VaelBoss)).Field("Current").Field("Breach");
             Func<int> notch = () => breach.Property<int>("Cur").Value;
