@@ -97,7 +97,7 @@ namespace BossKit
         /// <summary>Raised when the station enters its Action state while
         /// it is working.</summary>
         public event Action<KitStation> Fired;
-        #region object
+        #region Setup and state changes
 
         internal void Init(KitBoss boss, StationSpec spec)
         {
@@ -302,7 +302,7 @@ namespace BossKit
             FollowersDo(f => f.Retire());
         }
         #endregion
-        #region object 2
+        #region Firing, shutdown and cooldown refund
 
         private void OnEnterState(int oldStateId, string oldStateName)
         {
@@ -347,7 +347,7 @@ namespace BossKit
             catch (Exception e) { Kit.Log.WarnOnce("station refund " + name, e); }
         }
         #endregion
-        #region object 3
+        #region Press checks and followers
 
         /// <summary>Reads the attack's effect delay to tell whether the
         /// current swing's effect is still unspawned.</summary>
@@ -392,7 +392,7 @@ namespace BossKit
                 if (f != null && f != this) a(f);
         }
         #endregion
-        #region object 4
+        #region Drawn seat prompt
 
         public void PlacePrompt(Vector2 drawnSeatLocal)
         {
@@ -422,7 +422,7 @@ namespace BossKit
             PlaceIndicator();
         }
         #endregion
-        #region object 5
+        #region Seat zone, indicator and following
 
         // A child on a ghost layer holding copies of the root triggers,
         // moved on top of the drawn seat.
@@ -581,7 +581,7 @@ namespace BossKit
             catch (Exception e) { Kit.Log.WarnOnce("station follow " + name, e); }
         }
         #endregion
-        #region object 6
+        #region Ghost and bot reach checks
 
         public bool InGhostBand()
         {
