@@ -156,8 +156,8 @@ namespace BossKit
         }
 
         /// <summary>
-        /// A world-space band of ys (low, high) from the room's camera bounds and the camera's aspect;
-        /// a fixed band when there is no usable camera.
+        /// A band of ys (low, high), relative to the room's position, from the room's camera bounds
+        /// and the camera's aspect; a fixed band when there is no usable camera.
         /// </summary>
         public static Vector2 GhostBand(Room room)
         {
