@@ -58,8 +58,8 @@ namespace BossKit
             Util.Set(b, "m_entryRoomProps", HydraConfig.EntryRoomProps);
             Util.Set(b, "m_bossRoomProps", null);
             Util.Set(b, "m_playerEntryRoomOffset", HydraConfig.PlayerEntryRoomOffset);
-            Util.Set(b, "m_heroWinPauseTime", 4.3f);
-            Util.Set(b, "m_heroWinRunAroundTime", 6.25f);
+            Util.Set(b, "m_heroWinPauseTime", HydraConfig.HeroWinPause);
+            Util.Set(b, "m_heroWinRunAroundTime", HydraConfig.HeroWinRunAround);
             Util.Set(b, "m_roomDoorSealPrefab", HydraConfig.DoorSeal);
             // A minimum of zero players lets a fight start with only bots.
             Util.Set(b, "m_minPlayersRequired", 0);
