@@ -207,7 +207,7 @@ namespace BossKit
             float t = 0f;
             // The check is SystemTime.Paused OR (not free AND t < timeout). While paused it keeps
             // waiting even past the timeout.
-            while (SystemTime.Paused || !KitGeom.BoxFree(worldRect, 98304) && t < timeout)
+            while (SystemTime.Paused || !KitGeom.BoxFree(worldRect, Layers.BodiesMask) && t < timeout)
             {
                 yield return null;
                 if (!SystemTime.Paused)
@@ -217,7 +217,7 @@ namespace BossKit
             }
             try
             {
-                if (!KitGeom.BoxFree(worldRect, 98304))
+                if (!KitGeom.BoxFree(worldRect, Layers.BodiesMask))
                 {
                     PushOut(worldRect);     // a timeout never strands the player inside the wall
                 }
@@ -238,7 +238,7 @@ namespace BossKit
             Vector3 half = new Vector3(r.width * 0.5f + 1f, r.height * 0.5f + 1f, 30f);
             var seen = new HashSet<int>();
             foreach (var col in Physics.OverlapBox(center, half, Quaternion.identity,
-                98304, QueryTriggerInteraction.Ignore))
+                Layers.BodiesMask, QueryTriggerInteraction.Ignore))
             {
                 // Uses the rigidbody's transform, or the root when there is none, so a body with
                 // several colliders is pushed once.
