@@ -97,7 +97,7 @@ namespace BossKit
         public float MinGap;
 
         public static Hittable Create(Transform parent, string name, Vector3 world, Vector2 size, eAllowedDamageSource allowed,
-            Action<Hittable, DamageInfo> onHit, bool immortal = true, int layer = 25, float mortalMax = 1f)
+            Action<Hittable, DamageInfo> onHit, bool immortal = true, int layer = Layers.DamagableProp, float mortalMax = 1f)
         {
             GameObject go = new GameObject(name);
             go.SetActive(false);   // inactive until the Health is set up

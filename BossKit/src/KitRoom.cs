@@ -86,7 +86,7 @@ namespace BossKit
         /// A wall on the given layer with its own BoxCollider, parented to the room. propRect also adds the
         /// wall's rect to the room's prop rects.
         /// </summary>
-        public static GameObject AddWall(Room room, Rect local, string name, int layer = 9, bool propRect = true)
+        public static GameObject AddWall(Room room, Rect local, string name, int layer = Layers.Wall, bool propRect = true)
         {
             if (room == null)
             {

@@ -143,7 +143,7 @@ namespace BossKit
         private void AddBlocker(Rect local)
         {
             var go = new GameObject(name + "_Blocker");
-            go.layer = 9;
+            go.layer = Layers.Wall;
             go.transform.SetParent(transform, false);
             var p = transform.position;
             go.transform.position = new Vector3(p.x + local.center.x, p.y + local.center.y, 0f);
@@ -437,8 +437,8 @@ namespace BossKit
                 // The zone keeps the root's layer when that layer is 11 or 20, and uses 20
                 // otherwise, so EnterTriggers, which reads only those two layers as direct
                 // children, counts the copies.
-                var l = gameObject.layer == 20 || gameObject.layer == 11
-                    ? gameObject.layer : 20;
+                var l = gameObject.layer == Layers.Zone || gameObject.layer == Layers.Zones
+                    ? gameObject.layer : Layers.Zone;
                 var go = new GameObject(name + "_SeatZone");
                 go.layer = l;
                 go.transform.SetParent(transform, false);
@@ -671,7 +671,7 @@ namespace BossKit
                 // child still counts while the station itself is inactive.
                 if (!c.gameObject.activeSelf) continue;
                 int l = c.gameObject.layer;
-                if (l != 20 && l != 11) continue;
+                if (l != Layers.Zone && l != Layers.Zones) continue;
                 list.Add(c);
             }
             return list;
