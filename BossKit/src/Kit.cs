@@ -302,7 +302,7 @@ namespace BossKit
                 // Two contexts sharing one KitBoss subclass would make ContextOf ambiguous, so the
                 // later boss fails.
                 if (s_byType.ContainsKey(type) ||
-                    s_bosses.Any(b => (object)b != (object)ctx && b.BossType == type))
+                    s_bosses.Any(b => b != ctx && b.BossType == type))
                 {
                     throw new InvalidOperationException("the boss type " + type.FullName +
                         " is already registered by another boss");
