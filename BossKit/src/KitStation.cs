@@ -249,14 +249,14 @@ namespace BossKit
                 if (now)
                 {
                     // Refund the cooldown only for a press that has not fired yet.
-                    bool shot = States != null && States.GetStateName() == "Action"
+                    bool unfired = States != null && States.GetStateName() == "Action"
                         && (IsLever() ? !m_firedThisAction : ShotUnfired(Trap.GetAttackComponent()));
                     Trap.DisableActionLeavePlayer();
                     if (States != null) States.SetState("Deactivate");
                     // The cooldown is refunded only after the trap has been disabled and sent to
                     // Deactivate, so the interrupted press cannot go on to spawn its effect and
                     // still get its cooldown back.
-                    if (shot) RefundCooldown();
+                    if (unfired) RefundCooldown();
                 }
                 else
                 {
