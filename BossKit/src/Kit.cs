@@ -404,13 +404,13 @@ namespace BossKit
                 {
                     continue;
                 }
-                float gapPixels = gap * s.HealthMax;
+                float gapHealth = gap * s.HealthMax;
                 if (s.MaxDamagePerHit > 0f)
                 {
-                    if (s.MaxDamagePerHit >= gapPixels)
+                    if (s.MaxDamagePerHit >= gapHealth)
                     {
                         throw new InvalidOperationException("a body has MaxDamagePerHit " + s.MaxDamagePerHit +
-                            ", not below the smallest phase gap " + gapPixels + " (HealthMax " + s.HealthMax +
+                            ", not below the smallest phase gap " + gapHealth + " (HealthMax " + s.HealthMax +
                             "): one hit could skip a phase");
                     }
                     any = true;
