@@ -621,12 +621,12 @@ namespace BossKit
                 // the clip is named prefix_state.
                 string key = sheet.Has(clipPrefix + "_" + state) ? clipPrefix + "_" + state : state;
                 // Only the two resting states loop; transitions and the action play once.
-                bool ping = state == "inactive" || state == "active";
+                bool loops = state == "inactive" || state == "active";
                 clips[state] = sheet.Clip(
                     clipPrefix + "_" + state,
                     key,
                     fps != null ? fps[i] : TrapStateFps[i],
-                    ping ? WrapMode.Loop : WrapMode.Once,
+                    loops ? WrapMode.Loop : WrapMode.Once,
                     state == "action" ? actionEvents : null);
             }
             return clips;
