@@ -238,9 +238,8 @@ namespace BossKit
             // The caller captures the before state because the lock and the arena suspension are
             // separate flags. A change to one of them while the other is still set leaves
             // Suspended unchanged, and nothing happens.
-            bool was = before;
             bool now = Suspended;
-            if (now == was) return;
+            if (now == before) return;
             // Only the flag changes while the station is inactive, dormant or retired. When it
             // later wakes, SetDormant checks Suspended before it re-enables Action.
             if (!gameObject.activeInHierarchy || Dormant || Retired) return;
