@@ -75,7 +75,7 @@ namespace BossKit
         }
 
         /// <summary>
-        /// Create the boss-prefab holder inside a <see cref="KitExtension"/>'s Build, and
+        /// Create the boss-prefab holder inside a <see cref="BossInfo"/>'s Build, and
         /// hand the context the arena template and the boss's local position.
         /// </summary>
         /// <remarks>
