@@ -18,7 +18,7 @@ namespace BossKit
     }
 
     /// <summary>
-    /// How a group of bodies acts together.
+    /// How a group of stations acts together.
     /// </summary>
     public enum GroupMode
     {
@@ -30,7 +30,7 @@ namespace BossKit
         Select,
     }
 
-    /// <summary>How a body turns.</summary>
+    /// <summary>Whether a boss is in the final-boss rotation, and how.</summary>
     public enum RotationMode
     {
         /// <summary>
