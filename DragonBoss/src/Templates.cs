@@ -206,19 +206,19 @@ namespace DragonBoss
             FitCollider(PoolFx, new Vector2(34f, 14f), scaleOk: true);
             foreach (exSprite sp in PoolFx.GetComponentsInChildren<exSprite>(true)) sp.enabled = false;
             foreach (MeshRenderer r in PoolFx.GetComponentsInChildren<MeshRenderer>(true)) r.enabled = false;
-            var lotPool = PoolFx.GetComponent<DamageEffect>();
+            var poolEffect = PoolFx.GetComponent<DamageEffect>();
             // The pool keeps the damage of the lava effect it was cloned from, and is registered
             // with that same amount.
-            float poolDamage = Util.Get<float>(lotPool, "m_damage");
+            float poolDamage = Util.Get<float>(poolEffect, "m_damage");
             ctx.RegisterBossDamage(PoolFx, poolDamage);
 
             BoulderFx = KitFx.CloneDamage(ctx, "DFXTrapProjectile1", "IgnisBoulderFx", true);
             KitFx.TuneDamage(BoulderFx, 1.5f, 0f, 1f, 0.2f);
-            ParticleMotion lotp = Need<ParticleMotion>(BoulderFx);
-            Util.Set(lotp, "m_speed", new MinMaxRange(80f));
-            Util.Set(lotp, "m_accelleration", 0f);
-            Util.Set(lotp, "m_speedMax", new MinMaxRange(0f));
-            Util.Set(lotp, "m_trailObject", null);
+            ParticleMotion boulderMotion = Need<ParticleMotion>(BoulderFx);
+            Util.Set(boulderMotion, "m_speed", new MinMaxRange(80f));
+            Util.Set(boulderMotion, "m_accelleration", 0f);
+            Util.Set(boulderMotion, "m_speedMax", new MinMaxRange(0f));
+            Util.Set(boulderMotion, "m_trailObject", null);
             KitFx.SetLifetime(BoulderFx, 1.6f, false);
             SwapRootClip(BoulderFx, Env["IgnisBoulder"]);
             FitCollider(BoulderFx, new Vector2(12f, 12f), scaleOk: false);
@@ -410,15 +410,15 @@ namespace DragonBoss
         private static void BuildStations(BossContext ctx)
         {
             Fissure = StationTemplates.CloneTrap(ctx, "TrapFlameColumn", "IgnisFissure");
-            List<exSpriteAnimClip.EventInfo> lotEvents = CopyEvents(VanillaAction(Fissure),
+            List<exSpriteAnimClip.EventInfo> fissureEvents = CopyEvents(VanillaAction(Fissure),
                 e => e.methodName != "AnimSound" || e.objectParam != null, Env.Length("IgnisFissure_action"));
-            int attacks = lotEvents.Count(e => e.methodName == "AnimAttack");
+            int attacks = fissureEvents.Count(e => e.methodName == "AnimAttack");
             // The fissure action clip must carry exactly 24 AnimAttack events within the new
             // clip's length; any other count stops the build here rather than letting the damage
             // rhythm drift from the art.
             if (attacks != 24)
                 throw new InvalidOperationException("TrapFlameColumn's action clip has " + attacks + " AnimAttack events in our 3.33 s (expected 24, Art.ini:3442)");
-            Env.Rebuild("IgnisFissure_action", null, null, lotEvents);
+            Env.Rebuild("IgnisFissure_action", null, null, fissureEvents);
             FissureDormant = StationTemplates.CloneTrap(ctx, "TrapFlameColumn", "IgnisFissureDormant");
             FinishFissure(Fissure, false);
             FinishFissure(FissureDormant, true);
@@ -426,10 +426,10 @@ namespace DragonBoss
             // The eject sound is cued at the instant of the chute's attack.
             Chute = StationTemplates.CloneTrap(ctx, "TrapProjectileSingleCentral", "IgnisChute");
             ChuteSideDormant = StationTemplates.CloneTrap(ctx, "TrapProjectileSingleCentral", "IgnisChuteSideDormant");
-            exSpriteAnimClip lotc = VanillaAction(Chute);
+            exSpriteAnimClip chuteAction = VanillaAction(Chute);
             foreach (string chuteClip in new[] { "IgnisChute", "IgnisChuteSide" })
             {
-                List<exSpriteAnimClip.EventInfo> ce = CopyEvents(lotc, e => e.methodName == "AnimAttack", Env.Length(chuteClip + "_action"));
+                List<exSpriteAnimClip.EventInfo> ce = CopyEvents(chuteAction, e => e.methodName == "AnimAttack", Env.Length(chuteClip + "_action"));
                 // Exactly one AnimAttack must survive the copy; the launch sound below is keyed to
                 // its time, so zero or several would misplace or duplicate the cue.
                 if (ce.Count != 1) throw new InvalidOperationException("TrapProjectileSingleCentral's action clip has "
