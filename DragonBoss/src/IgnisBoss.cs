@@ -43,14 +43,14 @@ namespace DragonBoss
 
             // A hoard build failure is held back so the Firewash is still attempted first; the
             // failure is rethrown afterwards, so a missing breath alone never stops the arena.
-            Exception built = null;
+            Exception hoardFailure = null;
             try
             {
                 Hoard.Build();
             }
             catch (Exception e)
             {
-                built = e;
+                hoardFailure = e;
             }
 
             try
@@ -65,9 +65,9 @@ namespace DragonBoss
 
             // Rethrown only after the Firewash attempt, so a broken hoard still aborts the build
             // with the original exception kept as inner.
-            if (built != null)
+            if (hoardFailure != null)
             {
-                throw new InvalidOperationException("the hoard build failed", built);
+                throw new InvalidOperationException("the hoard build failed", hoardFailure);
             }
 
             for (int i = 0; i < Layout.Fissures.Length; i++)
@@ -253,10 +253,10 @@ namespace DragonBoss
             if (Mind != null)
             {
                 // Every mimic gets the same pool from Mind for this frame.
-                IgnisMound mind = Mind.LyingPool;
+                IgnisMound lyingPool = Mind.LyingPool;
                 foreach (IgnisMimic m in Mimics)
                 {
-                    if (m != null) m.Tick(dt, UnpausedTime, mind);
+                    if (m != null) m.Tick(dt, UnpausedTime, lyingPool);
                 }
 
                 // Mimics and the hoard tick even outside the fight; only Mind's own step is held
@@ -304,11 +304,11 @@ namespace DragonBoss
                 return HitVerdict.Cancel;
             }
 
-            bool aim = Mind != null && Mind.Soft;
-            SetFlash(health, aim);
+            bool soft = Mind != null && Mind.Soft;
+            SetFlash(health, soft);
             // Soft armour takes 1.6 times damage, hard armour 0.35; a 10 point hit deals 16 or
             // 3.5.
-            info.m_amount *= aim ? 1.6f : 0.35f;
+            info.m_amount *= soft ? 1.6f : 0.35f;
             return HitVerdict.Allow;
         }
 
