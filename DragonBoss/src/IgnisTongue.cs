@@ -59,30 +59,30 @@ namespace DragonBoss
                 if (!this.m_dirSet)
                 {
                     this.m_dirSet = true;
-                    ParticleMotion component = base.GetComponent<ParticleMotion>();
-                    if (component != null)
+                    ParticleMotion motion = base.GetComponent<ParticleMotion>();
+                    if (motion != null)
                     {
-                        component.SetDirection(this.m_dir);
+                        motion.SetDirection(this.m_dir);
                     }
                 }
                 // The previous distance is kept so this frame's travel can be tested as a segment
                 // from old tip to new tip.
-                float num = this.m_dist;
+                float lastDist = this.m_dist;
                 this.m_age += Time.deltaTime;
                 // Distance grows from the start at 180 units per second, the same figure as
                 // Tuning.TongueSpeed, and is capped at max. With start 4 and max 160, it reaches
                 // the cap after about 0.87 s.
                 this.m_dist = Mathf.Min(this.m_max, this.m_start + 180f * this.m_age);
-                Vector2 vector = this.m_origin + this.m_dir * num;
-                Vector2 vector2 = this.m_origin + this.m_dir * this.m_dist;
-                float num2;
+                Vector2 lastTip = this.m_origin + this.m_dir * lastDist;
+                Vector2 tip = this.m_origin + this.m_dir * this.m_dist;
+                float frac;
                 // The last value is taken as the fraction along the segment where the cover is
                 // struck. It is clamped at zero below, so the hit point never falls behind the old
                 // tip.
-                Cover cover = this.m_hoard.FirstCover(vector, vector2, out num2);
+                Cover cover = this.m_hoard.FirstCover(lastTip, tip, out frac);
                 if (cover != null)
                 {
-                    Vector2 local = vector + (vector2 - vector) * Mathf.Max(0f, num2);
+                    Vector2 local = lastTip + (tip - lastTip) * Mathf.Max(0f, frac);
                     this.Place(local);
                     IgnisFx.OneShot(this.m_hoard.Room.transform, "IgnisGoldSpatter", this.m_hoard.World(local), 0f, exPlane.Anchor.BotCenter, null);
                     IgnisCues.Play("IgnisFlameOnGold", base.transform);
@@ -93,7 +93,7 @@ namespace DragonBoss
                     this.Kill();
                     return;
                 }
-                this.Place(vector2);
+                this.Place(tip);
                 // The small tolerance lets the streak end at max even with float rounding.
                 if (this.m_dist >= this.m_max - 0.001f)
                 {
@@ -120,8 +120,8 @@ namespace DragonBoss
             {
                 return false;
             }
-            float num;
-            return this.m_hoard.FirstCover(this.m_origin, feet + new Vector2(0f, 1f), true, out num) != null;
+            float t;
+            return this.m_hoard.FirstCover(this.m_origin, feet + new Vector2(0f, 1f), true, out t) != null;
         }
 
         private void Place(Vector2 local)
