@@ -490,7 +490,7 @@ namespace DragonBoss
             if (m_wash == null) { AbortWash(); return; }
 
             Vector2 origin = BreathOrigin(pivot, m_facing);
-            float barDur = Templates.Body.Length("IgnisFirewash");
+            float washLength = Templates.Body.Length("IgnisFirewash");
             // 0.03s before the rear clip ends, the dragon is held with the inhale-hold clip until
             // 0.09s before the first release.
             if (!m_holdDone && now >= m_t0 + Templates.Body.Length("IgnisRear") - 0.03f)
@@ -537,7 +537,7 @@ namespace DragonBoss
             if (!m_released || m_wave + 1 < m_waves) m_wash.Refresh(origin, m_aim);
 
             // Clip completion: next wave, or the end of the wash.
-            if (m_released && now >= m_statusAt + barDur - 0.03f)
+            if (m_released && now >= m_statusAt + washLength - 0.03f)
             {
                 if (m_wave + 1 < m_waves)
                 {
