@@ -85,7 +85,7 @@ namespace DragonBoss
             // call Init again.
             m_init = false;   // One burst only.
             IgnisFx.OneShot(m_hoard.Room.transform, "IgnisBoulderBreak",
-                            (Vector2)m_hoard.World(local), 0f, exPlane.Anchor.MidCenter, null);
+                            m_hoard.World(local), 0f, exPlane.Anchor.MidCenter, null);
             IgnisCues.Play(IgnisCues.BoulderStop, transform);
             IgnisNotes.Note("boulder stopped by " + what);
             // Despawned last, after the effect and the sound have used this transform.

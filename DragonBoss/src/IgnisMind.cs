@@ -266,7 +266,7 @@ namespace DragonBoss
             {
                 m_target = m;
                 IgnisFx.OneShot(m_hoard.Room.transform, "IgnisCoinGlint",
-                    (Vector2)(m_body.transform.position + new Vector3(0f, 74f, 0f)), -76f,
+                    m_body.transform.position + new Vector3(0f, 74f, 0f), -76f,
                     exPlane.Anchor.MidCenter, m_body.transform);
                 IgnisNotes.Note("greed target " + m.Name);
             }

@@ -139,7 +139,7 @@ namespace DragonBoss
         {
             if (st == null || st.Trap == null)
                 return;
-            Util.Set(st.Trap, "m_attackSpawnNode", (object)SpawnNodeLocal(st.Spec.Kind == "ChuteSide"));
+            Util.Set(st.Trap, "m_attackSpawnNode", SpawnNodeLocal(st.Spec.Kind == "ChuteSide"));
         }
 
         public static Vector2 ChuteNode(IgnisBoss b, KitStation st)
