@@ -17,10 +17,9 @@ namespace DragonBoss
 
         void Awake()
         {
-            var self = this;
             // Registration comes first so the context exists even when the Harmony patch below
             // fails.
-            Ctx = BossKit.Kit.Register(self, new BossInfo
+            Ctx = BossKit.Kit.Register(this, new BossInfo
             {
                 TemplateName = "IgnisHoardWyrm",
                 DisplayName = "- Challenge IGNIS -",
