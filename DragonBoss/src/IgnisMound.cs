@@ -76,11 +76,11 @@ sealed class IgnisMound
         m_spillIndex = spillIndex;
         Room room = hoard.Room;
         ClipLibrary env = Templates.Env;
-        Vector3 world = hoard.World(new Vector2(centre.x, centre.y - 8.5f));
+        Vector3 world = hoard.World(new Vector2(centre.x, centre.y - Layout.MoundArtLift));
 
         exSprite stand = KitArt.CreateSprite(room.transform, env.Sheet,
             spill ? "IgnisMoundSpill" : "IgnisMoundHeat0",
-            0, world, exPlane.Anchor.BotCenter, true, 8.5f);
+            0, world, exPlane.Anchor.BotCenter, true, Layout.MoundArtLift);
         m_stand = stand.gameObject;
         m_standAnim = KitArt.Animate(stand,
             new[] { env["IgnisMoundHeat1"], env["IgnisMoundHeat2"],
@@ -93,7 +93,7 @@ sealed class IgnisMound
             false, 0f);
         // A floor surface draws UNDER whatever stands on it.
         floor.transform.position = new Vector3(floor.transform.position.x,
-                                               floor.transform.position.y, 50f);
+                                               floor.transform.position.y, Layout.FloorZ);
         m_floor = floor.gameObject;
         m_floorAnim = KitArt.Animate(floor,
             new[] { env["IgnisMoundPoolDull"], env["IgnisMoundCrust"],
@@ -108,7 +108,7 @@ sealed class IgnisMound
         if (spill)
         {
             State = S.Spilling;
-            m_timer = 0.5f;
+            m_timer = Tuning.SpillTime;
             m_standAnim.Play(env["IgnisMoundSpill"]);
             // A spilling mound starts out passable so it does not trap whatever is standing where
             // it lands.
@@ -150,7 +150,7 @@ sealed class IgnisMound
         HeatStep++;
         // Reaching step 4 starts the melt and skips the clip and cue, because HeatClips and
         // HeatCues only cover steps 0 to 3.
-        if (HeatStep >= 4) BeginSlump();
+        if (HeatStep >= Tuning.HeatSteps) BeginSlump();
         else
         {
             Play(m_standAnim, HeatClips[HeatStep]);
@@ -163,7 +163,7 @@ sealed class IgnisMound
     private void BeginSlump()
     {
         State = S.Slump;
-        m_timer = 0.40f;
+        m_timer = Tuning.SlumpTime;
         Play(m_standAnim, "IgnisMoundSlump");
         IgnisCues.Play("IgnisMoundMelt", m_stand.transform);
         IgnisNotes.Note(Name + " melts");
@@ -204,7 +204,7 @@ sealed class IgnisMound
         // out.
         StopDamage();
         State = S.Draining;
-        m_timer = 0.67f;
+        m_timer = Tuning.DrainTime;
         Play(m_floorAnim, "IgnisMoundDrain");
         IgnisNotes.Note(Name + " pool taken");
     }
@@ -216,7 +216,7 @@ sealed class IgnisMound
         // already a pool ignores the smash.
         if (Inert || State != S.Standing) return false;
         State = S.Smashing;
-        m_timer = 0.40f;
+        m_timer = Tuning.SmashTime;
         Play(m_standAnim, "IgnisMoundSmash");
         IgnisCues.Play("IgnisMoundSmash", m_stand.transform);
         // The wall drops when the smash starts, not when the 0.4-second smash clip ends.
@@ -277,7 +277,7 @@ sealed class IgnisMound
         case S.Standing:
             // Cooling takes one step per 10 seconds without heat. Resetting m_lastFire makes step
             // 3 reach 0 after 30 seconds, not all at once.
-            if (HeatStep > 0 && now - m_lastFire >= 10f)
+            if (HeatStep > 0 && now - m_lastFire >= Tuning.CoolTime)
             {
                 HeatStep = HeatStep - 1;
                 m_lastFire = now;
@@ -291,7 +291,7 @@ sealed class IgnisMound
         case S.Pool:
             // Live four-tenths of a second after it forms, not the instant
             // the slump ends.
-            if (!m_poolOn && now - PoolBorn >= 0.4f
+            if (!m_poolOn && now - PoolBorn >= Tuning.PoolDamageDelay
                 && m_poolDamage != null)
             {
                 m_poolOn = true;
@@ -305,7 +305,7 @@ sealed class IgnisMound
                 // fades away.
                 StopDamage();
                 State = S.PoolDull;
-                m_timer = 1f;
+                m_timer = Tuning.PoolDullTime;
                 Play(m_floorAnim, "IgnisMoundPoolDull");
                 m_hoard.Touch();
             }
@@ -315,7 +315,7 @@ sealed class IgnisMound
             if (m_timer <= 0f)
             {
                 State = S.Crust;
-                m_timer = 2f;
+                m_timer = Tuning.CrustHold;
                 Play(m_floorAnim, "IgnisMoundCrust");
             }
             break;
@@ -324,7 +324,7 @@ sealed class IgnisMound
             if (m_timer <= 0f)
             {
                 State = S.CrustFade;
-                m_timer = 4f;
+                m_timer = Tuning.CrustFadeTime;
                 Play(m_floorAnim, "IgnisMoundCrustFade");
             }
             break;
