@@ -92,7 +92,7 @@ namespace DragonBoss
                 Cover cover;
                 // The glow starts 26 units out from the origin, so that much comes off the visible
                 // length; under 1 unit left, the ray is hidden.
-                float stop = Stop(origin, deg, out cover) - 26f;
+                float stop = Stop(origin, deg, out cover) - Tuning.GlowRayStart;
                 if (stop < 1f)
                 {
                     if (ray.activeSelf)
@@ -105,7 +105,7 @@ namespace DragonBoss
                 {
                     ray.SetActive(true);
                 }
-                Vector3 at = m_hoard.World(origin + Dir(deg) * 26f);
+                Vector3 at = m_hoard.World(origin + Dir(deg) * Tuning.GlowRayStart);
                 // Depth 50 places the glow in front of the back wall at 70 and the floor at 99.
                 ray.transform.position = new Vector3(at.x, at.y, 50f);
                 ray.transform.rotation = Quaternion.Euler(0f, 0f, deg);
@@ -129,13 +129,13 @@ namespace DragonBoss
                 float deg = RayAngle(i, aim);
                 Vector2 dir = Dir(deg);
                 float wall = IgnisHoard.RayToPolygon(origin, dir, RayMax);
-                if (wall <= 4f)
+                if (wall <= Tuning.TongueSpawnOut)
                 {
                     continue; // leaning on it
                 }
                 // Tongues start 4 units out, matching the skip above, so none starts at or past
                 // the wall.
-                Vector2 start = origin + dir * 4f;
+                Vector2 start = origin + dir * Tuning.TongueSpawnOut;
                 GameObject fx = KitFx.SpawnOwned(Templates.TongueFx,
                     m_hoard.World(start), deg, owner, false);
                 if (fx == null)
@@ -147,7 +147,7 @@ namespace DragonBoss
                 {
                     // Tongues are not stopped at cover here; Init gets the hoard and the full wall
                     // length, so any cover handling has to come from the tongue.
-                    tongue.Init(m_hoard, origin, dir, 4f, wall, key);
+                    tongue.Init(m_hoard, origin, dir, Tuning.TongueSpawnOut, wall, key);
                 }
                 count++;
             }
@@ -384,12 +384,12 @@ namespace DragonBoss
                     World(Vector2.zero), exPlane.Anchor.MidCenter, false, 0f);
                 Vector3 fp = floor.transform.position;
                 // A depth of 99 keeps the cave floor behind every other sprite set in this file.
-                floor.transform.position = new Vector3(fp.x, fp.y, 99f);
+                floor.transform.position = new Vector3(fp.x, fp.y, Layout.FloorCaveZ);
 
                 exSprite wall = KitArt.CreateSprite(Room.transform, Templates.Tiles.Sheet, "IgnisBackWall", 0,
                     World(Layout.BackWall), exPlane.Anchor.BotLeft, false, 0f);
                 Vector3 wp = wall.transform.position;
-                wall.transform.position = new Vector3(wp.x, wp.y, 70f);
+                wall.transform.position = new Vector3(wp.x, wp.y, Layout.BackWallZ);
             }
             catch (Exception e)
             {
@@ -425,7 +425,7 @@ namespace DragonBoss
         {
             // The first spill check comes 20 seconds after the call; Step then reschedules every
             // 20 seconds.
-            m_regrowAt = Now + 20f;
+            m_regrowAt = Now + Tuning.RegrowGap;
         }
 
         // --- Geometry -------------------------------------------------
@@ -799,8 +799,8 @@ namespace DragonBoss
             // standing.
             if (fighting && now >= m_regrowAt)
             {
-                m_regrowAt = now + 20f;
-                if (StandingCount() < 4)
+                m_regrowAt = now + Tuning.RegrowGap;
+                if (StandingCount() < Tuning.RegrowBelow)
                 {
                     Spill(1);
                 }
