@@ -69,10 +69,10 @@ namespace DragonBoss
                 // from old tip to new tip.
                 float lastDist = this.m_dist;
                 this.m_age += Time.deltaTime;
-                // Distance grows from the start at 180 units per second, the same figure as
-                // Tuning.TongueSpeed, and is capped at max. With start 4 and max 160, it reaches
+                // Distance grows from the start at Tuning.TongueSpeed, 180 units per second,
+                // and is capped at max. With start 4 and max 160, it reaches
                 // the cap after about 0.87 s.
-                this.m_dist = Mathf.Min(this.m_max, this.m_start + 180f * this.m_age);
+                this.m_dist = Mathf.Min(this.m_max, this.m_start + Tuning.TongueSpeed * this.m_age);
                 Vector2 lastTip = this.m_origin + this.m_dir * lastDist;
                 Vector2 tip = this.m_origin + this.m_dir * this.m_dist;
                 float frac;

@@ -27,8 +27,7 @@ namespace DragonBoss
         public const int Rays = 31;
         public const float Spread = 100f;
         /// <summary>
-        /// IgnisTongue moves at a hardcoded 180 per second. It does not read this field, so
-        /// changing it alone has no effect on streak speed.
+        /// Streak speed, in units per second; IgnisTongue moves each streak at this rate.
         /// </summary>
         public const float TongueSpeed = 180f;
         public const float TongueRange = 160f;
