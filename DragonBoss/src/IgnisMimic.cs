@@ -41,7 +41,7 @@ namespace DragonBoss
             get
             {
                 Vector2 c = Hoard.Local(transform.position);
-                return IgnisHoard.MoundBox(new Vector2(c.x, c.y + 8.5f));
+                return IgnisHoard.MoundBox(new Vector2(c.x, c.y + Layout.MoundArtLift));
             }
         }
 
@@ -118,12 +118,12 @@ namespace DragonBoss
             m_locked = true;
             // The lock length equals the 6 s stun. Tick lifts the lock and re-enables the fodder
             // action once Hoard.Now passes m_lockUntil.
-            m_lockUntil = Hoard.Now + 6f;
+            m_lockUntil = Hoard.Now + Tuning.MimicLock;
             if (m_fodder != null) m_fodder.DisableAction();
             m_worn = false;
             SetLoop("IgnisMimicDazed", "IgnisMimicDazed");
             if (Body != null)
-                Body.Stun(6f, Templates.Env["IgnisMimicDazed"]);
+                Body.Stun(Tuning.MimicLock, Templates.Env["IgnisMimicDazed"]);
             IgnisCues.Play("IgnisMimicEject", transform);
             IgnisNotes.Note(Name + " ejected by a hero hit");
         }
@@ -164,8 +164,8 @@ namespace DragonBoss
         {
             // The 8.5 lift puts the box at the feet, matching CoverBoxLocal and the foot point
             // used in Tick. All three must stay the same.
-            Rect mb = IgnisHoard.MoundBox(new Vector2(pivot.x, pivot.y + 8.5f));
-            float InsetPx = 2f;
+            Rect mb = IgnisHoard.MoundBox(new Vector2(pivot.x, pivot.y + Layout.MoundArtLift));
+            float InsetPx = Layout.MimicClampInset;
             // All four corners must be at least 2 px inside the walkable area. Only testing
             // corners assumes the area has no notch smaller than the box.
             return Geo.InsideInset(new Vector2(mb.xMin, mb.yMin), InsetPx)
@@ -218,19 +218,19 @@ namespace DragonBoss
             if (!Worn)
             { m_sitPool = null; return; }
 
-            Vector2 foot = new Vector2(pos.x, pos.y + 8.5f);
+            Vector2 foot = new Vector2(pos.x, pos.y + Layout.MoundArtLift);
             IgnisMound sitHit = null;
             foreach (IgnisMound m in Hoard.Mounds)
             {
                 // The current ignis pool is never a gulp target.
                 if (!m.IsLivePool || m == ignisPool) continue;
                 Rect pb = m.PoolBox;
-                const float slop = 4f;
+                const float slop = Tuning.GulpPoolMargin;
                 if (foot.x >= pb.xMin - slop && foot.x <= pb.xMax + slop
                     && foot.y >= pb.yMin - slop && foot.y <= pb.yMax + slop)
                 { sitHit = m; break; }
             }
-            if (sitHit == null || speed > 2f)
+            if (sitHit == null || speed > Tuning.GulpStill)
             { m_sitPool = null; return; }
             // Moving onto a different pool restarts the 0.4 second sit timer. Leaving a pool or
             // moving faster than 2 units per second clears it entirely.
@@ -238,15 +238,15 @@ namespace DragonBoss
 
             // After sitting 0.4 s the gulp starts. The pool is taken 1 s later, so a still
             // possessor gulps about 1.4 s after arriving.
-            if (now - m_sitSince >= 0.4f)
+            if (now - m_sitSince >= Tuning.GulpSit)
             {
-                m_gulping = true; m_gulpEnd = now + 1f;
+                m_gulping = true; m_gulpEnd = now + Tuning.GulpTime;
                 if (Body != null)
                 {
                     Body.PlayStatus(Templates.Env["IgnisMimicGulp"]);
                     // This matches InputOn("IgnisGulp") in CancelGulp, so an interrupted gulp
                     // gives movement back.
-                    if (Body.Movement != null) Body.Movement.InputOff("IgnisGulp", 1f);
+                    if (Body.Movement != null) Body.Movement.InputOff("IgnisGulp", Tuning.GulpTime);
                 }
             }
         }
