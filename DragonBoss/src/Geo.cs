@@ -88,9 +88,9 @@ namespace DragonBoss
         // the pivot. Rotation is ignored.
         public static void Capsule(Vector2 pivot, out Vector2 a, out Vector2 b)
         {
-            float pivY = pivot.y + 7f;
-            a = new Vector2(pivot.x - 8f, pivY);
-            b = new Vector2(pivot.x + 8f, pivY);
+            float pivY = pivot.y + Layout.CapsuleCentreY;
+            a = new Vector2(pivot.x - Layout.CapsuleHalfSeg, pivY);
+            b = new Vector2(pivot.x + Layout.CapsuleHalfSeg, pivY);
         }
 
         public static bool CapsuleFree(Vector2 pivot, List<Rect> boxes)
@@ -100,12 +100,12 @@ namespace DragonBoss
             // Both spine ends and the pivot must be inside the outline; the edge checks below
             // alone cannot tell inside from outside.
             if (!Inside(a) || !Inside(b) || !Inside(pivot)) return false;
-            const float r = 6f;
+            const float r = Layout.CapsuleRadius;
             // The walls need 2 units beyond the radius 6 and boxes 1, so the body keeps more room
             // from the outline than from hoard boxes.
-            if (SegToEdges(a, b) < r + 2f) return false;
+            if (SegToEdges(a, b) < r + Tuning.PolygonInset) return false;
             for (int i = 0; i < boxes.Count; i++)
-                if (SegRect(a, b, boxes[i]) < r + 1f) return false;
+                if (SegRect(a, b, boxes[i]) < r + Tuning.CoverMargin) return false;
             return true;
         }
     }
