@@ -27,7 +27,7 @@ namespace DragonBoss
 
         public List<Rect> Boxes { get { return m_boxes; } }
 
-        public static Vector2 CellPos(int i, int j) { return new Vector2(X0 + i * 4f, Y0 + j * 4f); }
+        public static Vector2 CellPos(int i, int j) { return new Vector2(X0 + i * Tuning.GridStep, Y0 + j * Tuning.GridStep); }
 
         public bool FreeCell(int i, int j)
         {
@@ -43,7 +43,7 @@ namespace DragonBoss
                     Vector2 p = hoard.Local(m.transform.position);
                     // The y cell index is weighted by 1000 so moves along x and along y give
                     // different sums; the sum is only a change check, not a unique key.
-                    mimicSig += new Vector2(Mathf.Round(p.x / 4f), Mathf.Round(p.y / 4f) * 1000f);
+                    mimicSig += new Vector2(Mathf.Round(p.x / Tuning.GridStep), Mathf.Round(p.y / Tuning.GridStep) * 1000f);
                 }
             // Skips the rebuild unless the hoard version or an uninhabited mimic's cell changed.
             if (hoard.Version == m_builtFor && mimicSig == m_mimicSig) return;
@@ -79,11 +79,11 @@ namespace DragonBoss
                 float cy = 11f + Mathf.Abs(7f);
                 foreach (var r in changed)
                 {
-                    int i0 = Mathf.Max(0, Mathf.FloorToInt((r.xMin - cx - X0) / 4f));
+                    int i0 = Mathf.Max(0, Mathf.FloorToInt((r.xMin - cx - X0) / Tuning.GridStep));
                     // 70 and 31 are NX - 1 and NY - 1; they must follow if the grid size changes.
-                    int i1 = Mathf.Min(70, Mathf.CeilToInt((r.xMax + cx - X0) / 4f));
-                    int j0 = Mathf.Max(0, Mathf.FloorToInt((r.yMin - cy - Y0) / 4f));
-                    int j1 = Mathf.Min(31, Mathf.CeilToInt((r.yMax + cy - Y0) / 4f));
+                    int i1 = Mathf.Min(70, Mathf.CeilToInt((r.xMax + cx - X0) / Tuning.GridStep));
+                    int j0 = Mathf.Max(0, Mathf.FloorToInt((r.yMin - cy - Y0) / Tuning.GridStep));
+                    int j1 = Mathf.Min(31, Mathf.CeilToInt((r.yMax + cy - Y0) / Tuning.GridStep));
                     for (int j = j0; j <= j1; j++)
                         for (int i = i0; i <= i1; i++)
                             m_free[j * NX + i] = Geo.CapsuleFree(CellPos(i, j), boxes);
@@ -96,8 +96,8 @@ namespace DragonBoss
 
         static void Nearest(Vector2 p, out int i, out int j)
         {
-            i = Mathf.Clamp(Mathf.RoundToInt((p.x - X0) / 4f), 0, NX - 1);
-            j = Mathf.Clamp(Mathf.RoundToInt((p.y - Y0) / 4f), 0, NY - 1);
+            i = Mathf.Clamp(Mathf.RoundToInt((p.x - X0) / Tuning.GridStep), 0, NX - 1);
+            j = Mathf.Clamp(Mathf.RoundToInt((p.y - Y0) / Tuning.GridStep), 0, NY - 1);
         }
 
         public bool NearestFree(Vector2 p, int maxRing, out int fi, out int fj)
@@ -264,8 +264,8 @@ namespace DragonBoss
         {
             // The goal-move trigger is limited to one replan per 0.1 s so a fast-moving goal
             // cannot force a replan every frame.
-            bool goalMoved = (goal - m_goal).magnitude > 8f && now - m_planAt >= 0.1f;
-            if (now - m_planAt >= 0.25f || goalMoved || m_next >= m_path.Count)
+            bool goalMoved = (goal - m_goal).magnitude > Tuning.ReplanGoalMove && now - m_planAt >= 0.1f;
+            if (now - m_planAt >= Tuning.ReplanGap || goalMoved || m_next >= m_path.Count)
             {
                 m_planAt = now;
                 // With no free cell near the pivot the dragon gets a zero direction and stands
