@@ -127,7 +127,7 @@ namespace DragonBoss
             float dx = (hero.x - pivot.x) * f;
             float dy = hero.y + 9f - (pivot.y + Layout.BiteFx.y);
             if (dx <= 4f) return false;
-            const float maxTilt = 25f * Mathf.Deg2Rad;
+            const float maxTilt = Tuning.BiteAimMax * Mathf.Deg2Rad;
             // The bite tilts toward the hero's middle, but by at most 25 degrees. The box centre
             // is rotated about the pivot by that tilt.
             tilt = Mathf.Clamp(Mathf.Atan2(dy, dx), -maxTilt, maxTilt);
@@ -166,23 +166,23 @@ namespace DragonBoss
             // The hero's middle, 9px above the feet, is aimed at both here and when aiming the
             // wash.
             Vector2 d = (hero + new Vector2(0f, 9f)) - origin;
-            if (d.magnitude > 160f) return false;
+            if (d.magnitude > Tuning.WashRange) return false;
             float along = Mathf.Atan2(d.y, d.x) * Mathf.Rad2Deg;
-            return Mathf.Abs(Mathf.DeltaAngle(f > 0 ? 0f : 180f, along)) <= 60f;
+            return Mathf.Abs(Mathf.DeltaAngle(f > 0 ? 0f : 180f, along)) <= Tuning.WashCone;
         }
 
         // Clamps an angle to within 60 degrees of the facing direction.
         private static float ClampCone(float deg, int f)
         {
             float nominal = f > 0 ? 0f : 180f;
-            float d = Mathf.Clamp(Mathf.DeltaAngle(nominal, deg), -60f, 60f);
+            float d = Mathf.Clamp(Mathf.DeltaAngle(nominal, deg), -Tuning.WashCone, Tuning.WashCone);
             return nominal + d;
         }
 
         public void Start()
         {
             m_started = true;
-            m_nextWash = Now + 3f;
+            m_nextWash = Now + Tuning.FirstWashDelay;
             m_nextBite = Now + 0.5f;
             m_nextTail = Now + 0.5f;
             Enter(St.Hunt);
@@ -237,7 +237,7 @@ namespace DragonBoss
         private void EnterGreedWalk()
         {
             Enter(St.GreedWalk);
-            if (m_body.Movement != null) m_body.Movement.SetSpeedMultiplier(1.3f);
+            if (m_body.Movement != null) m_body.Movement.SetSpeedMultiplier(Tuning.GreedSpeedMult);
         }
 
         private void ResumeGreed()
@@ -337,18 +337,18 @@ namespace DragonBoss
                     break;
                 case St.Inhale: Breath(now, pivot, heroL); break;
                 case St.Greed:
-                    if (now - m_t0 >= 0.3f) EnterGreedWalk();
+                    if (now - m_t0 >= Tuning.GreedTime) EnterGreedWalk();
                     break;
                 case St.GreedWalk: GreedWalk(now, pivot, heroL, f); break;
                 case St.Robbed:
-                    if (now - m_t0 >= 0.5f) Enter(St.Hunt);
+                    if (now - m_t0 >= Tuning.RobbedTime) Enter(St.Hunt);
                     break;
                 case St.Wallow:
                     m_body.HoldVulnerable = true;
                     if (now - m_t0 >= Tuning.WallowTime[P]) Regild();
                     break;
                 case St.Regild:
-                    if (now - m_t0 >= 0.6f)
+                    if (now - m_t0 >= Tuning.RegildTime)
                     {
                         m_satedUntil = now + Tuning.SatedTime[P];
                         KitArt.AddTint(m_body.gameObject, SatedTint);
@@ -357,7 +357,7 @@ namespace DragonBoss
                     }
                     break;
                 case St.Beat:
-                    if (now - m_t0 >= 2f) Enter(St.Hunt);
+                    if (now - m_t0 >= Tuning.RoarTime) Enter(St.Hunt);
                     break;
             }
         }
@@ -399,7 +399,7 @@ namespace DragonBoss
             if (m_wash != null && now >= m_nextWash && !bite && InWashCone(pivot, hero, f))
             { StartInhale(pivot, hero); return; }
             if (bite && now >= m_nextBite) { StartBite(f, tilt, now); return; }
-            if (tail && m_tailSince >= 0f && now - m_tailSince >= 0.6f && now >= m_nextTail)
+            if (tail && m_tailSince >= 0f && now - m_tailSince >= Tuning.TailHold && now >= m_nextTail)
             {
                 m_body.Brain.Stop();
                 m_body.Brain.Face(new Vector2(f, 0f));
@@ -408,7 +408,7 @@ namespace DragonBoss
                 return;
             }
             // Behind: after 0.8s, face the adventurer once while the tail is cooling down.
-            if (behind && m_behindSince >= 0f && now - m_behindSince >= 0.8f && now < m_nextTail)
+            if (behind && m_behindSince >= 0f && now - m_behindSince >= Tuning.TurnAfterBehind && now < m_nextTail)
             {
                 m_body.Brain.Face(new Vector2(-f, 0f));
                 m_behindSince = -1f;
@@ -431,7 +431,7 @@ namespace DragonBoss
         {
             m_body.Brain.Face(new Vector2(f * Mathf.Cos(tilt), Mathf.Sin(tilt)));
             if (m_body.Brain.RequestAttack(0))
-            { m_nextBite = now + 1.8f; Enter(St.Attack); }
+            { m_nextBite = now + Tuning.BiteCooldown; Enter(St.Attack); }
         }
 
         // ---- Smoke ---------------------------------------------------------------------------
@@ -443,7 +443,7 @@ namespace DragonBoss
             bool want = m_started && m_wash != null && now >= m_nextWash
                 && m_st != St.Inhale;
             if (want && m_st == St.Hunt && now >= m_readySoundAt)
-            { m_readySoundAt = now + 1f; IgnisCues.Play("IgnisReady", m_body.transform); }
+            { m_readySoundAt = now + Tuning.ReadySoundGap; IgnisCues.Play("IgnisReady", m_body.transform); }
             // The clip fields are swapped only on a change. The clip for the current state is
             // replayed because the Player does not pick up the new field until its next state
             // change.
@@ -513,7 +513,7 @@ namespace DragonBoss
                 if (m_wave == 0 && !rearSwap) m_aim = ang;
                 else
                 {
-                    float delta = Mathf.Clamp(Mathf.DeltaAngle(m_releasedAim, ang), -25f, 25f);
+                    float delta = Mathf.Clamp(Mathf.DeltaAngle(m_releasedAim, ang), -Tuning.WaveTurnMax, Tuning.WaveTurnMax);
                     m_aim = ClampCone(m_releasedAim + delta, m_facing);
                 }
             }
@@ -643,7 +643,7 @@ namespace DragonBoss
                 if (alt != null) m_target = alt; else { Robbed(); return; }
             }
             // The 8s limit counts from entering GreedWalk, and resuming after a bite restarts it.
-            if (now - m_t0 > 8f) { Robbed(); return; }   // target unreachable in 8s
+            if (now - m_t0 > Tuning.GreedWalkMax) { Robbed(); return; }   // target unreachable in 8s
             // The spot is recomputed only when the target changes. m_spotFor is cleared on
             // lie-down and on robbery so the next walk searches again.
             if (!ReferenceEquals(m_spotFor, m_target))
@@ -660,8 +660,8 @@ namespace DragonBoss
             }
             // The dragon lies down within 3px of the spot. If steering gives no move, within 9px
             // is accepted, so a blocked final approach does not stall.
-            if ((m_spot - pivot).magnitude <= 3f) { LieDown(hero, pivot); return; }
-            Vector2 v = m_path.Steer(pivot, m_spot, now, 3f);
+            if ((m_spot - pivot).magnitude <= Tuning.WallowArrive) { LieDown(hero, pivot); return; }
+            Vector2 v = m_path.Steer(pivot, m_spot, now, Tuning.WallowArrive);
             if (v.sqrMagnitude > 0.01f) m_body.Brain.SetMove(v, 1f);
             else if ((m_spot - pivot).magnitude <= 9f) { LieDown(hero, pivot); }
         }
@@ -714,8 +714,8 @@ namespace DragonBoss
             m_body.PlayCutscene(Templates.Body["IgnisRoar"], false);
             IgnisCues.Play("IgnisQuake", m_body.transform);
             m_hoard.Rattle();
-            if (to == 2) { m_hoard.PhaseHeat(); m_hoard.Spill(2); m_boss.WakeDormantLooks(); m_boss.WakeStations(2); }
-            else if (to >= 3) { KitArt.AddTint(m_body.gameObject, SeamsTint); m_hoard.Spill(2); }
+            if (to == 2) { m_hoard.PhaseHeat(); m_hoard.Spill(Tuning.SpillsPerBeat); m_boss.WakeDormantLooks(); m_boss.WakeStations(2); }
+            else if (to >= 3) { KitArt.AddTint(m_body.gameObject, SeamsTint); m_hoard.Spill(Tuning.SpillsPerBeat); }
             IgnisNotes.Note("phase beat " + to);
         }
 
@@ -744,7 +744,7 @@ namespace DragonBoss
         /// if none is found the nearest projection is used.
         internal static Vector2 RimPoint(Rect r, Vector2 hero)
         {
-            const float s = 4f;
+            const float s = Tuning.BotRimOut;
             float x0 = r.xMin - s, x1 = r.xMax + s, y0 = r.yMin - s, y1 = r.yMax + s;
             Vector2 inside = Vector2.zero;
             Vector2 best = Vector2.zero;
@@ -779,7 +779,7 @@ namespace DragonBoss
                         if (shift < 0f || shift > L) continue;
                         reachable = true;
                         Vector2 c = a + u * shift;
-                        if (Geo.InsideInset(c, 6f)) { float cd = (c - hero).sqrMagnitude; if (cd < inD) { inD = cd; inside = c; } }
+                        if (Geo.InsideInset(c, Tuning.BotRimInset)) { float cd = (c - hero).sqrMagnitude; if (cd < inD) { inD = cd; inside = c; } }
                     }
                     // The scan stops once both directions leave the edge, or once an inside point
                     // is no nearer than the current fan distance, since further points cannot beat
@@ -805,7 +805,7 @@ namespace DragonBoss
             float aim = inhaling ? m_aim : m_fireAim;
             if (ShadowedFrom(o, hero)) { target = hero; return true; }
             // Distance the hero can cover before the next release, with a 0.75 margin.
-            float reach = inhaling ? Mathf.Max(0f, heroSpeed) * TimeToNextRelease() * 0.75f : 0f;
+            float reach = inhaling ? Mathf.Max(0f, heroSpeed) * TimeToNextRelease() * Tuning.BotCoverReach : 0f;
             IgnisMound best = null;
             Vector2 bestPos = Vector2.zero;
             // Reachable spots win, by heat step; distance breaks ties.
@@ -814,7 +814,7 @@ namespace DragonBoss
             {
                 if (!m.StopsFire || m.Inert) continue;
                 Vector2 d = m.Centre - o;
-                if (d.magnitude > 160f) continue;
+                if (d.magnitude > Tuning.WashRange) continue;
                 // Mounds count only within 160px and 50 degrees of the aim, inside the 60-degree
                 // breath cone.
                 if (Mathf.Abs(Mathf.DeltaAngle(aim, Mathf.Atan2(d.y, d.x) * Mathf.Rad2Deg)) > 50f) continue;
@@ -844,7 +844,7 @@ namespace DragonBoss
             float r = Mathf.Abs(d.x) > 0.001f
                 ? Mathf.Min(13f / Mathf.Abs(d.x), Mathf.Abs(d.y) > 0.001f ? 8f / Mathf.Abs(d.y) : float.MaxValue)
                 : 8f;
-            return PullInside(centre + d * (r + 12f), centre);
+            return PullInside(centre + d * (r + Tuning.BotCoverBehind), centre);
         }
 
         private float m_fireUntil = -1f;
@@ -858,7 +858,7 @@ namespace DragonBoss
             {
                 // Three feet points, 3px apart and 1px up, must all be covered. If any one has no
                 // cover between it and the origin, the hero is not shadowed.
-                if (m_hoard.FirstCover(o, feet + new Vector2(sx * 3f, 1f), true, out _) == null) return false;
+                if (m_hoard.FirstCover(o, feet + new Vector2(sx * Tuning.BotShadowMargin, 1f), true, out _) == null) return false;
             }
             return true;
         }
