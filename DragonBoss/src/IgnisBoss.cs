@@ -217,7 +217,7 @@ namespace DragonBoss
             }
 
             // Wait times are game time, so the intro stretches with pauses or slowdown.
-            yield return WaitGameTime(0.4f);
+            yield return WaitGameTime(Tuning.WakeRoarAt);
 
             if (LifeBody != null)
             {
@@ -225,7 +225,7 @@ namespace DragonBoss
                 Hoard.Rattle();
             }
 
-            yield return WaitGameTime(2.0f);
+            yield return WaitGameTime(Tuning.RoarTime);
         }
 
         protected override void OnFightStart()
@@ -308,7 +308,7 @@ namespace DragonBoss
             SetFlash(health, soft);
             // Soft armour takes 1.6 times damage, hard armour 0.35; a 10 point hit deals 16 or
             // 3.5.
-            info.m_amount *= soft ? 1.6f : 0.35f;
+            info.m_amount *= soft ? Tuning.WallowMult : Tuning.CrustMult;
             return HitVerdict.Allow;
         }
 
@@ -368,7 +368,7 @@ namespace DragonBoss
 
                 // Hit sounds are throttled to one per 0.25 seconds of unpaused time, however fast
                 // the hits come.
-                if (UnpausedTime - m_lastHitSound >= 0.25f)
+                if (UnpausedTime - m_lastHitSound >= Tuning.HitSoundGap)
                 {
                     m_lastHitSound = UnpausedTime;
                     IgnisCues.Play(soft ? "IgnisHurt" : "IgnisClink", LifeBody.transform);
@@ -571,7 +571,7 @@ namespace DragonBoss
             float top = move != null ? move.GetSpeedMax() : 0f;
             return Mind.BotWindow(
                 RoomLocal(hero.transform.position),
-                top > 1f ? top : 73f, out p);
+                top > 1f ? top : Tuning.BotHeroSpeed, out p);
         }
 
         internal bool BotCoverSpot(Vector2 heroFeet, float heroSpeed, out Vector2 world)

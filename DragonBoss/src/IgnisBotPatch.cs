@@ -40,7 +40,7 @@ namespace DragonBoss
                 Vector2 cover;
                 // A mover reporting a top speed of 1 or less gets 73 instead, so the cover query
                 // never plans with a zero speed.
-                if (!ignis.BotCoverSpot(here, speed > 1f ? speed : 73f, out cover))
+                if (!ignis.BotCoverSpot(here, speed > 1f ? speed : Tuning.BotHeroSpeed, out cover))
                 {
                     return true;
                 }

@@ -69,7 +69,7 @@ namespace DragonBoss
                 if (m_age >= m_rollAt)
                 {
                     // The roll sound repeats every 0.5 s of unpaused age.
-                    m_rollAt = m_age + 0.5f;
+                    m_rollAt = m_age + Tuning.BoulderRollGap;
                     IgnisCues.Play(IgnisCues.BoulderRoll, transform);
                 }
             }
