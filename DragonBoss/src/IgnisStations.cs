@@ -83,8 +83,8 @@ namespace DragonBoss
             float ay = Mathf.Abs(rel.y);
             // The fissure fires only along an axis: the off-axis error must be at most 7 and the
             // on-axis reach between 6 and 60. For example, rel (30, 4) lands on node + (30, 0).
-            bool axHits = ay <= 7f && ax >= 6f && ax <= 60f;
-            bool ayHits = ax <= 7f && ay >= 6f && ay <= 60f;
+            bool axHits = ay <= Tuning.FissureLaneHalfWidth && ax >= Tuning.FissureLaneMin && ax <= Tuning.FissureLaneMax;
+            bool ayHits = ax <= Tuning.FissureLaneHalfWidth && ay >= Tuning.FissureLaneMin && ay <= Tuning.FissureLaneMax;
             Vector2 mound;
             // When both axes qualify, the larger component wins, and a tie goes to x.
             if (axHits && (!ayHits || ax >= ay))
@@ -111,7 +111,7 @@ namespace DragonBoss
             spec.WakePhase = wakePhase;
             spec.WakeByBoss = wakePhase > 1;
             spec.DimWhenDormant = false;
-            spec.AimInitial = side ? 0f : 270f;
+            spec.AimInitial = side ? Layout.ChuteSideAim : Layout.ChuteAim;
             spec.DrawnSeatLocal = side ? Layout.ChuteSideSeat : Layout.ChuteSeat;
             spec.CanHit = delegate(KitStation st, Player hero)
                 { return Remember(st, ChuteShot(st, hero).HasValue); };
@@ -132,7 +132,7 @@ namespace DragonBoss
             // The chute's spawn node sits 20 below its seat, and the side adit's sits 6 above.
             // Lanes and the trap's m_attackSpawnNode both use this same offset.
             return (side ? Layout.ChuteSideSeat : Layout.ChuteSeat)
-                + new Vector2(0f, side ? 6f : -20f);
+                + new Vector2(0f, side ? Layout.ChuteSideMouthOffsetY : Layout.ChuteMouthOffsetY);
         }
 
         public static void SetSpawnNode(KitStation st)
@@ -192,7 +192,7 @@ namespace DragonBoss
                 if (mound.State != IgnisMound.S.Standing || mound.Inert
                     || mound.HeatStep < 2)
                     continue;
-                if (Vector2.Distance(mound.Centre, point) > 60f || !Lane(b, st, node, mound.Centre))
+                if (Vector2.Distance(mound.Centre, point) > Tuning.ChuteMoundNearHero || !Lane(b, st, node, mound.Centre))
                     continue;
                 float along;
                 Cover cover = b.Hoard.FirstCover(node, mound.Centre, out along);
@@ -215,12 +215,12 @@ namespace DragonBoss
             Vector2 d = target - node;
             // A lane longer than the 128 cast radius is rejected, and so is one shorter than 1
             // unit, whose angle would be undefined.
-            if (d.magnitude > 128f || d.sqrMagnitude < 1f)
+            if (d.magnitude > Tuning.BoulderRange || d.sqrMagnitude < 1f)
                 return false;
             if (!InRange(st, Mathf.Atan2(d.y, d.x) * Mathf.Rad2Deg))
                 return false;
             // Capsule clearance must be at least 20 along the whole lane, not only at the target.
-            return b.CapsuleDistance(node, target) >= 20f;
+            return b.CapsuleDistance(node, target) >= Tuning.ChuteIgnisClear;
         }
 
         private static bool Remember(KitStation st, bool can)
