@@ -162,28 +162,28 @@ namespace DragonBoss
         private static void BuildEffects(BossContext ctx)
         {
             BiteFx = KitFx.CloneDamage(ctx, "DamageDragonBite", "IgnisBiteFx", true);
-            KitFx.TuneDamage(BiteFx, 2f, 0f, 0.6f, 0.15f);
+            KitFx.TuneDamage(BiteFx, Tuning.BiteDamage, 0f, Tuning.BiteKnockback, Tuning.BiteStun);
             FitCollider(BiteFx, Layout.BiteBox, scaleOk: false);
-            ctx.RegisterBossDamage(BiteFx, 2f);
+            ctx.RegisterBossDamage(BiteFx, Tuning.BiteDamage);
 
             TailFx = KitFx.CloneDamage(ctx, "MinotaurSwipe", "IgnisTailFx", true);
-            KitFx.TuneDamage(TailFx, 1.5f, 0f, 1.2f, 0f);
+            KitFx.TuneDamage(TailFx, Tuning.TailDamage, 0f, Tuning.TailKnockback, 0f);
             FitCollider(TailFx, Layout.TailBox, scaleOk: false);
             // The sprite sheet and the quad underneath it both have to go.
             foreach (exSprite sp in TailFx.GetComponentsInChildren<exSprite>(true)) sp.enabled = false;
             foreach (MeshRenderer r in TailFx.GetComponentsInChildren<MeshRenderer>(true)) r.enabled = false;
-            ctx.RegisterBossDamage(TailFx, 1.5f);
+            ctx.RegisterBossDamage(TailFx, Tuning.TailDamage);
 
             SnapFx = KitFx.CloneDamage(ctx, "DamageDragonBite", "IgnisSnapFx", true);
-            KitFx.TuneDamage(SnapFx, 1.5f, 0f, 0.2f, 0.25f);
+            KitFx.TuneDamage(SnapFx, Tuning.MimicSnapDamage, 0f, 0.2f, Tuning.MimicSnapStun);
             FitCollider(SnapFx, new Vector2(18f, 14f), scaleOk: false);
-            ctx.RegisterBossDamage(SnapFx, 1.5f);
+            ctx.RegisterBossDamage(SnapFx, Tuning.MimicSnapDamage);
 
             TongueFx = KitFx.CloneDamage(ctx, "FlameThrowerProjectile", "IgnisTongueFx", true);
-            KitFx.TuneDamage(TongueFx, 1f, 0f, 0.15f, 0f);
-            Util.Set(TongueFx.GetComponent<DamageEffect>(), "m_statusChance", 0.15f);
+            KitFx.TuneDamage(TongueFx, Tuning.TongueDamage, 0f, Tuning.TongueKnockback, 0f);
+            Util.Set(TongueFx.GetComponent<DamageEffect>(), "m_statusChance", Tuning.TongueFireChance);
             ParticleMotion motion = Need<ParticleMotion>(TongueFx);
-            Util.Set(motion, "m_speed", new MinMaxRange(180f));
+            Util.Set(motion, "m_speed", new MinMaxRange(Tuning.TongueSpeed));
             Util.Set(motion, "m_accelleration", 0f);
             Util.Set(motion, "m_speedMax", new MinMaxRange(0f));
             Util.Set(motion, "m_trailObject", null);
@@ -193,17 +193,17 @@ namespace DragonBoss
             Util.Set(fxEffect, "m_startAngle", new MinMaxRange(0f));
             Util.Set(fxEffect, "m_startFrame", new MinMaxRange(0f));
             Util.Set(fxEffect, "m_spawnOnDestroy", null);
-            KitFx.SetLifetime(TongueFx, 0.95f, false);
+            KitFx.SetLifetime(TongueFx, Tuning.TongueBackstop, false);
             SwapRootClip(TongueFx, Env["IgnisTongue"]);
             FitCollider(TongueFx, new Vector2(6f, 6f), scaleOk: false);
             TongueFx.AddComponent<IgnisTongue>();
-            ctx.RegisterBossDamage(TongueFx, 1f);
+            ctx.RegisterBossDamage(TongueFx, Tuning.TongueDamage);
 
             PoolFx = KitFx.CloneDamage(ctx, "DFX_Lava", "IgnisPoolFx", true);
             // A zero lifetime is passed here, unlike the timed tongue and boulder effects.
             KitFx.SetLifetime(PoolFx, 0f, false);
             SwapRootClip(PoolFx, Env["IgnisMoundPool"]);
-            FitCollider(PoolFx, new Vector2(34f, 14f), scaleOk: true);
+            FitCollider(PoolFx, new Vector2(Layout.PoolW, Layout.PoolH), scaleOk: true);
             foreach (exSprite sp in PoolFx.GetComponentsInChildren<exSprite>(true)) sp.enabled = false;
             foreach (MeshRenderer r in PoolFx.GetComponentsInChildren<MeshRenderer>(true)) r.enabled = false;
             var poolEffect = PoolFx.GetComponent<DamageEffect>();
@@ -213,13 +213,13 @@ namespace DragonBoss
             ctx.RegisterBossDamage(PoolFx, poolDamage);
 
             BoulderFx = KitFx.CloneDamage(ctx, "DFXTrapProjectile1", "IgnisBoulderFx", true);
-            KitFx.TuneDamage(BoulderFx, 1.5f, 0f, 1f, 0.2f);
+            KitFx.TuneDamage(BoulderFx, Tuning.BoulderDamage, 0f, Tuning.BoulderKnockback, Tuning.BoulderStun);
             ParticleMotion boulderMotion = Need<ParticleMotion>(BoulderFx);
-            Util.Set(boulderMotion, "m_speed", new MinMaxRange(80f));
+            Util.Set(boulderMotion, "m_speed", new MinMaxRange(Tuning.BoulderSpeed));
             Util.Set(boulderMotion, "m_accelleration", 0f);
             Util.Set(boulderMotion, "m_speedMax", new MinMaxRange(0f));
             Util.Set(boulderMotion, "m_trailObject", null);
-            KitFx.SetLifetime(BoulderFx, 1.6f, false);
+            KitFx.SetLifetime(BoulderFx, Tuning.BoulderLife, false);
             SwapRootClip(BoulderFx, Env["IgnisBoulder"]);
             FitCollider(BoulderFx, new Vector2(12f, 12f), scaleOk: false);
             // The shadow is a child without its own animation.
@@ -348,7 +348,7 @@ namespace DragonBoss
             {
                 Clips = Body,
                 Idle = "IgnisIdle", Run = "IgnisWalk", Dead = "IgnisDeath", Statue = "IgnisStatue",
-                HealthMax = 48f, Resistance = 1f, VulnerableMult = 1f, MaxDamagePerHit = 4f,
+                HealthMax = Tuning.HealthMax, Resistance = 1f, VulnerableMult = 1f, MaxDamagePerHit = Tuning.MaxDamagePerHit,
                 AllowedDamage = eAllowedDamageSource.MAGICAL_WEAPON,
                 Attacks = new List<AttackData>
                 {
@@ -360,13 +360,13 @@ namespace DragonBoss
                     KitFx.EffectData(BiteFx, false, Layout.BiteFx.x, Layout.BiteFx.y - mouth.y),
                     KitFx.EffectData(TailFx, false, Layout.TailFx.x, Layout.TailFx.y - mouth.y)
                 },
-                CapsuleDirection = 0, CapsuleRadius = 6f, CapsuleHeight = 28f,
-                CapsuleCenter = new Vector3(0f, 7f, 0f),
+                CapsuleDirection = 0, CapsuleRadius = Layout.CapsuleRadius, CapsuleHeight = 28f,
+                CapsuleCenter = new Vector3(0f, Layout.CapsuleCentreY, 0f),
                 DieSound = null,
                 AttackSpawnNode = mouth,
                 KnockbackSpeed = 0f,
-                Speed = 50f,
-                Mass = 600f
+                Speed = Tuning.WalkSpeed,
+                Mass = Tuning.Mass
             };
 
             BodyTemplate = KitBodies.CloneBody(ctx, "EnemySmallDragon", "IgnisBody", spec);
@@ -374,8 +374,8 @@ namespace DragonBoss
             Util.Set(p, "m_spawnOnHit", new DamageEffectData[0]);
             Util.Set(p, "m_botTargetChance", 1f);
             PlayerMovement pm = BodyTemplate.GetComponent<PlayerMovement>();
-            Util.Set(pm, "m_acceleration", 900f);
-            Util.Set(pm, "m_accelerationReverse", 900f);
+            Util.Set(pm, "m_acceleration", Tuning.Acceleration);
+            Util.Set(pm, "m_accelerationReverse", Tuning.Acceleration);
 
             FitHitZone(BodyTemplate, Layout.HitZoneSize, Layout.HitZoneCentre);
 
@@ -439,8 +439,8 @@ namespace DragonBoss
                 ce.Add(Snd(ce[0].time, "IgnisBoulderLaunch"));
                 Env.Rebuild(chuteClip + "_action", null, null, ce);
             }
-            FinishChute(Chute, "IgnisChute", false, 270f, Layout.ChuteRange, 0f);
-            FinishChute(ChuteSideDormant, "IgnisChuteSide", true, 0f, Layout.ChuteSideRange, 0f);
+            FinishChute(Chute, "IgnisChute", false, Layout.ChuteAim, Layout.ChuteRange, Layout.ChuteFxOffsetY);
+            FinishChute(ChuteSideDormant, "IgnisChuteSide", true, Layout.ChuteSideAim, Layout.ChuteSideRange, Layout.ChuteFxOffsetY);
         }
 
         private static exSpriteAnimClip VanillaAction(GameObject trapGo)
@@ -469,7 +469,7 @@ namespace DragonBoss
             // The vanilla Body child is hidden so it does not draw beneath the new art.
             if (trapBody != null) trapBody.gameObject.SetActive(false);
             else Probe.Note("TrapFlameColumn has no Body child");
-            StationTemplates.SetCooldown(go, 5f);
+            StationTemplates.SetCooldown(go, Tuning.FissureCooldown);
             if (go.GetComponent<AudioCueSource>() == null) go.AddComponent<AudioCueSource>();
             go.AddComponent<FlameRelay>();
         }
@@ -484,7 +484,7 @@ namespace DragonBoss
             data[0].m_object = BoulderFx;
             data[0].m_offsetY = new MinMaxRange(mouthY);
             StationTemplates.SetAim(go, aim, true, null, range, 7.5f);
-            StationTemplates.SetCooldown(go, 6f);
+            StationTemplates.SetCooldown(go, Tuning.ChuteCooldown);
             if (go.GetComponent<AudioCueSource>() == null) go.AddComponent<AudioCueSource>();
             go.AddComponent<ChuteRelay>();
         }
@@ -500,30 +500,30 @@ namespace DragonBoss
             if (baseName == null || Util.Prefab(baseName) == null)
                 throw new InvalidOperationException("no fodder body prefab is loaded");
 
-            Vector2 node = new Vector2(0f, 8.5f);
+            Vector2 node = new Vector2(0f, Layout.MoundArtLift);
             BodySpec spec = new BodySpec
             {
                 Clips = Env,
                 Idle = "IgnisMimicIdle", Run = "IgnisMimicIdle", Dead = "IgnisMimicIdle",
                 Statue = "IgnisMimicStatue",
-                HealthMax = 10f, Resistance = 1f, MaxDamagePerHit = 0f,
+                HealthMax = Tuning.MimicHealth, Resistance = 1f, MaxDamagePerHit = 0f,
                 AllowedDamage = eAllowedDamageSource.MAGICAL_WEAPON,
-                Attacks = new List<AttackData> { KitFx.Attack(Env["IgnisMimicSnap"], cooldown: 2.5f, botInner: 0f, botOuter: 20f) },
+                Attacks = new List<AttackData> { KitFx.Attack(Env["IgnisMimicSnap"], cooldown: Tuning.MimicSnapCooldown, botInner: 0f, botOuter: 20f) },
                 Effects = new List<DamageEffectData>
                 {
                     KitFx.EffectData(SnapFx, false, Layout.MimicSnapFx.x, Layout.MimicSnapFx.y - node.y)
                 },
-                CapsuleDirection = 0, CapsuleRadius = 6f, CapsuleHeight = 22f,
-                CapsuleCenter = new Vector3(0f, 8.5f, 0f),
+                CapsuleDirection = 0, CapsuleRadius = Layout.MimicCapsuleRadius, CapsuleHeight = Layout.MimicCapsuleHeight,
+                CapsuleCenter = new Vector3(0f, Layout.MoundArtLift, 0f),
                 AttackSpawnNode = node,
-                KnockbackSpeed = 0f, Speed = 30f, Mass = 200f
+                KnockbackSpeed = 0f, Speed = Tuning.MimicSpeed, Mass = 200f
             };
 
             MimicTemplate = KitBodies.CloneBody(ctx, baseName, "IgnisMimicBody", spec);
             Player p = MimicTemplate.GetComponent<Player>();
             Util.Set(p, "m_spawnOnHit", new DamageEffectData[0]);
             Util.Set(p, "m_botTargetChance", 0f);
-            FitHitZone(MimicTemplate, Layout.MimicHitZone, new Vector2(0f, 10f));
+            FitHitZone(MimicTemplate, Layout.MimicHitZone, new Vector2(0f, Layout.MimicHitZoneY));
 
             // Without shared trap data carrying an actionable indicator, the fodder has none,
             // so it is taken from the flame column trap.
@@ -546,7 +546,7 @@ namespace DragonBoss
             // it.
             seat.layer = 20;
             seat.transform.SetParent(MimicTemplate.transform, false);
-            seat.transform.localPosition = new Vector3(0f, 8.5f, 0f);
+            seat.transform.localPosition = new Vector3(0f, Layout.MoundArtLift, 0f);
             var box = seat.AddComponent<BoxCollider>();
             box.isTrigger = true;
             box.size = new Vector3(Layout.MimicTrigger.x, Layout.MimicTrigger.y, 150f);
