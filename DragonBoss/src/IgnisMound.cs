@@ -301,7 +301,7 @@ sealed class IgnisMound
             // three entries. Phase 0 uses the first and phase 5 uses the third.
             if (now - PoolBorn >= Tuning.PoolLife[Mathf.Clamp(m_hoard.Boss.BeatPhase, 1, 3) - 1])
             {
-                // The pool dulls, then crusts over into steppable ice, then
+                // The pool dulls, then crusts over into steppable gold, then
                 // fades away.
                 StopDamage();
                 State = S.PoolDull;

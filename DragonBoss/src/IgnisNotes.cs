@@ -2,7 +2,7 @@ using BossKit;
 
 namespace DragonBoss
 {
-    // Host notes: which cover kind stopped the hoard ball, totalled per breath.
+    // Host notes: which cover kind stopped the flame streaks, totalled per breath.
     // Silent outside the self-test.
     internal static class IgnisNotes
     {
