@@ -71,14 +71,14 @@ namespace KrakenBoss
             var sheet = Templates.EnvSheet;
 
             // Per side: three rail covers, and six rows of foam and wave.
-            var barNames = new string[] { "HafgufaRailLap", "HafgufaRailSpray", "HafgufaRailAwash" };
+            var railNames = new string[] { "HafgufaRailLap", "HafgufaRailSpray", "HafgufaRailAwash" };
             for (int side = 0; side < 2; side++)
             {
                 string suffix = side == 0 ? "_Starboard" : "_Port";
                 var anchor    = side == 0 ? Layout.RailOverlayStarboard : Layout.RailOverlayPort;
 
                 for (int c = 0; c < 3; c++)
-                    m_rail[side * 3 + c] = Floor(room, barNames[c] + suffix, anchor, ZRail, true);
+                    m_rail[side * 3 + c] = Floor(room, railNames[c] + suffix, anchor, ZRail, true);
 
                 m_foam[side] = new exSprite[6];
                 m_wave[side] = new exSprite[6];
@@ -206,7 +206,7 @@ namespace KrakenBoss
         public void Tick(float dt, DeckList deck, bool fighting, IList<CapstanStation> capstans)
         {
             m_time += dt;
-            int L = deck.LowSide;
+            int lowSide = deck.LowSide;
 
             // Rail covers: a side that is not level shows a cover when it is
             // the low side or under water; its band picks one of the three.
@@ -216,7 +216,7 @@ namespace KrakenBoss
                 var band = deck.BandOf(side);
                 // The band enum is taken to run Level, then three covers, so (int)band - 1 picks
                 // cover 0..2.
-                bool used = band != Band.Level && (side == L || band == Band.Under);
+                bool used = band != Band.Level && (side == lowSide || band == Band.Under);
                 for (int c = 0; c < 3; c++)
                     m_railWant[s * 3 + c] = used && (int)band - 1 == c;
             }
@@ -233,8 +233,8 @@ namespace KrakenBoss
                         m_waveOn[s][i] = false;
                 }
 
-            TickStreaks(dt, deck, L);
-            TickLantern(deck, L);
+            TickStreaks(dt, deck, lowSide);
+            TickLantern(deck, lowSide);
 
             // The second pair of hawsers shows only while the bow is awake.
             for (int i = 0; i < 4; i++)
@@ -280,12 +280,12 @@ namespace KrakenBoss
 
         // Streaks drift along the deck with the list. Five show on a light
         // list, ten on a hard one, all of them when the low side is under.
-        private void TickStreaks(float dt, DeckList deck, int L)
+        private void TickStreaks(float dt, DeckList deck, int lowSide)
         {
             int want = 0;
             // A level deck (low side 0) shows no streaks.
-            if (L != 0)
-                switch (deck.BandOf(L))
+            if (lowSide != 0)
+                switch (deck.BandOf(lowSide))
                 {
                     case Band.Light: want = 5; break;
                     case Band.Hard:  want = 10;  break;
@@ -324,8 +324,8 @@ namespace KrakenBoss
                     // or when it has ended.
                     var anim = s.GetComponent<exSpriteAnimation>();
                     if (reseed || !anim.IsPlaying(""))
-                        anim.Play(Templates.Env[L > 0 ? "HafgufaStreak_Right"
-                                                      : "HafgufaStreak_Left"]);
+                        anim.Play(Templates.Env[lowSide > 0 ? "HafgufaStreak_Right"
+                                                            : "HafgufaStreak_Left"]);
                 }
                 m_streakWant[i] = on;
             }
@@ -333,12 +333,12 @@ namespace KrakenBoss
 
         // The lantern leans toward the low side, further the harder the
         // list; when the low side is under it swings between two frames.
-        private void TickLantern(DeckList deck, int L)
+        private void TickLantern(DeckList deck, int lowSide)
         {
             int frame = 3;
-            if (L != 0)
+            if (lowSide != 0)
             {
-                var band = deck.BandOf(L);
+                var band = deck.BandOf(lowSide);
 
                 int lean;
                 switch (band)
@@ -353,7 +353,7 @@ namespace KrakenBoss
                     lean = (Mathf.FloorToInt(m_time * 4f) & 1) == 0 ? 3 : 2;
 
                 // Port leans down from 3 and starboard up, e.g. Hard on port gives 3 - 2 = 1.
-                frame = 3 + lean * L;
+                frame = 3 + lean * lowSide;
             }
             frame = Mathf.Clamp(frame, 0, 6);
 
