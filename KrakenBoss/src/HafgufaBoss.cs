@@ -644,9 +644,9 @@ namespace KrakenBoss
                 CleatState c = Board[i];
                 // A bot hero cannot stand in a foothold the way a player does, so its blows last
                 // while the cleat stays its target or a blow landed in the last two seconds.
-                bool leftHolder = botHero ? i != pushIndex && m_time - c.LastBlow > 2f
+                bool leftFoothold = botHero ? i != pushIndex && m_time - c.LastBlow > 2f
                     : !Layout.InFoothold(i, heroLocal);
-                if (c.Blows > 0 && (!c.Held || leftHolder))
+                if (c.Blows > 0 && (!c.Held || leftFoothold))
                 {
                     c.Blows = 0;
                 }

@@ -111,8 +111,8 @@ namespace KrakenBoss
             // once the front has passed it and it lies within reach, so a reach under 7 lays none.
             while (7f + 14f * m_laid <= m_reach && 7f + 14f * m_laid <= front)
             {
-                Vector2 cleat = new Vector2(m_side * (Layout.DeckEdge - (7f + 14f * m_laid)), m_y);
-                Templates.LashSegFx.SpawnOwned(m_boss.World(cleat), 0f, m_boss.DamageOwner);
+                Vector2 segment = new Vector2(m_side * (Layout.DeckEdge - (7f + 14f * m_laid)), m_y);
+                Templates.LashSegFx.SpawnOwned(m_boss.World(segment), 0f, m_boss.DamageOwner);
                 m_laid++;
             }
 

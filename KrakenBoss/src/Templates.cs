@@ -79,10 +79,10 @@ namespace KrakenBoss
             ShotFx = KitFx.CloneDamage(ctx, "DFXTrapProjectile3", "HafgufaShot", true);
             Fx.AuditDamage(ShotFx);
             KitFx.TuneDamage(ShotFx, Tuning.ShotDamage, 0f, Tuning.ShotKnockback, 0f);
-            var rb = ShotFx.GetComponent<DamageEffect>();
-            rb.m_destroyOnHit = true;
+            var shotDamage = ShotFx.GetComponent<DamageEffect>();
+            shotDamage.m_destroyOnHit = true;
             // Each contact entry also gets destroy-on-hit, so the ball disappears on any contact.
-            foreach (var cd in rb.m_contactData) if (cd != null) cd.m_destroyOnHit = true;
+            foreach (var cd in shotDamage.m_contactData) if (cd != null) cd.m_destroyOnHit = true;
             Fx.FixEffectStart(ShotFx);
             Fx.SetOnlyClip(ShotFx, Env["HafgufaCannonball"]);
             // a miss rolls to the edge rather than waiting the clip out; the timer is the backstop
