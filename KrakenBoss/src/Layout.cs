@@ -173,7 +173,7 @@ namespace KrakenBoss
             float along = Vector2.Dot(d, t);
             // A point counts when it lies between the hull line and 24 inside it, and within 10
             // along the rail of the cleat.
-            return outward >= 0f && outward <= 24f && Mathf.Abs(along) <= GunUpMuzzle;
+            return outward >= 0f && outward <= Tuning.FootholdDepth && Mathf.Abs(along) <= Tuning.FootholdHalfHeight;
         }
 
         /// <summary>The middle of the cleat's face.</summary>
