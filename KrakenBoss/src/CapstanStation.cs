@@ -159,7 +159,7 @@ namespace KrakenBoss
         {
             var c = Job();
             if (c < 0) return null;
-            return (Vector2)m_boss.World(Layout.Cleats[c]);
+            return m_boss.World(Layout.Cleats[c]);
         }
 
         /// Four seconds of nothing owing the deck: a bot off a turn that never comes takes its

@@ -784,7 +784,7 @@ namespace KrakenBoss
             if (a.Phase == ArmPhase.Taut && a.Cleat >= 0)
             {
                 KitFx.SpawnFx(Templates.Splash,
-                    (Vector2)World(new Vector2(91f * Board[a.Cleat].Side, Layout.Cleats[a.Cleat].y)),
+                    World(new Vector2(91f * Board[a.Cleat].Side, Layout.Cleats[a.Cleat].y)),
                     0f);
             }
             ArmVisual v = a.Id >= 0 && a.Id < m_arms.Length ? m_arms[a.Id] : null;
@@ -1069,7 +1069,7 @@ namespace KrakenBoss
                 }
                 Player p = go.GetComponent<Player>();
                 if (p != null && p != hero && IsLoose(p) && Arena != null
-                    && KitRoom.Inside(Arena, (Vector2)go.transform.position))
+                    && KitRoom.Inside(Arena, go.transform.position))
                 {
                     into.Add(p);
                 }
@@ -1192,7 +1192,7 @@ namespace KrakenBoss
         {
             if (Head != null && Head.State == HeadState.Up)
             {
-                return (Vector2)World(Head.BotAim);
+                return World(Head.BotAim);
             }
             int pin = -1;
             float best = float.MaxValue;
@@ -1212,7 +1212,7 @@ namespace KrakenBoss
             }
             if (pin >= 0)
             {
-                return (Vector2)World(Layout.PinCentre(pin));
+                return World(Layout.PinCentre(pin));
             }
             return HeroFallback();
         }
