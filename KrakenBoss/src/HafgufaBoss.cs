@@ -134,11 +134,11 @@ namespace KrakenBoss
                 Vector2 outward = OutwardOf(from, to);
                 string name = s > 0 ? "Starboard" : "Port";
                 RotatedBox(mainWalls, room, "HafgufaBowRail" + name,
-                    from, to, 6f, outward, 9);
+                    from, to, Layout.RailWidth, outward, 9);
                 // The sea strip starts at the rail's outer face, 6 units out, and stands on layer
                 // 4 rather than the wall layer.
                 RotatedBox(mainWalls, room, "HafgufaBowSea" + name,
-                    from + outward * 6f, to + outward * 6f,
+                    from + outward * Layout.RailWidth, to + outward * Layout.RailWidth,
                     30f, outward, 4);
             }
             Box(mainWalls, room, "HafgufaStem", Layout.StemCentre, Layout.StemSize, 9);
@@ -186,7 +186,7 @@ namespace KrakenBoss
                     BlockerLocal = Layout.CapstanBlocker,
                     DrawnSeatLocal = Layout.CapstanSeat,
                     AimInitial = Layout.Bearing(s, lamp),
-                    ExitAfterIdle = 4f,
+                    ExitAfterIdle = Tuning.CapstanIdleExit,
                     CanHit = delegate(KitStation ks, Player h) { return cap != null && cap.BotCanHit(); },
                     ShouldEnter = delegate(KitStation ks, Player h) { return cap != null && cap.Job() >= 0; },
                     ShouldExit = delegate(KitStation ks, Player h) { return cap == null || cap.BotShouldExit(); },
@@ -196,13 +196,13 @@ namespace KrakenBoss
                 m_capstans.Add(cap);
             }
 
-            AddGun(Templates.GunR, Layout.GunR, 1, Layout.GunSideSeat, 16f,
+            AddGun(Templates.GunR, Layout.GunR, 1, Layout.GunSideSeat, Layout.GunSideMuzzle,
                 new Vector2(-60f, 60f));
-            AddGun(Templates.GunL, Layout.GunL, 1, Layout.GunSideSeat, 16f,
+            AddGun(Templates.GunL, Layout.GunL, 1, Layout.GunSideSeat, Layout.GunSideMuzzle,
                 new Vector2(120f, 240f));
-            AddGun(Templates.GunUp, Layout.GunsUp[0], 2, Layout.GunUpSeat, 10f,
+            AddGun(Templates.GunUp, Layout.GunsUp[0], 2, Layout.GunUpSeat, Layout.GunUpMuzzle,
                 new Vector2(30f, 150f));
-            AddGun(Templates.GunUp, Layout.GunsUp[1], 2, Layout.GunUpSeat, 10f,
+            AddGun(Templates.GunUp, Layout.GunsUp[1], 2, Layout.GunUpSeat, Layout.GunUpMuzzle,
                 new Vector2(30f, 150f));
             for (int i = 0; i < m_arms.Length; i++)
             {
@@ -232,7 +232,7 @@ namespace KrakenBoss
                 DrawnSeatLocal = seat,
                 ApplyBossDamage = true,
                 LineOfSight = true,
-                ExitAfterIdle = 2.5f,
+                ExitAfterIdle = Tuning.GunIdleExit,
                 CanHit = delegate(KitStation ks, Player h) { return gun != null && gun.BotCanHit(h); },
                 ShouldEnter = delegate(KitStation ks, Player h) { return gun != null && gun.BotShouldEnter(h); },
                 BotAim = delegate(KitStation ks, Player h) { return gun == null ? (Vector2?)null : gun.BotAim(h); },
@@ -390,7 +390,7 @@ namespace KrakenBoss
             for (int i = 0; i < Hold.Arms.Length && i < want.Count; i++)
             {
                 Hold.TryWrap(Hold.Arms[i], want[i]);
-                yield return new WaitForSeconds(0.25f);
+                yield return new WaitForSeconds(Tuning.IntroArmStagger);
                 if (i == 0 && Head != null)
                 {
                     Head.IntroSurface();
@@ -433,7 +433,7 @@ namespace KrakenBoss
                 // the cleats let go and every station falls silent for the
                 // beat; the beat ends on a timer
                 m_beat = true;
-                m_beatTimer = 2.4f;
+                m_beatTimer = Tuning.Phase2Beat;
                 foreach (CapstanStation cap in m_capstans)
                 {
                     cap.RefundIfWindingUp();
@@ -644,7 +644,7 @@ namespace KrakenBoss
                 CleatState c = Board[i];
                 // A bot hero cannot stand in a foothold the way a player does, so its blows last
                 // while the cleat stays its target or a blow landed in the last two seconds.
-                bool leftFoothold = botHero ? i != pushIndex && m_time - c.LastBlow > 2f
+                bool leftFoothold = botHero ? i != pushIndex && m_time - c.LastBlow > Tuning.BotBlowLeak
                     : !Layout.InFoothold(i, heroLocal);
                 if (c.Blows > 0 && (!c.Held || leftFoothold))
                 {
@@ -769,11 +769,11 @@ namespace KrakenBoss
             HeroLocal = RoomLocal(hero.transform.position);
             // Within 8 units of the centre line the hero keeps its last side, so the side does not
             // flicker while crossing.
-            if (HeroLocal.x > 8f)
+            if (HeroLocal.x > Tuning.HeroHalfDeadZone)
             {
                 HeroSide = 1;
             }
-            else if (HeroLocal.x < -8f)
+            else if (HeroLocal.x < -Tuning.HeroHalfDeadZone)
             {
                 HeroSide = -1;
             }
@@ -784,7 +784,7 @@ namespace KrakenBoss
             if (a.Phase == ArmPhase.Taut && a.Cleat >= 0)
             {
                 KitFx.SpawnFx(Templates.Splash,
-                    World(new Vector2(91f * Board[a.Cleat].Side, Layout.Cleats[a.Cleat].y)),
+                    World(new Vector2(Layout.RailLine * Board[a.Cleat].Side, Layout.Cleats[a.Cleat].y)),
                     0f);
             }
             ArmVisual v = a.Id >= 0 && a.Id < m_arms.Length ? m_arms[a.Id] : null;
@@ -866,7 +866,7 @@ namespace KrakenBoss
             // the deck lurches away from the loose pin
             Deck.Jump(-side);
             LooseBodies(m_scratch);
-            HafgufaDrift.Shove(m_scratch, new Vector2(-side, 0f), 90f, 0.3f);
+            HafgufaDrift.Shove(m_scratch, new Vector2(-side, 0f), Tuning.LurchPushSpeed, Tuning.LurchPushTime);
             BossKit.Util.PlaySound(SoundSet.PinOut, transform);
             KitSelfTest.Note("pin out on cleat " + state.Index + ": lurch toward "
                 + (side > 0 ? "port" : "starboard"));
@@ -881,7 +881,7 @@ namespace KrakenBoss
             {
                 m_scratch.Clear();
                 m_scratch.Add(hero);
-                HafgufaDrift.Shove(m_scratch, new Vector2(side, 0f), 110f, 0.4f);
+                HafgufaDrift.Shove(m_scratch, new Vector2(side, 0f), Tuning.HardOverPushSpeed, Tuning.HardOverPushTime);
             }
             BossKit.Util.PlaySound(SoundSet.HardOver, transform);
             KitSelfTest.Note("hard over " + (side > 0 ? "starboard" : "port"));
@@ -908,13 +908,13 @@ namespace KrakenBoss
                 c.Blows = 0;
                 return;
             }
-            float side = c.Side * 0.25f;
+            float side = c.Side * Tuning.CoilWeight;
             // A capstan that already holds a coil is moving it, so the side weight of its old
             // cleat comes off the new one's before the check. Example: moving from a port cleat
             // (-1) to a starboard one (+1) gives 0.25 + 0.25 = 0.5.
             if (cap.CoilCleat >= 0)
             {
-                side -= Board[cap.CoilCleat].Side * 0.25f;
+                side -= Board[cap.CoilCleat].Side * Tuning.CoilWeight;
             }
             if (bot)
             {
@@ -982,7 +982,7 @@ namespace KrakenBoss
         {
             foreach (CleatState c in Board)
             {
-                if (c.Held && c.Blows > 0 && c.Blows < 3)
+                if (c.Held && c.Blows > 0 && c.Blows < Tuning.PinBlowsOut)
                 {
                     return true;
                 }
@@ -1011,7 +1011,7 @@ namespace KrakenBoss
             }
             // Rail tile k spans 16 units from y = -67, so its centre is -59 + 16k; a strike within
             // 32 units of that centre counts. Example: k = 2 centres at -27.
-            return Mathf.Abs(-67f + 16f * k + 8f - (Head.Pivot.y + Layout.HeadHitCentre.y))
+            return Mathf.Abs(Layout.WaveTileY0 + Layout.WaveTileStep * k + Layout.WaveTileHalfHeight - (Head.Pivot.y + Layout.HeadHitCentre.y))
                 < 32f;
         }
 
