@@ -211,7 +211,7 @@ namespace KrakenBoss
             }
             if (bowAwake)
             {
-                result.Add(side > 0 ? 6 : 7); // the near bow cleat
+                result.Add(side > 0 ? BowStarboard : BowPort); // the near bow cleat
             }
             return result;
         }
