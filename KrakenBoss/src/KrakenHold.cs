@@ -93,9 +93,9 @@ internal sealed class KrakenHold
     {
         float sum = 0f;
         for (int i = 0; i < Cleats.Length; i++)
-            if (Cleats[i].Held && Cleats[i].Awake) sum += Cleats[i].Side * 0.25f;
+            if (Cleats[i].Held && Cleats[i].Awake) sum += Cleats[i].Side * Tuning.CoilWeight;
         if (HeaveActive && HeaveArm >= 0 && Arms[HeaveArm].Cleat >= 0)
-            sum += Cleats[Arms[HeaveArm].Cleat].Side * 0.3f;
+            sum += Cleats[Arms[HeaveArm].Cleat].Side * Tuning.HeaveWeight;
         return sum;
     }
 
@@ -112,13 +112,13 @@ internal sealed class KrakenHold
             if (arm.Phase == ArmPhase.Rise || arm.Phase == ArmPhase.Wrap)
                 if (arm.Cleat >= 0 && !Cleats[arm.Cleat].Held)
                 {
-                    add = Cleats[arm.Cleat].Side * 0.25f;
+                    add = Cleats[arm.Cleat].Side * Tuning.CoilWeight;
                     if (add > 0f) high += add; else low += add;
                 }
         if (!HeaveActive && HeaveArm >= 0 && Arms[HeaveArm].Phase == ArmPhase.Taut
             && Arms[HeaveArm].Cleat >= 0)
         {
-            add = Cleats[Arms[HeaveArm].Cleat].Side * 0.3f;
+            add = Cleats[Arms[HeaveArm].Cleat].Side * Tuning.HeaveWeight;
             if (add > 0f) high += add; else low += add;
         }
         if (pending > 0f) high += pending; else low += pending;
@@ -139,7 +139,7 @@ internal sealed class KrakenHold
         int opposite = HeldCoils(-side);
         // The first opposite coil is not subtracted. Example: three coils here and two opposite
         // give (3 - 1) * 0.25 - 0.2 = 0.3, which fits; four and none give 0.8, which does not.
-        return (sameSide - Mathf.Max(opposite - 1, 0)) * 0.25f - 0.2f < 0.5f;
+        return (sameSide - Mathf.Max(opposite - 1, 0)) * Tuning.CoilWeight - 0.2f < 0.5f;
     }
 
     /// <summary>Held, awake cleats on a side.</summary>
@@ -178,7 +178,7 @@ internal sealed class KrakenHold
         int remaining = HeldCoils(side) - 1;
         // Pending coils count only on the side that would gain the lean, not on the side losing a
         // coil.
-        return (opposite - remaining) * 0.25f - 0.2f < 0.5f;
+        return (opposite - remaining) * Tuning.CoilWeight - 0.2f < 0.5f;
     }
 
     /// <summary>Whether an arm is reaching for or holding this cleat.</summary>
@@ -196,7 +196,7 @@ internal sealed class KrakenHold
         // Only a free arm may start, and a cleat gets at most one busy arm.
         if (a.Phase != ArmPhase.Free || cleat < 0 || !Cleats[cleat].Awake || Cleats[cleat].Held || IsTargeted(cleat))
             return false;
-        if (!Allowed(0f, Cleats[cleat].Side * 0.25f) || !RoomOnRail(Cleats[cleat].Side, 0))
+        if (!Allowed(0f, Cleats[cleat].Side * Tuning.CoilWeight) || !RoomOnRail(Cleats[cleat].Side, 0))
             return false;
         Set(a, ArmPhase.Rise, cleat);
         return true;
@@ -240,9 +240,9 @@ internal sealed class KrakenHold
 
     public void ResetTimers()
     {
-        m_planTimer = 2f;
+        m_planTimer = Tuning.HoldPlanEvery;
         // The plan runs 2 s after a reset, the heave 9 to 11 s after.
-        m_heaveTimer = Range(9f, 11f);
+        m_heaveTimer = Range(Tuning.HeaveMin, Tuning.HeaveMax);
     }
 
     /// <summary>Advance the arms and the heave, and plan and heave on their timers while enabled.</summary>
@@ -273,13 +273,13 @@ internal sealed class KrakenHold
         m_planTimer -= dt;
         if (m_planTimer <= 0f)
         {
-            m_planTimer = 2f;
+            m_planTimer = Tuning.HoldPlanEvery;
             Plan();
         }
 
         m_heaveTimer -= dt;
         if (m_heaveTimer <= 0f)
-            m_heaveTimer = TryHeave() ? Range(9f, 11f) : 1f;
+            m_heaveTimer = TryHeave() ? Range(Tuning.HeaveMin, Tuning.HeaveMax) : 1f;
     }
 
     private void StepArm(ArmState a, float dt)
@@ -309,10 +309,10 @@ internal sealed class KrakenHold
             case ArmPhase.Taut:
                 // The heave starts 0.4 s after the arm goes taut, once only, and only for the arm
                 // in HeaveArm.
-                if (!HeaveActive && HeaveArm == a.Id && a.Timer >= 0.4f)
+                if (!HeaveActive && HeaveArm == a.Id && a.Timer >= Tuning.HeaveTelegraph)
                 {
                     HeaveActive = true;
-                    m_heaveLeft = 3f;
+                    m_heaveLeft = Tuning.HeaveTime;
                     var started = HeaveStarted;
                     if (started != null) started(a);
                 }
@@ -394,7 +394,7 @@ internal sealed class KrakenHold
         // or if letting go would break Allowed.
         foreach (var a in Arms)
             if (a.Phase == ArmPhase.Hold && HeaveArm != a.Id && !wanted.Contains(a.Cleat)
-                && !Engaged(a.Cleat) && Allowed(-Cleats[a.Cleat].Side * 0.25f, 0f))
+                && !Engaged(a.Cleat) && Allowed(-Cleats[a.Cleat].Side * Tuning.CoilWeight, 0f))
                 Release(a);
 
         foreach (var a in Arms)
@@ -414,7 +414,7 @@ internal sealed class KrakenHold
             if (AfterPullFits(side, 0, 0)) continue;
             foreach (var a in Arms)
                 if (a.Phase == ArmPhase.Hold && HeaveArm != a.Id && a.Cleat >= 0 && Cleats[a.Cleat].Side == side
-                    && !Engaged(a.Cleat) && Allowed(-side * 0.25f, 0f))
+                    && !Engaged(a.Cleat) && Allowed(-side * Tuning.CoilWeight, 0f))
                 {
                     Release(a);
                     break;
@@ -428,7 +428,7 @@ internal sealed class KrakenHold
         int side = Deck.IsUnder(1) ? 1 : -1;
         float sum = 0f;
         foreach (var c in Cleats)
-            if (c.Held && c.Awake) sum += c.Side * side * 0.25f;
+            if (c.Held && c.Awake) sum += c.Side * side * Tuning.CoilWeight;
         // Lean from held coils alone; with the 0.2 offset it must reach 0.5 (net three coils)
         // before an arm is let go.
         if (sum - 0.2f < 0.5f) return;
@@ -460,7 +460,7 @@ internal sealed class KrakenHold
             {
                 // The first far-side held arm decides; if its heave is not allowed, no other arm
                 // is tried.
-                if (!Allowed(0f, far * 0.3f)) return false;
+                if (!Allowed(0f, far * Tuning.HeaveWeight)) return false;
                 HeaveArm = a.Id;
                 Set(a, ArmPhase.Taut, a.Cleat);
                 return true;
