@@ -30,7 +30,7 @@ internal sealed class DeckList
     public bool IsUnder(int side) => m_under[Slot(side)];
     /// <summary>Phase of the swell sine, in radians.</summary>
     public float SwellAngle;
-    public float Swell => Calm ? 0f : 0.2f * Mathf.Sin(SwellAngle);
+    public float Swell => Calm ? 0f : Tuning.SwellAmplitude * Mathf.Sin(SwellAngle);
 
     // Jump push still to be handed to L.
     private float m_jumpLeft;
@@ -39,7 +39,7 @@ internal sealed class DeckList
     public void Jump(int side)
     {
         // Pushes add up; side 0 gives no push since its sign is 0.
-        m_jumpLeft += 0.6f * Mathf.Sign(side);
+        m_jumpLeft += Tuning.JumpSize * Mathf.Sign(side);
     }
 
     /// <summary>Raised when a rail goes under, and when it comes back up.</summary>
@@ -101,13 +101,13 @@ internal sealed class DeckList
 
         // Goes under at 0.8 and stays under until below 0.5, so the rail does not flicker near one
         // limit.
-        if (!m_under[slot] && h >= 0.8f)
+        if (!m_under[slot] && h >= Tuning.UnderOn)
         {
             m_under[slot] = true;
             var under = RailUnder;
             if (under != null) under(side);
         }
-        else if (m_under[slot] && h < 0.5f)
+        else if (m_under[slot] && h < Tuning.UnderOff)
         {
             m_under[slot] = false;
             var up = RailUp;
@@ -116,14 +116,14 @@ internal sealed class DeckList
 
         if (m_under[slot]) { m_band[slot] = Band.Under; return; }
         // A lean toward the other side gives a negative h and counts as Level.
-        m_band[side == 1 ? 0 : 1] = h < 0.2f ? Band.Level : h < 0.5f ? Band.Light : Band.Hard;
+        m_band[side == 1 ? 0 : 1] = h < Tuning.BandLight ? Band.Level : h < Tuning.BandHard ? Band.Light : Band.Hard;
     }
 
     /// <summary>Which side the deck leans to, 0 near level.</summary>
-    public int LowSide => Mathf.Abs(L) < 0.2f ? 0 : L > 0 ? 1 : -1;
+    public int LowSide => Mathf.Abs(L) < Tuning.BandLight ? 0 : L > 0 ? 1 : -1;
 
     /// <summary>Whether a 0.6 push toward the side opposite the pin would put that rail under.</summary>
-    public bool WouldDrown(int pinSide) => L * -pinSide + 0.6f >= 0.8f;
+    public bool WouldDrown(int pinSide) => L * -pinSide + Tuning.JumpSize >= Tuning.UnderOn;
 
     /// <summary>Clear both rails' flooded state.</summary>
     public void ResetRails()
