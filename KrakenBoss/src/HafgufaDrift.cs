@@ -31,7 +31,7 @@ namespace KrakenBoss
             // Bleed is the share of speed lost per step. Only the x parts of face and side count
             // because the push is horizontal. The 0.55 cap keeps 1 - bleed at 0.45 or more, so the
             // multiplier is at most about 1.22.
-            float bleed = Mathf.Min((dampFace * face.x * face.x + frictionPerSpeed * side.x * side.x) * dt, 0.55f);
+            float bleed = Mathf.Min((dampFace * face.x * face.x + frictionPerSpeed * side.x * side.x) * dt, Tuning.KdtCap);
             if (bleed <= 0f)
                 return 0f;
             // This replaces exactly what is lost in one step at steady speed. For example,
@@ -39,7 +39,7 @@ namespace KrakenBoss
             // 0.04 / 0.96 = 0.125.
             float impulse = drift * bleed / (1f - bleed);
             // Never more push than a fraction of the body's own acceleration.
-            float cap = 0.85f * accel * dt;
+            float cap = Tuning.ImpulseClampOfAccel * accel * dt;
             // With accel 10 and dt 0.02 the cap is 0.17, so the 0.125 above passes unchanged.
             return Mathf.Clamp(impulse, -cap, cap);
         }
