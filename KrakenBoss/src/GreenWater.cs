@@ -23,7 +23,7 @@ namespace KrakenBoss
         /// Which of the six tiles the head spared, taken when the foam shows, so the wave strikes
         /// the same tiles the foam warned of.
         /// </summary>
-        private readonly bool[][] m_spare = new bool[2][] { new bool[6], new bool[6] };
+        private readonly bool[][] m_spare = new bool[2][] { new bool[Layout.WaveTiles], new bool[Layout.WaveTiles] };
 
         public GreenWater(HafgufaBoss boss)
         {
@@ -54,7 +54,7 @@ namespace KrakenBoss
             if (m_pending[s] >= 0f)
             {
                 m_pending[s] += dt;
-                if (m_pending[s] >= 0.6f) // the foam-to-wave window
+                if (m_pending[s] >= Tuning.GreenWaterTelegraph) // the foam-to-wave window
                 {
                     m_pending[s] = -1f;
                     // If no longer allowed when the window ends, the wave is dropped but the
@@ -83,11 +83,11 @@ namespace KrakenBoss
             m_timer[s] -= dt;
             if (m_timer[s] <= 0f)
             {
-                m_timer[s] = 2f;
+                m_timer[s] = Tuning.GreenWaterEvery;
                 // Deep means the side was under when the foam showed, not when the wave lands; a
                 // hard-band surge uses the smaller wave.
                 m_deep[s] = under;
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < Layout.WaveTiles; i++)
                 {
                     m_spare[s][i] = m_boss.HeadSparesTile(side, i);
                 }
@@ -100,7 +100,7 @@ namespace KrakenBoss
         {
             int s = Slot(side);
             GameObject wave = deep ? Templates.Wave34Fx : Templates.Wave20Fx;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Layout.WaveTiles; i++)
             {
                 if (m_spare[s][i])
                 {
@@ -109,7 +109,7 @@ namespace KrakenBoss
                 // The tile centre: tile i runs from -67 + 16i to 16 more, so tile 0 centres at -59
                 // and tile 5 at 21.
                 float y = Layout.WaveTileY0 + Layout.WaveTileStep * i + Layout.WaveTileStep * 0.5f;
-                wave.SpawnOwned(m_boss.World(new Vector2(side * 88f, y)),
+                wave.SpawnOwned(m_boss.World(new Vector2(side * Layout.DeckEdge, y)),
                     side > 0 ? 0f : 180f, m_boss.DamageOwner); // flipped to face inboard
             }
             m_boss.Overlays.PlayWave(side, deep, m_spare[s]);
