@@ -254,14 +254,14 @@ namespace KrakenBoss
             Vector2 v = s_velocity(m_motion);
             // Exponential drag: after one second the speed is e^-1.1, about 33% of what it was,
             // whatever the frame rate.
-            v *= Mathf.Exp(-1.1f * dt);
+            v *= Mathf.Exp(-Tuning.ShotDrag * dt);
             // The list pushes the shot along x at 110 units per second squared per unit of list,
             // e.g. a list of 0.5 adds 55 per second.
-            v.x += 110f * Boss.Deck.L * dt;
+            v.x += Tuning.ShotRoll * Boss.Deck.L * dt;
             s_velocity(m_motion) = v;
 
             // Below a speed of 25 the shot does no damage.
-            bool harmless = v.magnitude < 25f;
+            bool harmless = v.magnitude < Tuning.ShotHarmlessBelow;
             // Damage is toggled only when the state flips, not every frame.
             if (harmless != m_harmless && m_damage != null)
             {
