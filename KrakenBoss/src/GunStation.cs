@@ -13,7 +13,7 @@ namespace KrakenBoss
         /// Added to the station's room-local position to give the pivot the solver and bot aim use.
         /// </summary>
         public Vector2 Seat = Layout.GunSideSeat;  // headland-relative, room space
-        public float Muzzle = 16f;                  // what the ball spawns ahead of, room local
+        public float Muzzle = Layout.GunSideMuzzle;  // what the ball spawns ahead of, room local
         /// The angle list the nozzle aims over: the bot's solve and the shot's fall must answer
         /// to what the stick can actually reach.
         public Vector2 Arc = new Vector2(-60f, 60f);
@@ -133,7 +133,7 @@ namespace KrakenBoss
                 p += vel * (1f / 30f);
                 // The flight ends once the ball is below harmful speed or leaves the room box of x
                 // ±88, y -67..54, and later positions are not scored.
-                if (vel.magnitude < Tuning.ShotHarmlessBelow || Mathf.Abs(p.x) > 88f || p.y < -67f || p.y > 54f) break;
+                if (vel.magnitude < Tuning.ShotHarmlessBelow || Mathf.Abs(p.x) > Layout.DeckEdge || p.y < Layout.DeckBottom || p.y > 54f) break;
                 var d = (p - (body + new Vector2(v * t, 0f))).magnitude;
                 if (d < best) best = d;
             }

@@ -171,13 +171,13 @@ namespace KrakenBoss
 
             // the deck guns are stock trap nozzles handed the boss's shot
             GunR = GunTemplate(ctx, "TrapSideWallWideSpoutLeft", "HafgufaGunR",
-                               0f, new Vector2(-60f, 60f), 16f, EnvLayout.HafgufaGunR_inactive);
+                               0f, new Vector2(-60f, 60f), Layout.GunSideMuzzle, EnvLayout.HafgufaGunR_inactive);
             GunL = GunTemplate(ctx, "TrapSideWallWideSpoutRight", "HafgufaGunL",
-                               180f, new Vector2(120f, 240f), 16f, EnvLayout.HafgufaGunL_inactive);
+                               180f, new Vector2(120f, 240f), Layout.GunSideMuzzle, EnvLayout.HafgufaGunL_inactive);
             // The up gun uses a 10 muzzle; the side guns use 16, which matches GunStation's
             // default.
             GunUp = GunTemplate(ctx, "TrapProjectileSingle", "HafgufaGunUp",
-                                90f, new Vector2(30f, 150f), 10f, EnvLayout.HafgufaGunUp_inactive);
+                                90f, new Vector2(30f, 150f), Layout.GunUpMuzzle, EnvLayout.HafgufaGunUp_inactive);
 
             var arena = KitArena.CloneColosseum(ctx, "HafgufaArena");
 
