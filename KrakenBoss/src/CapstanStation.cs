@@ -95,7 +95,7 @@ namespace KrakenBoss
             {
                 // A cleat matches when the barrel sits within 1 degree of its bearing, so a barrel
                 // between two bearings matches neither.
-                if (Mathf.Abs(Mathf.DeltaAngle(aim, Layout.Bearing(Index, c))) <= 1f) return c;
+                if (Mathf.Abs(Mathf.DeltaAngle(aim, Layout.Bearing(Index, c))) <= Tuning.BearingMatch) return c;
             }
             return -1;
         }
@@ -137,7 +137,7 @@ namespace KrakenBoss
 
             // Predicted hold change: this side adds 0.25 and the coil we would lift removes its
             // side's 0.25; moving a coil across the rope gives, for example, 0.25 - (-0.25) = 0.5.
-            var nextHold = Side * 0.25f - (CoilCleat >= 0 ? m_boss.Board[CoilCleat].Side * 0.25f : 0f);
+            var nextHold = Side * Tuning.CoilWeight - (CoilCleat >= 0 ? m_boss.Board[CoilCleat].Side * Tuning.CoilWeight : 0f);
             // The rail check counts our own seated coil on this side as one slot already freed by
             // the move.
             if (best >= 0 && m_boss.Hold.Allowed(nextHold, 0f) && m_boss.Hold.RoomOnRail(Side, OwnCoilOn(Side) ? 1 : 0)) return best;
@@ -153,7 +153,7 @@ namespace KrakenBoss
         }
 
         /// The bar: the barrel is already where a trap turn ends.
-        public bool BotCanHit() => Job() is int c && c >= 0 && Mathf.Abs(Mathf.DeltaAngle(St.AimDegrees, Layout.Bearing(Index, c))) <= 1f;
+        public bool BotCanHit() => Job() is int c && c >= 0 && Mathf.Abs(Mathf.DeltaAngle(St.AimDegrees, Layout.Bearing(Index, c))) <= Tuning.BearingMatch;
 
         public Vector2? BotAim()
         {
@@ -164,7 +164,7 @@ namespace KrakenBoss
 
         /// Four seconds of nothing owing the deck: a bot off a turn that never comes takes its
         /// hands off the station.
-        public bool BotShouldExit() => m_noJob > 4f;
+        public bool BotShouldExit() => m_noJob > Tuning.CapstanIdleExit;
 
         public void Tick(float dt)
         {

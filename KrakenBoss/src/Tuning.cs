@@ -15,8 +15,8 @@ namespace KrakenBoss
         /// </summary>
         public const float LiddedDamageDivisor = 3f;
         /// <summary>
-        /// Each clenching station adds 0.25 to the hold; CapstanStation uses the same figure
-        /// inline.
+        /// Each clenching station adds 0.25 to the hold, toward its cleat's side; the arms,
+        /// the capstans and the belay all count coils by it.
         /// </summary>
         public const float CoilWeight = 0.25f;      // what a clenching station adds over the pretension
         public const float HeaveWeight = 0.3f;
@@ -117,7 +117,7 @@ namespace KrakenBoss
         public const float GunCooldown = 2.6f;
         public const float GunIdleExit = 2.5f;
         /// <summary>
-        /// The 1 degree bearing tolerance; CapstanStation writes the same value inline.
+        /// The 1 degree bearing tolerance within which a capstan's barrel matches a cleat.
         /// </summary>
         public const float BearingMatch = 1f;
 
