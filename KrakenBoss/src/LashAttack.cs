@@ -62,7 +62,7 @@ namespace KrakenBoss
             float f = Mathf.Clamp(listL * side, -1f, 1f);
             // Reach runs from 10 to 100: a list fully away from the side gives 55 - 45 = 10, level
             // gives 55, fully toward it gives 100.
-            return 55f + 45f * f;
+            return Tuning.LashReachLevel + Tuning.LashReachPerList * f;
         }
 
         public void Step(float dt, bool allowed)
@@ -88,7 +88,7 @@ namespace KrakenBoss
             m_t += dt;
 
             // the sound, just before the snap
-            if (!m_sound && m_t >= m_telegraph - 0.12f)
+            if (!m_sound && m_t >= m_telegraph - Tuning.LashSoundLead)
             {
                 m_sound = true;
                 Util.PlaySound(SoundSet.Lash, m_boss.transform);
@@ -106,19 +106,19 @@ namespace KrakenBoss
             }
 
             // the segments follow the revealing front, 14 apart
-            float front = (m_t - m_telegraph) * 300f;
+            float front = (m_t - m_telegraph) * Tuning.LashLaySpeed;
             // Segment centres sit at 7, 21, 35 and so on in from the edge; a segment is laid only
             // once the front has passed it and it lies within reach, so a reach under 7 lays none.
-            while (7f + 14f * m_laid <= m_reach && 7f + 14f * m_laid <= front)
+            while (7f + Tuning.LashSegmentSpacing * m_laid <= m_reach && 7f + Tuning.LashSegmentSpacing * m_laid <= front)
             {
-                Vector2 segment = new Vector2(m_side * (Layout.DeckEdge - (7f + 14f * m_laid)), m_y);
+                Vector2 segment = new Vector2(m_side * (Layout.DeckEdge - (7f + Tuning.LashSegmentSpacing * m_laid)), m_y);
                 Templates.LashSegFx.SpawnOwned(m_boss.World(segment), 0f, m_boss.DamageOwner);
                 m_laid++;
             }
 
             // The arm holds a quarter second after the front reaches full length; with reach 100
             // and a warning of 1, it ends at about 1.58.
-            float held = m_telegraph + m_reach / 300f + 0.25f;
+            float held = m_telegraph + m_reach / Tuning.LashLaySpeed + 0.25f;
             if (m_t >= held)
             {
                 m_active = false;
@@ -158,7 +158,7 @@ namespace KrakenBoss
             m_arm.ShowRootRise();
 
             // the warning: where the arm will run
-            const float dotStep = 9f;
+            const float dotStep = Tuning.LashDotSpacing;
             // Dots every 9 units from 4 in from the edge up to the reach; a reach under 4 shows no
             // warning.
             for (float x = 4f; x <= m_reach; x += dotStep)
