@@ -80,15 +80,15 @@ namespace KrakenBoss
                 for (int c = 0; c < 3; c++)
                     m_rail[side * 3 + c] = Floor(room, railNames[c] + suffix, anchor, ZRail, true);
 
-                m_foam[side] = new exSprite[6];
-                m_wave[side] = new exSprite[6];
-                m_foamOn[side] = new bool[6];
-                m_waveOn[side] = new bool[6];
-                for (int i = 0; i < 6; i++)
+                m_foam[side] = new exSprite[Layout.WaveTiles];
+                m_wave[side] = new exSprite[Layout.WaveTiles];
+                m_foamOn[side] = new bool[Layout.WaveTiles];
+                m_waveOn[side] = new bool[Layout.WaveTiles];
+                for (int i = 0; i < Layout.WaveTiles; i++)
                 {
                     // Rows sit 73 units out from the middle on each side, from y -67 up in steps
                     // of 16, so the last row is at y 13.
-                    Vector2 local = new Vector2((side == 0 ? 1f : -1f) * 73f, -67f + 16f * i);
+                    Vector2 local = new Vector2((side == 0 ? 1f : -1f) * Layout.WaveTileX, Layout.WaveTileY0 + Layout.WaveTileStep * i);
                     m_foam[side][i] = Floor(room, "HafgufaWaveFoam" + suffix, local, ZFoam, false);
 
                     m_wave[side][i] = Floor(room, "HafgufaWave34" + suffix, local, ZWave, false);
@@ -174,7 +174,7 @@ namespace KrakenBoss
         {
             // side > 0 is the starboard rail, anything else the port one
             int s = side > 0 ? 0 : 1;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Layout.WaveTiles; i++)
             {
                 // spare must hold at least six entries; a spared row is switched off and left
                 // without a clip.
@@ -190,7 +190,7 @@ namespace KrakenBoss
         {
             int s = side > 0 ? 0 : 1;
             var clip = Templates.Env[(deep ? "HafgufaWave34" : "HafgufaWave20") + Suffix(side)];
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Layout.WaveTiles; i++)
             {
                 // Every row's foam is hidden on a wave, spared rows included.
                 m_foamOn[s][i] = false;
@@ -223,7 +223,7 @@ namespace KrakenBoss
 
             // Foam and wave are released once their animation has stopped.
             for (int s = 0; s < 2; s++)
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < Layout.WaveTiles; i++)
                 {
                     // IsPlaying("") checks whatever clip is playing; once it has ended the row is
                     // hidden.
@@ -263,7 +263,7 @@ namespace KrakenBoss
                 Fx.Show(m_rail[i], m_railWant[i]);
 
             for (int side = 0; side < 2; side++)
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < Layout.WaveTiles; i++)
                 {
                     Fx.Show(m_foam[side][i], m_foamOn[side][i]);
                     Fx.Show(m_wave[side][i], m_waveOn[side][i]);
