@@ -372,10 +372,10 @@ namespace KrakenBoss
             float rate = Mathf.Abs(deck.DLdt);
             // Below a roll rate of 0.25 there is no creak; otherwise at most one every 0.35
             // seconds.
-            if (rate <= 0.25f || m_creakTimer > 0f || SoundSet.Creak == null)
+            if (rate <= Tuning.CreakAbove || m_creakTimer > 0f || SoundSet.Creak == null)
                 return;
 
-            m_creakTimer = 0.35f;
+            m_creakTimer = Tuning.CreakEvery;
             try
             {
                 var src = SystemAudio.Play(SoundSet.Creak, m_boss.transform);
@@ -383,7 +383,7 @@ namespace KrakenBoss
                 {
                     // Volume scales with the rate up to 2.4 and is never below 35%, e.g. a rate of
                     // 1.2 plays at half the clip volume.
-                    float frac = Mathf.Clamp(rate / 2.4f, 0.35f, 1f);
+                    float frac = Mathf.Clamp(rate / Tuning.CreakFullAt, Tuning.CreakMinVolume, 1f);
                     SystemAudio.SetClipVolume(src, SystemAudio.GetClipVolume(src) * frac);
                 }
             }
