@@ -100,7 +100,7 @@ namespace KrakenBoss
             if (Lidded)
             {
                 // Lidded damage is cut to a third before it goes on to the health.
-                info.m_amount /= 3f;
+                info.m_amount /= Tuning.LiddedDamageDivisor;
             }
             return HitVerdict.Allow;
         }
@@ -158,7 +158,7 @@ namespace KrakenBoss
         {
             Side = side;
             // Heights are held between -56 and 14 wherever the head is placed or glides.
-            m_y = Mathf.Clamp(y, -56f, 14f);
+            m_y = Mathf.Clamp(y, Tuning.HeadYMin, Tuning.HeadYMax);
             Place();
             Body.Brain.Face(new Vector2(-side, 0f));
             Lidded = false;
@@ -233,7 +233,7 @@ namespace KrakenBoss
                 case HeadState.Down:
                     m_downTimer += dt;
                     // riding: rise at the low side after a short wait
-                    if (m_ride && m_downTimer >= 0.6f)
+                    if (m_ride && m_downTimer >= Tuning.RideMinDown)
                     {
                         int low = m_boss.Deck.LowSide;
                         // A level ship has no low side, and the head stays down until it lists.
@@ -247,12 +247,12 @@ namespace KrakenBoss
                 case HeadState.Heave:
                     // The intro heave roars and dives instead of going up; the intro flag clears
                     // only when that dive ends.
-                    if (m_timer >= 0.8f && m_intro)
+                    if (m_timer >= Tuning.HeaveClip && m_intro)
                     {
                         // the intro: roar, then dive back
                         Roar(HeadState.Dive);
                     }
-                    else if (m_timer >= 0.8f)
+                    else if (m_timer >= Tuning.HeaveClip)
                     {
                         State = HeadState.Up;
                         m_timer = 0f;
@@ -312,9 +312,9 @@ namespace KrakenBoss
                     // level.
                     int side = m_boss.Deck.LowSide != 0 ? m_boss.Deck.LowSide : Side;
                     m_glideY = Mathf.MoveTowards(m_glideY,
-                        Mathf.Clamp(hero.y, -56f, 14f), 15f * dt);
+                        Mathf.Clamp(hero.y, Tuning.HeadYMin, Tuning.HeadYMax), 15f * dt);
                     PlaceGlide(side);
-                    if (m_timer >= 6f)
+                    if (m_timer >= Tuning.RestTime)
                     {
                         State = HeadState.Down;
                         m_timer = 0f;
@@ -349,8 +349,8 @@ namespace KrakenBoss
                 // tracks the hero's height only while attacking
                 if (Body.Player.GetState() == Player.ePlayerState.Attacking)
                 {
-                    m_y = Mathf.MoveTowards(m_y, Mathf.Clamp(hero.y, -56f, 14f),
-                        30f * dt);
+                    m_y = Mathf.MoveTowards(m_y, Mathf.Clamp(hero.y, Tuning.HeadYMin, Tuning.HeadYMax),
+                        Tuning.RideSpeed * dt);
                     Place();
                 }
 
@@ -358,7 +358,7 @@ namespace KrakenBoss
                 int low = m_boss.Deck.LowSide;
                 // While riding, the head stays at least a second, then dives once the ship no
                 // longer lists to its side, also when it goes level.
-                if (m_timer >= 1f && low != Side)
+                if (m_timer >= Tuning.RideMinUp && low != Side)
                 {
                     Dive();
                     return;
@@ -370,7 +370,7 @@ namespace KrakenBoss
                 float upMax = Tuning.UpMax[Mathf.Clamp(m_boss.Phase, 1, 3)];
                 // Unridden, it dives after two seconds once its side is out of the water, and
                 // always by the phase's time limit.
-                if ((m_timer >= 2f && !under) || m_timer >= upMax)
+                if ((m_timer >= Tuning.UpMin && !under) || m_timer >= upMax)
                 {
                     Dive();
                     return;
@@ -385,7 +385,7 @@ namespace KrakenBoss
                 {
                     // A bite spaces the next by 1.2 seconds; a refused request leaves the timer
                     // spent so the head tries again next frame.
-                    m_biteTimer = 1.2f;
+                    m_biteTimer = Tuning.BiteEvery;
                 }
             }
         }
