@@ -71,7 +71,7 @@ internal sealed class Cleat
                                  Tuning.PinHurtbox, eAllowedDamageSource.Player, OnHit,
                                  immortal: true, layer: 25);
         // Presumably a minimum time between counted hits; its use is not shown here.
-        m_hit.MinGap = 0.45f;
+        m_hit.MinGap = Tuning.PinBlowGap;
         Refresh(false, false, 0f);
     }
 
