@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace KrakenBoss
 {
-    /// The nine, each a vanilla plunger hull whose real state machine does the winding, with ours
+    /// The four capstans, each a vanilla plunger hull whose real state machine does the winding, with ours
     /// grafted on - HafgufaExample's ArmStation shape, including the refund when a suspend cuts
     /// the turn short.
     internal sealed class CapstanStation

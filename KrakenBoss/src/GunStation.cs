@@ -12,7 +12,7 @@ namespace KrakenBoss
         /// <summary>
         /// Added to the station's room-local position to give the pivot the solver and bot aim use.
         /// </summary>
-        public Vector2 Seat = Layout.GunSideSeat;  // headland-relative, room space
+        public Vector2 Seat = Layout.GunSideSeat;  // station-relative, room space
         public float Muzzle = Layout.GunSideMuzzle;  // what the ball spawns ahead of, room local
         /// The angle list the nozzle aims over: the bot's solve and the shot's fall must answer
         /// to what the stick can actually reach.

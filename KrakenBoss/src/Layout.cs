@@ -52,7 +52,7 @@ namespace KrakenBoss
         public static readonly Vector2 MastCollider = new Vector2(10f, 8f);
         public static readonly Vector2 Lantern = new Vector2(0f, 14f);
         /// <summary>
-        /// The lantern hangs 25.5 below the mainmast point: -12 - 14 - 0.5.
+        /// The lantern hangs 26.5 below the mainmast point: -12 - 14 - 0.5.
         /// </summary>
         public static readonly float LanternHeight = Mainmast.y - Lantern.y - 0.5f;
 
