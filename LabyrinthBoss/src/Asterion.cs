@@ -71,7 +71,7 @@ namespace LabyrinthBoss
 
         internal float HornHeight
         {
-            get { return 48f; }
+            get { return Tuning.HornHeight; }
         }
 
         internal void Setup(LabyrinthBoss boss, Maze maze, Room room)
@@ -91,7 +91,7 @@ namespace LabyrinthBoss
         internal void AfterInit()
         {
             // A hit cap, and a flat multiplier on the damage resistance.
-            m_health.SetMaxDamagePerHit(6f);
+            m_health.SetMaxDamagePerHit(Tuning.MaxDamagePerHit);
             ValueModifierStack stack = new ValueModifierStack();
             stack.Add(new ValueModifier("BOSS", ValueModifier.eModifierType.MULTIPLY,
                 SystemBalance.BossResistanceMultiplier, 128));
@@ -362,20 +362,20 @@ namespace LabyrinthBoss
             {
                 // The slam is checked before the cleave and pushes the next cleave 0.8 s out, so
                 // the two do not chain within the same moment.
-                if (m_phase >= 2 && Time.time >= m_nextSlam && dist < 44f && InReach(hpos))
+                if (m_phase >= 2 && Time.time >= m_nextSlam && dist < Tuning.SlamRange && InReach(hpos))
                 {
                     Face(diff);
                     m_brain.RequestedAttack = 1;
-                    m_nextSlam = Time.time + 6f;
+                    m_nextSlam = Time.time + Tuning.SlamCooldown;
                     m_nextCleave = Time.time + 0.8f;
                     SelfTest.Note("slam");
                     return;
                 }
-                if (Time.time >= m_nextCleave && dist < 30f && InReach(hpos))
+                if (Time.time >= m_nextCleave && dist < Tuning.CleaveRange && InReach(hpos))
                 {
                     Face(diff);
                     m_brain.RequestedAttack = 0;
-                    m_nextCleave = Time.time + 1.8f;
+                    m_nextCleave = Time.time + Tuning.CleaveCooldown;
                     return;
                 }
             }
@@ -395,7 +395,7 @@ namespace LabyrinthBoss
 
             // A charge needs a distance between 34 and 190, the hero's cell to pass FitsNear, and
             // a clear capsule path.
-            if (Time.time >= m_nextCharge && dist > 34f && dist < 190f
+            if (Time.time >= m_nextCharge && dist > Tuning.ChargeRangeMin && dist < Tuning.ChargeRangeMax
                 && HeroInOpen(hpos) && Clear(hpos))
             {
                 StartCoroutine(Charge(diff.normalized));
@@ -588,7 +588,7 @@ namespace LabyrinthBoss
             EndCharge();
             // Always reached after a completed charge, so the cooldown restarts and the horn flag
             // is cleared in one place.
-            m_nextCharge = Time.time + (m_hornChargeUsed ? 6.5f : 5.5f);
+            m_nextCharge = Time.time + (m_hornChargeUsed ? Tuning.HornChargeCooldown : Tuning.ChargeCooldown);
             m_hornChargeUsed = false;
         }
 
@@ -597,7 +597,7 @@ namespace LabyrinthBoss
             m_player.StartStatusAnimation(Templates.Clips["Charge"]);
             m_player.AnimCollideOff();
             // Phase three charges faster.
-            float speed = 3.6f * (m_phase >= 3 ? 1.2f : 1f);
+            float speed = Tuning.ChargeSpeedMult * (m_phase >= 3 ? Tuning.EnragedSpeedMult : 1f);
             m_move.SetSpeedMultiplier(speed);
             m_move.SetInputOverride(dir);
 
@@ -609,14 +609,14 @@ namespace LabyrinthBoss
             SelfTest.Note("charge");
             // The expected speed is 60 units per second times the multiplier, so 216 normally and
             // 259.2 in phase three.
-            float expected = 60f * speed;
+            float expected = Tuning.WalkSpeed * speed;
             float t = 0f;
             float nextPuff = 0f;
             int slowFrames = 0;
             bool hitWall = false;
             // A dash lasts at most 1.7 s of fixed-step time. The movement overrides set here are
             // always reset after the loop, whether it ended by time, by a wall, or by death.
-            while (t < 1.7f)
+            while (t < Tuning.ChargeMaxTime)
             {
                 yield return new WaitForFixedUpdate();
                 if (!Alive)
@@ -691,7 +691,7 @@ namespace LabyrinthBoss
             }
             // AllowStun is true only for the duration of this Stun call.
             AllowStun = true;
-            m_player.Stun(3.6f, false);
+            m_player.Stun(Tuning.StunTime, false);
             AllowStun = false;
             m_anim.Play(Templates.Clips["Stunned"]);
 
@@ -774,7 +774,7 @@ namespace LabyrinthBoss
                 // Caps the next hit at the health left above the floor, between 0.001 and 6. With
                 // 203 current health and a 200.05 floor, the cap is 2.95. ReleasePhaseFloor
                 // restores the cap of 6.
-                m_health.SetMaxDamagePerHit(Mathf.Clamp(m_health.GetHealthCurrent() - PhaseFloor, 0.001f, 6f));
+                m_health.SetMaxDamagePerHit(Mathf.Clamp(m_health.GetHealthCurrent() - PhaseFloor, 0.001f, Tuning.MaxDamagePerHit));
             }
         }
 
@@ -788,14 +788,14 @@ namespace LabyrinthBoss
             // The floor is the current phase's lower boundary plus 0.05. With 300 max health it is
             // 200.05 in phase 1 and 100.05 in phase 2. The 0.05 keeps health just above the 2/3 or
             // 1/3 boundary, so the next phase is not triggered while settling.
-            get { return m_health.GetHealthMax() * (3 - m_phase) / 3f + 0.05f; }
+            get { return m_health.GetHealthMax() * (3 - m_phase) / 3f + Tuning.PhaseFloorMargin; }
         }
 
         internal void ReleasePhaseFloor()
         {
             if (m_health != null)
             {
-                m_health.SetMaxDamagePerHit(6f);
+                m_health.SetMaxDamagePerHit(Tuning.MaxDamagePerHit);
             }
         }
 
@@ -858,15 +858,15 @@ namespace LabyrinthBoss
             string name = obj.name;
             if (name.StartsWith(Templates.CleaveFx.name, StringComparison.Ordinal))
             {
-                breadth = 2.2f;
+                breadth = Tuning.CleaveScale;
             }
             else if (name.StartsWith(Templates.ChargeFx.name, StringComparison.Ordinal))
             {
-                breadth = 2.2f;
+                breadth = Tuning.ChargeScale;
             }
             else if (name.StartsWith(Templates.SlamFx.name, StringComparison.Ordinal))
             {
-                breadth = 1.6f;
+                breadth = Tuning.SlamScale;
             }
             if (breadth > 0f)
             {
