@@ -428,9 +428,9 @@ namespace LabyrinthBoss
 
         private static void BuildEffects()
         {
-            CleaveFx = TuneDamage(Clone("MinotaurSwipe", "AsterionCleaveFx"), 2f, 0f, 1.6f, 0f);
+            CleaveFx = TuneDamage(Clone("MinotaurSwipe", "AsterionCleaveFx"), Tuning.CleaveDamage, 0f, 1.6f, 0f);
             // The charge is the only effect given a stun, 0.25 s. Every damage rate is set to 0.
-            ChargeFx = TuneDamage(Clone("DamageMinotaurCharge", "AsterionChargeFx"), 2.5f, 0f, 2.6f, 0.25f);
+            ChargeFx = TuneDamage(Clone("DamageMinotaurCharge", "AsterionChargeFx"), Tuning.ChargeDamage, 0f, Tuning.ChargeKnockback, 0.25f);
             Effect charge = ChargeFx.GetComponent<Effect>();
             if (charge != null)
             {
@@ -439,7 +439,7 @@ namespace LabyrinthBoss
                 Util.Set(charge, "m_destroyAfterTime", 0f);
                 Util.Set(charge, "m_destroyOnAnimEnd", false);
             }
-            SlamFx = TuneDamage(Clone("TrollRockShockwave", "AsterionSlamFx"), 1.6f, 0f, 1.6f, 0f);
+            SlamFx = TuneDamage(Clone("TrollRockShockwave", "AsterionSlamFx"), Tuning.SlamDamage, 0f, 1.6f, 0f);
             // The charge hit cannot be nullified.
             Util.Set(ChargeFx.GetComponent<DamageEffect>(), "m_nullifyable", false);
 
@@ -489,9 +489,9 @@ namespace LabyrinthBoss
                 // multiplier of 1.5 they become 3, 3.75 and 2.4. Called before the build, CleaveFx
                 // is null, and the exception is logged once.
                 float m = SystemBalance.BossDamageMultiplier;
-                Util.Set(CleaveFx.GetComponent<DamageEffect>(), "m_damage", 2f * m);
-                Util.Set(ChargeFx.GetComponent<DamageEffect>(), "m_damage", 2.5f * m);
-                Util.Set(SlamFx.GetComponent<DamageEffect>(), "m_damage", 1.6f * m);
+                Util.Set(CleaveFx.GetComponent<DamageEffect>(), "m_damage", Tuning.CleaveDamage * m);
+                Util.Set(ChargeFx.GetComponent<DamageEffect>(), "m_damage", Tuning.ChargeDamage * m);
+                Util.Set(SlamFx.GetComponent<DamageEffect>(), "m_damage", Tuning.SlamDamage * m);
             }
             catch (Exception e) { Util.WarnOnce("boss damage", e); }
         }
@@ -570,7 +570,7 @@ namespace LabyrinthBoss
 
             // An empty array, not null, so nothing is spawned on death.
             Util.Set(p, "m_spawnOnDeath", new DamageEffectData[0]);
-            Util.Set(p, "m_knockbackSpeed", 25f);
+            Util.Set(p, "m_knockbackSpeed", Tuning.KnockbackSpeed);
             Util.Set(p, "m_knockbackCancelsAttack", false);
             Util.Set(p, "m_soundHit", null);
 
@@ -581,8 +581,8 @@ namespace LabyrinthBoss
             // Cleave first, then the slam (AttackCleave, AttackSlam).
             Util.Set(p, "m_attacks", new List<AttackData>
             {
-                Attack(Clips["Cleave"], 1.8f, null, 0f, 30f),
-                Attack(Clips["Slam"], 6f, null, 0f, 44f),
+                Attack(Clips["Cleave"], Tuning.CleaveCooldown, null, 0f, Tuning.CleaveRange),
+                Attack(Clips["Slam"], Tuning.SlamCooldown, null, 0f, Tuning.SlamRange),
             });
 
             // Damage FX slot order the attacks rely on (CleaveFx, ChargeFx, SlamFx, BotAvoidFx).
@@ -595,27 +595,27 @@ namespace LabyrinthBoss
             });
 
             Health h = go.GetComponent<Health>();
-            Util.Set(h, "m_healthMax", 45f);
+            Util.Set(h, "m_healthMax", Tuning.HealthMax);
             // Damage resistance is 4, and damage taken while vulnerable is multiplied by 6.
-            Util.Set(h, "m_damageResistance", 4f);
-            Util.Set(h, "m_vulnerableDamageMult", 6f);
+            Util.Set(h, "m_damageResistance", Tuning.Resistance);
+            Util.Set(h, "m_vulnerableDamageMult", Tuning.StunnedMult);
             // The body has no stagger clip, so no vulnerable state is entered on hit.
             Util.Set(h, "m_vulnerableState", string.Empty);
 
             PlayerMovement pm = go.GetComponent<PlayerMovement>();
-            Util.Set(pm, "m_speedMax", 60f);
+            Util.Set(pm, "m_speedMax", Tuning.WalkSpeed);
 
             Rigidbody rb = go.GetComponent<Rigidbody>();
             // A mass of 600 keeps hits and pushes from shoving the body around.
-            rb.mass = 600f;
+            rb.mass = Tuning.Mass;
 
             CapsuleCollider coll = go.GetComponent<CapsuleCollider>();
             // A capsule 18 long and 4 in radius lies along the body's length. Its center is raised
             // 2.5 to sit on the sprite.
             coll.direction = 0;  // along x
-            coll.radius = 4f;
-            coll.height = 18f;
-            coll.center = new Vector3(0f, 2.5f, 0f);
+            coll.radius = Tuning.CapsuleRadius;
+            coll.height = Tuning.CapsuleHeight;
+            coll.center = new Vector3(0f, Tuning.CapsuleCenterY, 0f);
 
             Transform zone = go.transform.Find("HitZone");
             // The zone is tuned only if the clone has one. Otherwise it is left as it is.
@@ -753,8 +753,8 @@ namespace LabyrinthBoss
             foreach (GroupSpec g in Maze.Load().Groups) BuildGroup(g);
 
             Material mat = Util.Prefab("TrapPlunger").GetComponent<exSprite>().atlas.material;
-            Stations["Lever"] = ReskinPlunger("Lever", "lever", mat, 2.2f);
-            Stations["Horn"] = ReskinPlunger("Horn", "horn", mat, 6.5f);
+            Stations["Lever"] = ReskinPlunger("Lever", "lever", mat, Tuning.LeverCooldown);
+            Stations["Horn"] = ReskinPlunger("Horn", "horn", mat, Tuning.HornChargeCooldown);
         }
 
         /// <summary>
@@ -837,7 +837,7 @@ namespace LabyrinthBoss
                     {
                         GameObject capped = CloneObject(d.m_object, "Asterion" + d.m_object.name);
                         // A wave now lives 0.35 s.
-                        Util.Set(capped.GetComponent<Effect>(), "m_destroyAfterTime", 0.35f);
+                        Util.Set(capped.GetComponent<Effect>(), "m_destroyAfterTime", Tuning.SpearWaveLife);
                         SpearDropperFx = capped;
                     }
                     catch (Exception e)
