@@ -109,7 +109,7 @@ namespace LabyrinthBoss
             }
             SetClosed(true);
             // Set after SetClosed, which clears m_reopenAt, so the timer survives.
-            m_reopenAt = Time.time + 6f;
+            m_reopenAt = Time.time + Tuning.GateClosedTime;
             m_busy = false;
         }
 

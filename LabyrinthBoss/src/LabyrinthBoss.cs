@@ -311,7 +311,7 @@ namespace LabyrinthBoss
                 Vector3 roomPos = m_room.transform.position;
                 // z of -100 places the bar in front of the room's sprites.
                 go.transform.position = new Vector3(roomPos.x + Tuning.BossBarLocal.x,
-                                                    roomPos.y + Tuning.BossBarLocal.y, -100f);
+                                                    roomPos.y + Tuning.BossBarLocal.y, Tuning.BossBarZ);
                 GUIHealthBar bar = go.GetComponent<GUIHealthBar>();
                 bar.SetHealthComponent(health);
                 return bar;
@@ -347,7 +347,7 @@ namespace LabyrinthBoss
                 float roomY = m_room != null ? m_room.transform.position.y : transform.position.y;
                 // Below the bar: 3.5 for the bar and 6 more of margin, so a bar at local y 100 in
                 // a room at y 0 gives 90.5.
-                if (m_bossBar != null) return roomY + Tuning.BossBarLocal.y - 3.5f - 6f;
+                if (m_bossBar != null) return roomY + Tuning.BossBarLocal.y - Tuning.BossBarHalfHeight - 6f;
                 // With no room, 107 is used as the top of the camera bounds.
                 return roomY + (m_room != null ? m_room.m_cameraBounds.yMax : 107f) - 8f;
             }
@@ -437,7 +437,7 @@ namespace LabyrinthBoss
                     StartCoroutine(PuffAlong(g));    // dust along the group, one cell per beat
                 }
             }
-            while (t < 0.3f) { yield return null; t += Tick(); }
+            while (t < Tuning.GroupRetireHide) { yield return null; t += Tick(); }
             // Checked after the wait, before any station is touched, so a superseded turnover
             // leaves the newer one's stations alone.
             if (gen != m_phaseGen) yield break;      // a newer phase took over
@@ -456,7 +456,7 @@ namespace LabyrinthBoss
             {
                 // Incoming groups start 0.3 seconds apart from 0.6, so the third group starts at
                 // 1.2; members appear 0.08 seconds apart within a group.
-                float groupStart = 0.6f + i * 0.3f;
+                float groupStart = Tuning.GroupWakeStart + i * Tuning.GroupWakeGroupGap;
                 while (t < groupStart) { yield return null; t += Tick(); }
                 TrapGroup g = incoming[i];
                 for (int j = 0; j < g.Members.Count; j++)
@@ -477,14 +477,14 @@ namespace LabyrinthBoss
                         Util.SpawnFx(Templates.DespawnFx, (Vector2)s.transform.position, 0f);
                         StartCoroutine(WakeOnce(s));
                     }
-                    float next = t + 0.08f;
+                    float next = t + Tuning.GroupWakeMemberGap;
                     while (t < next) { yield return null; t += Tick(); }
                 }
             }
             Patches.MarkPathfinderDirty();
             // Stations stay locked until at least 1.5 seconds in, giving the wake-up animations
             // time before traps can fire.
-            while (t < 1.5f) { yield return null; t += Tick(); }
+            while (t < Tuning.GroupLive) { yield return null; t += Tick(); }
             if (FightOver || gen != m_phaseGen)
             {
                 if (gen == m_phaseGen) EndPhaseSettling();
@@ -517,7 +517,7 @@ namespace LabyrinthBoss
                 while (SystemTime.Paused) yield return null;
                 if (s != null && s.gameObject.activeInHierarchy)
                     Util.SpawnFx(Templates.DespawnFx, (Vector2)s.transform.position, 0f);
-                for (float waited = 0f; waited < 0.08f; waited += Tick()) yield return null;
+                for (float waited = 0f; waited < Tuning.GroupRetirePuffGap; waited += Tick()) yield return null;
             }
         }
 
@@ -576,7 +576,7 @@ namespace LabyrinthBoss
             {
                 m_settleTime += Tick();
                 // Settling also ends as soon as the fight is over, with no warning then.
-                if (m_settleTime > 3f || FightOver)
+                if (m_settleTime > Tuning.PhaseSettleMax || FightOver)
                 {
                     if (!FightOver) Util.Warn("phase " + m_phase + " groups did not go live in time; lifting the health floor");
                     EndPhaseSettling();

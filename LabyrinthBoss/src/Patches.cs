@@ -376,7 +376,7 @@ namespace LabyrinthBoss
                 bool arrived = Mathf.Abs(Mathf.DeltaAngle(facing, sol.Aim)) <= 0.5f;
                 // Spacing groups 0.35 s apart keeps their volleys from landing together; with no
                 // boss this check is skipped.
-                __result = arrived && (boss == null || !boss.OtherGroupFiredWithin(g, 0.35f));
+                __result = arrived && (boss == null || !boss.OtherGroupFiredWithin(g, Tuning.BotGroupVolleyGap));
             }
             catch (Exception e) { Util.WarnOnce("bot group fire", e); }
         }
