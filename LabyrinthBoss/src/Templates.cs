@@ -280,24 +280,24 @@ namespace LabyrinthBoss
                 // the vanilla cues in place rather than a mix of the two.
                 Sounds.Build(Holder.transform);
 
-                AudioCue Level(string n)
+                AudioCue OwnCue(string n)
                 {
                     AudioCue c = Sounds.Get(n);
                     if (c == null) throw new InvalidOperationException("no cue " + n);
                     return c;
                 }
-                AudioCue roar = Level("AsterionRoar");
-                AudioCue quake = Level("AsterionQuake");
-                AudioCue paw = Level("AsterionPaw");
-                AudioCue swing = Level("AsterionSwing");
-                AudioCue hoof = Level("AsterionHoof");
-                AudioCue crash = Level("AsterionWallCrash");
-                AudioCue rise = Level("AsterionSlamWindup");
-                AudioCue slam = Level("AsterionSlam");
-                AudioCue hurt = Level("AsterionHurt");
-                AudioCue die = Level("AsterionDeath");
-                AudioCue roarEnd = Level("AsterionCollapse");
-                AudioCue huff = Level("AsterionHuff");
+                AudioCue roar = OwnCue("AsterionRoar");
+                AudioCue quake = OwnCue("AsterionQuake");
+                AudioCue paw = OwnCue("AsterionPaw");
+                AudioCue swing = OwnCue("AsterionSwing");
+                AudioCue hoof = OwnCue("AsterionHoof");
+                AudioCue crash = OwnCue("AsterionWallCrash");
+                AudioCue rise = OwnCue("AsterionSlamWindup");
+                AudioCue slam = OwnCue("AsterionSlam");
+                AudioCue hurt = OwnCue("AsterionHurt");
+                AudioCue die = OwnCue("AsterionDeath");
+                AudioCue roarEnd = OwnCue("AsterionCollapse");
+                AudioCue huff = OwnCue("AsterionHuff");
 
                 SndRoar = roar;
                 SndGrowl = quake;
