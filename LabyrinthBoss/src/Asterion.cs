@@ -338,11 +338,11 @@ namespace LabyrinthBoss
             }
 
             int ci, cj;
-            Vector2 toA0 = Local(transform.position);
-            m_maze.CellOf(toA0, out ci, out cj);
+            Vector2 here = Local(transform.position);
+            m_maze.CellOf(here, out ci, out cj);
             if (m_maze.Fits(ci, cj))
             {
-                m_lastGood = toA0;
+                m_lastGood = here;
             }
 
             Player.ePlayerState state = m_player.GetState();
