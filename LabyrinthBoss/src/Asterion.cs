@@ -701,7 +701,7 @@ namespace LabyrinthBoss
             DropHornRequest();
             m_boss.OnAsterionVulnerable(true);
             float t0 = Time.time;
-            // She stays vulnerable until she leaves the INJURED state or 4.6 s pass, whichever
+            // She stays vulnerable until she leaves the Stunned state or 4.6 s pass, whichever
             // comes first. She is also released at once if she dies.
             while (Alive && m_player.GetState() == Player.ePlayerState.Stunned
                 && Time.time - t0 < 4.6f)
