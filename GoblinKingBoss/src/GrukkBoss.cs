@@ -59,7 +59,7 @@ public sealed class GrukkBoss : KitBoss {
     private readonly List<GrukkThrown> m_throws = new List<GrukkThrown>();
 
     // Onfoot limit failsafe.
-    private float m_onFootClock, m_onFootLimit = 8f;
+    private float m_onFootClock, m_onFootLimit = Tuning.OnFootLimitP1;
 
     // Walking pass check.
     private float m_nextPlan;
@@ -84,7 +84,7 @@ public sealed class GrukkBoss : KitBoss {
     private bool m_wantGrey;
     private int m_lateFrames;
 
-    private static readonly Color Phase3Tint = new Color(0.85f, 0.1f, 0.05f, 0.35f);
+    private static readonly Color Phase3Tint = new Color(0.85f, 0.1f, 0.05f, Tuning.PhaseTintAlpha);
     private static readonly FieldInfo s_actionableIndicator =
         typeof(PropTrap).GetField("m_actionableIndicator", BindingFlags.Instance | BindingFlags.NonPublic);
 
@@ -107,9 +107,9 @@ public sealed class GrukkBoss : KitBoss {
         return true;
     }
 
-    private static float CruiseFor(int phase) { return phase >= 3 ? 56f : (phase == 2 ? 50f : 44f); }
-    private static float SparkFor(int phase) { return phase >= 3 ? 12.7f : 11f; }
-    private static float OnFootLimitFor(int phase) { return phase >= 3 ? 6f : (phase == 2 ? 7f : 8f); }
+    private static float CruiseFor(int phase) { return phase >= 3 ? Tuning.CruiseP3 : (phase == 2 ? Tuning.CruiseP2 : Tuning.CruiseP1); }
+    private static float SparkFor(int phase) { return phase >= 3 ? Tuning.SparkSpeedP3 : Tuning.SparkSpeedP12; }
+    private static float OnFootLimitFor(int phase) { return phase >= 3 ? Tuning.OnFootLimitP3 : (phase == 2 ? Tuning.OnFootLimitP2 : Tuning.OnFootLimitP1); }
 
     // ---- room -------------------------------------------------------------
 
@@ -121,9 +121,9 @@ public sealed class GrukkBoss : KitBoss {
         KitArt.Sheet env = Templates.Env.Sheet;
 
         // Decals: the rails, the straw and the loot, drawn at fixed depths.
-        Decal(room, env, "GrukkRails", 0, Tuning.RailsCentre, exPlane.Anchor.MidCenter, 5.9f);
-        Decal(room, env, "GrukkStraw", 0, Tuning.StrawTop, exPlane.Anchor.MidCenter, 5.8f);
-        Decal(room, env, "GrukkStraw", 1, Tuning.StrawBottom, exPlane.Anchor.MidCenter, 5.8f);
+        Decal(room, env, "GrukkRails", 0, Tuning.RailsCentre, exPlane.Anchor.MidCenter, Tuning.ZRails);
+        Decal(room, env, "GrukkStraw", 0, Tuning.StrawTop, exPlane.Anchor.MidCenter, Tuning.ZStraw);
+        Decal(room, env, "GrukkStraw", 1, Tuning.StrawBottom, exPlane.Anchor.MidCenter, Tuning.ZStraw);
         Decal(room, env, "GrukkLoot", 2, new UnityEngine.Vector2(70f, -22f), exPlane.Anchor.BotCenter, 5.8f);
         Decal(room, env, "GrukkLoot", 2, new UnityEngine.Vector2(-66f, -20f), exPlane.Anchor.BotCenter, 5.8f);
         KitArt.CreateSprite(room.transform, env, "GrukkLoot", 0, World(new UnityEngine.Vector2(80f, -9f)), exPlane.Anchor.BotCenter, true, 0f);
@@ -131,7 +131,7 @@ public sealed class GrukkBoss : KitBoss {
         KitArt.CreateSprite(room.transform, env, "GrukkLoot", 1, World(new UnityEngine.Vector2(-98f, -18f)), exPlane.Anchor.BotCenter, true, 0f);
 
         // The cart.
-        m_cart = RailCart.Create(this, room, 405f, 1, 44f);
+        m_cart = RailCart.Create(this, room, Tuning.IntroStartS, 1, Tuning.CruiseP1);
         m_cart.Blasted += OnBlast;
         m_cart.Halted += OnCartHalted;
         m_cart.Doused += OnDoused;
@@ -168,14 +168,14 @@ public sealed class GrukkBoss : KitBoss {
 
     protected override KitBody SpawnBodies(Room room) {
         KitBody body = KitBodies.Spawn<GrukkBrain>(this, Templates.BodyTemplate,
-            RailLine.Seat(m_cart != null ? m_cart.Sim.S : 405f), "Grukk");
+            RailLine.Seat(m_cart != null ? m_cart.Sim.S : Tuning.IntroStartS), "Grukk");
         body.gameObject.AddComponent<GrukkBodyEvents>().Boss = this;
         body.SetHurtSound(Sfx.Get("GrukkHurt"), 0.25f);
         body.KeepInRoom = true;
         body.GuardStuns = true;
         body.RefuseStatuses = true;
-        body.ScaleEffect(Templates.SwatFx, 1.6f);
-        body.ScaleEffect(Templates.SlapFx, 1.2f);
+        body.ScaleEffect(Templates.SwatFx, Tuning.SwatScale);
+        body.ScaleEffect(Templates.SlapFx, Tuning.SlapScale);
         if (m_cart == null) {
             Ctx.Log.Error("Grukk's cart was not built: he stands still and can be beaten where he stands");
             KitSelfTest.Note("no cart: Grukk stands open to blows");
@@ -212,20 +212,20 @@ public sealed class GrukkBoss : KitBoss {
             yield break;
         }
         // The cart rolls to its starting halt; the king settles in.
-        m_cart.Sim.HaltAt(445.4f, 44f);
+        m_cart.Sim.HaltAt(Tuning.IntroStopS, 44f);
         for (float t = 0f; m_cart.Sim.Mode == CartMode.Fetch && t < 3f; t += Time.deltaTime) yield return null;
         if (LifeBody != null && LifeBody.Alive) LifeBody.PlayStatus(Templates.Body["GrukkLurch"]);
         Sfx.Play("GrukkBrakeSkid", m_cart.transform);
         Sfx.Play("GrukkCackle", LifeBody != null ? LifeBody.transform : transform);
-        yield return WaitGameTime(1.2f);
+        yield return WaitGameTime(Tuning.IntroHold);
     }
 
     protected override void OnFightStart() {
         if (m_cart == null || LifeBody == null) return;
         m_cart.Sim.Cruise = CruiseFor(Phase);
         m_cart.Sim.Mode = CartMode.Cruise;
-        m_cart.Snuff(FuseState.Fresh, 1.5f);
-        m_armedAt = UnpausedTime + 1f;
+        m_cart.Snuff(FuseState.Fresh, Tuning.FreshTime);
+        m_armedAt = UnpausedTime + Tuning.AttackArmDelay;
         m_nextLob = m_armedAt;
         m_nextSwat = m_armedAt;
         SetKing(King.Seated);
@@ -289,11 +289,11 @@ public sealed class GrukkBoss : KitBoss {
             return Toward(body, king, RailLine.Seat(m_cart.Sim.S), dt, true);
         case King.Arc:
             m_arcClock += dt;
-            float t = Mathf.Clamp01(m_arcClock / 0.7f);
+            float t = Mathf.Clamp01(m_arcClock / Tuning.ArcTime);
             return Toward(body, king, Vector2.Lerp(m_arcFrom, m_arcTo, t), dt, false);
         case King.Climb:
             m_climbClock += dt;
-            float u = Mathf.Clamp01(m_climbClock / 0.5f);
+            float u = Mathf.Clamp01(m_climbClock / Tuning.ClimbTime);
             return Toward(body, king, Vector2.Lerp(m_climbFrom, RailLine.Seat(m_cart.Sim.S), u), dt, false);
         case King.Towed:
             return TowStep(king, dt);
@@ -329,7 +329,7 @@ public sealed class GrukkBoss : KitBoss {
     private void UpdateSeated(KitBody body, Vector2 king, Vector2 hero, bool heroAlive) {
         if (m_cart.Fuse.State == FuseState.Spent) {
             Ctx.Log.WarnOnce("grukk spent seated", "Grukk sat on a spent fuse; it was renewed");
-            m_cart.Snuff(FuseState.Fresh, 1.5f);
+            m_cart.Snuff(FuseState.Fresh, Tuning.FreshTime);
         }
         if (m_cart.Sim.Mode == CartMode.Halted) m_cart.Sim.Mode = CartMode.Cruise;
 
@@ -348,20 +348,20 @@ public sealed class GrukkBoss : KitBoss {
         Vector2 d = hero - road;
         float lon = Mathf.Abs(Vector2.Dot(d, tan)), lat = Mathf.Abs(Vector2.Dot(d, side));
 
-        if (UnpausedTime >= m_nextSwat && lat <= 26f && lon <= 24f) {
+        if (UnpausedTime >= m_nextSwat && lat <= Tuning.SwatAcross && lon <= Tuning.SwatAlong) {
             if (body.Brain.RequestAttack(0)) {
-                m_nextSwat = UnpausedTime + 1.6f;
+                m_nextSwat = UnpausedTime + Tuning.SwatCooldown;
                 m_swatCue = Sfx.Keep("GrukkSwat", body.transform);
                 Fx.Avoid(Arena, road + side * (Mathf.Sign(Vector2.Dot(d, side)) * 18f), 0.6f, body.gameObject);
             }
             return;
         }
         float dist = (hero - king).magnitude;
-        if (UnpausedTime >= m_nextLob && dist >= 40f && dist <= 180f) {
+        if (UnpausedTime >= m_nextLob && dist >= Tuning.LobMin && dist <= Tuning.LobMax) {
             body.PlayStatus(Templates.Body["GrukkLob"]);
             m_lobCue = Sfx.Keep("GrukkLob", body.transform);
             m_lobPending = true;
-            m_nextLob = UnpausedTime + (Phase >= 3 ? 2.4f : Phase == 2 ? 3f : 2.8f);
+            m_nextLob = UnpausedTime + (Phase >= 3 ? Tuning.LobPairCooldownP3 : Phase == 2 ? Tuning.LobPairCooldownP2 : Tuning.LobCooldown);
         }
     }
 
@@ -392,17 +392,17 @@ public sealed class GrukkBoss : KitBoss {
             Vector2 vel = Vector2.zero;
             Rigidbody rb = (player != null) ? player.GetComponent<Rigidbody>() : null;
             if (rb != null) vel = (Vector2)rb.velocity;
-            Vector2 lead = vel * 0.5f;
-            if (lead.magnitude > 30f) lead = lead.normalized * 30f;
+            Vector2 lead = vel * Tuning.LobLeadTime;
+            if (lead.magnitude > Tuning.LobLeadCap) lead = lead.normalized * Tuning.LobLeadCap;
             Vector2 king = KingLocal;
-            Vector2 origin = king + new Vector2(0f, 60f);
-            Vector2 target = ArenaPoly.ClampInside(hero + lead, 8f);
+            Vector2 origin = king + new Vector2(0f, Tuning.LobHandY);
+            Vector2 target = ArenaPoly.ClampInside(hero + lead, Tuning.LobInset);
             if (Phase >= 2) {
                 // Two lobs, splayed to either side of the aim.
                 Vector2 axis = target - king;
                 Vector2 perp = axis.sqrMagnitude > 0.01f ? new Vector2(-axis.y, axis.x).normalized : UnityEngine.Vector2.right;
-                GrukkLobFlight.Launch(Arena, origin, ArenaPoly.ClampInside(target + perp * 15f, 8f), LifeBody.gameObject);
-                GrukkLobFlight.Launch(Arena, origin, ArenaPoly.ClampInside(target - perp * 15f, 8f), LifeBody.gameObject);
+                GrukkLobFlight.Launch(Arena, origin, ArenaPoly.ClampInside(target + perp * Tuning.LobPairSpread, Tuning.LobInset), LifeBody.gameObject);
+                GrukkLobFlight.Launch(Arena, origin, ArenaPoly.ClampInside(target - perp * Tuning.LobPairSpread, Tuning.LobInset), LifeBody.gameObject);
             } else {
                 GrukkLobFlight.Launch(Arena, origin, target, LifeBody.gameObject);
             }
@@ -435,7 +435,7 @@ public sealed class GrukkBoss : KitBoss {
         if (KnotsProven || info == null || info.m_amount <= 0f || info.m_isDamageFromStatus || !KitHealth.IsHeroHit(info)
             || m_cart == null || !KnotsLightable || m_cart.Fuse.State != FuseState.Fresh) return;
         m_fallbackHits++;
-        if (!m_fallbackOpen && (m_fallbackHits < 8f || m_dryClock < 30f)) return;
+        if (!m_fallbackOpen && (m_fallbackHits < Tuning.KnotFallbackHits || m_dryClock < Tuning.KnotFallbackDry)) return;
         if (!m_fallbackOpen) {
             m_fallbackOpen = true;
             Ctx.Log.Warn("No hero blow has reached a fuse knot after " + m_dryClock.ToString("0") + " s on a dry fuse and " + m_fallbackHits + " blows on the seated king: the knots' contact does not work here, so blows on the seated king light the nearest knot");
@@ -466,7 +466,7 @@ public sealed class GrukkBoss : KitBoss {
         Vector2 mark = Landing.Predict(at.S, at.Dir, hero);
         m_lastMark = mark;
         m_markValid = true;
-        m_cart.SetMark(true, mark, ttb < 0.8f);
+        m_cart.SetMark(true, mark, ttb < Tuning.MarkFastBelow);
     }
 
     // ---- phase effects ----------------------------------------------------
@@ -628,28 +628,28 @@ public sealed class GrukkBoss : KitBoss {
         } catch (Exception ex) {
             Ctx.Log.WarnOnce("grukk blast", ex);
             // A still-seated king gets a fresh fuse so he can be hurt again.
-            if (m_king == King.Seated && m_cart != null) m_cart.Snuff(FuseState.Fresh, 1.5f);
+            if (m_king == King.Seated && m_cart != null) m_cart.Snuff(FuseState.Fresh, Tuning.FreshTime);
         }
     }
 
     // The arc lasts 0.7 s; then the king lands dazed.
     private void UpdateArc(KitBody body) {
-        if (m_arcClock < 0.7f) return;
-        body.Stun(1f, Templates.Body["GrukkDazed"]);
+        if (m_arcClock < Tuning.ArcTime) return;
+        body.Stun(Tuning.DazeTime, Templates.Body["GrukkDazed"]);
         Sfx.Play("GrukkLand", body.transform);
         m_onFootClock = 0f;
         m_onFootLimit = OnFootLimitFor(Phase);
         m_deniedUntil = 0f;
         m_passDenied = false;
         m_nextPlan = 0f;
-        RefreshGoal(KingLocal, 1f);
+        RefreshGoal(KingLocal, Tuning.DazeTime);
         SetKing(King.Dazed);
     }
 
     // Replans the point where the walking king catches the cart, at most four times a second.
     private void RefreshGoal(Vector2 king, float walkDelay) {
         if (m_cart == null || UnpausedTime < m_nextPlan) return;
-        m_nextPlan = UnpausedTime + 0.25f;
+        m_nextPlan = UnpausedTime + Tuning.PlanEvery;
         float sIssued;
         Planner.CatchPoint(king, m_cart.Sim, Mathf.Max(0f, m_deniedUntil - UnpausedTime), Mathf.Max(0f, walkDelay), out m_goal, out sIssued);
     }
@@ -662,7 +662,7 @@ public sealed class GrukkBoss : KitBoss {
         if (sprite == null) return;
         float off = 0f;
         if (m_king == King.Arc) {
-            float u = Mathf.Clamp01(m_arcClock / 0.7f);
+            float u = Mathf.Clamp01(m_arcClock / Tuning.ArcTime);
             off = Mathf.Round(48f * u * (1f - u));
         }
         if (!Mathf.Approximately(off, m_arcOffset)) {
@@ -681,8 +681,8 @@ public sealed class GrukkBoss : KitBoss {
 
     private void UpdateDazed(KitBody body, float dt) {
         if (CommonFoot(dt)) return;
-        RefreshGoal(KingLocal, 1f - m_kingTime);
-        if (m_kingTime >= 1f) { m_nextPlan = 0f; SetKing(King.Walking); }
+        RefreshGoal(KingLocal, Tuning.DazeTime - m_kingTime);
+        if (m_kingTime >= Tuning.DazeTime) { m_nextPlan = 0f; SetKing(King.Walking); }
     }
 
     private void UpdateWalking(KitBody body, Vector2 king, Vector2 hero, bool heroAlive, float dt) {
@@ -690,7 +690,7 @@ public sealed class GrukkBoss : KitBoss {
         Vector2 rear = m_cart.RearPoint();
         float rd = (rear - king).magnitude;
         // At the cart's rear the king climbs aboard unless the step is blocked.
-        if (rd <= 14f) {
+        if (rd <= Tuning.StepRadius) {
             if (!m_passDenied || !m_cart.Sim.Moving) {
                 if (Planner.StepBlocked(king, rear, hero, heroAlive)) { Deny(body); return; }
                 StartClimb(false);
@@ -705,10 +705,10 @@ public sealed class GrukkBoss : KitBoss {
     }
 
     private bool TrySlap(KitBody body, Vector2 king, Vector2 hero, bool heroAlive) {
-        if (!heroAlive || UnpausedTime < m_nextSlap || (hero - king).magnitude > 24f) return false;
+        if (!heroAlive || UnpausedTime < m_nextSlap || (hero - king).magnitude > Tuning.SlapRange) return false;
         body.Brain.Face(hero - king);
         if (body.Brain.RequestAttack(1)) {
-            m_nextSlap = UnpausedTime + 1.4f;
+            m_nextSlap = UnpausedTime + Tuning.SlapCooldown;
             m_slapCue = Sfx.Keep("GrukkSlap", body.transform);
             return true;
         }
@@ -728,7 +728,7 @@ public sealed class GrukkBoss : KitBoss {
     private void Deny(KitBody body) {
         Sfx.Play("GrukkStepDenied", body.transform);
         m_passDenied = true;
-        m_deniedUntil = UnpausedTime + 1.5f;
+        m_deniedUntil = UnpausedTime + Tuning.DeniedMemory;
         body.Brain.Stop();
         if (Templates.DenyShake != null) {
             CutWindups();
@@ -741,7 +741,7 @@ public sealed class GrukkBoss : KitBoss {
     private void UpdateDenied(KitBody body, Vector2 king, Vector2 hero, bool heroAlive, float dt) {
         if (CommonFoot(dt)) return;
         if (heroAlive) body.Brain.Face(hero - king);
-        if (m_kingTime >= 0.6f) {
+        if (m_kingTime >= Tuning.DeniedHold) {
             EndDenyShake(body);
             m_nextPlan = 0f;
             SetKing(King.Walking);
@@ -762,7 +762,7 @@ public sealed class GrukkBoss : KitBoss {
             return;
         }
         m_hook = hook;
-        m_towLeft = 30f;
+        m_towLeft = Tuning.TowDist;
         Vector2 king = KingLocal;
         Vector2 away = Tuning.Gallows - king;
         m_towDir = away.sqrMagnitude > 0.01f ? away.normalized : UnityEngine.Vector2.left;
@@ -771,7 +771,7 @@ public sealed class GrukkBoss : KitBoss {
         body.PlayStatus(Templates.Body["GrukkTowed"]);
         body.Brain.Face(m_towDir);
         m_nextPlan = 0f;
-        RefreshGoal(TowEnd(king), m_towLeft / 60f);
+        RefreshGoal(TowEnd(king), m_towLeft / Tuning.TowSpeed);
         SetKing(King.Towed);
         KitSelfTest.Note("gallows: Grukk hooked and towed in phase " + Phase);
     }
@@ -779,27 +779,27 @@ public sealed class GrukkBoss : KitBoss {
     // Pulls the king toward the gallows until the tow runs out, he nears the hero or the arena edge.
     private UnityEngine.Vector3 TowStep(Vector2 pos, float dt) {
         if (m_towLeft <= 0f) return Vector3.zero;
-        float dist = 60f * dt;
+        float dist = Tuning.TowSpeed * dt;
         Vector2 next = pos + m_towDir * dist;
         bool endedAtHero; Vector2 ph;
         endedAtHero = HeroLocal(out ph) && (next - ph).magnitude < 14f && (next - ph).magnitude < (pos - ph).magnitude;
         if (endedAtHero || ArenaPoly.EdgeDist(next) < 16f) { m_towLeft = 0f; return Vector3.zero; }
         m_towLeft -= dist;
-        return new UnityEngine.Vector3(m_towDir.x * 60f, m_towDir.y * 60f, 0f);
+        return new UnityEngine.Vector3(m_towDir.x * Tuning.TowSpeed, m_towDir.y * Tuning.TowSpeed, 0f);
     }
 
     private void UpdateTowed(KitBody body, Vector2 king, Vector2 hero, bool heroAlive, float dt) {
         if (CommonFoot(dt)) return;
         // The line snaps when the hero stands across it.
         if (heroAlive && ArenaPoly.SegDist(hero + new Vector2(0f, 8f), Tuning.Pulley, king + new Vector2(0f, 10f))
-            <= 8f) {
+            <= Tuning.HookSnap) {
             Sfx.Play("GrukkHookSnap", body.transform);
             KitSelfTest.Note("gallows: the line snapped on the hero during the tow");
             EndTow();
             return;
         }
         if (m_towLeft <= 0f) { EndTow(); return; }
-        RefreshGoal(TowEnd(king), m_towLeft / 60f);
+        RefreshGoal(TowEnd(king), m_towLeft / Tuning.TowSpeed);
     }
 
     // The end of the remaining tow, cut short before the hero and clamped inside the arena.
@@ -853,11 +853,11 @@ public sealed class GrukkBoss : KitBoss {
     }
 
     private void UpdateClimb(KitBody body) {
-        if (m_climbClock < 0.5f) return;
+        if (m_climbClock < Tuning.ClimbTime) return;
         Forms.Seated(body);
         body.EndAction();
         m_cart.ShowEmpty = false;
-        m_cart.Snuff(FuseState.Fresh, 1.5f);
+        m_cart.Snuff(FuseState.Fresh, Tuning.FreshTime);
         m_seatClip = Templates.Body["GrukkSeatRoll"];
         Sfx.Play("GrukkCackle", body.transform);
         m_armedAt = UnpausedTime + 0.5f;
@@ -892,7 +892,7 @@ public sealed class GrukkBoss : KitBoss {
 
     // The cart is called to a remount point near the king.
     private void BeginFetch() {
-        float speed = CruiseFor(Phase) * 1.6f;
+        float speed = CruiseFor(Phase) * Tuning.FetchMult;
         m_remountS = Planner.RemountPoint(KingLocal, m_cart.Sim, speed);
         m_cart.Sim.HaltAt(m_remountS, speed);
         m_remountStart = UnpausedTime;
@@ -910,7 +910,7 @@ public sealed class GrukkBoss : KitBoss {
         SetBarging(body, false);
         body.Brain.Stop();
         CutWindups();
-        body.HoldCutscene(Templates.Body["GrukkTantrum"], 2.25f, false);
+        body.HoldCutscene(Templates.Body["GrukkTantrum"], Tuning.TantrumHoldMax, false);
         Sfx.Play("GrukkTantrum", body.transform);
         m_beatStep = 0;
         m_beatWhistled = false;
@@ -933,7 +933,7 @@ public sealed class GrukkBoss : KitBoss {
             if (m_kingTime >= tantrum.length) {
                 if (!m_beatFetched) { m_beatFetched = true; BeginFetch(); }
                 // The cutscene is held while thrown items are still in flight.
-                if (ThrowsOut() && m_kingTime < 2.25f && body.Player.GetState() == Player.ePlayerState.StateCutscene) return;
+                if (ThrowsOut() && m_kingTime < Tuning.TantrumHoldMax && body.Player.GetState() == Player.ePlayerState.StateCutscene) return;
                 body.EndAction();
                 m_beatStep = 1;
             }
@@ -947,8 +947,8 @@ public sealed class GrukkBoss : KitBoss {
             m_cart.Sim.Dir = -1;
         Vector2 seat = RailLine.Seat(m_remountS);
         bool cartStopped = m_cart.Sim.Mode == CartMode.Halted;
-        if (cartStopped && ((seat - king).magnitude <= 6f
-            || UnpausedTime - m_remountStart > 6f)) {
+        if (cartStopped && ((seat - king).magnitude <= Tuning.BargeReach
+            || UnpausedTime - m_remountStart > Tuning.BargeTimeout)) {
             SetBarging(body, false);
             StartClimb(true);
             return;
@@ -1060,7 +1060,7 @@ public sealed class GrukkBoss : KitBoss {
         TowerView v = new TowerView {
             Pour = i == 0 ? Tuning.TowerA : Tuning.TowerB,
             PourAge = UnpausedTime - m_pourStart[i],
-            CartClear = i == 0 ? 6f : 2.3f
+            CartClear = i == 0 ? Tuning.BotTowerCartClear : Tuning.BotTowerBCartClear
         };
         if (st != null && st.Trap != null) {
             v.Full = st.Trap.GetCooldown() <= 0f;
@@ -1109,7 +1109,7 @@ public sealed class GrukkBoss : KitBoss {
         m_pourStart[i] = UnpausedTime;
         KitStation st = i == 0 ? m_towerA : m_towerB;
         // The deluge sound is scheduled to match the pour animation.
-        m_delugeSoundAt[i] = UnpausedTime + 0.5f - 0.03f;
+        m_delugeSoundAt[i] = UnpausedTime + Tuning.DouseFrom - Tuning.DelugeSoundLead;
         if (i == 1) m_towerBDeep = true;
         PlayerData who = st != null ? st.Occupant : null;
         KitSelfTest.Note("tower " + (i == 0 ? "A" : "B") + " poured (" + (who == null ? "?" : who.IsBot ? "bot" : "human") + ", fuse " + (m_cart != null ? m_cart.Fuse.State.ToString() : "?") + ")");
@@ -1156,7 +1156,7 @@ public sealed class GrukkBoss : KitBoss {
     }
 
     private bool BrakeShouldExit(KitStation st, Player hero) {
-        return st.Trap == null || st.Trap.GetCooldown() > 0f || UnpausedTime - m_brakeLastWanted > 3f;
+        return st.Trap == null || st.Trap.GetCooldown() > 0f || UnpausedTime - m_brakeLastWanted > Tuning.BotBrakeIdleExit;
     }
 
     private void UpdateBrakeIdle() {
@@ -1165,11 +1165,11 @@ public sealed class GrukkBoss : KitBoss {
 
     private void OnBrakeFired() {
         Sfx.Play("GrukkBrakeBell", m_brake.transform);
-        m_brakeBiteAt = UnpausedTime + 0.4f;
+        m_brakeBiteAt = UnpausedTime + Tuning.BrakeBiteDelay;
     }
 
     private void OnGallowsFired() {
-        m_gallowsFireAt = UnpausedTime + 0.2f;
+        m_gallowsFireAt = UnpausedTime + Tuning.HookDelay;
     }
 
     private float m_brakeBiteAt = -1f, m_gallowsFireAt = -1f;
@@ -1234,7 +1234,7 @@ public sealed class GrukkBoss : KitBoss {
         if (g.gameObject.activeSelf != vis) g.gameObject.SetActive(vis);
         if (!vis) return;
         float cd = st.Trap.GetCooldown();
-        int step = cd <= 0f ? 4 : Mathf.Clamp(Mathf.FloorToInt(4f * (8f - cd) / 8f), 0, 3);
+        int step = cd <= 0f ? 4 : Mathf.Clamp(Mathf.FloorToInt(4f * (Tuning.TowerRefill - cd) / Tuning.TowerRefill), 0, 3);
         int[] frames = Templates.Env.Sheet.Frames("GrukkTowerGauge");
         if (g.index != frames[step]) g.SetSprite(g.atlas, frames[step], false);
         UnityEngine.Vector3 p = g.transform.position;
@@ -1270,29 +1270,29 @@ public sealed class GrukkBoss : KitBoss {
         bool alive = HeroLocal(out hero);
         if (m_cart == null) return king;
         if (m_king == King.Seated && m_cart.Fuse.State == FuseState.Fresh) {
-            CartSim after = m_cart.Sim.After(0.5f, 0.05f);
+            CartSim after = m_cart.Sim.After(Tuning.BotKnotLead, Tuning.BotPredictStep);
             Vector2 side;
             Vector2 tan;
-            Vector2 road = RailLine.At(after.Behind(52f), out tan);
+            Vector2 road = RailLine.At(after.Behind(Tuning.KnotFar), out tan);
             side = new Vector2(-tan.y, tan.x);
             float sign = alive && Vector2.Dot(hero - road, side) < 0f ? -1f : 1f;
-            return road + side * (sign * 10f);
+            return road + side * (sign * Tuning.BotKnotSide);
         }
         if (m_king == King.Seated && m_cart.Fuse.State == FuseState.Lit) {
             // The side of the rail whose predicted landing lies nearest the straw.
-            CartSim lit = m_cart.Sim.After(m_cart.Fuse.TimeToBlast, 0.05f);
+            CartSim lit = m_cart.Sim.After(m_cart.Fuse.TimeToBlast, Tuning.BotPredictStep);
             Vector2 t, side, road = RailLine.At(lit.S, out t);
             Vector2 sideAxis = new Vector2(-t.y, t.x);
             float best = float.MaxValue, sign = 1f;
             for (int i = 0; i < 2; i++) {
                 float sgn = i == 0 ? 1f : -1f;
-                Vector2 land = Landing.Predict(lit.S, lit.Dir, road + sideAxis * (sgn * 20f));
+                Vector2 land = Landing.Predict(lit.S, lit.Dir, road + sideAxis * (sgn * Tuning.BotShadowSide));
                 float margin = Mathf.Min((land - Tuning.StrawTop).magnitude, (land - Tuning.StrawBottom).magnitude);
                 if (margin < best) { best = margin; sign = sgn; }
             }
             Vector2 tNow, roadNow = RailLine.At(m_cart.Sim.S, out tNow);
             side = new Vector2(-tNow.y, tNow.x);
-            return roadNow + side * (sign * 20f);
+            return roadNow + side * (sign * Tuning.BotShadowSide);
         }
         Vector2 goal = m_king == King.Failsafe ? RailLine.Seat(m_remountS) : m_goal;
         Vector2 d = goal - king;
