@@ -19,10 +19,10 @@ namespace GoblinKingBoss
             {
                 // Knot 2 falls through to 30, the knot closest to the cart; knot 0 is the
                 // farthest.
-                case 1: return 41f;
-                case 0: return 52f;
+                case 1: return Tuning.KnotMid;
+                case 0: return Tuning.KnotFar;
             }
-            return 30f;
+            return Tuning.KnotNear;
         }
 
         public float TimeToBlast

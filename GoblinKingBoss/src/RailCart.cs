@@ -86,9 +86,9 @@ namespace GoblinKingBoss
             c.Fuse = new FuseSim
             {
                 State = FuseState.Fresh,
-                Timer = 1.5f,
+                Timer = Tuning.FreshTime,
                 SparkBack = FuseSim.KnotBack(0),
-                SparkSpeed = 11f,
+                SparkSpeed = Tuning.SparkSpeedP12,
             };
             c.Build();
             return c;
@@ -116,7 +116,7 @@ namespace GoblinKingBoss
 
             // The rope beads along the fuse, then the three knots, each a
             // real Hittable with its sprite as a child.
-            for (float b = 19f; b <= 56.01f; b += 3f)
+            for (float b = 19f; b <= 56.01f; b += Tuning.RopeStep)
             {
                 exSprite rope = KitArt.CreateSprite(transform, env, "GrukkRope", 0,
                     at, exPlane.Anchor.MidCenter, false);
@@ -131,7 +131,7 @@ namespace GoblinKingBoss
                     at, Tuning.KnotSize, eAllowedDamageSource.Player,
                     (hit, info) => OnKnot(idx, info));
                 // Hits on a knot closer than 0.1 s apart are not counted again.
-                h.MinGap = 0.1f;
+                h.MinGap = Tuning.KnotHitGap;
                 m_knots[i] = h;
                 m_knotSprites[i] = KitArt.CreateSprite(h.transform, env, "GrukkKnot", 0,
                     at, exPlane.Anchor.MidCenter, false);
@@ -245,7 +245,7 @@ namespace GoblinKingBoss
         public void Douse(int tower)
         {
             Fuse.State = FuseState.Steaming;
-            Fuse.Timer = 3f;
+            Fuse.Timer = Tuning.SteamTime;
             Sim.Panic = false;
             Sfx.Stop(ref m_burn);
             Sfx.Play("GrukkDouse", transform);
@@ -336,7 +336,7 @@ namespace GoblinKingBoss
         public Vector2 RearPoint()
         {
             // 19 is where the fuse ends and the hopper sits.
-            return RailLine.At(Sim.Behind(19f));
+            return RailLine.At(Sim.Behind(Tuning.RearBack));
         }
 
         private void Place(bool force)
@@ -351,7 +351,7 @@ namespace GoblinKingBoss
             float ang = Mathf.Atan2(fwd.y, fwd.x) * Mathf.Rad2Deg;
             if (m_ramPoint != null)
             {
-                m_ramPoint.position = KitRoom.World(Room, pos + fwd * 26f);
+                m_ramPoint.position = KitRoom.World(Room, pos + fwd * Tuning.RamAhead);
                 m_ramPoint.rotation = Quaternion.Euler(0f, 0f, ang);
                 if (m_ram != null)
                 {
@@ -365,7 +365,7 @@ namespace GoblinKingBoss
                 }
             }
             if (m_avoidPoint != null)
-                m_avoidPoint.position = KitRoom.World(Room, pos + fwd * 40f);
+                m_avoidPoint.position = KitRoom.World(Room, pos + fwd * Tuning.AvoidAhead);
 
             // Knot colliders are on only while the fuse is fresh, so a lit or spent fuse cannot be
             // struck again.
@@ -400,7 +400,7 @@ namespace GoblinKingBoss
             // A hero more than 18 ahead is treated as being on the flank and is not pushed.
             bool onFlank = fwd > 18f;
 
-            if (Mathf.Abs(fwd) < 30f && Mathf.Abs(lat) < 12f && !onFlank)
+            if (Mathf.Abs(fwd) < Tuning.FlankAlong && Mathf.Abs(lat) < Tuning.FlankAcross && !onFlank)
             {
                 // Within 2 px of the centre line the push goes toward whichever side, probed 20 px
                 // out, lies farther from the arena edge.
@@ -410,7 +410,7 @@ namespace GoblinKingBoss
                         >= ArenaPoly.EdgeDist(rp - normal * 20f) ? 1f : -1f);
                 // Push ramps at 25 per second up to 10, and fades five times faster once the hero
                 // is clear.
-                m_push = Mathf.Min(10f, m_push + 25f * dt);
+                m_push = Mathf.Min(Tuning.FlankMax, m_push + Tuning.FlankAccel * dt);
                 PlayerMovement m = hero.GetComponent<PlayerMovement>();
                 if (m != null) m.AddImpulse(normal * (sign * m_push));
             }
@@ -462,8 +462,8 @@ namespace GoblinKingBoss
 
             // Cart parts sit 0.05 in front of the body's depth.
             float z = (m_showEmpty ? m_empty.transform.position.z
-                                   : (Boss != null ? Boss.BodyZ : 0f)) - 0.05f;
-            Vector2 hopper = RailLine.At(Sim.Behind(19f));
+                                   : (Boss != null ? Boss.BodyZ : 0f)) - Tuning.FrontOfCart;
+            Vector2 hopper = RailLine.At(Sim.Behind(Tuning.HopperBack));
             Put(m_hopper.transform, hopper - new Vector2(0f, 4f), z);
             m_hopperSmoke = Mathf.Max(0f, m_hopperSmoke - Time.deltaTime);
             exSpriteAnimClip hc = m_hopperSmoke > 0f
@@ -476,13 +476,13 @@ namespace GoblinKingBoss
             // The beaded rope; beads behind the spark show as burnt.
             float b = 19f;
             int[] ropeF = Templates.Env.Sheet.Frames("GrukkRope");
-            for (int k = 0; k < m_rope.Count; k++, b += 3f)
+            for (int k = 0; k < m_rope.Count; k++, b += Tuning.RopeStep)
             {
                 exSprite s = m_rope[k];
                 bool show = !spent;
                 if (s.gameObject.activeSelf != show) s.gameObject.SetActive(show);
                 if (!show) continue;
-                Put(s.transform, RailLine.At(Sim.Behind(b)), 5.7f);
+                Put(s.transform, RailLine.At(Sim.Behind(b)), Tuning.ZRope);
                 // Frame 2 marks burnt beads farther back than the spark, 1 steaming, 0 otherwise.
                 int f = Fuse.State == FuseState.Lit && b > Fuse.SparkBack
                     ? 2 : steaming;
@@ -523,7 +523,7 @@ namespace GoblinKingBoss
                 m_mark.gameObject.SetActive(m_markOn);
             if (m_markOn)
             {
-                Put(m_mark.transform, m_markPoint, 5.6f);
+                Put(m_mark.transform, m_markPoint, Tuning.ZMark);
                 exSpriteAnimClip mc = m_markFast
                     ? Templates.MarkFast : Templates.Env["GrukkCrownMark"];
                 if (!m_markAnim.IsPlaying(mc.name)) m_markAnim.Play(mc);

@@ -20,6 +20,6 @@ namespace GoblinKingBoss
         }
 
         // Wet only for a short window after the pour starts.
-        public bool Dousing { get { return PourAge >= 0.5f && PourAge <= 1.3f; } }
+        public bool Dousing { get { return PourAge >= Tuning.DouseFrom && PourAge <= Tuning.DouseTo; } }
     }
 }
