@@ -31,7 +31,7 @@ namespace GoblinKingBoss
         public float BrakeTimer;
         public float BrakeDecel;
 
-        public float CruiseTarget { get { return Cruise * (Panic ? 1.25f : 1f); } }
+        public float CruiseTarget { get { return Cruise * (Panic ? Tuning.PanicMult : 1f); } }
 
         /// <summary>
         /// HaltAt switches from any mode, including a running brake, and drops that brake at once.
@@ -60,13 +60,13 @@ namespace GoblinKingBoss
                 // The deceleration comes from v^2 = 2ad with d = 8, so the skid covers about 8
                 // units whatever the entry speed. For example, V = 16 gives 16*16/16 = 16 units
                 // per second squared, which stops the cart in 1 second.
-                BrakeDecel = V * V / (2f * 8f);   // stops over 8 world units
+                BrakeDecel = V * V / (2f * Tuning.BrakeSkid);   // stops over 8 world units
             }
             else
             {
                 V = 0f;
                 Brake = BrakePhase.Stand;
-                BrakeTimer = 1.2f;
+                BrakeTimer = Tuning.BrakeStand;
             }
             return true;
         }
@@ -80,7 +80,7 @@ namespace GoblinKingBoss
             switch (Mode)
             {
                 case CartMode.Cruise:
-                    V = Mathf.MoveTowards(V, CruiseTarget, 120f * dt);
+                    V = Mathf.MoveTowards(V, CruiseTarget, Tuning.CartAccel * dt);
                     S = RailLine.Wrap(S + Dir * V * dt);
                     break;
 
@@ -100,8 +100,8 @@ namespace GoblinKingBoss
                     // out or more it is FetchMax, at 2 units out it is FetchMax * sqrt(0.25) =
                     // half. No overshoot depends on this cap being applied after the acceleration
                     // step.
-                    float env = FetchMax * Mathf.Sqrt(Mathf.Min(1f, ahead / 8f));
-                    V = Mathf.Min(Mathf.MoveTowards(V, FetchMax, 120f * dt), env);
+                    float env = FetchMax * Mathf.Sqrt(Mathf.Min(1f, ahead / Tuning.FetchSlowDist));
+                    V = Mathf.Min(Mathf.MoveTowards(V, FetchMax, Tuning.CartAccel * dt), env);
                     float step = V * dt;
                     // Even under the envelope, a single large dt can carry the cart past the
                     // target, so a step that would reach or pass it snaps to HaltS instead of
@@ -127,7 +127,7 @@ namespace GoblinKingBoss
                             S = RailLine.Wrap(S + Dir * V * dt);
                             // The Max(0) clamp above guarantees V reaches exactly zero here, so
                             // this check cannot be skipped by a negative speed.
-                            if (V <= 0f) { Brake = BrakePhase.Stand; BrakeTimer = 1.2f; }
+                            if (V <= 0f) { Brake = BrakePhase.Stand; BrakeTimer = Tuning.BrakeStand; }
                             break;
                         case BrakePhase.Stand:
                             V = 0f;
@@ -141,9 +141,9 @@ namespace GoblinKingBoss
                             // The speed ramps linearly to the current cruise target over 0.5 s. At
                             // 0.25 s it is half the cruise. Because Panic is read each tick,
                             // toggling it during the ramp changes the target.
-                            V = CruiseTarget * Mathf.Min(1f, BrakeTimer / 0.5f);
+                            V = CruiseTarget * Mathf.Min(1f, BrakeTimer / Tuning.BrakePullAway);
                             S = RailLine.Wrap(S + Dir * V * dt);
-                            if (BrakeTimer >= 0.5f) { Brake = BrakePhase.None; Mode = CartMode.Cruise; }
+                            if (BrakeTimer >= Tuning.BrakePullAway) { Brake = BrakePhase.None; Mode = CartMode.Cruise; }
                             break;
                         // A Braked mode with no phase set, for instance after HaltAt cleared Brake
                         // while in Braked, falls back to cruising.
@@ -216,11 +216,11 @@ namespace GoblinKingBoss
             float pick;
             // Within 6 units of the line the sign of side is unreliable, so the hero's side alone
             // is not trusted and the roomier side is used instead.
-            if (Mathf.Abs(side) < 6f)
+            if (Mathf.Abs(side) < Tuning.LandTieBand)
             {
                 // hero near the line: take the roomier side
-                pick = ArenaPoly.EdgeDist(point + tangent * 34f)
-                     >= ArenaPoly.EdgeDist(point - tangent * 34f) ? 1f : -1f;
+                pick = ArenaPoly.EdgeDist(point + tangent * Tuning.LandAcross)
+                     >= ArenaPoly.EdgeDist(point - tangent * Tuning.LandAcross) ? 1f : -1f;
             }
             else
             {
@@ -229,7 +229,7 @@ namespace GoblinKingBoss
             // The candidate point is 34 units to the chosen side and 10 units along the travel
             // direction. ClampToward then pulls it back toward the rail point with a margin of 16.
             return ArenaPoly.ClampToward(
-                point + tangent * (pick * 34f) + outward * (dir * 10f), point, 16f);
+                point + tangent * (pick * Tuning.LandAcross) + outward * (dir * Tuning.LandAlong), point, Tuning.LandInset);
         }
     }
 
