@@ -24,7 +24,7 @@ namespace GoblinKingBoss
             // At 19 units or less behind the cart the spark counts as having reached it, and
             // nothing is predicted past that point.
             if (back <= 19f) return null;
-            return RailLine.At(cart.AfterBraking(t, 0.05f, brakeIn).Behind(back));
+            return RailLine.At(cart.AfterBraking(t, Tuning.BotPredictStep, brakeIn).Behind(back));
         }
 
         /// <summary>
@@ -66,11 +66,11 @@ namespace GoblinKingBoss
             // ahead), its seat, and its back (30 behind) against the patch.
             for (float w = 0f; w <= tower.CartClear + 0.001f; w += 0.1f)
             {
-                if (tower.InPatch(RailLine.At(cart2.AheadOf(30f)), 0f) ||
+                if (tower.InPatch(RailLine.At(cart2.AheadOf(Tuning.CartHalf)), 0f) ||
                     tower.InPatch(RailLine.At(cart2.S), 0f) ||
-                    tower.InPatch(RailLine.At(cart2.Behind(30f)), 0f))
+                    tower.InPatch(RailLine.At(cart2.Behind(Tuning.CartHalf)), 0f))
                     return false;
-                cart2 = cart2.After(0.1f, 0.05f);
+                cart2 = cart2.After(0.1f, Tuning.BotPredictStep);
             }
             return true;
         }
@@ -91,9 +91,9 @@ namespace GoblinKingBoss
                     int inPatch = 0;
                     // Assumes the brake takes hold 0.4 s from now and samples 0.4 to 1.2 s ahead.
                     // The odd limit absorbs float drift.
-                    for (float t = 0.4f; t <= 1.2001001f; t += 0.05f)
+                    for (float t = Tuning.BrakeBiteDelay; t <= 1.2001001f; t += 0.05f)
                     {
-                        Vector2? at = SparkAt(cart, fuse, t, 0.4f);
+                        Vector2? at = SparkAt(cart, fuse, t, Tuning.BrakeBiteDelay);
                         // When the spark reaches the cart, any later sample also returns null, so
                         // the loop stops early.
                         if (!at.HasValue) break;
@@ -115,8 +115,8 @@ namespace GoblinKingBoss
                 {
                     // Behind(19) is the seat. Ring if it comes within 20 units of the king in the
                     // next 0.9 s.
-                    if (Vector2.Distance(RailLine.At(cart2.Behind(19f)), king) <= 20f) return true;
-                    cart2 = cart2.After(0.05f, 0.05f);
+                    if (Vector2.Distance(RailLine.At(cart2.Behind(19f)), king) <= Tuning.BotBrakeStepDist) return true;
+                    cart2 = cart2.After(0.05f, Tuning.BotPredictStep);
                 }
             }
 

@@ -43,11 +43,11 @@ namespace GoblinKingBoss
                 // This compares final damage, after modifiers, resistance and cap. Example: max
                 // 300 gives rungs at 200 and 100. At cur 250 a hit dealing 80 final would leave
                 // 170, which is below 200.01, so the hit is cut.
-                if (cur - Final(h, info, amount) >= next + 0.01f)
+                if (cur - Final(h, info, amount) >= next + Tuning.ThresholdMargin)
                     return HitVerdict.Allow;   // does not reach the next rung
                 float floor = up
-                    ? next - 0.01f     // down: just past it
-                    : next + 0.01f;    // held: just above it
+                    ? next - Tuning.ThresholdMargin     // down: just past it
+                    : next + Tuning.ThresholdMargin;    // held: just above it
                 // When on foot he is cut to just under the rung, so the next hit finds the rung
                 // below. When held, a hit that would pass the rung is refused once he is within
                 // 0.0001 of the floor.

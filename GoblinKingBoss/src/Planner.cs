@@ -21,20 +21,20 @@ namespace GoblinKingBoss
 
             // Starts with the current seat point, pulled at least 16 units inside the arena, so
             // the out values are set even if the loop never returns.
-            goal = ArenaPoly.ClampInside(RailLine.At(sim.Behind(19f)), 16f);
+            goal = ArenaPoly.ClampInside(RailLine.At(sim.Behind(19f)), Tuning.EdgeInset);
             arrive = 0f;
             // Limited to 300 units of rail and 2000 steps, which is 100 s at 0.05 s per step; the
             // 30 s check below usually ends it first.
-            for (int n = 0; behind <= 300f && n++ < 2000; )
+            for (int n = 0; behind <= Tuning.PlanHorizon && n++ < 2000; )
             {
                 if (behind >= nextTry)
                 {
-                    nextTry += 8f;
-                    goal = ArenaPoly.ClampInside(RailLine.At(sim.Behind(19f)), 16f);
+                    nextTry += Tuning.PlanSample;
+                    goal = ArenaPoly.ClampInside(RailLine.At(sim.Behind(19f)), Tuning.EdgeInset);
                     arrive = t;
 
                     // His walk at his own speed; he only has to come within the 14&#160;px hitbox.
-                    float walk = Mathf.Max(0f, Vector2.Distance(goal, king) - 14f) / 40f;
+                    float walk = Mathf.Max(0f, Vector2.Distance(goal, king) - Tuning.StepRadius) / Tuning.WalkSpeed;
                     // A point is accepted only once the cart is no earlier than notBefore and the
                     // king, after his delay, gets there in time.
                     if (t >= notBefore && walk + walkDelay <= t) return true;
@@ -71,7 +71,7 @@ namespace GoblinKingBoss
 
             Vector2 fromHero = hero - king;
             float gap = fromHero.magnitude;
-            float guard = 14f;
+            float guard = Tuning.HeroDisc;
             // When the hero stands on the king there is no side to step to, so he heads straight
             // on.
             if (gap < 0.01f) return driving;
@@ -106,14 +106,14 @@ namespace GoblinKingBoss
         {
             // A direction is kept as long as a point 8 units along it stays at least 16 units from
             // the arena edge.
-            if (dir.sqrMagnitude < 1e-6f || ArenaPoly.EdgeDist(king + dir * 8f) >= 16f)
+            if (dir.sqrMagnitude < 1e-6f || ArenaPoly.EdgeDist(king + dir * 8f) >= Tuning.EdgeInset)
                 return dir;
 
             // Tries turns in order, 45° first and then 90°, trying each side in turn.
             foreach (float d in GuardTurns)
             {
                 Vector2 turned = Rotate(dir, d * Mathf.Deg2Rad);
-                if (ArenaPoly.EdgeDist(king + turned * 8f) >= 16f) return turned;
+                if (ArenaPoly.EdgeDist(king + turned * 8f) >= Tuning.EdgeInset) return turned;
             }
             // If no turn clears the edge, the original direction is kept only when it does not
             // bring him closer to the edge; otherwise he stands still.
@@ -133,7 +133,7 @@ namespace GoblinKingBoss
             Vector2 toHero = hero - king;
             // Blocked only when the hero is within 12 units and on the same side as the step
             // (positive dot product).
-            return toHero.magnitude <= 12f && Vector2.Dot(toHero, rear - king) > 0f;
+            return toHero.magnitude <= Tuning.BlockRadius && Vector2.Dot(toHero, rear - king) > 0f;
         }
 
         /// <summary>
@@ -145,15 +145,15 @@ namespace GoblinKingBoss
             float best = cart.S, bestArrive = float.MaxValue;
 
             // Probes the lap roughly every 4 units of rail.
-            int probes = Mathf.CeilToInt(RailLine.LapLen / 4f);
+            int probes = Mathf.CeilToInt(RailLine.LapLen / Tuning.FailsafeStep);
             for (int i = 0; i < probes; i++)
             {
                 float s = RailLine.LapLen * i / probes;
                 float near = Vector2.Distance(RailLine.Seat(s), king);
                 // Only seats within 60 units, which is 1.5 s of walking, count as in reach.
-                if (near > 60f) continue;
+                if (near > Tuning.FailsafeSearch) continue;
 
-                float walk = near / 40f;
+                float walk = near / Tuning.WalkSpeed;
                 // The cart's travel time in its own direction; the fetch speed is clamped to at
                 // least 1 so it never divides by zero or a tiny value.
                 float kart = RailLine.Ahead(cart.S, s, cart.Dir) / Mathf.Max(1f, fetchSpeed);
