@@ -32,7 +32,7 @@ namespace GoblinKingBoss
             flight.m_shadowFrames = Templates.Env.Sheet.Frames("GrukkBombShadow");
             Vector3 p = flight.m_shadow.transform.position;
             // Only the shadow's z is changed, leaving its x and y at the mark.
-            flight.m_shadow.transform.position = new Vector3(p.x, p.y, 5.6f);
+            flight.m_shadow.transform.position = new Vector3(p.x, p.y, Tuning.ZShadow);
             if (Templates.LobBomb != null)
             {
                 flight.m_bomb = KitFx.SpawnFx(Templates.LobBomb, KitRoom.World(room, fromLocal), 0f);
@@ -51,7 +51,7 @@ namespace GoblinKingBoss
                 if (!m_landed)
                 {
                     // The bomb flies for 0.9 s.
-                    float k = Mathf.Clamp01(m_t / 0.9f);
+                    float k = Mathf.Clamp01(m_t / Tuning.LobFlight);
                     // The arc rises 144·k·(1−k) above the straight path, peaking at 36 units
                     // halfway through.
                     Vector2 at = Vector2.Lerp(m_from, m_to, k) + new Vector2(0f, 144f * k * (1f - k));
@@ -81,7 +81,7 @@ namespace GoblinKingBoss
                 {
                     // The bomb's sprites blink on and off every 0.05 s while it waits on the
                     // ground.
-                    bool shown = (int)((m_t - 0.9f) * 20f) % 2 == 0;
+                    bool shown = (int)((m_t - Tuning.LobFlight) * 20f) % 2 == 0;
                     foreach (exSprite s in m_bomb.GetComponentsInChildren<exSprite>())
                         s.enabled = shown;
                 }

@@ -36,12 +36,12 @@ namespace GoblinKingBoss
             // straight right.
             if (dir.sqrMagnitude < 0.01f) dir = Vector2.right;
             dir.Normalize();
-            float reach = 90f;
+            float reach = Tuning.ThrowRange;
             // The scan walks one unit at a time and stops one unit before the first point within 8
             // of the arena edge. If no such point lies within 90 units, the full 90 is used.
-            for (float d = 0f; d <= 90f; d++)
+            for (float d = 0f; d <= Tuning.ThrowRange; d++)
             {
-                if (ArenaPoly.EdgeDist(fromLocal + dir * d) < 8f)
+                if (ArenaPoly.EdgeDist(fromLocal + dir * d) < Tuning.ThrowInset)
                 {
                     reach = Mathf.Max(0f, d - 1f);
                     break;
@@ -50,7 +50,7 @@ namespace GoblinKingBoss
             thrown.m_end = fromLocal + dir * reach;
             // Flight time runs at 200 units per second: a reach of 90 takes 0.45 s. A reach of 0
             // gives m_out 0, which the k guard treats as already arrived.
-            thrown.m_out = reach / 200f;
+            thrown.m_out = reach / Tuning.ThrowSpeed;
             thrown.m_t = 0f;
             thrown.m_leg = 0;
             thrown.m_landSound = false;
@@ -71,7 +71,7 @@ namespace GoblinKingBoss
                     at = Vector2.Lerp(m_from, m_end, k);
                     // The sceptre land sound fires at the end of the outward flight, or at 0.45 s
                     // if that comes earlier. The crown never plays it.
-                    if (!m_crown && !m_landSound && m_t >= Mathf.Min(0.45f, m_out))
+                    if (!m_crown && !m_landSound && m_t >= Mathf.Min(Tuning.ScepterLandDelay, m_out))
                     {
                         m_landSound = true;
                         Sfx.Play("GrukkScepterLand", transform);
@@ -113,7 +113,7 @@ namespace GoblinKingBoss
                     Vector2 home = m_home != null ? m_home() : m_from;
                     // Return time is recomputed from the current distance, so the crown's return
                     // speed is not fixed at 200 units per second.
-                    float back = (home - m_end).magnitude / 200f;
+                    float back = (home - m_end).magnitude / Tuning.ThrowSpeed;
                     float k = back > 0f ? Mathf.Clamp01(m_t / back) : 1f;
                     at = Vector2.Lerp(m_end, home, k);
                     if (k >= 1f)
@@ -206,7 +206,7 @@ namespace GoblinKingBoss
                 else
                 {
                     // The hook moves 220 units per second and is stopped early by walls.
-                    float step = 220f * Time.deltaTime;
+                    float step = Tuning.HookSpeed * Time.deltaTime;
                     Vector2 from = m_pos;
                     float moved = WallStop(from, m_dir, step);
                     bool hitWall = moved < step;
@@ -216,7 +216,7 @@ namespace GoblinKingBoss
                     Vector2 hero;
                     // The hero is tested before the boss, so if one frame's segment touches both,
                     // the hook snaps and the boss is not caught.
-                    if (m_boss.HeroLocal(out hero) && ArenaPoly.SegDist(hero + new Vector2(0f, 8f), from, to) <= 8f)
+                    if (m_boss.HeroLocal(out hero) && ArenaPoly.SegDist(hero + new Vector2(0f, 8f), from, to) <= Tuning.HookSnap)
                     {
                         Sfx.Play("GrukkHookSnap", transform);
                         KitSelfTest.Note("gallows: hook snapped on the hero");
@@ -225,7 +225,7 @@ namespace GoblinKingBoss
                         m_fall = 0.25f;
                         return;
                     }
-                    if (m_boss.CanBeHooked && ArenaPoly.SegDist(m_boss.KingLocal + new Vector2(0f, 10f), from, to) <= 12f)
+                    if (m_boss.CanBeHooked && ArenaPoly.SegDist(m_boss.KingLocal + new Vector2(0f, 10f), from, to) <= Tuning.HookCatch)
                     {
                         m_caught = true;
                         Sfx.Play("GrukkHookCatch", transform);
@@ -241,7 +241,7 @@ namespace GoblinKingBoss
                         }
                         // After 140 units with no wall, hero or boss, the hook vanishes without
                         // the lingering fall.
-                        if (m_travel >= 140f)
+                        if (m_travel >= Tuning.HookRange)
                         {
                             Destroy(gameObject);
                             return;
@@ -262,11 +262,11 @@ namespace GoblinKingBoss
         {
             // If the far end is at least 3 from an edge, the whole step is taken. Otherwise the
             // path is sampled in 0.5 steps, and the last clear sample is returned, possibly 0.
-            if (ArenaPoly.EdgeDist(from + dir * step) >= 3f) return step;
+            if (ArenaPoly.EdgeDist(from + dir * step) >= Tuning.HookWallInset) return step;
             float free = 0f;
             for (float d = 0.5f; d < step; d += 0.5f)
             {
-                if (ArenaPoly.EdgeDist(from + dir * d) < 3f) break;
+                if (ArenaPoly.EdgeDist(from + dir * d) < Tuning.HookWallInset) break;
                 free = d;
             }
             return free;
