@@ -64,29 +64,29 @@ namespace GoblinKingBoss
                 Run = "GrukkSeatRoll",
                 Dead = "GrukkDeath",
                 Statue = "GrukkStatue",
-                HealthMax = 45f,
-                Resistance = 4f,
-                VulnerableMult = 6f,
-                MaxDamagePerHit = 5f,
+                HealthMax = Tuning.HealthMax,
+                Resistance = Tuning.Resistance,
+                VulnerableMult = Tuning.VulnerableMult,
+                MaxDamagePerHit = Tuning.MaxDamagePerHit,
                 AllowedDamage = eAllowedDamageSource.Hero,
-                Speed = 40f,
+                Speed = Tuning.WalkSpeed,
                 Mass = 600f,
                 KnockbackSpeed = 0f,
                 DieSound = null,
-                AttackSpawnNode = new Vector2(0f, 20f),
+                AttackSpawnNode = new Vector2(0f, Tuning.AttackNodeY),
                 Attacks = new List<AttackData>()
                 {
                     KitFx.Attack(Body["GrukkSwat"], 0.1f, 0f, 30f),
-                    KitFx.Attack(Body["GrukkSlap"], 0.1f, 0f, 24f)
+                    KitFx.Attack(Body["GrukkSlap"], 0.1f, 0f, Tuning.SlapRange)
                 },
                 Effects = new List<DamageEffectData>()
                 {
-                    KitFx.EffectData(SwatFx, false, 26f, 0f),
-                    KitFx.EffectData(SlapFx, false, 14f, 0f)
+                    KitFx.EffectData(SwatFx, false, Tuning.SwatOffset, 0f),
+                    KitFx.EffectData(SlapFx, false, Tuning.SlapOffset, 0f)
                 },
                 CapsuleDirection = 0,
-                CapsuleRadius = 8f,
-                CapsuleHeight = 40f,
+                CapsuleRadius = Forms.SeatedRadius,
+                CapsuleHeight = Forms.SeatedHeight,
                 CapsuleCenter = Forms.SeatedCentre,
                 HitZoneScale = Forms.SeatedHitZone,
                 HitZonePos = Forms.SeatedHitPos,
@@ -106,14 +106,14 @@ namespace GoblinKingBoss
 
             //The track the fight runs on and the track the art is drawn on have to be the same length,
             //or one of them is wrong
-            if (Mathf.Abs(RailLine.LapLen - 571.1f) > 0.1f)
+            if (Mathf.Abs(RailLine.LapLen - Tuning.Lap) > 0.1f)
             {
-                throw new InvalidOperationException("RailLine lap " + RailLine.LapLen + " differs from Tuning.Lap " + 571.1f);
+                throw new InvalidOperationException("RailLine lap " + RailLine.LapLen + " differs from Tuning.Lap " + Tuning.Lap);
             }
 
             Room arena = KitArena.CloneColosseum(ctx, "GrukkArena");
             // The seat position 445.4 lies on the rail lap of 571.1 checked above.
-            GrukkBoss template = KitTemplates.CreateBossTemplate<GrukkBoss>(ctx, arena, RailLine.Seat(445.4f));
+            GrukkBoss template = KitTemplates.CreateBossTemplate<GrukkBoss>(ctx, arena, RailLine.Seat(Tuning.IntroStopS));
             ctx.Log.Info("Grukk built: body, " + Body.All.Count() + " body clips, " + Env.All.Count()
                 + " arena clips, sounds " + (Sfx.Own ? "own" : "vanilla fallback"));
             return template.gameObject;
@@ -194,12 +194,12 @@ namespace GoblinKingBoss
             });
             Env.Rebuild("GrukkTowerB_action", eventInfos: new exSpriteAnimClip.EventInfo[]
             {
-                KitArt.Event(0.3f, "AnimDepth", -12f),
+                KitArt.Event(0.3f, "AnimDepth", Tuning.TowerBPourDepth),
                 KitArt.Event(0.5f, "AnimAttack", 0),
                 KitArt.Event(1.2f, "AnimDepthReset")
             });
             //A faster ticking version of the crown mark
-            MarkFast = Env.Sheet.Clip("grukkenvGrukkCrownMarkFast", "GrukkCrownMark", 14f, WrapMode.Loop, null, null);
+            MarkFast = Env.Sheet.Clip("grukkenvGrukkCrownMarkFast", "GrukkCrownMark", Tuning.MarkFastFps, WrapMode.Loop, null, null);
             // A single held frame (frame 0) of the seat roll, looped at 1 frame a second so the
             // seat looks still.
             SeatStop = Body.Sheet.Clip("grukkGrukkSeatStop", "GrukkSeatRoll", 1f, WrapMode.Loop, null, new int[]{ 0 });
@@ -213,14 +213,14 @@ namespace GoblinKingBoss
         static void BuildEffects(BossContext ctx)
         {
             SwatFx = KitFx.CloneDamage(ctx, "OrcSwipe", "GrukkSwatFx");
-            KitFx.TuneDamage(SwatFx, damage: 1.5f, rate: 0f, knockback: 1f, stun: 0f);
-            ctx.RegisterBossDamage(SwatFx, 1.5f);
+            KitFx.TuneDamage(SwatFx, damage: Tuning.SwatDamage, rate: 0f, knockback: Tuning.SwatKnockback, stun: 0f);
+            ctx.RegisterBossDamage(SwatFx, Tuning.SwatDamage);
             SlapFx = KitFx.CloneDamage(ctx, "OrcSwipe", "GrukkSlapFx");
-            KitFx.TuneDamage(SlapFx, damage: 1.2f, rate: 0f, knockback: 0.7f, stun: 0f);
-            ctx.RegisterBossDamage(SlapFx, 1.2f);
+            KitFx.TuneDamage(SlapFx, damage: Tuning.SlapDamage, rate: 0f, knockback: Tuning.SlapKnockback, stun: 0f);
+            ctx.RegisterBossDamage(SlapFx, Tuning.SlapDamage);
             BombBlastFx = KitFx.CloneDamage(ctx, "Effect_BombExplosion", "GrukkBombBlastFx");
-            KitFx.TuneDamage(BombBlastFx, damage: 1.5f, rate: 0f, knockback: 1f, stun: 0.4f);
-            ctx.RegisterBossDamage(BombBlastFx, 1.5f);
+            KitFx.TuneDamage(BombBlastFx, damage: Tuning.BombDamage, rate: 0f, knockback: Tuning.BombKnockback, stun: Tuning.BombStun);
+            ctx.RegisterBossDamage(BombBlastFx, Tuning.BombDamage);
             //Scale the blasts so their reach matches the wanted radius
             float refBlast = HitRadius(BombBlastFx);
             if (refBlast > 1f)
@@ -228,18 +228,18 @@ namespace GoblinKingBoss
                 // With a reference reach of 11, the bomb scale is 22 / 11 = 2 and the backfire
                 // scale 20 / 11 ≈ 1.82. At 1 or less the defaults of 1.0 and 0.9 stay, which also
                 // keeps an effect with no colliders (reach 0) from dividing by zero.
-                BombBlastScale = 22f / refBlast;
-                BackfireScale = 20f / refBlast;
+                BombBlastScale = Tuning.BombRadius / refBlast;
+                BackfireScale = Tuning.BackfireRadius / refBlast;
             }
             ctx.Log.Info("Effect_BombExplosion hit radius " + refBlast.ToString("0.0")
                 + ": bomb scale " + BombBlastScale.ToString("0.00") + ", backfire scale " + BackfireScale.ToString("0.00"));
             BackfireFx = KitFx.CloneDamage(ctx, "Effect_BombExplosion", "GrukkBackfireFx");
-            KitFx.TuneDamage(BackfireFx, damage: 1f, rate: 0f, knockback: 1f, stun: 0f);
-            ctx.RegisterBossDamage(BackfireFx, 1f);
+            KitFx.TuneDamage(BackfireFx, damage: Tuning.BackfireDamage, rate: 0f, knockback: Tuning.BackfireKnockback, stun: 0f);
+            ctx.RegisterBossDamage(BackfireFx, Tuning.BackfireDamage);
 
             RamFx = KitFx.CloneDamage(ctx, "DFX_MineCart1Roll", "GrukkRamFx");
-            KitFx.TuneDamage(RamFx, damage: 1.5f, rate: 1.4f, knockback: 0.6f, stun: 0f);
-            ctx.RegisterBossDamage(RamFx, 1.5f);
+            KitFx.TuneDamage(RamFx, damage: Tuning.RamDamage, rate: Tuning.RamRate, knockback: Tuning.RamKnockback, stun: 0f);
+            ctx.RegisterBossDamage(RamFx, Tuning.RamDamage);
             Strip<ParticleMotion>(RamFx);
             //Kept until the boss removes it
             KitFx.SetLifetime(RamFx, 0f, false);
@@ -249,7 +249,7 @@ namespace GoblinKingBoss
             HideSprites(RamFx);
             // The vanilla colliders are replaced by a trigger box; its depth of 50 lets it overlap
             // whatever sits at any depth along that axis.
-            SetBox(RamFx, new Vector2(16f, 14f), true);
+            SetBox(RamFx, new Vector2(Tuning.RamBoxLong, Tuning.RamBoxWide), true);
             // A kinematic Rigidbody without gravity lets the trigger report contacts while the
             // boss moves it by hand.
             NeedKinematicBody(RamFx);
@@ -258,9 +258,9 @@ namespace GoblinKingBoss
             ScepterFx = BuildThrow(ctx, "GrukkScepterFx", "GrukkScepterSpin");
 
             DelugeFx = KitFx.CloneDamage(ctx, "DFX_InvisibleFloorSpikes", "GrukkDelugeFx");
-            KitFx.TuneDamage(DelugeFx, damage: 0.5f, rate: 0f, knockback: 0.2f, stun: 0.5f);
+            KitFx.TuneDamage(DelugeFx, damage: Tuning.DelugeDamage, rate: 0f, knockback: Tuning.DelugeKnockback, stun: Tuning.DelugeStun);
             KitFx.SetLifetime(DelugeFx, 0.79999995f, false);
-            SetBox(DelugeFx, new Vector2(32f, 16f), true);
+            SetBox(DelugeFx, new Vector2(Tuning.PatchW, Tuning.PatchH), true);
 
             //The lobbed bomb is art only: no damage, no colliders and nothing spawned when it goes
             try
@@ -308,8 +308,8 @@ namespace GoblinKingBoss
         static GameObject BuildThrow(BossContext ctx, string name, string spinClip)
         {
             GameObject fx = KitFx.CloneDamage(ctx, "GoblinDaggerProjectile", name);
-            KitFx.TuneDamage(fx, damage: 0.75f, rate: 0f, knockback: 1.2f, stun: 0f);
-            ctx.RegisterBossDamage(fx, 0.75f);
+            KitFx.TuneDamage(fx, damage: Tuning.ThrowDamage, rate: 0f, knockback: Tuning.ThrowKnockback, stun: 0f);
+            ctx.RegisterBossDamage(fx, Tuning.ThrowDamage);
             Strip<ParticleMotion>(fx);
             KitFx.SetLifetime(fx, 0f, false);  //the boss removes it
             DamageEffect de = fx.GetComponent<DamageEffect>();
@@ -418,15 +418,15 @@ namespace GoblinKingBoss
 
         static void BuildStations(BossContext ctx)
         {
-            TowerA = BuildTower(ctx, "GrukkTowerA", Tuning.TowerASeat, 10f);
-            TowerB = BuildTower(ctx, "GrukkTowerB", Tuning.TowerBSeat, 62f);
+            TowerA = BuildTower(ctx, "GrukkTowerA", Tuning.TowerASeat, Tuning.TowerADepth);
+            TowerB = BuildTower(ctx, "GrukkTowerB", Tuning.TowerBSeat, Tuning.TowerBDepth);
 
             //The brake: a saw with its vanilla attacks removed
             Brake = StationTemplates.CloneTrap(ctx, "TrapFloorSawSmall", "GrukkBrake");
             StationTemplates.Reskin(Brake, KitArt.TrapStateClips(Env, "GrukkBrake"), 6);
             // The number is passed on to StripAttacks along with the removal of the vanilla
             // attacks.
-            StationTemplates.StripAttacks(Brake, 7f);
+            StationTemplates.StripAttacks(Brake, Tuning.BrakeCooldown);
             StationTemplates.SetAim(Brake, 0f, false, null, null);
             StationTemplates.SetIndicator(Brake, false);
             OpenBotRanges(Brake);
@@ -436,7 +436,7 @@ namespace GoblinKingBoss
             //The gallows: a dropper with its vanilla attacks removed
             Gallows = StationTemplates.CloneTrap(ctx, "TrapGenericYellow", "GrukkGallows");
             StationTemplates.Reskin(Gallows, KitArt.TrapStateClips(Env, "GrukkGallows"), 6);
-            StationTemplates.StripAttacks(Gallows, 5f);
+            StationTemplates.StripAttacks(Gallows, Tuning.GallowsCooldown);
             // The dropper keeps its indicator and may be entered while disabled, and its BotTrap
             // sight is removed below, so bots do not aim with it.
             StationTemplates.SetAim(Gallows, 0f, true, null, null, 2.5f);
@@ -459,7 +459,7 @@ namespace GoblinKingBoss
             GameObject tower = StationTemplates.CloneTrap(ctx, "TrapFloorSpikes_BelowMedium", name);
             StationTemplates.Reskin(tower, KitArt.TrapStateClips(Env, name), 6);
             StationTemplates.SetAim(tower, 0f, false, null, null);
-            StationTemplates.SetCooldown(tower, 8f);
+            StationTemplates.SetCooldown(tower, Tuning.TowerRefill);
             StationTemplates.SetIndicator(tower, false);
             PropTrap trap = tower.GetComponent<PropTrap>();
             // The y offset of -seat.y moves the deluge from the tower's seat back to the row
@@ -480,7 +480,7 @@ namespace GoblinKingBoss
             exSprite face = tower.GetComponent<exSprite>();
             if (face != null)
             {
-                face.offset = new Vector2(0f, -8f);
+                face.offset = new Vector2(0f, -Tuning.TowerSpriteDrop);
             }
             if (tower.GetComponent<DepthHandler>() == null)
             {
