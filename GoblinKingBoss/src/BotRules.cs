@@ -3,7 +3,7 @@ using UnityEngine;
 namespace GoblinKingBoss
 {
     /// <summary>
-    /// The dodgeball bot's judgement, as pure rules (DESIGN &#167;13.7).
+    /// The dodgeball bot's judgement, as pure rules.
     /// <para>
     /// The fuse spark is predicted in the cart's own frame: at time t from now the kart is
     /// where <see cref="CartSim.AfterBraking"/> puts it, and the spark sits behind it by
@@ -28,7 +28,7 @@ namespace GoblinKingBoss
         }
 
         /// <summary>
-        /// Should the tower in <paramref name="tower"/>'s bay fire now (DESIGN &#167;13.7.3)?
+        /// Should the tower in <paramref name="tower"/>'s bay fire now?
         /// </summary>
         /// <param name="hero">The hero's position in the bay's own frame, for the panic.</param>
         public static bool TowerShouldPour(
@@ -75,7 +75,7 @@ namespace GoblinKingBoss
             return true;
         }
 
-        /// <summary>Should the king ring the bell at the kart's brake (DESIGN &#167;13.7.4)?</summary>
+        /// <summary>Should the king ring the bell at the kart's brake?</summary>
         public static bool BrakeShouldRing(
             System.Collections.Generic.IList<TowerView> towers, CartSim cart,
             FuseSim fuse, bool kingOnFoot, Vector2 king)

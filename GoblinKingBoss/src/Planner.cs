@@ -6,7 +6,7 @@ namespace GoblinKingBoss
     internal static class Planner
     {
         /// <summary>
-        /// A rail point the king can be at when the cart gets there (DESIGN &#167;13.5.1).
+        /// A rail point the king can be at when the cart gets there.
         /// The cart is copied and stepped; every 8 units of rail the point behind it is
         /// tried against the king's walk time.
         /// </summary>
@@ -58,8 +58,7 @@ namespace GoblinKingBoss
         private static readonly float[] GuardTurns = { 45, -45, 90, -90 };
 
         /// <summary>
-        /// Head for the goal, stepping round the hero when he stands in the way
-        /// (DESIGN &#167;13.5.5).
+        /// Head for the goal, stepping round the hero when he stands in the way.
         /// </summary>
         public static Vector2 Steer(Vector2 king, Vector2 goal, Vector2 hero)
         {
@@ -101,7 +100,7 @@ namespace GoblinKingBoss
             return driving;                                  // clear line: direct
         }
 
-        /// <summary>Turn the driving way until it points into the arena (&#167;13.5.5 point 5).</summary>
+        /// <summary>Turn the driving way until it points into the arena.</summary>
         public static Vector2 Guard(Vector2 king, Vector2 dir)
         {
             // A direction is kept as long as a point 8 units along it stays at least 16 units from
@@ -137,8 +136,8 @@ namespace GoblinKingBoss
         }
 
         /// <summary>
-        /// The rail point in reach where a standing king and the fetched cart meet soonest
-        /// (DESIGN §13.7.6); the nearest rail point when none is in reach.
+        /// The rail point in reach where a standing king and the fetched cart meet soonest;
+        /// the nearest rail point when none is in reach.
         /// </summary>
         public static float RemountPoint(Vector2 king, CartSim cart, float fetchSpeed)
         {

@@ -6,13 +6,13 @@ using UnityEngine;
 namespace GoblinKingBoss
 {
     /// <summary>
-    /// Grukk's own sounds (DESIGN &#167;9.1): the names, the pack that holds their clips, and
+    /// Grukk's own sounds: the names, the pack that holds their clips, and
     /// the quiet fallback when that pack is absent. Kept apart from the moves, so a move
     /// reads its cue by NAME and never holds a path.
     /// </summary>
     internal static class Sfx
     {
-        /// <summary>Every cue Grukk's moves read by name (DESIGN &#167;9.1).</summary>
+        /// <summary>Every cue Grukk's moves read by name.</summary>
         public static readonly string[] Names =
         {
             "GrukkCackle",   "GrukkFuseLight",    "GrukkFuseBurn", "GrukkPanic",
