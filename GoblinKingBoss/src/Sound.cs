@@ -74,8 +74,7 @@ namespace GoblinKingBoss
             {
                 // This returns the shared array itself, not a copy, so a caller that changes it
                 // changes the table.
-                BossKit.CueSpec[] c = Table;
-                return c;
+                return Table;
             }
         }
     }
