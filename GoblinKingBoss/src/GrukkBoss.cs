@@ -600,8 +600,8 @@ public sealed class GrukkBoss : KitBoss {
         KitBody body = LifeBody;
         if (body == null || !body.Alive || m_king != King.Seated || !Fighting) return;
         try {
-            Vector2 out_ = RailLine.At(m_cart.Sim.Behind(19f));
-            Fx.SpawnOwned(Templates.BackfireFx, World(out_), 0f, body.gameObject, Templates.BackfireScale, null);
+            Vector2 backfireAt = RailLine.At(m_cart.Sim.Behind(19f));
+            Fx.SpawnOwned(Templates.BackfireFx, World(backfireAt), 0f, body.gameObject, Templates.BackfireScale, null);
             Sfx.Play("GrukkBackfire", m_cart.transform);
             m_cart.SmokeHopper(2f);
             // The Crown Mark's error against the predicted landing goes to the self-test.
