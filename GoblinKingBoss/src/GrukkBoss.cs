@@ -514,14 +514,14 @@ public sealed class GrukkBoss : KitBoss {
 
     private void StationsDark() {
         KitStation[] all = { m_towerA, m_towerB, m_brake, m_gallows };
-        string[] gob = { "GrukkTowerA", "GrukkTowerB", "GrukkBrake", "GrukkGallows" };
+        string[] names = { "GrukkTowerA", "GrukkTowerB", "GrukkBrake", "GrukkGallows" };
         for (int i = 0; i < all.Length; i++) {
             KitStation st = all[i];
             if (st == null) continue;
             try {
                 if (st.States != null) st.States.enabled = false;
                 exSpriteAnimation anim = st.GetComponent<exSpriteAnimation>();
-                exSpriteAnimClip dark = Templates.Env[gob[i] + "_greyedOut"];
+                exSpriteAnimClip dark = Templates.Env[names[i] + "_greyedOut"];
                 if (anim != null && dark != null) {
                     if (anim.GetAnimation(dark.name) == null) { anim.AddAnimation(dark); }
                     anim.Play(dark);
