@@ -1036,9 +1036,9 @@ namespace WizardBoss
             return BotOrbitPoint(vaelLocal, side, m_botSense, out _);
         }
 
-        private static int ChooseBotWay(Vector2 vaelLocal, Vector2 bn, Vector2 side, float phi)
+        private static int ChooseBotWay(Vector2 vaelLocal, Vector2 side, Vector2 bn, float phi)
         {
-            int s = (bn.x * side.y - bn.y * side.x) > 0f ? 1 : -1;
+            int s = (side.x * bn.y - side.y * bn.x) > 0f ? 1 : -1;
             int[] signs = { s, -s };
             float[] ace = { phi, 360f - phi };
             int[] waysBlocked = new int[2];
@@ -1048,11 +1048,11 @@ namespace WizardBoss
                 // Probes every 15 degrees while more than 60 degrees of arc remain on that way.
                 for (int k = 1; ace[way] - k * 15f > 60f; k++)
                 {
-                    Vector2 d = Geo.Rotate(bn, signs[way] * k * 15f);
+                    Vector2 d = Geo.Rotate(side, signs[way] * k * 15f);
                     Vector2 p = BotClampPoint(vaelLocal, d, Mathf.Max(26f, Geo.HitZoneExit(d, 12f)), out bool shortCut);
                     if (shortCut) waysBlocked[way]++;
                 }
-                Vector2 side60 = Geo.Rotate(bn, signs[way] * 60f);
+                Vector2 side60 = Geo.Rotate(side, signs[way] * 60f);
                 planeY[way] = side60.y;
             }
             // The way with fewer 15-degree probes pulled in by floor or blockers wins first.
@@ -1065,9 +1065,9 @@ namespace WizardBoss
             return planeY[0] <= planeY[1] ? signs[0] : signs[1];
         }
 
-        private static Vector2 BotOrbitPoint(Vector2 vaelLocal, Vector2 bn, int sense, out bool shortCut)
+        private static Vector2 BotOrbitPoint(Vector2 vaelLocal, Vector2 side, int sense, out bool shortCut)
         {
-            Vector2 d = Geo.Rotate(bn, sense * 60f);
+            Vector2 d = Geo.Rotate(side, sense * 60f);
             return BotClampPoint(vaelLocal, d, Mathf.Max(26f, Geo.HitZoneExit(d, 12f)), out shortCut);
         }
 
