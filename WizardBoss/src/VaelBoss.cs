@@ -1040,13 +1040,13 @@ namespace WizardBoss
         {
             int s = (side.x * bn.y - side.y * bn.x) > 0f ? 1 : -1;
             int[] signs = { s, -s };
-            float[] ace = { phi, 360f - phi };
+            float[] arc = { phi, 360f - phi };
             int[] waysBlocked = new int[2];
             float[] planeY = new float[2];
             for (int way = 0; way < 2; way++)
             {
                 // Probes every 15 degrees while more than 60 degrees of arc remain on that way.
-                for (int k = 1; ace[way] - k * 15f > 60f; k++)
+                for (int k = 1; arc[way] - k * 15f > 60f; k++)
                 {
                     Vector2 d = Geo.Rotate(side, signs[way] * k * 15f);
                     Vector2 p = BotClampPoint(vaelLocal, d, Mathf.Max(26f, Geo.HitZoneExit(d, 12f)), out bool shortCut);
@@ -1060,7 +1060,7 @@ namespace WizardBoss
             // way whose 60-degree point is lower in y wins.
             if (waysBlocked[0] != waysBlocked[1])
                 return waysBlocked[0] < waysBlocked[1] ? signs[0] : signs[1];
-            if (ace[1] - ace[0] > 40f)
+            if (arc[1] - arc[0] > 40f)
                 return signs[0];
             return planeY[0] <= planeY[1] ? signs[0] : signs[1];
         }
