@@ -962,12 +962,12 @@ namespace WizardBoss
             if (Arena != null && Arena.gameObject.layer == 12) return;
             float now = UnpausedTime;
             KitBody body = LifeBody;
-            Vector2 heroNorm = Vector2.zero;
+            Vector2 vaelNorm = Vector2.zero;
             if (body != null && m_castCircle >= 0)
-                heroNorm = Geo.ToCircle(RoomLocal(body.transform.position), CastCentre);
+                vaelNorm = Geo.ToCircle(RoomLocal(body.transform.position), CastCentre);
             bool wardLens = m_ward != null && now - m_ward.FlashAt < 0.12f;
             bool pulseLens = m_pulseAt >= 0f && InChannel && (InWindow(m_t - m_pulseAt, 0f, 0.12f) || InWindow(m_t - m_pulseAt, 0.25f, 0.12f));
-            m_fx.Draw(now, Time.deltaTime, Breach, heroNorm, m_ward != null ? m_ward.FlashSeg : -1, wardLens, pulseLens, now < m_chevronFlashUntil);
+            m_fx.Draw(now, Time.deltaTime, Breach, vaelNorm, m_ward != null ? m_ward.FlashSeg : -1, wardLens, pulseLens, now < m_chevronFlashUntil);
             m_spells.Draw();
             m_st.Draw(Breach, InChannel);
             // Restarts the Stunned loop if another clip replaced it.
