@@ -101,11 +101,11 @@ internal sealed class Ward
             bool dusted = m_boss.HeroDusted();
             if (dusted) distance *= 0.7f;
 
-            Vector2 hero = life.transform.position;
+            Vector2 vael = life.transform.position;
             // Pushed away from whoever fired; if the hero sits on that point, from the cast centre
             // instead, and failing both, to the right, so Normalize never sees a zero vector.
-            Vector2 away = hero - (Vector2)info.m_source.m_sourceOwnerPlayer.transform.position;
-            if (away.sqrMagnitude < 1e-4f) away = hero - (Vector2)m_boss.World(m_boss.CastCentre);
+            Vector2 away = vael - (Vector2)info.m_source.m_sourceOwnerPlayer.transform.position;
+            if (away.sqrMagnitude < 1e-4f) away = vael - (Vector2)m_boss.World(m_boss.CastCentre);
             if (away.sqrMagnitude < 1e-4f) away = Vector2.right;
             away.Normalize();
 
@@ -130,7 +130,7 @@ internal sealed class Ward
         if (life == null || life.Body == null) return null;
         float dt = Time.fixedDeltaTime;
         var velocity = life.Body.velocity;
-        var hero = m_boss.RoomLocal(life.transform.position);
+        var vael = m_boss.RoomLocal(life.transform.position);
 
         bool glideSet = false;
         if (m_boss.InChannel && !RingOut)
@@ -139,7 +139,7 @@ internal sealed class Ward
             if (GlideLeft > 0)
             {
                 // Glide: steer onto the centre over the remaining glide time.
-                velocity = (centre - hero) / Mathf.Max(dt, GlideLeft);
+                velocity = (centre - vael) / Mathf.Max(dt, GlideLeft);
                 GlideLeft -= dt;
                 glideSet = true;
             }
@@ -147,8 +147,8 @@ internal sealed class Ward
             // is already on it.
             else if (m_boss.UnpausedTime - LastShove > 1.6f)
             {
-                Vector2 to = centre - hero;
-                if (Geo.ToCircle(hero, centre).magnitude > 0.02f && to.sqrMagnitude > 1e-6f)
+                Vector2 to = centre - vael;
+                if (Geo.ToCircle(vael, centre).magnitude > 0.02f && to.sqrMagnitude > 1e-6f)
                 {
                     float toward = to.magnitude;
                     Vector2 dir = to / toward;
@@ -162,11 +162,11 @@ internal sealed class Ward
             }
         }
         // Never lifted past the top wall.
-        if (velocity.y > 0 && hero.y + velocity.y * dt > 38f)
+        if (velocity.y > 0 && vael.y + velocity.y * dt > 38f)
         {
             // Cuts the upward speed so the step ends at y = 38; already above it, the upward speed
             // becomes zero.
-            velocity.y = Mathf.Max(0, (38f - hero.y) / dt);
+            velocity.y = Mathf.Max(0, (38f - vael.y) / dt);
             glideSet = true;
         }
 
@@ -175,7 +175,7 @@ internal sealed class Ward
             Vector2 centreNow = m_boss.CastCentre;
             // Rim checks use the position after this step's velocity, so the hero is caught before
             // crossing rather than after.
-            Vector2 stepped = hero + (Vector2)velocity * dt;
+            Vector2 stepped = vael + (Vector2)velocity * dt;
             Vector2 rel = Geo.ToCircle(stepped, centreNow);
             float rim = rel.magnitude;
             float angle = Geo.Angle(rel);
