@@ -6,14 +6,14 @@ using UnityEngine;
 
 namespace WizardBoss;
 
-// The ward: a circle the hero is held in while the boss channels. A hit on the hero shoves them
-// away from its source with an impulse sized by the hero's own drag, and stepping out through the
-// breach rings the hero out.
+// The ward: a circle Vael is held in while she channels. A hit from the hero shoves her
+// away from its source with an impulse sized by her own drag, and stepping out through the
+// breach rings her out.
 internal sealed class Ward
 {
     readonly VaelBoss m_boss;
 
-    // Set once the hero leaves through the breach; ResetCast clears it.
+    // Set once Vael leaves through the breach; ResetCast clears it.
     public bool RingOut;
     public Vector2 RingOutDir;
 
@@ -27,7 +27,7 @@ internal sealed class Ward
     public int FlashSeg = -1;
     public float FlashAt = -10;
 
-    // The hero's own drag constants, read by field name; 20 is the fallback when they cannot be read.
+    // Vael's own drag constants, read by field name; 20 is the fallback when they cannot be read.
     static readonly AccessTools.FieldRef<PlayerMovement, float> s_decel = AccessTools.FieldRefAccess<PlayerMovement, float>("m_decelerationFinal");
     static readonly AccessTools.FieldRef<PlayerMovement, float> s_speed = AccessTools.FieldRefAccess<PlayerMovement, float>("m_speedMaxFinal");
     static readonly AccessTools.FieldRef<PlayerMovement, float> s_friction = AccessTools.FieldRefAccess<PlayerMovement, float>("m_frictionFinal");
@@ -102,7 +102,7 @@ internal sealed class Ward
             if (dusted) distance *= 0.7f;
 
             Vector2 vael = life.transform.position;
-            // Pushed away from whoever fired; if the hero sits on that point, from the cast centre
+            // Pushed away from whoever fired; if Vael sits on that point, from the cast centre
             // instead, and failing both, to the right, so Normalize never sees a zero vector.
             Vector2 away = vael - (Vector2)info.m_source.m_sourceOwnerPlayer.transform.position;
             if (away.sqrMagnitude < 1e-4f) away = vael - (Vector2)m_boss.World(m_boss.CastCentre);
@@ -110,8 +110,8 @@ internal sealed class Ward
             away.Normalize();
 
             // The distance is scaled by the rim unit for this direction before conversion, and the
-            // impulse is sized from the hero's own decay rate, so the shove covers about that
-            // distance however the hero's drag is tuned.
+            // impulse is sized from Vael's own decay rate, so the shove covers about that
+            // distance however her drag is tuned.
             float k = ImpulseFor(distance * Geo.RimUnit(away), DecayK(life.Movement), Time.fixedDeltaTime);
             life.Movement.AddImpulse(away * k);
             LastShove = now;
@@ -143,7 +143,7 @@ internal sealed class Ward
                 GlideLeft -= dt;
                 glideSet = true;
             }
-            // Rest drift: a while after the last shove, drift straight at the centre unless the hero
+            // Rest drift: a while after the last shove, drift straight at the centre unless Vael
             // is already on it.
             else if (m_boss.UnpausedTime - LastShove > 1.6f)
             {
@@ -173,14 +173,14 @@ internal sealed class Ward
         if (m_boss.InChannel && !RingOut)
         {
             Vector2 centreNow = m_boss.CastCentre;
-            // Rim checks use the position after this step's velocity, so the hero is caught before
+            // Rim checks use the position after this step's velocity, so Vael is caught before
             // crossing rather than after.
             Vector2 stepped = vael + (Vector2)velocity * dt;
             Vector2 rel = Geo.ToCircle(stepped, centreNow);
             float rim = rel.magnitude;
             float angle = Geo.Angle(rel);
             // Escape needs 0.98 of the rim inside the breach, while the hold starts at 0.95
-            // outside it, so inside the breach the hero can move past 0.95 freely.
+            // outside it, so inside the breach Vael can move past 0.95 freely.
             if (rim >= 0.98f && m_boss.Breach.Inside(angle))
             {
                 RingOut = true;
@@ -189,7 +189,7 @@ internal sealed class Ward
             }
             else if (rim > 0.95f && !m_boss.Breach.Inside(angle))
             {
-                // Hold at the rim and drop the outward part of the velocity, so the hero slides along it.
+                // Hold at the rim and drop the outward part of the velocity, so Vael slides along it.
                 Vector2 held = Geo.FromCircle(rel / rim * 0.95f, centreNow);
                 var w = m_boss.World(held);
                 var t = life.transform;
