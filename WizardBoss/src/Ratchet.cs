@@ -79,9 +79,9 @@ namespace WizardBoss
                 // where the window visibly was.
                 m_prev = Norm(CentreAt(m_t));
                 m_t -= Period;
-                // newCur holds the notch from before the advance; StepThisTick is set only if Cur
+                // oldCur holds the notch from before the advance; StepThisTick is set only if Cur
                 // actually moved.
-                int newCur = Cur;
+                int oldCur = Cur;
                 Cur = Next;
                 // A change between manned and empty takes effect only on a beat, which changes
                 // Period and Width there.
@@ -92,7 +92,7 @@ namespace WizardBoss
                 }
                 Next = Manned ? Pick(stickX, stickY) : Mod(Cur + Dir);
                 BeatThisTick = true;
-                if (Cur != newCur) StepThisTick = true;
+                if (Cur != oldCur) StepThisTick = true;
             }
         }
 
