@@ -109,8 +109,8 @@ namespace WizardBoss {
 						DrawnSeatLocal = right ? Geo.MouthRight : Geo.MouthLeft,
 						AimInitial = mid,
 						// G4 sleeps until the boss wakes it.
-						WakePhase = i == 3 ? 2 : 1,
-						WakeByBoss = i == 3,
+						WakePhase = i == Geo.DormantGargoyle ? 2 : 1,
+						WakeByBoss = i == Geo.DormantGargoyle,
 						ApplyBossDamage = true,
 						CanHit = (s, h) => GargoyleCanHit(gi, s, h),
 						ShouldEnter = (s, h) => GargoyleShouldEnter(gi, s, h),
@@ -120,9 +120,9 @@ namespace WizardBoss {
 				Gargoyles[i] = station;
 				m_lastReachable[i] = Now;
 			}
-			var g4 = Gargoyles[3];
+			var g4 = Gargoyles[Geo.DormantGargoyle];
 			m_g4Sprite = g4.GetComponent<exSprite>();
-			Vector3 lc = KitRoom.World(room, Geo.Gargoyles[3]);
+			Vector3 lc = KitRoom.World(room, Geo.Gargoyles[Geo.DormantGargoyle]);
 			m_moss = KitArt.CreateSprite(room.transform, EnvArt.Env, "VaelGargoyleL_greyedOut", 0,
 				lc, exPlane.Anchor.BotCenter, true);
 			m_mossAnim = KitArt.Animate(m_moss, new[] { EnvArt.GargoyleWakeL });
@@ -471,7 +471,7 @@ namespace WizardBoss {
 				if (!m_ring.enabled) m_ring.enabled = true;
 			}
 
-			var g = Gargoyles[3];
+			var g = Gargoyles[Geo.DormantGargoyle];
 			if (g != null) {
 				// The wake finishes once the moss slide has played.
 				if (m_wakeDoneAt > 0f && now >= m_wakeDoneAt) {
@@ -642,7 +642,7 @@ namespace WizardBoss {
 
 		/// <summary>The moss slides off G4's face before it wakes.</summary>
 		public void WakeG4() {
-			var g = Gargoyles[3];
+			var g = Gargoyles[Geo.DormantGargoyle];
 			if (g == null || !g.Dormant || m_wakeDoneAt > 0f)
 				return;
 			// The moss animation is given 0.75 seconds before Draw finishes the wake.
@@ -652,7 +652,7 @@ namespace WizardBoss {
 		}
 
 		void FinishWake() {
-			var g = Gargoyles[3];
+			var g = Gargoyles[Geo.DormantGargoyle];
 			if (g != null) {
 				g.SetDormant(false);
 				BossKit.KitSelfTest.Note("G4 awake");
