@@ -272,7 +272,7 @@ namespace CthulhuBoss
         {
             if (!IdolTarget(m_god.RoomLocal(hero.transform.position), out Vector2 t, out bool isHero)) return false;
             Vector2 o = ShotOrigin(st);
-            if (!KitGeom.LineClear(m_god.World(o), m_god.World(t), 16777728)) return false;
+            if (!KitGeom.LineClear(m_god.World(o), m_god.World(t), Layers.WallsMask)) return false;
             return ShotHits(o, st.AimDegrees, t, isHero ? 4f : 8f) && ShotClear(st, o, st.AimDegrees, t);
         }
 
@@ -280,7 +280,7 @@ namespace CthulhuBoss
         {
             if (!IdolTarget(m_god.RoomLocal(hero.transform.position), out Vector2 t, out bool isHero)) return false;
             Vector2 o = ShotOrigin(st);
-            if (!KitGeom.LineClear(m_god.World(o), m_god.World(t), 16777728)) return false;
+            if (!KitGeom.LineClear(m_god.World(o), m_god.World(t), Layers.WallsMask)) return false;
             // ShouldEnter tests the angle a bot would actually get after snapping, while CanHit
             // tests the current aim, so an occupied idol is judged by where it points now.
             float snapped = SnappedAngle(Mathf.Atan2(t.y - o.y, t.x - o.x) * Mathf.Rad2Deg, InitialAim(st));
@@ -307,7 +307,7 @@ namespace CthulhuBoss
             center.z = 0f;
             var halfExtents = new Vector3(4.72f, 2.76f, 1f);
             int overlaps = Physics.OverlapBoxNonAlloc(center, halfExtents, s_overlap, Quaternion.identity,
-                16777728, QueryTriggerInteraction.Ignore);
+                Layers.WallsMask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < overlaps; i++)
             {
                 var col = s_overlap[i];
@@ -319,7 +319,7 @@ namespace CthulhuBoss
             // is skipped.
             if (maxDistance < 0.01f) return true;
             int hits = Physics.BoxCastNonAlloc(center, halfExtents, new Vector3(dir.x, dir.y, 0f), s_hits,
-                Quaternion.identity, maxDistance, 16777728, QueryTriggerInteraction.Ignore);
+                Quaternion.identity, maxDistance, Layers.WallsMask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < hits; i++)
             {
                 var col = s_hits[i].collider;

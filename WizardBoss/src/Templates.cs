@@ -132,7 +132,7 @@ namespace WizardBoss
             NullTrail(MoteFx);
             // These bits are cleared from each contact mask. The mote and the stone bolt clear
             // different bits, so they hit different things.
-            StripContactLayers(MoteFx, 16777728, log);
+            StripContactLayers(MoteFx, Layers.WallsMask, log);
 
             NovaFx = ShockwaveClone(ctx, "VaelNovaFx", 1.5f, 1.2f, 1.33f, 1.1f, log);
             PulseFx = ShockwaveClone(ctx, "VaelPulseFx", 1f, 2f, 0.93f, 0.78f, log);
@@ -529,7 +529,7 @@ namespace WizardBoss
                 int layer = collider.gameObject.layer;
                 // Only non-trigger colliders on layers 9, 22 or 24 are destroyed. Triggers and
                 // other layers stay, so the traps still detect contact.
-                bool remove = !collider.isTrigger && (layer == 9 || layer == 22 || layer == 24);
+                bool remove = !collider.isTrigger && (layer == Layers.Wall || layer == Layers.Prop || layer == Layers.WallBase);
                 log.Info($"Vael: {trap.name} collider {collider.GetType().Name} on {collider.gameObject.name} layer {layer}"
                     + (collider.isTrigger ? " trigger" : " solid")
                     + (remove ? " (removed: the station blocker replaces it)" : "")

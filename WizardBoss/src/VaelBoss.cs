@@ -264,9 +264,9 @@ namespace WizardBoss
                     Vector3 nodeWorld = World(nodeRoom);
                     // A node is skipped if it overlaps geometry or either leg of its sight line is
                     // blocked. Nodes are tried in table order, and x is mirrored by sx.
-                    if (Physics.CheckSphere(new Vector3(nodeWorld.x, nodeWorld.y, 0f), 2f, 16777728, QueryTriggerInteraction.Ignore)) continue;
-                    if (!KitGeom.LineClear(anchor, nodeWorld, 16777728)) continue;
-                    if (!KitGeom.LineClear(nodeWorld, tgt, 16777728)) continue;
+                    if (Physics.CheckSphere(new Vector3(nodeWorld.x, nodeWorld.y, 0f), 2f, Layers.WallsMask, QueryTriggerInteraction.Ignore)) continue;
+                    if (!KitGeom.LineClear(anchor, nodeWorld, Layers.WallsMask)) continue;
+                    if (!KitGeom.LineClear(nodeWorld, tgt, Layers.WallsMask)) continue;
                     return nodeRoom;
                 }
             }
