@@ -59,7 +59,7 @@ namespace WizardBoss
 
             // The library gives the clips no sounds. Sounds are added per clip by the Rebuild
             // calls below, so those calls need VaelCues to be mapped first.
-            Clips = ClipLibrary.Load(ctx, "Vael", KitArt.MaterialOf("EnemySkeletonMage"), _ => (AudioCue) null);
+            Clips = ClipLibrary.Load(ctx, "Vael", KitArt.MaterialOf("EnemySkeletonMage"), _ => null);
             BodyCanvas(ctx, out int width, out int height);
             // Every frame of every body clip must match the canvas size from clips.json. A
             // mismatched strip fails the build here rather than drawing at the wrong size in the
