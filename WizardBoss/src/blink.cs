@@ -7,8 +7,8 @@ namespace WizardBoss
 {
     /// <summary>
     /// Vael's blink. A blink must keep her feet on a standing spot, in the arena, with the
-    /// space beside the landing spot clear of terrain and other bodies. The formation decides
-    /// where Vael stands, `Blinks.Blink` then decides whether she actually moves to it.
+    /// space beside the landing spot clear of terrain and other bodies. The landing picks decide
+    /// where Vael stands, `Blink.Teleport` then decides whether she actually moves to it.
     /// </summary>
     internal static class Blink
     {
