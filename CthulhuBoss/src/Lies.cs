@@ -9,11 +9,10 @@ namespace CthulhuBoss
     internal sealed class Lies
     {
         /// <summary>
-        /// Cooldown between lies, in seconds. Phase 3 and up use the shorter gap even though this
-        /// one is named long.
+        /// Cooldown between lies, in seconds. Phase 3 and up use the shorter gap.
         /// </summary>
-        const float WindowShort = 3.0f;
-        const float WindowLong  = 2.5f;
+        const float WindowLong  = 3.0f;
+        const float WindowShort = 2.5f;
 
         readonly DrownedGod m_god;
 
@@ -70,7 +69,7 @@ namespace CthulhuBoss
             m_stage = 0;
             // The next window starts at planting, not at the end of the burst, so the cooldown
             // partly overlaps the lie's own 1.2 to 1.4+ seconds of life.
-            m_nextLie = now + (m_god.Phase >= 3 ? WindowLong : WindowShort);
+            m_nextLie = now + (m_god.Phase >= 3 ? WindowShort : WindowLong);
 
             Vector2 pt;
             if (m_pos.y > -12f)
