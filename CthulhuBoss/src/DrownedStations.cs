@@ -359,13 +359,13 @@ namespace CthulhuBoss
         /// <summary>The gate the hero is in or nearly in (GATE_FLOOD_DOC: required-lane distance ≤ margin).</summary>
         internal Lane SluiceLane(int side, Vector2 heroFeet)
         {
-            var sink = m_god.Temple.Lanes[side * 2];
-            var jar = m_god.Temple.Lanes[side * 2 + 1];
+            var outer = m_god.Temple.Lanes[side * 2];
+            var inner = m_god.Temple.Lanes[side * 2 + 1];
             float now = m_god.Now;
-            // The jar lane is checked before the sink, so if the hero stands in both, the jar
+            // The inner lane is checked before the outer, so if the hero stands in both, the inner
             // wins. A lane already wet at the hero's feet is skipped.
-            if (jar.Contains(heroFeet) && !jar.WetAt(heroFeet, now)) return jar;
-            if (sink.Contains(heroFeet) && !sink.WetAt(heroFeet, now)) return sink;
+            if (inner.Contains(heroFeet) && !inner.WetAt(heroFeet, now)) return inner;
+            if (outer.Contains(heroFeet) && !outer.WetAt(heroFeet, now)) return outer;
             return null;
         }
 
