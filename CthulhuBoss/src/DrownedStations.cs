@@ -6,11 +6,11 @@ using UnityEngine;
 namespace CthulhuBoss
 {
     /// <summary>
-    /// The ink-rite stations (PLAN §5.4). Four back idols pour the tide-gates (rising with the boss
+    /// The ink-rite stations. Four back idols pour the tide-gates (rising with the boss
     /// at 80, redirected at the Elder Signs once it is a little mad); the two front idols wake at
     /// Glass Hunger and are its only ways in, choosing heart or sign with Mad; the traps are the
     /// sluice tiles in the gate niches (merged with the gate code — there is no separate “gate”).
-    /// Every entity line is exact world pixels from the room JSON; DrownedCthulhuRoom.md has the web.
+    /// Every entity line is exact world pixels from the room JSON.
     /// </summary>
     internal sealed class DrownedStations
     {
@@ -107,7 +107,7 @@ namespace CthulhuBoss
         private void OnSluice(KitStation st, int side)
         {
             DrownedCues.Play(DrownedCues.Sluice, st.transform);
-            // The sluice swings, the level stays down for its beat, then the gate opens (§5.4.B).
+            // The sluice swings, the level stays down for its beat, then the gate opens.
             m_floods.Add(new PendingFlood { Station = st, Side = side, At = m_god.Now + 0.16f });
         }
 
@@ -147,7 +147,7 @@ namespace CthulhuBoss
                 m_god.Temple.Lanes[s * 2 + 1].SetGlow(door == m_god.Temple.Lanes[s * 2 + 1]);
             }
 
-            // While the front idols are dormant they sit greyed-out (PLAN §2.5); the boss switches
+            // While the front idols are dormant they sit greyed-out; the boss switches
             // them on in Glass Hunger.
             if (!m_frontAwake)
             {
@@ -196,11 +196,11 @@ namespace CthulhuBoss
         }
 
         /// <summary>The eye: the Shot bullet spawns at the trap’s basePosition + (0,4) and flies on
-        ///  that line until a wall (StationTemplates.md §3 Idol, IDOL_USE_DOC Part 4).</summary>
+        ///  that line until a wall.</summary>
         private Vector2 ShotOrigin(KitStation st) => LocalOf(st) + new Vector2(0f, 4f);
 
-        /// <summary>(POS_TARGET heart, ±4 tol) at Happy, a random open Sign at Lovely, ±8 tol at Angry
-        ///  (IDOL_USE_DOC 4.2); Mad ≥ 80 close (§5.4.A). Static and non-targeted shots cannot fire.</summary>
+        /// <summary>(POS_TARGET heart, ±4 tol) at Happy, a random open Sign at Lovely, ±8 tol at Angry;
+        ///  Mad ≥ 80 close. Static and non-targeted shots cannot fire.</summary>
         internal bool IdolTarget(Vector2 heroFeet, out Vector2 target, out bool isHero)
         {
             target = Vector2.zero;
@@ -240,7 +240,7 @@ namespace CthulhuBoss
             return false;                                                  // ANGRY pours; bots hunt with the boss
         }
 
-        /// <summary>Shot maths: ray vs point perpendicular distance ≤ tol, shot uses cos/sin (IDOL_USE_DOC 5.3).</summary>
+        /// <summary>Shot maths: ray vs point perpendicular distance ≤ tol, shot uses cos/sin.</summary>
         internal static bool ShotHits(Vector2 origin, float angleDeg, Vector2 target, float tol)
         {
             float r = angleDeg * Mathf.Deg2Rad;
@@ -356,7 +356,7 @@ namespace CthulhuBoss
             return mad >= 40f && mad <= 79f;
         }
 
-        /// <summary>The gate the hero is in or nearly in (GATE_FLOOD_DOC: required-lane distance ≤ margin).</summary>
+        /// <summary>The gate the hero is in or nearly in.</summary>
         internal Lane SluiceLane(int side, Vector2 heroFeet)
         {
             var outer = m_god.Temple.Lanes[side * 2];
